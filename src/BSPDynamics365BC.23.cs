@@ -1,0 +1,578 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using Newtonsoft.Json.Linq;
+using Obdalia.Int.Platform.BSPPlugin;
+
+namespace Obdalia.Int.Platform.BSPDynamics365BC
+{
+    internal class BSPDynamics365BC : BSPBasePlugin
+    {
+        public const string REQUEST_METHOD_GET = "GET";
+        public const string REQUEST_METHOD_POST = "POST";
+        public const string REQUEST_URL_COMMON_2 = "{0}/{1}";
+        public const string WEBSERVICE_ODATA_PRIVARA_WHSE_SHIPMENT = "PRIVARAWhseShipment";
+        public const string XML_POSITIVE = "positive";
+        public const string XML_LOTNO = "lotNo";
+        public const string XML_SERIALNO = "serialNo";
+        public const string FIELD_SOURCEID = "sourceID";
+        public const string FIELD_ORDER_NUMBER = "orderNumber";
+        public const string FIELD_SOURCE_REF_NO = "sourceRefNo";
+        public const string XML_SOURCETYPE = "sourceType";
+        public const string XML_RESERVATIONSTATUS = "reservationStatus";
+        public const string DOCTYPE_RETURN_ORDER = "Return Order";
+        public const string XPATH_DESCENDANT_XXX = "descendant::{0}";
+        public const string XML_PO_LOT = "Lot";
+        public const string XML_PO_LOCATION_CODE = "locationCode";
+        public const string XML_DOCUMENT_TYPE_NATIVE = "Document_Type";
+        public const string FIELD_QTY_PER_UOM = "qtyPerUnitOfMeasure";
+        public const string XML_CREATE_PURCHASE_LOT_SERIAL = "PRIVARACreatePurLotSerial";
+        public const string XML_CREATE_SALES_LOT_SERIAL = "PRIVARACreateSalesLotSerial";
+        public const string XML_LOT_EXPIRATION_DATE = "expirationDate";
+        public const string XML_LOT_WARRANTY_DATE = "warrantyDate";
+        public const string FIELD_QTY_TO_SHIP = "qtyToShip";
+        public const string FIELD_QUANTITY_BASE = "quantityBase";
+        public const string FIELD_QUANTITY_INVOICED_BASE = "quantityInvoicedBase";
+        public const string XML_COMPLETELY_SHIPPED = "completelyShipped";
+        public const string FIELD_RETURN_QTY_TO_RECEIVE = "returnQtyToReceive";
+        public const string MSG_ERROR_ITEM_XXX_CURRENT_LOT_QTY_XXX_SHOULD_BE_XXX = "Qty. to Handle (Base) in the item tracking assigned to the document line for item {0} is currently {1}. It must be {2}.";
+        public const string MESSAGE_ERROR_ITEMNO_IS_EMPTY = "Item number is required for Lot node. It cannot be empty.";
+        public const string MESSAGE_ERROR_SOURCEREFNO_IS_EMPTY = "The field 'sourceRefNo' is required for Lot node. It cannot be empty.";
+        private const string WEBSERVICE_POSTEDINVOICE = "PRIVARAPostedInvoice";
+        private const string WEBSERVICE_API_CREATE_SALES_LOT_SERIAL = "createSalesLotSerials";
+        private const string WEBSERVICE_API_ASSIGN_LOT_SERIAL = "assignLotSerials";
+        private const string WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL = "PRIVARAAssginLotSerial";
+        private const string FIELD_ERROR = "error";
+        private const string _sCLASS_NAME = "BSPDynamics365BC";
+        private string _sBaseUrl;
+        public const string ASN_ADDON_SOI = "SOI";
+        public const string ASN_ADDON_SOPI = "SOPI";
+        public const string ASN_ADDON_SOIP = "SOIP";
+        public const string ASN_ADDON_SOTPI = "SOTPI";
+        public const string ASN_ADDON_SOITP = "SOITP";
+        private System.Net.Http.HttpClient _HttpClient;
+        private bool _bIfUseAPI;
+        private bool _b945AgainstWhseShip;
+
+        /// <summary>
+        /// Lines whose quantity per unit of measure is greater than 1 have that value copied onto
+        /// every descendant Lot node, so the lot can be read in base units later; lines with 1, an
+        /// empty value or none are left alone.
+        /// </summary>
+        private void SetWhseShipLineSubLotQtyPerUom(List<XmlNode> lstLineNode)
+        {
+            String sMethodName = "SetWhseShipLineSubLotQtyPerUom()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            lstLineNode.Where((XmlNode xmlLineNode) => !string.IsNullOrEmpty(xmlLineNode[FIELD_QTY_PER_UOM]?.InnerText) && decimal.Parse(xmlLineNode[FIELD_QTY_PER_UOM].InnerText) > 1).ToList().ForEach(delegate (XmlNode xmlLineNode)
+           {
+               XmlNodeList xmlNodeList = xmlLineNode.SelectNodes(string.Format(XPATH_DESCENDANT_XXX, XML_PO_LOT));
+               if (xmlNodeList == null)
+               {
+                   return;
+               }
+               IEnumerable<XmlNode> enumerable = xmlNodeList.Cast<XmlNode>();
+               if (enumerable == null)
+               {
+                   return;
+               }
+               enumerable.ToList().ForEach(delegate (XmlNode xmlLotNode)
+               {
+                   this.CreateChildNode(xmlLotNode, FIELD_QTY_PER_UOM, xmlLineNode[FIELD_QTY_PER_UOM].InnerText);
+               });
+           });
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+        }
+
+        /// <summary>
+        /// Builds an undo record for one line: for each updated line with the same lineNumber, its
+        /// field names are filled with the source line's values, so the update can be reverted
+        /// field by field.
+        /// </summary>
+        private JObject PrepareRollBackLineJson(JObject jSourceLine, JArray jArrUpdatedLine)
+        {
+            JObject jObject = new JObject();
+            foreach (JObject item in jArrUpdatedLine)
+            {
+                if (item["lineNumber"].ToString() == jSourceLine["lineNumber"].ToString())
+                {
+                    foreach (KeyValuePair<string, JToken> item2 in item)
+                    {
+                        jObject[item2.Key] = jSourceLine[item2.Key];
+                    }
+                }
+            }
+            return jObject;
+        }
+
+        /// <summary>
+        /// True only when exactly one transfer order with this number is still not completely
+        /// shipped. Quotes in the number are escaped through Str.ToURLString.
+        /// </summary>
+        private bool CheckIfTransferOrderPartialShip(string sNo)
+        {
+            String sMethodName = "CheckWhseShipCompletelyShipped()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            bool result = false;
+            string queryParams = $"?$filter=number eq '{Str.ToURLString(sNo)}' and completelyShipped eq false";
+            string selectField = "&$select=number";
+            JArray returnJArray = GetReturnJArray(queryParams + selectField, "PRIVARATransferOrder");
+            if (returnJArray?.Count() == 1)
+            {
+                result = true;
+            }
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+            return result;
+        }
+
+        private bool CheckSOPartialShip(string sNo)
+        {
+            String sMethodName = "CheckSOPartialShip()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            string queryParams = "?$filter=documentType eq 'Order' and number eq '" + (sNo ?? string.Empty).Replace("'", "''") + "'";
+            string selectField = "&$select=completelyShipped";
+            JArray returnJArray = GetReturnJArray(queryParams + selectField, "PRIVARASalesDocument");
+            JToken jToken = returnJArray?.FirstOrDefault();
+            // A missing order counts as completely shipped, so the method returns false when
+            // nothing is found.
+            bool flag = jToken == null || (bool)jToken["completelyShipped"];
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+            return !flag;
+        }
+
+        /// <summary>
+        /// sDoc selects the posted shipment or posted invoice service and its order field. Any
+        /// other value leaves both empty and builds a filter that cannot work.
+        /// </summary>
+        private string GetLastPostDocNo(string sNo, string sDoc = "Ship")
+        {
+            String sMethodName = "GetLastPostShipNo()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            string result = string.Empty;
+            string text = string.Empty;
+            string text2 = string.Empty;
+            switch (sDoc)
+            {
+                case "Ship":
+                    text = "PRIVARAShipment";
+                    text2 = "orderNo";
+                    break;
+                case "Invoice":
+                    text = "PRIVARAPostedInvoice";
+                    text2 = "orderNumber";
+                    break;
+            }
+            string queryParams = "?$filter=" + text2 + " eq '" + (sNo ?? string.Empty).Replace("'", "''") + "'";
+            string selectField = "&$select=number";
+            string sortField = "&$orderby=SystemCreatedAt desc";
+            string limitResult = "&$top=1";
+            JArray returnJArray = GetReturnJArray(queryParams + selectField + sortField + limitResult, text);
+            // Throws when no posted document exists for the order, because FirstOrDefault returns
+            // null and is then indexed.
+            result = returnJArray.FirstOrDefault()["number"].ToString();
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+            return result;
+        }
+
+        private bool CheckIfWhseShipPartiallyShipped(string sWhseShipNum)
+        {
+            String sMethodName = "CheckWhseShipCompletelyShipped()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            bool result = false;
+            try
+            {
+                // A blank document status is treated the same as Partially Shipped.
+                string queryParams = "?$filter=number eq '" + (sWhseShipNum ?? string.Empty).Replace("'", "''") + "' and (documentStatus eq 'Partially Shipped' or documentStatus eq ' ')&$select=number,documentStatus";
+                JArray returnJArray = GetReturnJArray(queryParams, "PRIVARAWhseShipment");
+                if (returnJArray?.Count() == 1)
+                {
+                    result = true;
+                }
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+            return result;
+        }
+
+        /// <summary>
+        /// Matching is by suffix, and "SOPI", "SOIP" and "SOTPI" all end in a different letter pair
+        /// than "SOI", so only an exact code ending picks its type; codes that match none leave
+        /// ASNType unset.
+        /// </summary>
+        private void AddASNType(string ASNType, JObject oDocument)
+        {
+            String sMethodName = "AddASNType()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            if (ASNType.EndsWith("SOI"))
+            {
+                oDocument["ASNType"] = "No Pack";
+            }
+            else if (ASNType.EndsWith("SOPI"))
+            {
+                oDocument["ASNType"] = "Pick and Pack";
+            }
+            else if (ASNType.EndsWith("SOIP"))
+            {
+                oDocument["ASNType"] = "Standard";
+            }
+            else if (ASNType.EndsWith("SOTPI"))
+            {
+                oDocument["ASNType"] = "Pallet Pick and Pack";
+            }
+            else if (ASNType.EndsWith("SOITP"))
+            {
+                oDocument["ASNType"] = "Pallet Standard";
+            }
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+        }
+
+        private void ProcessLotSerial(List<XmlNode> lstLotNode, string sDocNo, List<XmlNode> lstLineNode, Dictionary<string, int> dicRollBackLotSerial, bool bDropShip = false, string sTxnType = null)
+        {
+            String sMethodName = "ProcessLotSerial()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            // The API flag is forced off for the whole method, so every lot below is sent one at a
+            // time through CreateOrder and the batch call at the end is never reached; the saved
+            // value is put back before returning.
+            bool bIfUseAPI = _bIfUseAPI;
+            _bIfUseAPI = false;
+            // Drop-ship documents skip the duplicate check, the quantity check and the clearing of
+            // existing lot and serial lines, so their lots are added on top of whatever is already
+            // assigned.
+            if (!bDropShip)
+            {
+                CheckLotDup(lstLotNode);
+                // Return orders are checked against the quantity still to be received rather than
+                // the quantity to ship.
+                string text = (sTxnType ?? string.Empty) == "Return Order" ? "returnQtyToReceive" : "qtyToShip";
+                CheckIfLotQtyExceed(lstLotNode, lstLineNode, text);
+                // Existing tracking on the document is cleared only after both checks pass, so a
+                // rejected input leaves the current assignments in place.
+                ClearLotSerialSO(sDocNo, null, lstLineNode);
+            }
+            string requestUri = string.Format("{0}/{1}", _sBaseUrl, "PRIVARACreateSalesLotSerial?$top=1");
+            string json = SendRequest(_HttpClient, null, "GET", requestUri, false).Result;
+            CheckResponseAnyException(json);
+            JObject jObject = JObject.Parse(json);
+            List<ChildBatchRequest> list = new List<ChildBatchRequest>();
+            // The probe GET on the sales lot web service decides the path: if it answers without
+            // an "error" field, lots go to that service as positive quantities; otherwise each lot
+            // is posted to the assign web service as a negative, non-positive surplus entry with
+            // source type 37.
+            if (jObject["error"] == null)
+            {
+                foreach (XmlNode lotNode in lstLotNode)
+                {
+                    // On this path a node with neither a serial nor a lot number is skipped
+                    // silently, while the other path rejects it with an error.
+                    if (lotNode["serialNo"] == null && lotNode["lotNo"] == null)
+                    {
+                        continue;
+                    }
+                    if (lotNode["sourceRefNo"] == null)
+                    {
+                        throw new Exception("Please provide sourceRefNo.");
+                    }
+                    if (lotNode["itemNo"] == null)
+                    {
+                        throw new Exception("Please provide itemNo.");
+                    }
+                    JObject jObject2 = new JObject();
+                    // A missing quantity counts as 1 and a sign in the input is dropped; for
+                    // example "-3" becomes 3 here and -3 on the negative path below.
+                    decimal num = ((lotNode["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(lotNode["quantity"].InnerText)));
+                    // A serial number stands for a single unit, so any absolute quantity above 1
+                    // is refused; 0 is still allowed.
+                    if (lotNode["serialNo"] != null && num > 1m)
+                    {
+                        throw new Exception("Quantity should be -1,0,1 when serial number provided.");
+                    }
+                    jObject2["itemNo"] = lotNode["itemNo"].InnerText;
+                    jObject2["quantity"] = num;
+                    jObject2["quantityBase"] = num;
+                    jObject2["serialNo"] = ((lotNode["serialNo"] != null) ? lotNode["serialNo"].InnerText : null);
+                    jObject2["lotNo"] = ((lotNode["lotNo"] != null) ? lotNode["lotNo"].InnerText : null);
+                    jObject2["sourceID"] = sDocNo;
+                    jObject2["sourceRefNo"] = int.Parse(lotNode["sourceRefNo"].InnerText);
+                    if (lotNode["expirationDate"] != null)
+                    {
+                        jObject2["expirationDate"] = GetNodeValue(lotNode, "expirationDate");
+                    }
+                    if (lotNode["warrantyDate"] != null)
+                    {
+                        jObject2["warrantyDate"] = GetNodeValue(lotNode, "warrantyDate");
+                    }
+                    if (!string.IsNullOrEmpty(sTxnType))
+                    {
+                        jObject2["Document_Type"] = sTxnType;
+                    }
+                    if (_bIfUseAPI)
+                    {
+                        list.Add(new ChildBatchRequest(jObject2, "createSalesLotSerials", null, "POST", lotNode));
+                    }
+                    else
+                    {
+                        CreateOrder(jObject2, "PRIVARACreateSalesLotSerial", null, false);
+                    }
+                    // Counts how many tracking entries were created per source line number, keyed
+                    // by the raw sourceRefNo text, so a caller can undo them; null turns the
+                    // counting off.
+                    if (dicRollBackLotSerial != null)
+                    {
+                        if (dicRollBackLotSerial.Keys.Contains(lotNode["sourceRefNo"].InnerText))
+                        {
+                            dicRollBackLotSerial[lotNode["sourceRefNo"].InnerText]++;
+                        }
+                        else
+                        {
+                            dicRollBackLotSerial.Add(lotNode["sourceRefNo"].InnerText, 1);
+                        }
+                    }
+                }
+            }
+            else
+            {
+                foreach (XmlNode lotNode2 in lstLotNode)
+                {
+                    if (lotNode2["serialNo"] == null && lotNode2["lotNo"] == null)
+                    {
+                        throw new Exception("Please provide Serial Number or Lot Number.");
+                    }
+                    if (lotNode2["sourceRefNo"] == null)
+                    {
+                        throw new Exception("Please provide sourceRefNo.");
+                    }
+                    JObject jObject3 = new JObject();
+                    decimal num2 = ((lotNode2["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(lotNode2["quantity"].InnerText)));
+                    if (lotNode2["serialNo"] != null && num2 > 1m)
+                    {
+                        throw new Exception("Quantity should be -1,0,1 when serial number provided.");
+                    }
+                    jObject3["positive"] = false;
+                    // Unlike the path above, itemNo is not checked first, so a lot node without it
+                    // fails with a null reference rather than a readable message.
+                    jObject3["itemNo"] = lotNode2["itemNo"].InnerText;
+                    jObject3["quantity"] = -num2;
+                    jObject3["quantityBase"] = -num2;
+                    jObject3["quantityInvoicedBase"] = 0;
+                    jObject3["serialNo"] = ((lotNode2["serialNo"] != null) ? lotNode2["serialNo"].InnerText : null);
+                    jObject3["lotNo"] = ((lotNode2["lotNo"] != null) ? lotNode2["lotNo"].InnerText : null);
+                    jObject3["sourceID"] = sDocNo;
+                    jObject3["sourceRefNo"] = int.Parse(lotNode2["sourceRefNo"].InnerText);
+                    jObject3["sourceType"] = 37;
+                    jObject3["sourceSubType"] = "1";
+                    jObject3["reservationStatus"] = "Surplus";
+                    if (lotNode2.SelectSingleNode("descendant::locationCode") != null)
+                    {
+                        jObject3["locationCode"] = lotNode2.SelectSingleNode("descendant::locationCode").InnerText;
+                    }
+                    if (_bIfUseAPI)
+                    {
+                        list.Add(new ChildBatchRequest(jObject3, "assignLotSerials", null, "POST", lotNode2));
+                    }
+                    else
+                    {
+                        CreateOrder(jObject3, "PRIVARAAssginLotSerial", null, false);
+                    }
+                    if (dicRollBackLotSerial != null)
+                    {
+                        if (dicRollBackLotSerial.Keys.Contains(lotNode2["sourceRefNo"].InnerText))
+                        {
+                            dicRollBackLotSerial[lotNode2["sourceRefNo"].InnerText]++;
+                        }
+                        else
+                        {
+                            dicRollBackLotSerial.Add(lotNode2["sourceRefNo"].InnerText, 1);
+                        }
+                    }
+                }
+            }
+            if (_bIfUseAPI)
+            {
+                BatchRequest(list, true);
+            }
+            // This restore is skipped when any check or request above throws, leaving the API flag
+            // off for later calls on this instance.
+            _bIfUseAPI = bIfUseAPI;
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+        }
+
+        /// <summary>
+        /// Same probe-then-choose pattern as for sales, but the fallback entries are positive with
+        /// source type 39, there is no duplicate or quantity check, and missing lot or serial
+        /// numbers are passed through as given.
+        /// </summary>
+        private void ProcessPurchaseLotSerial(List<XmlNode> serialLotList, string sPurchaseOrderNum, List<XmlNode> xmlItemList, string sDocumentType = null)
+        {
+            String sMethodName = "ProcessPurchaseLotSerial()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            string requestUri = string.Format("{0}/{1}", _sBaseUrl, "PRIVARACreatePurLotSerial?$top=1");
+            string json = SendRequest(_HttpClient, null, "GET", requestUri, false).Result;
+            CheckResponseAnyException(json);
+            if (JObject.Parse(json)["error"] == null)
+            {
+                foreach (XmlNode serialLot in serialLotList)
+                {
+                    JObject jObject = new JObject();
+                    decimal num = ((serialLot["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(serialLot["quantity"].InnerText)));
+                    if (string.IsNullOrEmpty(GetNodeValue(serialLot, "itemNo")))
+                    {
+                        throw new Exception("Item number is required for Lot node. It cannot be empty.");
+                    }
+                    jObject["itemNo"] = GetNodeValue(serialLot, "itemNo");
+                    jObject["quantity"] = num;
+                    jObject["quantityBase"] = num;
+                    jObject["serialNo"] = GetNodeValue(serialLot, "serialNo");
+                    jObject["lotNo"] = GetNodeValue(serialLot, "lotNo");
+                    jObject["sourceID"] = sPurchaseOrderNum;
+                    // sourceRefNo must be present and non-empty, and int.Parse throws if it is not
+                    // a whole number.
+                    if (string.IsNullOrEmpty(serialLot["sourceRefNo"]?.InnerText))
+                    {
+                        throw new Exception("The field 'sourceRefNo' is required for Lot node. It cannot be empty.");
+                    }
+                    jObject["sourceRefNo"] = int.Parse(serialLot["sourceRefNo"].InnerText);
+                    if (serialLot["expirationDate"] != null)
+                    {
+                        jObject["expirationDate"] = GetNodeValue(serialLot, "expirationDate");
+                    }
+                    if (serialLot["warrantyDate"] != null)
+                    {
+                        jObject["warrantyDate"] = GetNodeValue(serialLot, "warrantyDate");
+                    }
+                    CreateOrder(jObject, "PRIVARACreatePurLotSerial", null, false);
+                }
+            }
+            else
+            {
+                foreach (XmlNode serialLot2 in serialLotList)
+                {
+                    JObject jObject2 = new JObject();
+                    decimal num2 = ((serialLot2["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(serialLot2["quantity"].InnerText)));
+                    jObject2["positive"] = true;
+                    jObject2["itemNo"] = GetNodeValue(serialLot2, "itemNo");
+                    jObject2["quantity"] = num2;
+                    jObject2["quantityBase"] = num2;
+                    jObject2["quantityInvoicedBase"] = 0;
+                    jObject2["serialNo"] = GetNodeValue(serialLot2, "serialNo");
+                    jObject2["lotNo"] = GetNodeValue(serialLot2, "lotNo");
+                    jObject2["sourceID"] = sPurchaseOrderNum;
+                    if (string.IsNullOrEmpty(serialLot2["sourceRefNo"]?.InnerText))
+                    {
+                        throw new Exception("The field 'sourceRefNo' is required for Lot node. It cannot be empty.");
+                    }
+                    jObject2["sourceRefNo"] = int.Parse(serialLot2["sourceRefNo"].InnerText);
+                    jObject2["sourceType"] = 39;
+                    jObject2["sourceSubType"] = "1";
+                    jObject2["reservationStatus"] = "Surplus";
+                    string nodeValue = GetNodeValue(serialLot2, "locationCode");
+                    if (nodeValue != null)
+                    {
+                        jObject2["locationCode"] = nodeValue;
+                    }
+                    CreateOrder(jObject2, "PRIVARAAssginLotSerial", null, false);
+                }
+            }
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+        }
+
+        /// <summary>
+        /// Only serial numbers are checked; repeated lot numbers are allowed because one lot can
+        /// cover several units. The first repeated serial found is reported.
+        /// </summary>
+        private void CheckLotDup(List<XmlNode> serialLotList)
+        {
+            String sMethodName = "CheckLotDup()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            IGrouping<string, string> grouping = (from g in (from s in serialLotList
+                                                             where s["serialNo"] != null
+                                                             select s["serialNo"].InnerText).ToArray().Select((string x) => x)
+                                                  group g by g).FirstOrDefault((IGrouping<string, string> g) => g.Count() > 1);
+            if (grouping != null)
+            {
+                throw new Exception("Duplicated Serial Number found:" + grouping.Key);
+            }
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+        }
+
+        /// <summary>
+        /// For each line that carries Lot, POLot or TOLot children and has a value in the quantity
+        /// field, the summed lot quantities must not exceed the line quantity times its quantity
+        /// per unit of measure. Example: qtyToShip 2 with qtyPerUnitOfMeasure 12 allows up to 24 in
+        /// lot quantities.
+        /// </summary>
+        private void CheckIfLotQtyExceed(List<XmlNode> lstLotNode, List<XmlNode> lstLineNode, string sQtyField)
+        {
+            String sMethodName = "CheckIfLotQtyExceed()";
+            base.LogMethodStarted(_sCLASS_NAME, sMethodName);
+            (from xmlLineNode in lstLineNode.Where((XmlNode xmlLineNode) => xmlLineNode.SelectNodes("descendant::Lot | descendant::POLot | descendant::TOLot").Count > 0).Where((XmlNode xmlLineNode) => !string.IsNullOrEmpty(xmlLineNode[sQtyField]?.InnerText))
+             select new TxnLine
+             {
+                 DocNo = xmlLineNode["documentNumber"]?.InnerText,
+                 LineNo = xmlLineNode["lineNumber"].InnerText,
+                 ItemNo = xmlLineNode["number"].InnerText
+             }).Distinct().ToList().ForEach(delegate (TxnLine txnLine)
+            {
+                txnLine.Qty = lstLineNode.Where(delegate (XmlNode xmlLineNode)
+                {
+                    if (!string.IsNullOrEmpty(xmlLineNode[sQtyField]?.InnerText))
+                    {
+                        // When shipments are matched against warehouse shipments, lines from
+                        // different documents can share a line number, so the document number is
+                        // part of the match.
+                        if (!_b945AgainstWhseShip || (_b945AgainstWhseShip && xmlLineNode["documentNumber"].InnerText == txnLine.DocNo))
+                        {
+                            if (xmlLineNode["lineNumber"].InnerText == txnLine.LineNo)
+                            {
+                                return xmlLineNode["number"].InnerText == txnLine.ItemNo;
+                            }
+                        }
+                    }
+                    return false;
+                }).Sum((XmlNode xmlLineNode) => decimal.Parse(xmlLineNode[sQtyField].InnerText));
+                txnLine.QtyPerUom = lstLineNode.Where(delegate (XmlNode xmlLineNode)
+                {
+                    if (!string.IsNullOrEmpty(xmlLineNode[FIELD_QTY_PER_UOM]?.InnerText))
+                    {
+                        if (!_b945AgainstWhseShip || (_b945AgainstWhseShip && xmlLineNode["documentNumber"].InnerText == txnLine.DocNo))
+                        {
+                            if (xmlLineNode["lineNumber"].InnerText == txnLine.LineNo)
+                            {
+                                return xmlLineNode["number"].InnerText == txnLine.ItemNo;
+                            }
+                        }
+                    }
+                    // A line without a quantity per unit of measure counts as 1, so the line
+                    // quantity is compared directly.
+                    return false;
+                }).Select((XmlNode xmlLineNode) => decimal.Parse(xmlLineNode[FIELD_QTY_PER_UOM].InnerText)).DefaultIfEmpty(1m)
+                    .FirstOrDefault();
+                decimal num = txnLine.Qty * txnLine.QtyPerUom;
+                decimal num2 = lstLotNode.Where(delegate (XmlNode xmlLotNode)
+                {
+                    if (!string.IsNullOrEmpty(xmlLotNode["quantity"]?.InnerText))
+                    {
+                        if (!_b945AgainstWhseShip || (_b945AgainstWhseShip && xmlLotNode["sourceID"].InnerText == txnLine.DocNo))
+                        {
+                            if (xmlLotNode["sourceRefNo"].InnerText == txnLine.LineNo)
+                            {
+                                return xmlLotNode["itemNo"].InnerText == txnLine.ItemNo;
+                            }
+                        }
+                    }
+                    return false;
+                }).Select((XmlNode xmlLotNode) => decimal.Parse(xmlLotNode["quantity"].InnerText)).DefaultIfEmpty()
+                    .Sum();
+                // In warehouse shipment mode the lot total must match exactly; otherwise only an
+                // excess is rejected and a shortfall passes.
+                if (num2 > num || (_b945AgainstWhseShip && num2 != num))
+                {
+                    throw new Exception(string.Format("Qty. to Handle (Base) in the item tracking assigned to the document line for item {0} is currently {1}. It must be {2}.", txnLine.ItemNo, num2, num));
+                }
+            });
+            base.LogMethodEnded(_sCLASS_NAME, sMethodName);
+        }
+    }
+}
