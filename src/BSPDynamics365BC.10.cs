@@ -7,10 +7,8 @@ using System.Web;
 using System.Net.Http;
 using System.Linq;
 using System.Net.Http.Headers;
-using Obdalia.Int.Platform.Interface;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using Obdalia.Pub.Utils;
 using System.Web.Caching;
 using Obdalia.Int.Pub.Log;
 using System.Xml.Linq;
@@ -67,7 +65,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 JObject jUpdatingLine = new JObject();
                 JToken jMatchedLine = PrepareLineQtyField_944_945TO(xmlLineNode, ja, bCreateShipmentReceipt, jUpdatingLine, bIfSetQtyToReceive2Zero);
                 string sQueryUrl = _bIfUseAPI ? string.Format(WEBSERVICE_API_TRANSFER_ORDER_LINE_UPDATE, Str.ToURLString(sOrderNumber), Convert.ToInt32(jMatchedLine["lineNumber"].ToString())) 
-                    : string.Format(WEBSERVICE_ODATA_TRC_TRANSFER_ORDER_LINE_UPDATE, Str.ToURLString(sOrderNumber), Convert.ToInt32(jMatchedLine["lineNumber"].ToString()));
+                    : string.Format(WEBSERVICE_ODATA_PRIVARA_TRANSFER_ORDER_LINE_UPDATE, Str.ToURLString(sOrderNumber), Convert.ToInt32(jMatchedLine["lineNumber"].ToString()));
 
                 if (_bIfUseAPI) lstUpdateReq.Add(new ChildBatchRequest(jUpdatingLine, sQueryUrl, jMatchedLine[XML_PO_ODATA_ETAG].ToString(), REQUEST_METHOD_PATCH, xmlLineNode));
                 else UpdateOrder(jUpdatingLine, sQueryUrl, jMatchedLine[XML_PO_ODATA_ETAG].ToString());
@@ -181,7 +179,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 }
 
                 string QueryUrl = _bIfUseAPI ? string.Format(WEBSERVICE_API_TRANSFER_ORDER_LINE_UPDATE, Str.ToURLString(sNo), Convert.ToInt32(jMatchedLine["lineNumber"].ToString()))
-                    : string.Format(WEBSERVICE_ODATA_TRC_TRANSFER_ORDER_LINE_UPDATE, Str.ToURLString(sNo), Convert.ToInt32(jMatchedLine["lineNumber"].ToString()));
+                    : string.Format(WEBSERVICE_ODATA_PRIVARA_TRANSFER_ORDER_LINE_UPDATE, Str.ToURLString(sNo), Convert.ToInt32(jMatchedLine["lineNumber"].ToString()));
                 if (_bIfUseAPI) lstUpdateReq.Add(new ChildBatchRequest(jLine, QueryUrl, jMatchedLine[XML_PO_ODATA_ETAG].ToString(), REQUEST_METHOD_PATCH, xmlLineNode));
                 else UpdateOrder(jLine, QueryUrl, jMatchedLine[XML_PO_ODATA_ETAG].ToString());
             }
@@ -246,11 +244,11 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                 if (bIfReopRelOrder && sDocumentStatus == XML_STATUS_RELEASED)
                 {
-                    if (sDocumentType == "Order" || (sDocumentType == XML_SALES_QUOTE_TYPE && Extension.Validate(_vTRCExtVersion, ">=", "8.6.0.69")))
+                    if (sDocumentType == "Order" || (sDocumentType == XML_SALES_QUOTE_TYPE && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.6.0.69")))
                     {
                         JObject jReopenReq = new JObject();
                         jReopenReq["SODocNo"] = sDocumentNo;
-                        if (Extension.Validate(_vTRCExtVersion, ">=", "8.6.0.69")) jReopenReq["DocType"] = sDocumentType;
+                        if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.6.0.69")) jReopenReq["DocType"] = sDocumentType;
                         CreatePurchaseDoc(jReopenReq, WEBSERVICE_ODATA_REOPEN_SALES_ORDER, null);
                         CheckOrderExistFor860(sPONumber, sStoreNumber, sMatchBaseOn, ref jMatched860);
                     }
@@ -402,7 +400,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     }
 
                     if (_bIfUseAPI) lstUpdateReq.Add(new ChildBatchRequest(jUpdatingLine, WEBSERVICE_API_SALES_ORDER_LINES, null, REQUEST_METHOD_POST));
-                    else CreateOrder(jUpdatingLine, WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES);
+                    else CreateOrder(jUpdatingLine, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES);
                 }
             }
             if (_bIfUseAPI) BatchRequest(lstUpdateReq, true);

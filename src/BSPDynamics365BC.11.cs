@@ -5,8 +5,6 @@ using Newtonsoft.Json;
 using System.Xml;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Platform_;
-using Obdalia.Int.Platform.FunctionsPub;
 using Obdalia.Int.Platform.PropertyMgr;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
@@ -59,7 +57,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 }
                 else
                 {
-                    CreateOrder(jLine, WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES, null, false);
+                    CreateOrder(jLine, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES, null, false);
                 }
             }
 
@@ -89,7 +87,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // structures on the line are ignored.
                     if (xmlFieldNode.ChildNodes.Count <= 1)
                     {
-                        if (xmlFieldNode.Name == XML_PO_LINE_TRC_QTY_STATUS)
+                        if (xmlFieldNode.Name == XML_PO_LINE_PRIVARA_QTY_STATUS)
                         {
                             // The quantity status can arrive as a decimal string such as "2.0"; it
                             // is parsed as decimal and truncated to int, so "2.7" becomes 2. Text
@@ -163,7 +161,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 {
                     if (xmlFieldNode.ChildNodes.Count <= 1)
                     {
-                        if (xmlFieldNode.Name == XML_PO_LINE_TRC_QTY_STATUS)
+                        if (xmlFieldNode.Name == XML_PO_LINE_PRIVARA_QTY_STATUS)
                         {
                             int iTRCQtyStatus = (int)decimal.Parse(xmlFieldNode.InnerText);
                             jLine[xmlFieldNode.Name] = iTRCQtyStatus;
@@ -283,7 +281,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // Only line numbers are selected because each delete needs just the document type,
             // document number and line number key.
             string sODataQuery = string.Format("?$filter=documentNumber eq '{0}' and documentType eq '{1}'&$select=lineNumber, documentNumber", Str.ToURLString(sDocumentNo), sDocumentType);
-            JArray jaLines = GetReturnJArray(sODataQuery, WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES);
+            JArray jaLines = GetReturnJArray(sODataQuery, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES);
             
             // A null result means there is nothing to delete; an empty array simply produces no
             // requests.
@@ -296,14 +294,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // API mode uses a relative endpoint path for the batch, while OData mode needs
                     // the full URL for a direct request.
                     string sURL = _bIfUseAPI
-                                ? WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES
+                                ? WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES
                                     + string.Format("(documentType='{0}', documentNumber='{1}', lineNumber={2})",
                                                         sDocumentType,
                                                         Str.ToURLString(sDocumentNo),
                                                         jaLine["lineNumber"].ToString())
                                 : string.Format("{0}/{1}({2})", 
                                                     _sBaseUrl,
-                                                    WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES,
+                                                    WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES,
                                                     string.Format("documentType='{0}', documentNumber='{1}', lineNumber={2}",
                                                                         sDocumentType,
                                                                         Str.ToURLString(sDocumentNo),

@@ -1,4 +1,3 @@
-using CommonUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -150,9 +149,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // Each linked sales order is marked with the notice type once, even when several
                 // purchase lines point at it. Lines with no sales order number, or with an empty
                 // one, are skipped.
-                foreach (string sdrop in joTransferLineArr.Where(x => ((JObject)x).ContainsKey(FIELD_SALES_ORDER_NO) && !string.IsNullOrEmpty(x[FIELD_SALES_ORDER_NO].ToString())).Select(y => y[FIELD_SALES_ORDER_NO].ToString()).Distinct().ToList())
+                foreach (string sdrop in joTransferLineArr.Where(x => ((JObject)x).ContainsKey(XML_PO_LINE_SALES_ORDER_NUMBER) && !string.IsNullOrEmpty(x[XML_PO_LINE_SALES_ORDER_NUMBER].ToString())).Select(y => y[XML_PO_LINE_SALES_ORDER_NUMBER].ToString()).Distinct().ToList())
                 {
-                    JToken jSOHeader = CheckSOExisted(sdrop);
+                    JToken jSOHeader = CheckSOExisted(sdrop, false, true);
                     if (jSOHeader != null)
                     {
                         JObject SOJHeader = new JObject();
@@ -198,7 +197,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 // A package item is matched to a detail line by item number and
                                 // quantity value. If no detail line matches, the next line fails
                                 // on a null.
-                                var xmlDetailTemp = xmlDetailList.FirstOrDefault(x => x[XML_PO_DETAIL_ITEM_NO].InnerText == xmlItemNode[XML_PO_DETAIL_ITEM_NO].InnerText &&
+                                var xmlDetailTemp = xmlDetailList.FirstOrDefault(x => x[XML_PO_ITEM_NO].InnerText == xmlItemNode[XML_PO_ITEM_NO].InnerText &&
                                                                                         x[XML_PO_DETAIL_QTY][XML_PO_DETAIL_QTY_VALUE].InnerText == xmlItemNode[XML_PO_DETAIL_QTY][XML_PO_DETAIL_QTY_VALUE].InnerText);
                                 CreateChildNode(xmlItemNode, XML_PO_LINE_SALES_ORDER_NUMBER, xmlDetailTemp[XML_PO_LINE_SALES_ORDER_NUMBER].InnerText);
                                 CreateChildNode(xmlItemNode, XML_PO_LINE_SALES_ORDER_LINE_NUMBER, xmlDetailTemp[XML_PO_LINE_SALES_ORDER_LINE_NUMBER].InnerText);
@@ -232,7 +231,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             var sFilter = "?$filter=number eq '" + sPostedSalesShipmentNo + "'";
                             var jSalesShipmentHeader = GetReturnJTokenByEntry(sFilter, "PRIVARAShipment");
                             sNo = jSalesShipmentHeader["orderNo"].ToString();
-                            foreach (var node in xmlDetailList.Where(x => x[BSP_FIELD_SALES_ORDER_NO].InnerText == sNo))
+                            foreach (var node in xmlDetailList.Where(x => x[XML_PO_LINE_SALES_ORDER_NUMBER].InnerText == sNo))
                             {
                                 dicSourceRefLineDescrition.Add(string.Concat("LN|", node[XML_PO_LINE_SALES_ORDER_LINE_NUMBER].InnerText), node["description"].InnerText);
                             }

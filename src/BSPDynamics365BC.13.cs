@@ -2,16 +2,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 {
     #region Includes
 
-    using static Obdalia.Int.Platform.BSPPlugin.Framework;
     using global::Obdalia.Int.Platform.BSPPlugin;
     using System;
     using Newtonsoft.Json.Linq;
-    using global::TradingPartner.i2.Data.Library;
     using System.Xml;
     using Newtonsoft.Json;
     using System.Net.Http;
     using static Obdalia.Int.Platform.BSPDynamics365BC.Constants;
-    using Obdalia.Pub.Log;
     using System.Collections.Generic;
     using System.Linq;
     using System.Net.Http.Formatting;
@@ -127,7 +124,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     sLineRequestUrl = string.Format(XML_PO_LINE_DETAIL_REQUEST_BY_API_URL, Str.ToURLString(sOrderNumber));
                 }
 
-                if (_vTRCExtVersion.Validate("<", "8.8.0.52"))
+                if (_vPRIVARAExtVersion.Validate("<", "8.8.0.52"))
                 {
                     sLineRequestUrl += ",crossReferenceNumber";
                 }
@@ -520,7 +517,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         /// <param name="bIfNativeBCField">
         /// if the input is native field
         /// </param>
-        private void ValidateLine_860_855_810C_812(XmlNode xmlHeaderNode, List<XmlNode> lstLineNode, Dictionary<string, JArray> dicItemWithType, string sTxnType, bool bUsePartnerSetting, string sOrderNo, JArray jArrOriginLine = null, bool bIfNativeBCField = false)
+        private void ValidateLine_860_855_810C_812(XmlNode xmlHeaderNode, List<XmlNode> lstLineNode, Dictionary<string, JArray> dicItemWithType, string sTxnType, bool bUsePartnerSetting, string sOrderNo = null, JArray jArrOriginLine = null, bool bIfNativeBCField = false)
         {
             string sMETHOD_NAME = "ValidateLine_860_855_810C_812()";
             LogMethodStarted(_sCLASS_NAME, sMETHOD_NAME);

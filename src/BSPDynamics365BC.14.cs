@@ -8,7 +8,6 @@ using System.Web;
 
 using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Platform.Fw;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC //Must be similar to BSP configuration name
 {
@@ -925,7 +924,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC //Must be similar to BSP configu
             //Cannot be set at partner level as number will not be known
             List<XmlNode> dimExtNodes = xmlCustomerNode.SelectNodes(string.Format("//{0}",
                 "Dimension")).Cast<XmlNode>().ToList<XmlNode>();
-            if(Extension.Validate(_vTRCExtVersion,">=","8.9.0.66") && dimExtNodes.Any())
+            if(Extension.Validate(_vPRIVARAExtVersion,">=","8.9.0.66") && dimExtNodes.Any())
             {
                 AssignCustomerDefaultDimension(sCustomerExistInPM,dimExtNodes);
             }

@@ -8,9 +8,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.PropertyMgr;
-using Obdalia.Pub.Log;
-using Obdalia.Pub.Utils;
 using static Obdalia.Int.Platform.BSPPlugin.BSPBasePlugin;
 
 
@@ -36,7 +33,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 var obj = PrepareDefaultDimensionJson(xmlDimensionNode);
                 obj[FIELD_TABLE_ID] = 18;
                 obj["No"] = sCustomerNo;
-                lstReq.Add(new ChildBatchRequest(obj, WEBSERVICE_ODATA_TRC_DEFAULT_DIMENSION, null, REQUEST_METHOD_POST));
+                lstReq.Add(new ChildBatchRequest(obj, WEBSERVICE_ODATA_PRIVARA_DEFAULT_DIMENSION, null, REQUEST_METHOD_POST));
             });
             BatchRequest(lstReq, false);
 
@@ -277,7 +274,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 string sPriceVerification = _oConfigSettings.GetValue(FRAMEWORK_PARAM_PRICE_VERIFICATION, null, bPartnerLevel);
                 string sJustfoodSalesWebService = _oConfigSettings.GetValue(FRAMEWORK_PARAM_JUSTFOOD_SALES_LINE_WEB_SERVC, null, bPartnerLevel);
                 bool bRelSalesOrder = _oConfigSettings.GetBoolValue(FRAMEWORK_PARM_RELEASE_SALES_ORDER_ON_EXPORT, false, bPartnerLevel);
-                bool bTriggerOnAfterInsert = _oConfigSettings.GetBoolValue(FRAMEWORK_PARAM_TRIGGER_ON_AFTER_INSERT_TRC_SALES_ORDER, false, bPartnerLevel);
+                bool bTriggerOnAfterInsert = _oConfigSettings.GetBoolValue(FRAMEWORK_PARAM_TRIGGER_ON_AFTER_INSERT_PRIVARA_SALES_ORDER, false, bPartnerLevel);
                 _bAddBillToAddressOnSalesHeaderAsCustomAddress = _oConfigSettings.GetBoolValue(FRAMEWORK_PARAM_ADD_BILL_TO_ADDRESS_FOR_SALES_HEADER, false, bPartnerLevel);
                 bool bReleaseSatesInvoice = _oConfigSettings.GetBoolValue(FRAMEWORK_PARM_RELEASE_SALES_INVOICE_ON_EXPORT, false, bPartnerLevel);
                 bool bPostSatesInvoice = _oConfigSettings.GetBoolValue(FRAMEWORK_PARM_POST_SALES_INVOICE_ON_EXPORT, false, bPartnerLevel);
@@ -312,7 +309,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     jBCResponse["ASNType"] = sASNType;
                 }
 
-                if (_vTRCExtVersion.Validate(">=", "8.5.0.33"))
+                if (_vPRIVARAExtVersion.Validate(">=", "8.5.0.33"))
                 {
                     CheckItemCrossRef(xmlOrderDetailsList, "Customer", sSellToCustomerNo, sTransactionType, null);
                 }
@@ -384,7 +381,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         jBCOrderItem["lineNumber"] = intLineNum;
                     }
 
-                    CreateOrder(jBCOrderItem, WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES, xmlNodeLine, bPartnerLevel);
+                    CreateOrder(jBCOrderItem, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES, xmlNodeLine, bPartnerLevel);
 
                     //Process item line level comment
                     XmlNodeList xmlNodelineComment = xmlNodeLine.SelectNodes(string.Format(XPATH_DESCENDANT_XXX, XML_COMMENTS));
@@ -403,13 +400,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                 if (bTriggerOnAfterInsert)
                 {
-                    if (_vTRCExtVersion.Validate(">=", "8.6.0.69"))
+                    if (_vPRIVARAExtVersion.Validate(">=", "8.6.0.69"))
                     {
                         //Trigger oninsert for complete creation if header part is created earlier
                         JObject jTriggerOninsert = new JObject();
                         jTriggerOninsert["No"] = bc_Serial_Num;
                         jTriggerOninsert[XML_DOCUMENT_TYPE_NATIVE] = sSourceTemplateDoc;
-                        CallODataV4UnboundAction(WEBSERVICE_ODATA_CODE_UNIT_TRC_SALES, WEBSERVICE_ODATA_PROCEDURE_COMPLETE_CREATION, jTriggerOninsert);
+                        CallODataV4UnboundAction(WEBSERVICE_ODATA_CODE_UNIT_PRIVARA_SALES, WEBSERVICE_ODATA_PROCEDURE_COMPLETE_CREATION, jTriggerOninsert);
                     }
                 }
 

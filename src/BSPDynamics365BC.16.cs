@@ -14,7 +14,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
     using Obdalia.Int.Pub.Log;
     using Obdalia.Int.Platform.BSPPlugin;
     using Obdalia.Int.Platform.PropertyMgr;
-    using Obdalia.Pub.Utils;
     using static Obdalia.Int.Platform.BSPDynamics365BC.Constants;
     using System.Web;
     using System.Transactions;

@@ -17,12 +17,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
     using Obdalia.Int.Platform.BSPPlugin;
     using Obdalia.Int.Platform.PropertyMgr;
     using Obdalia.Int.Pub.Log;
-    using Obdalia.Int.Pub.Misc;
-    using Obdalia.Pub.Utils;
-    using Obdalia.Pub.Format;
-    using Obdalia.Pub.Data;
-    using Obdalia.Pub.TClient;
-    using Obdalia.Int.Platform.DataLayer.TWD.TWDBSPSet;
     using System.Net.Http.Formatting;
 
     internal partial class BSPDynamics365BC : BSPBasePlugin
@@ -112,7 +106,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 if (sOption == PRICE_OPTION_ASSIGN_EDI_PRICE_WITH_WARN)
                 {
                     jCreatingLine["unitPrice"] = decimal.Parse(xmlLineNode["unitPrice"].InnerText);
-                    if (bUpdatePriceExceptionFlag && _vTRCExtVersion.Validate(">=", "8.5.2.30"))
+                    if (bUpdatePriceExceptionFlag && _vPRIVARAExtVersion.Validate(">=", "8.5.2.30"))
                     {
                         // The price exception flag is set only when the option enables it and the
                         // extension is at least 8.5.2.30.
@@ -128,7 +122,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         // the line.
                         jCreatingLine.Remove("unitPrice");
                     }
-                    if (bUpdatePriceExceptionFlag && _vTRCExtVersion.Validate(">=", "8.5.2.30"))
+                    if (bUpdatePriceExceptionFlag && _vPRIVARAExtVersion.Validate(">=", "8.5.2.30"))
                     {
                         jCreatingLine["TRCPriceException"] = true;
                     }
@@ -244,7 +238,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 case "Sales Invoice":
                     if (lstRefLineNode.Count > 0)
                     {
-                        if (_vTRCExtVersion.Validate(">=", "8.6.0.69") && _vBCVersion.Validate(">=", "17"))
+                        if (_vPRIVARAExtVersion.Validate(">=", "8.6.0.69") && _vBCVersion.Validate(">=", "17"))
                         {
                             MatchTxnItemXRef(lstRefLineNode, sPartnerType, sPartnerNo, bIfNativeBCField);
                         }
@@ -336,7 +330,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     {
                         iTempPullCount = _iPullRecordEachTime;
                         iTempLimitCount = 0;
-                        if (_vTRCExtVersion.Validate(">=", "8.6.0.69"))
+                        if (_vPRIVARAExtVersion.Validate(">=", "8.6.0.69"))
                         {
                             // Paging repeats while a full page comes back. With 100 per page and
                             // 250 matches, the skips are 0, 100 and 200, and the third page of 50
@@ -356,7 +350,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     #endregion
 
                     #region "Get Item Cross Reference v1.1"
-                    if (_vTRCExtVersion.Validate("<", "8.10.0.112"))
+                    if (_vPRIVARAExtVersion.Validate("<", "8.10.0.112"))
                     {
                         if (jFinalResult == null || !jFinalResult.HasValues)
                         {
@@ -378,7 +372,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 iTempLimitCount = 0;
                                 do
                                 {
-                                    jResult = GetReturnJArray(string.Format("?$filter={0} and {1}&$top={2}&$skip={3}", sTempFilter, sNewFilter, iTempPullCount, iTempLimitCount), WEBSERVICE_ODATA_TRC_GET_ITEM_CROSS_REFERENCE);
+                                    jResult = GetReturnJArray(string.Format("?$filter={0} and {1}&$top={2}&$skip={3}", sTempFilter, sNewFilter, iTempPullCount, iTempLimitCount), WEBSERVICE_ODATA_PRIVARA_GET_ITEM_CROSS_REFERENCE);
                                     if (jResult != null && jResult.HasValues)
                                     {
                                         jFinalResult.Merge(jResult);
@@ -501,14 +495,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // partner list, no filter is sent and all entries are pulled.
                     if (!string.IsNullOrEmpty(sFilter)) { sFinalFilter = "$filter=" + sFilter + " or Reference_Type_No eq ''"; }
 
-                    if (_vTRCExtVersion.Validate(">=", "8.6.0.69"))
+                    if (_vPRIVARAExtVersion.Validate(">=", "8.6.0.69"))
                     {
                         do
                         {
                             // The API endpoint is used only when API import is enabled and the
                             // extension is at least 8.10.0.134. Otherwise the OData entry service
                             // is used.
-                            jResult = (_bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134")) ? GetReturnJArrayByAPI(WEBSERVICE_API_ITEM_REFERENCE_ENTRIES + string.Format("?{0}&$top={1}&$skip={2}", sFinalFilter, iTempPullCount, iTempLimitCount)) : GetReturnJArray(string.Format("?{0}&$top={1}&$skip={2}", sFinalFilter, iTempPullCount, iTempLimitCount), WEBSERVICE_ODATA_ITEM_REFERENCE_ENTRIES);
+                            jResult = (_bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134")) ? GetReturnJArrayByAPI(WEBSERVICE_API_ITEM_REFERENCE_ENTRIES + string.Format("?{0}&$top={1}&$skip={2}", sFinalFilter, iTempPullCount, iTempLimitCount)) : GetReturnJArray(string.Format("?{0}&$top={1}&$skip={2}", sFinalFilter, iTempPullCount, iTempLimitCount), WEBSERVICE_ODATA_ITEM_REFERENCE_ENTRIES);
                             // An empty page ends paging at once, as does any page shorter than
                             // _iPullRecordEachTime.
                             if (!jResult.HasValues) break;
@@ -533,7 +527,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                         do
                         {
-                            jResult = GetReturnJArray(string.Format("?{0}&$top={1}&$skip={2}", sFinalFilter, iTempPullCount, iTempLimitCount), WEBSERVICE_ODATA_TRC_GET_ITEM_CROSS_REFERENCE);
+                            jResult = GetReturnJArray(string.Format("?{0}&$top={1}&$skip={2}", sFinalFilter, iTempPullCount, iTempLimitCount), WEBSERVICE_ODATA_PRIVARA_GET_ITEM_CROSS_REFERENCE);
                             if (!jResult.HasValues) break;
                             jArrReference.Merge(jResult);
                             iTempLimitCount += _iPullRecordEachTime;

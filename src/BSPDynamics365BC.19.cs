@@ -12,36 +12,12 @@ using System.Web.Compilation;
 using System.Collections;
 using System.Collections.Generic;
 
-using Obdalia.Pub.Utils;
-using Obdalia.Pub.Xml;
-using Obdalia.Pub.Trace;
-using Obdalia.Pub.Bizz;
-using Obdalia.Pub.Redis;
-using Obdalia.Pub.TCException;
 
 using Obdalia.Int.Pub.Log;
-using Obdalia.Int.Pub.Tpr;
-using Obdalia.Int.Pub.Bsp;
-using Obdalia.Int.Pub.Bizz;
-using Obdalia.Int.Pub.AddOn;
-using Obdalia.Int.Pub.Log.Domain;
-using Obdalia.Int.Pub.Log.HistoryLog;
-using Obdalia.Int.Pub.AddOn.Domain;
-using Obdalia.Int.Pub.WorkFlow.Domain;
-using Obdalia.Int.Pub.Log.HistoryBackup;
-using Obdalia.Int.Pub.AddOn.DBAdapter;
 
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Platform.BSPPlugin.ICD;
-using Obdalia.Int.Platform.BSPPlugin.NRF;
-using Obdalia.Int.Platform.BSPPlugin.SPS;
-using Obdalia.Int.Platform.BSPPlugin.TPR;
-using Obdalia.Int.Platform.BSPPlugin.Lib;
-using Obdalia.Int.Platform.BSPPlugin.BSPModel;
-using Obdalia.Int.Platform.BSPPlugin.VirtualTerminal;
 
 using Obdalia.Int.Platform.PropertyMgr;
-using Obdalia.Int.Platform.PropertyMgr.Domain;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -313,7 +289,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
             foreach(string sFilter in lstFilter)
             {
-                jArrLine.Merge(GetReturnJArray("?$select=number,type&" + sFilter, WEBSERVICE_ODATA_TRC_ITEM_DETAIL));
+                jArrLine.Merge(GetReturnJArray("?$select=number,type&" + sFilter, WEBSERVICE_ODATA_PRIVARA_ITEM_DETAIL));
             }
 
             // Dictionary.Add throws if the same item number comes back twice across the merged
@@ -620,12 +596,12 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 if (jTmpMatchedLine[BSP_FIELD_ITEM_TYPE] != null && jTmpMatchedLine[BSP_FIELD_ITEM_TYPE].ToString().Trim() != "Item")
                 {
                     string sSourcePOLineUrl = _bIfUseAPI ? string.Format(XML_PO_PURCHASE_DOC_LINES_REQUEST_BY_API_URL, Str.ToURLString(sOrderNo), int.Parse(jTmpMatchedLine["lineNumber"].ToString())) :
-                                                        string.Format(XML_PO_TRC_PURCHASE_DOC_LINES_REQUEST_URL, Str.ToURLString(sOrderNo), int.Parse(jTmpMatchedLine["lineNumber"].ToString()));
+                                                        string.Format(XML_PO_PRIVARA_PURCHASE_DOC_LINES_REQUEST_URL, Str.ToURLString(sOrderNo), int.Parse(jTmpMatchedLine["lineNumber"].ToString()));
 
                     // API reads use the API line endpoint only from the given extension version
                     // upward. Otherwise the OData endpoint is used. First() throws if the line is
                     // not found.
-                    jTmpMatchedLine = _bIfUseAPI && _vTRCExtVersion.Validate(">=", "8.5.2.51") ? GetReturnJArrayByAPI(sSourcePOLineUrl).First() as JObject : GetReturnJArray(string.Empty, sSourcePOLineUrl).First() as JObject;
+                    jTmpMatchedLine = _bIfUseAPI && _vPRIVARAExtVersion.Validate(">=", "8.5.2.51") ? GetReturnJArrayByAPI(sSourcePOLineUrl).First() as JObject : GetReturnJArray(string.Empty, sSourcePOLineUrl).First() as JObject;
 
                     // 2020-12-12: When update line, needs to give new tag
                     if (_bIfUseAPI)
@@ -708,8 +684,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 FIELD_QTY_TO_INVOICE,
                 XML_PO_LINE_QTY_TO_RECEIVE,
                 XML_PO_LINE_QTY_TO_ASSIGN_FOR_COMMENT_ITEM,
-                XML_PO_LINE_TRC_ITEM_STATUS,
-                XML_PO_LINE_TRC_QTY_STATUS,
+                XML_PO_LINE_PRIVARA_ITEM_STATUS,
+                XML_PO_LINE_PRIVARA_QTY_STATUS,
                 "UDF1",
                 "UDF2",
                 "UDF3",

@@ -6,10 +6,7 @@ using System.Net.Http;
 using System.Text;
 using System.Net;
 using System.IO;
-using Obdalia.Int.Platform.Common;
-using Obdalia.Int.Pub.LogLib;
 using Obdalia.Int.Platform.BSPPlugin;
-using Tc.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {
@@ -484,7 +481,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             _lstItemCatalogTxnId.Add(TRANSACTION_CATALOG);
                             break;
                         case "Warehouse Order - Shipment":
-                            if (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14"))
+                            if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                             {
                                 txnId = ndTxnKey.InnerXml;
                                 while (txnId.Contains(TransactionSuffix.WAREHOUSESHIPMENT))
@@ -495,7 +492,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 _lstWSOFromWarehouseShipmentTxnId.Add(RemoveSuffix(RemoveSuffix(ndTxnKey.InnerXml)));
                             break;
                         case "Transfer Order - Warehouse Shipment":
-                            if (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14"))
+                            if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                             {
                                 txnId = ndTxnKey.InnerXml;
                                 while (txnId.Contains(TransactionSuffix.WAREHOUSESHIPMENT))
@@ -513,7 +510,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             // already stripped it. One key can land in more than one list only if
                             // it still holds a later suffix after the earlier stripping.
                             txnId = ndTxnKey.InnerXml;
-                            if (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14"))
+                            if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                             {
                                 if (txnId.Contains(TransactionSuffix.SALESORDER))
                                 {
@@ -548,7 +545,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             }
                             break;
                         case TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER:
-                            if (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14"))
+                            if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                             {
                                 txnId = ndTxnKey.InnerXml;
                                 while (txnId.Contains(TransactionSuffix.PURCHASEORDER))
@@ -559,7 +556,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 _lstWhseReceiptFromPurchaseTxnId.Add(RemoveSuffix(RemoveSuffix(ndTxnKey.InnerXml)));
                             break;
                         case TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER:
-                            if (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14"))
+                            if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                             {
                                 txnId = ndTxnKey.InnerXml;
                                 while (txnId.Contains(TransactionSuffix.TRANSFERORDER))

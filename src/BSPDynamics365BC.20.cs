@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
 using System.Runtime.Remoting.Messaging;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;

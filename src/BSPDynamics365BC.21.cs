@@ -4,8 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using Obdalia.Int.Platform.BSPPlugin;
 using System.Xml;
-using Obdalia.Int.Pub.Exceptions;
-using Obdalia.Pub.Utils;
 using Obdalia.Int.Platform.PropertyMgr;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

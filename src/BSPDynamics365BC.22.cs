@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Platform.PropertyMgr;
 using Obdalia.Int.Pub.Log;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {
@@ -33,7 +32,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                 JArray jArrSourceLine = _bIfUseAPI
                     ? GetReturnJArrayByAPI("salesOrderLines?$filter=documentNumber eq '" + Str.ToURLString(sOrderNum) + "' and documentType eq 'Order'")
-                    : GetReturnJArray(string.Format("?$filter=documentNumber eq '{0}' and documentType eq 'Order'", Str.ToURLString(sOrderNum)), WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES);
+                    : GetReturnJArray(string.Format("?$filter=documentNumber eq '{0}' and documentType eq 'Order'", Str.ToURLString(sOrderNum)), WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES);
 
                 // New line numbers are counted up from the highest number already on the order, so
                 // they do not clash with existing lines.
@@ -56,7 +55,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // type.
                 string sFilter = string.IsNullOrEmpty(sItemFilter) ? string.Empty : "&$filter=(" + sItemFilter + ")";
 
-                List<JToken> lstJInventoryItem = GetReturnJArray("?$select=number,type" + sFilter, WEBSERVICE_ODATA_TRC_ITEM_DETAIL).ToList();
+                List<JToken> lstJInventoryItem = GetReturnJArray("?$select=number,type" + sFilter, WEBSERVICE_ODATA_PRIVARA_ITEM_DETAIL).ToList();
 
                 List<ChildBatchRequest> lstLineCreationBatchRequest = new List<ChildBatchRequest>();
 
@@ -116,7 +115,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                }
                                else
                                {
-                                   CreateOrder(jLine, WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES, null, false);
+                                   CreateOrder(jLine, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES, null, false);
                                }
                            });
 
@@ -152,21 +151,21 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
             JArray jaLines = _bIfUseAPI
                 ? GetReturnJArrayByAPI("salesOrderLines?$filter=documentNumber eq '" + Str.ToURLString(sOrderNumber) + "' and documentType eq 'Order'")
-                : GetReturnJArray(string.Format("?$filter=documentNumber eq '{0}' and documentType eq 'Order'", Str.ToURLString(sOrderNumber)), WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES);
+                : GetReturnJArray(string.Format("?$filter=documentNumber eq '{0}' and documentType eq 'Order'", Str.ToURLString(sOrderNumber)), WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES);
 
             foreach (JObject jLine in jaLines)
             {
                 if (jLine[XML_LINE_LEVEL_INVENTORY_TYPE] != null
                     && jLine[BSP_FIELD_ITEM_TYPE].ToString() == "Item"
                     && jLine[XML_LINE_LEVEL_INVENTORY_TYPE].ToString() != XML_LINE_INVENTORY_TYPE_NON_INVENTORY
-                    && jLine[XML_LINE_TRC_LINE_PROCESSED] != null)
+                    && jLine[XML_LINE_PRIVARA_LINE_PROCESSED] != null)
                 {
                     JObject jUpdateValues = new JObject();
-                    jUpdateValues[XML_LINE_TRC_LINE_PROCESSED] = false;
+                    jUpdateValues[XML_LINE_PRIVARA_LINE_PROCESSED] = false;
 
                     string sRequestUrl = _bIfUseAPI
                         ? string.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, Str.ToURLString(sOrderNumber), jLine["lineNumber"].Value<string>())
-                        : WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES + string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})?$select=documentNumber,lineNumber,number,TRCLineProcessed", Str.ToURLString(sOrderNumber), jLine["lineNumber"].Value<string>());
+                        : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES + string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})?$select=documentNumber,lineNumber,number,TRCLineProcessed", Str.ToURLString(sOrderNumber), jLine["lineNumber"].Value<string>());
 
                     if (_bIfUseAPI)
                     {
@@ -203,7 +202,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // The line number is parsed, so a non-numeric value throws before any request is made.
             string sRequestUri = string.Format("?$filter=sourceID eq '{0}' and sourceRefNo eq {1}&$select=entryNo,positive,sourceRefNo", Str.ToURLString(salesOrderNum), int.Parse(sLineNumber));
 
-            JArray jaLotSerial = GetReturnJArray(sRequestUri, WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL);
+            JArray jaLotSerial = GetReturnJArray(sRequestUri, WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL);
 
             if (jaLotSerial != null)
             {
@@ -211,7 +210,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 {
                     string sDeleteUrl = string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM,
                                                       _sBaseUrl,
-                                                      WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL,
+                                                      WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL,
                                                       string.Format("entryNo={0},positive={1}",
                                                                     Str.ToURLString(jaLotSerial[iIndex][XML_ENTRYNO].ToString()),
                                                                     jaLotSerial[iIndex][XML_POSITIVE].ToString().ToLower()));
@@ -329,7 +328,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         throw new Exception(MESSAGE_ERROR_WAREHOUSE_SHIPMENT_CANNOT_SENT_0_ITEM_LINES);
                     }
 
-                    if (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14"))
+                    if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                     {
                         UpdateWhseShipmentHeader(xmlShipmentNode, sWhseShipNo);
                     }
@@ -338,7 +337,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     {
                         UpdateSalesHeaderRelatedToWhse945(lstOrderNode, sTxnType);
                     }
-                    else if (Extension.Validate(_vTRCExtVersion, ">=", "8.7.0.32"))
+                    else if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.7.0.32"))
                     {
                         UpdateTransferHeaderRelatedToWhse945(lstOrderNode);
                     }
@@ -515,7 +514,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             try
             {
                 sRequestUri += string.Format("&$filter=(number eq '{0}')", Str.ToURLString(sWhseShipNo));
-                jaWhseShipment = GetReturnJArray(sRequestUri, WEBSERVICE_ODATA_TRC_WHSE_SHIPMENT_LIST);
+                jaWhseShipment = GetReturnJArray(sRequestUri, WEBSERVICE_ODATA_PRIVARA_WHSE_SHIPMENT_LIST);
             }
             catch (Exception)
             {

@@ -7,53 +7,8 @@ using Obdalia.Int.Platform.BSPPlugin;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {
-    internal class BSPDynamics365BC : BSPBasePlugin
+    internal partial class BSPDynamics365BC : BSPBasePlugin
     {
-        public const string REQUEST_METHOD_GET = "GET";
-        public const string REQUEST_METHOD_POST = "POST";
-        public const string REQUEST_URL_COMMON_2 = "{0}/{1}";
-        public const string WEBSERVICE_ODATA_PRIVARA_WHSE_SHIPMENT = "PRIVARAWhseShipment";
-        public const string XML_POSITIVE = "positive";
-        public const string XML_LOTNO = "lotNo";
-        public const string XML_SERIALNO = "serialNo";
-        public const string FIELD_SOURCEID = "sourceID";
-        public const string FIELD_ORDER_NUMBER = "orderNumber";
-        public const string FIELD_SOURCE_REF_NO = "sourceRefNo";
-        public const string XML_SOURCETYPE = "sourceType";
-        public const string XML_RESERVATIONSTATUS = "reservationStatus";
-        public const string DOCTYPE_RETURN_ORDER = "Return Order";
-        public const string XPATH_DESCENDANT_XXX = "descendant::{0}";
-        public const string XML_PO_LOT = "Lot";
-        public const string XML_PO_LOCATION_CODE = "locationCode";
-        public const string XML_DOCUMENT_TYPE_NATIVE = "Document_Type";
-        public const string FIELD_QTY_PER_UOM = "qtyPerUnitOfMeasure";
-        public const string XML_CREATE_PURCHASE_LOT_SERIAL = "PRIVARACreatePurLotSerial";
-        public const string XML_CREATE_SALES_LOT_SERIAL = "PRIVARACreateSalesLotSerial";
-        public const string XML_LOT_EXPIRATION_DATE = "expirationDate";
-        public const string XML_LOT_WARRANTY_DATE = "warrantyDate";
-        public const string FIELD_QTY_TO_SHIP = "qtyToShip";
-        public const string FIELD_QUANTITY_BASE = "quantityBase";
-        public const string FIELD_QUANTITY_INVOICED_BASE = "quantityInvoicedBase";
-        public const string XML_COMPLETELY_SHIPPED = "completelyShipped";
-        public const string FIELD_RETURN_QTY_TO_RECEIVE = "returnQtyToReceive";
-        public const string MSG_ERROR_ITEM_XXX_CURRENT_LOT_QTY_XXX_SHOULD_BE_XXX = "Qty. to Handle (Base) in the item tracking assigned to the document line for item {0} is currently {1}. It must be {2}.";
-        public const string MESSAGE_ERROR_ITEMNO_IS_EMPTY = "Item number is required for Lot node. It cannot be empty.";
-        public const string MESSAGE_ERROR_SOURCEREFNO_IS_EMPTY = "The field 'sourceRefNo' is required for Lot node. It cannot be empty.";
-        private const string WEBSERVICE_POSTEDINVOICE = "PRIVARAPostedInvoice";
-        private const string WEBSERVICE_API_CREATE_SALES_LOT_SERIAL = "createSalesLotSerials";
-        private const string WEBSERVICE_API_ASSIGN_LOT_SERIAL = "assignLotSerials";
-        private const string WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL = "PRIVARAAssginLotSerial";
-        private const string FIELD_ERROR = "error";
-        private const string _sCLASS_NAME = "BSPDynamics365BC";
-        private string _sBaseUrl;
-        public const string ASN_ADDON_SOI = "SOI";
-        public const string ASN_ADDON_SOPI = "SOPI";
-        public const string ASN_ADDON_SOIP = "SOIP";
-        public const string ASN_ADDON_SOTPI = "SOTPI";
-        public const string ASN_ADDON_SOITP = "SOITP";
-        private System.Net.Http.HttpClient _HttpClient;
-        private bool _bIfUseAPI;
-        private bool _b945AgainstWhseShip;
 
         /// <summary>
         /// Lines whose quantity per unit of measure is greater than 1 have that value copied onto

@@ -5,69 +5,32 @@ using System.Xml;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using static Obdalia.Int.Platform.BSPPlugin.BSPUtil;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {
-    class BSPDynamics365BC : Obdalia.Int.Platform.BSPPlugin.BSPBasePlugin
+    partial class BSPDynamics365BC : Obdalia.Int.Platform.BSPPlugin.BSPBasePlugin
     {
         #region Class Constant
-        public const string REQUEST_METHOD_POST = "POST";
-        public const string REQUEST_METHOD_DELETE = "DELETE";
-        public const string REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM = "{0}/{1}({2})";
         //common tags used in 856 document
-        public const string XML_POSITIVE = "positive";
-        public const string XML_LOTNO = "lotNo";
-        public const string XML_ENTRYNO = "entryNo";
-        public const string XML_SERIALNO = "serialNo";
-        public const string FIELD_SOURCE_REF_NO = "sourceRefNo";
 
         public const string XML_LINE_TRC_LINE_PROCESSED = "TRCLineProcessed";
-        public const string XML_PO_LOT = "Lot";
-        public const string XML_PO_PACK = "Pack";
-        public const string XML_PO_LINE_SALES_ORDER_NUMBER = "salesOrderNumber";
-        public const string XML_PO_LINE_SALES_ORDER_LINE_NUMBER = "salesOrderLineNumber";
-        public const string XML_ITEM_SHIPMENTLINE = "shipmentLine";
 
-        public const string BSP_FIELD_ITEM_ID = "itemID";
-        public const string FIELD_QTY_TO_SHIP = "qtyToShip";
 
         //XML Tags being used by EDI 856 implementation
-        public const string XML_FIELD_PALLET_ID = "palletID";
-        public const string XML_PALLET_UCC = "palletUCC";
-        public const string XML_FIELD_SHIPNUMBER = "shipNumber";
-        public const string XML_FIELD_PACKAGE_ID = "packageID";
-        public const string XML_FIELD_WEBAPI = "webApi";
 
         //Following constants are specific to 856 transactions other transaction are not using these strings.
-        public const string TRANSACTION_ADVANCE_SHIP_NOTICE_SOPI = "Advance Ship Notice SOPI";
-        public const string TRANSACTION_ADVANCE_SHIP_NOTICE_SOIP = "Advance Ship Notice SOIP";
-        public const string TRANSACTION_ADVANCE_SHIP_NOTICE_SOTPI = "Advance Ship Notice SOTPI";
-        public const string TRANSACTION_ADVANCE_SHIP_NOTICE_SOITP = "Advance Ship Notice SOITP";
-        public const string TRANSACTION_WAREHOUSE_SHIPPING_ADVICE_SOPI = "Warehouse Shipping Advice SOPI";
-        public const string TRANSACTION_WAREHOUSE_SHIPPING_ADVICE_SOIP = "Warehouse Shipping Advice SOIP";
-        public const string TRANSACTION_WAREHOUSE_SHIPPING_ADVICE_SOTPI = "Warehouse Shipping Advice SOTPI";
-        public const string TRANSACTION_WAREHOUSE_SHIPPING_ADVICE_SOITP = "Warehouse Shipping Advice SOITP";
         //used as webservice table
         //this webservice is common for both SO and TO
         private const string WEBSERVICE_ODATA_TRC_PACK_HEADER = "TRCPackageListWS";
         //this webservice is common for both SO and TO
         private const string WEBSERVICE_ODATA_TRC_PACK_LINE = "TRCPackageLineWS";
 
-        private const string WEBSERVICE_API_PACK_HEADER = "packHeaders";
-        private const string WEBSERVICE_API_PACK_LINE = "packLines";
-        private const string WEBSERVICE_API_ASSIGN_LOT_SERIAL = "assignLotSerials";
         private const string WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL = "TRCAssginLotSerial";
         //standard element string constant used in common methods in class "BSPBasePlugin"
-        private const string _sCLASS_NAME = "BSPDynamics365BC";
 
         #endregion
         #region Class Variables
-        private string _sBaseUrl;
-        private HttpClient _HttpClient;
-        private Version _vBCVersion;
         private Version _vTRCExtVersion;
-        private bool _bIfUseAPI;
 
         #endregion
 
@@ -94,7 +57,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 query = string.Format("?$filter=sourceID eq '{0}' and sourceRefNo eq {1}&$select=entryNo,positive,sourceRefNo", Str.ToURLString(salesOrderNum), Int32.Parse(sLineNumber));
             }
             //get serial line seriese line etc
-            JArray lotSerial = _bIfUseAPI ? GetReturnJArrayByAPI(WEBSERVICE_API_ASSIGN_LOT_SERIAL + query) : GetReturnJArray(query, WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL);
+            JArray lotSerial = _bIfUseAPI ? GetReturnJArrayByAPI(WEBSERVICE_API_ASSIGN_LOT_SERIAL + query) : GetReturnJArray(query, WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL);
             //remove empty lot and serial
             List<JObject> removeJarr = new List<JObject>();
             // Entries with neither a serial nor a lot are removed first, so they are never sent a
@@ -126,7 +89,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                                                                                 (((JObject)serialObj)[XML_POSITIVE]).ToString().ToLower())
                                                    : string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM,
                                                                                                 _sBaseUrl,
-                                                                                                WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL,
+                                                                                                WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL,
                                                                                                 string.Format("entryNo={0},positive={1}",
                                                                                                 Str.ToURLString((((JObject)serialObj)[XML_ENTRYNO]).ToString()),
                                                                                                 (((JObject)serialObj)[XML_POSITIVE]).ToString().ToLower()));
@@ -151,11 +114,11 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     XmlNode curLineXmlNode = xmlItemList.Where(line => line.SelectSingleNode("lineNumber").InnerText == ((JObject)serialLine)[FIELD_SOURCE_REF_NO].ToString()).FirstOrDefault();
                     if (curLineXmlNode != null)
                     {
-                        if (curLineXmlNode.SelectSingleNode(XML_LINE_TRC_LINE_PROCESSED) != null)
+                        if (curLineXmlNode.SelectSingleNode(XML_LINE_PRIVARA_LINE_PROCESSED) != null)
                         {
                             // A line already marked processed keeps its assignments; only
                             // unprocessed lines are reset.
-                            if (!bool.Parse(curLineXmlNode.SelectSingleNode(XML_LINE_TRC_LINE_PROCESSED).InnerText.ToString()))
+                            if (!bool.Parse(curLineXmlNode.SelectSingleNode(XML_LINE_PRIVARA_LINE_PROCESSED).InnerText.ToString()))
                             {
                                 //reset already copied lotserial because TRCLineProcessed is false
                                 string requestUrl = _bIfUseAPI ? WEBSERVICE_API_ASSIGN_LOT_SERIAL + string.Format("(entryNo={0},positive={1})",
@@ -163,7 +126,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                                                                                 (((JObject)serialLine)[XML_POSITIVE]).ToString().ToLower())
                                                      : string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM,
                                                                                                 _sBaseUrl,
-                                                                                                WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL,
+                                                                                                WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL,
                                                                                                 string.Format("entryNo={0},positive={1}",
                                                                                                 Str.ToURLString((((JObject)serialLine)[XML_ENTRYNO]).ToString()),
                                                                                                 (((JObject)serialLine)[XML_POSITIVE]).ToString().ToLower()));
@@ -188,7 +151,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                                                                                 (((JObject)serialLine)[XML_POSITIVE]).ToString().ToLower())
                                                 : string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM,
                                                                                                 _sBaseUrl,
-                                                                                                WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL,
+                                                                                                WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL,
                                                                                                 string.Format("entryNo={0},positive={1}",
                                                                                                 Str.ToURLString((((JObject)serialLine)[XML_ENTRYNO]).ToString()),
                                                                                                 (((JObject)serialLine)[XML_POSITIVE]).ToString().ToLower()));
@@ -231,7 +194,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 //clear all line's TO lot serial
                 int lineNumber = (int.Parse(lineNode["lineNumber"].InnerText));
                 query = string.Format("?$filter=sourceID eq '{0}' and sourceRefNo eq {1}&$select=entryNo,positive", Str.ToURLString(sNo), lineNumber);
-                lotSerialLine = GetReturnJArray(query, WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL);
+                lotSerialLine = GetReturnJArray(query, WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL);
                 // Merge combines the results of all lines into one array so the delete loop runs
                 // once.
                 lotSerial.Merge(lotSerialLine);
@@ -241,7 +204,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             {
                 string requestUrl = string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM,
                                                              _sBaseUrl,
-                                                             WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL,
+                                                             WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL,
                                                              string.Format("entryNo={0},positive={1}",
                                                              Str.ToURLString((((JObject)serialObj)[XML_ENTRYNO]).ToString()),
                                                              (((JObject)serialObj)[XML_POSITIVE]).ToString().ToLower())
@@ -326,7 +289,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             jsonObjPack_Header[XML_FIELD_PALLET_ID] = tareNode[XML_FIELD_PALLET_ID].InnerText;
                         }
                         // palletUCC is sent only when the extension version is above 8.9.0.89.
-                        if (Extension.Validate(_vTRCExtVersion, ">", "8.9.0.89") && tareNode[XML_PALLET_UCC] != null)
+                        if (Extension.Validate(_vPRIVARAExtVersion, ">", "8.9.0.89") && tareNode[XML_PALLET_UCC] != null)
                         {
                             jsonObjPack_Header[XML_PALLET_UCC] = tareNode[XML_PALLET_UCC].InnerText;
                         }
@@ -337,11 +300,11 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // lines have a package to attach to.
                     if (_bIfUseAPI && Extension.Validate(_vBCVersion, ">=", "17"))
                     {
-                        packHeaderBatch = new ChildBatchRequest(jsonObjPack_Header, WEBSERVICE_API_PACK_HEADER);
+                        packHeaderBatch = new ChildBatchRequest(jsonObjPack_Header, WEBSERVICE_API_PACK_HEADER, null, REQUEST_METHOD_POST);
                     }
                     else
                     {
-                        CreateOrder(jsonObjPack_Header, WEBSERVICE_ODATA_TRC_PACK_HEADER);
+                        CreateOrder(jsonObjPack_Header, WEBSERVICE_ODATA_PRIVARA_PACK_HEADER);
                     }
                     #endregion
 
@@ -375,7 +338,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             }
                             else
                             {
-                                CreateOrder(jsonObjPackId_Line, WEBSERVICE_ODATA_TRC_PACK_LINE);
+                                CreateOrder(jsonObjPackId_Line, WEBSERVICE_ODATA_PRIVARA_PACK_LINE);
                             }
                         }
                         if (_bIfUseAPI && Extension.Validate(_vBCVersion, ">=", "17"))
@@ -406,7 +369,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             }
                             else
                             {
-                                CreateOrder(jsonObjPackId_Line, WEBSERVICE_ODATA_TRC_PACK_LINE);
+                                CreateOrder(jsonObjPackId_Line, WEBSERVICE_ODATA_PRIVARA_PACK_LINE);
                             }
                         }
                     }

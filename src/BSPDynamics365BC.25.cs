@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using Tc.Pub.Utils;
 using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Platform.PropertyMgr;
@@ -36,14 +35,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
             #region Check if contain any QtyToShip decimal value, if contain, and TRC Ext ver < 8.5.2.51, throw error
             int iIntegerCompatibleQtyToShip = 0;
-            if (!_vTRCExtVersion.Validate(">=", "8.5.2.51"))
+            if (!_vPRIVARAExtVersion.Validate(">=", "8.5.2.51"))
             {
                 // The count is above zero when any line's qtyToShip fails int.TryParse, so one
                 // value such as "2.5" rejects the whole shipment before any request is sent. The
                 // out variable is only a sink for TryParse and is not read afterwards.
                 if (lstLineNode.Where(line => !int.TryParse(GetNodeValue(line, FIELD_QTY_TO_SHIP), out iIntegerCompatibleQtyToShip)).Count() > 0)
                 {
-                    throw new Exception(string.Format(MESSAGE_ERROR_945_SHIPMENT_QTY_TO_SHIP_CANNOT_BE_DECIMAL_FOR_LOW_VERSION, _vTRCExtVersion));
+                    throw new Exception(string.Format(MESSAGE_ERROR_945_SHIPMENT_QTY_TO_SHIP_CANNOT_BE_DECIMAL_FOR_LOW_VERSION, _vPRIVARAExtVersion));
                 }
             }
             #endregion
@@ -51,7 +50,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             #region Get Source Line
             JArray jArrSourceLine = _bIfUseAPI ? GetReturnJArrayByAPI("salesOrderLines?$filter=documentNumber eq '" + Str.ToURLString(sOrderNo) + "' and documentType eq 'Order'")
                                                : GetReturnJArray(string.Format("?$filter=documentNumber eq '{0}' and documentType eq 'Order'", Str.ToURLString(sOrderNo)), 
-                                                                 WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES);
+                                                                 WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES);
             // The untouched copy goes back to the caller through the ref parameter so changes can
             // be rolled back. It is taken before the loops below send any update.
             jArrSourceLineCopy = jArrSourceLine.Copy();
@@ -126,7 +125,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                             //SOLineUpdateBatchRequest
                             string sLineToShipZeroUpdateURL = _bIfUseAPI ? string.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString())
-                                                    :WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES +
+                                                    :WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES +
                                                         string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})"
                                                             + "?$select=documentNumber,lineNumber,number,qtyToShip",
                                                                 Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString());
@@ -164,7 +163,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                             //SOLineUpdateBatchRequest
                             string sLineToShipZeroUpdateURL = _bIfUseAPI ? string.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString())
-                                                : WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES +
+                                                : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES +
                                                     string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})"
                                                         + "?$select=documentNumber,lineNumber,number,qtyToShip",
                                                             Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString());
@@ -182,18 +181,18 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     else
                     {
                         // For Inventory type
-                        if (SOItem[XML_LINE_TRC_LINE_PROCESSED] != null)
+                        if (SOItem[XML_LINE_PRIVARA_LINE_PROCESSED] != null)
                         { // Newer version extension has the flag to override the default logic, which is better
                             // For Inventory type in lower/old version of the extension, related processed line should be always false. if quantity = qtyToShip, backend still should update them via API even version of D365BC has updated on InventryType
                             if (!SOItem["quantity"].ToString().Equals(SOItem["quantityShipped"].ToString())
-                                && !bool.Parse(SOItem[XML_LINE_TRC_LINE_PROCESSED].ToString()))
+                                && !bool.Parse(SOItem[XML_LINE_PRIVARA_LINE_PROCESSED].ToString()))
                             { // Update the line to qtyToship to zero (0) via WEBSERVICE API, if System not calcualte whether processed line, and the line type is Inventory, and Source and Shipped is not the same
                                 JObject jobjUpdateItem = new JObject();
                                 jobjUpdateItem[FIELD_QTY_TO_SHIP] = 0;
 
                                 //SOLineUpdateBatchRequest
                                 string sLineToShipZeroUpdateURL = _bIfUseAPI ? string.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString())
-                                                : WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES +
+                                                : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES +
                                                     string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})"
                                                         + "?$select=documentNumber,lineNumber,number,qtyToShip",
                                                             Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString());
@@ -214,8 +213,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                             // OPSAPI-438: Check if need to filter incomplete line
                             if (bNotPostIncompleteSalesOrder
-                                && ((!bool.Parse(SOItem[XML_LINE_TRC_LINE_PROCESSED].ToString())
-                                        || (bool.Parse(SOItem[XML_LINE_TRC_LINE_PROCESSED].ToString())
+                                && ((!bool.Parse(SOItem[XML_LINE_PRIVARA_LINE_PROCESSED].ToString())
+                                        || (bool.Parse(SOItem[XML_LINE_PRIVARA_LINE_PROCESSED].ToString())
                                             && !SOItem["quantity"].ToString().Equals(SOItem[FIELD_QTY_TO_SHIP].ToString())))))
                             { // To support earlier version of extension which will always calculate complete even when quantity is not same as qtyToShip
                                 bNotPostSalesOrder = true;
@@ -231,7 +230,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                                 //SOLineUpdateBatchRequest
                                 string sLineToShipZeroUpdateURL = _bIfUseAPI ? string.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString())
-                                                : WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES +
+                                                : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES +
                                                     string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})"
                                                         + "?$select=documentNumber,lineNumber,number,qtyToShip",
                                                             Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString());
@@ -303,7 +302,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // Works from the snapshot quantity, not the live value. For example, snapshot
                     // 12 with an added 2 writes back 10.
                     jobjUpdateItem["quantity"] = int.Parse(Line["quantity"].ToString()) - iQtyPerUOM;
-                    string lineUpdateURL = WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES +
+                    string lineUpdateURL = WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES +
                                               string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})",
                                                                 Str.ToURLString(Line["documentNumber"].ToString()), Line["lineNumber"].ToString());
 
@@ -327,7 +326,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             try
             {
                 sFilterQueryForHeader += string.Format("&$filter=(number eq '{0}')", Str.ToURLString(sWhseShipNo));
-                JArray jArrWsh = GetReturnJArray(sFilterQueryForHeader, WEBSERVICE_ODATA_TRC_WHSE_SHIPMENT);
+                JArray jArrWsh = GetReturnJArray(sFilterQueryForHeader, WEBSERVICE_ODATA_PRIVARA_WHSE_SHIPMENT);
                 // Only exactly one match counts as existing. No result, a null array, or
                 // duplicates all return false.
                 if (jArrWsh?.Count() == 1) { bIfHeaderCreated = true; }
@@ -479,7 +478,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // OPSAPI-472: add mechanism to avoid Bin Content Qty validation error (for any requested Source that is equal to 0) via inserting qtyToShip=0 batch request
                     jArrSourceWhseShipLine
                         .Where(line =>
-                            !lstWhseShipLineNode
+                            lstWhseShipLineNode
                                 .Where(operateLine => operateLine.SelectSingleNode("documentNumber").InnerText.Equals(line[XML_SOURCE_NO].Value<string>())
                                                       && operateLine.SelectSingleNode("lineNumber").InnerText.Equals(line[XML_SOURCE_LINE_NO].Value<string>()))?.Count() == 0
                         ).ToList().ForEach(line =>

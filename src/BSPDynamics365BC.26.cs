@@ -12,12 +12,7 @@ using System.Transactions;
 using System.Timers;
 using System.Configuration;
 
-using Obdalia.Pub.Utility;
-using Obdalia.Pub.Utility.Channel;
-using Obdalia.Pub.Utility.Service.Channel;
-using Obdalia.Int.Configuration;
 
-using Obdalia.Int.Platform.Api.BSP;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Platform.PropertyMgr;
 using Newtonsoft.Json;
@@ -27,7 +22,6 @@ using System.Data.SqlClient;
 using System.Net.Http ;
 using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
-using Obdalia.Int.Dynamics.WSObject;
 using Microsoft.CSharp;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
@@ -49,14 +43,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 {
                     // Every order node must carry a document number; one missing number aborts the
                     // whole header update before any web call is made.
-                    if (lstOrderNode.Where(order => string.IsNullOrEmpty(GetNodeValue(order, X_NUMBER))).Count() > 0)
+                    if (lstOrderNode.Where(order => string.IsNullOrEmpty(GetNodeValue(order, FIELD_NUMBER))).Count() > 0)
                     {
                         throw new Exception(MESSAGE_ERROR_WAREHOUSE_SHIPMENT_WITHOUT_ORDER_DOCUMENT_NUMBER);
                     }
 
                     // Duplicate order numbers are collapsed with Distinct so each header is
                     // filtered and patched once.
-                    string sNumber = String.Join(" or ", lstOrderNode.Select(p => p.SelectSingleNode(X_NUMBER).InnerText).Distinct()
+                    string sNumber = String.Join(" or ", lstOrderNode.Select(p => p.SelectSingleNode(FIELD_NUMBER).InnerText).Distinct()
                                                                      .Select(number => ("number eq '" + number.ToURLString() + "'")));
 
                     // Only open orders are fetched, so headers that are already completely shipped
@@ -73,7 +67,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             JObject jHeader = new JObject();
                             // Each returned header is paired with its order node by number; the
                             // query filtered on the same numbers, so a match is expected.
-                            XmlNode xmlHeader = lstOrderNode.Where((header) => (header.SelectSingleNode(X_NUMBER).InnerText == jSourceHeader[X_NUMBER].ToString())).FirstOrDefault();
+                            XmlNode xmlHeader = lstOrderNode.Where((header) => (header.SelectSingleNode(FIELD_NUMBER).InnerText == jSourceHeader[FIELD_NUMBER].ToString())).FirstOrDefault();
                             PreparePurchaseHeaderJson(xmlHeader, jHeader, TXN_POST_TRANSFER_ORDER_TO_SHIPMENT);
                             // The listed UDF names are passed in so the correction step can drop
                             // or adjust fields that must not be sent on a 945 header patch.
@@ -83,7 +77,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             lstHeaderUpdateBatchRequest.Add(new ChildBatchRequest
                                 (
                                     jHeader,
-                                    jSourceHeader[X_NUMBER].ToString(),
+                                    jSourceHeader[FIELD_NUMBER].ToString(),
                                     jSourceHeader[XML_PO_ODATA_ETAG].ToString(),
                                     REQUEST_METHOD_PATCH
                                 ));
@@ -151,20 +145,20 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             // The document numbers collected here are only the orders that still
                             // have open lines to ship; an order is added once even if several of
                             // its lines match.
-                            if (!lstPostingSalesOrderNoTemp.Contains(line[X_DOCUMENT_NUMBER].Value<string>()))
+                            if (!lstPostingSalesOrderNoTemp.Contains(line[XML_DOCUMENT_NUMBER].Value<string>()))
                             {
-                                lstPostingSalesOrderNoTemp.Add(line[X_DOCUMENT_NUMBER].Value<string>());
+                                lstPostingSalesOrderNoTemp.Add(line[XML_DOCUMENT_NUMBER].Value<string>());
                             }
                             
                             JObject jSourceLine = new JObject();
                             // qtyToShip is set to the full line quantity, so each matched non-item
                             // or non-inventory line ships completely; a line with quantity 10 and
                             // qtyToShip 4 is patched to 10.
-                            jSourceLine[FIELD_QTY_TO_SHIP] = decimal.Parse(line[X_QUANTITY].Value<string>());
+                            jSourceLine[FIELD_QTY_TO_SHIP] = decimal.Parse(line[XML_ITEM_QUANTITY].Value<string>());
                             lstLineUpdateBatchRequest.Add(new ChildBatchRequest
                             (
                                 jSourceLine,
-                                String.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, line["documentNumber"].Value<string>(), line[X_LINE_NUMBER].Value<string>()),
+                                String.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, line["documentNumber"].Value<string>(), line[XML_ITEM_LINENUMBER].Value<string>()),
                                 line[XML_PO_ODATA_ETAG].Value<string>(),
                                 REQUEST_METHOD_PATCH
                             ));
@@ -192,13 +186,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             {
                 if (lstOrderNode.Count() > 0)
                 {
-                    if (lstOrderNode.Where(order => string.IsNullOrEmpty(GetNodeValue(order, X_NUMBER))).Count() > 0)
+                    if (lstOrderNode.Where(order => string.IsNullOrEmpty(GetNodeValue(order, FIELD_NUMBER))).Count() > 0)
                     {
                         throw new Exception(MESSAGE_ERROR_WAREHOUSE_SHIPMENT_WITHOUT_ORDER_DOCUMENT_NUMBER);
                     }
 
                     // Get request Filter
-                    string sHeaderUpRequestFilter = "?" + FormUpRequestFilter(lstOrderNode, ODATA_X_NUMBER, ODATAOPERATOR_EQUAL, "", true);
+                    string sHeaderUpRequestFilter = "?" + FormUpRequestFilter(lstOrderNode, FIELD_NUMBER, "eq", "", true);
                     JArray jArrTransferHeader = GetReturnJArrayByAPI(WEBSERVICE_API_TRANSFER_ORDER_HEADER + sHeaderUpRequestFilter);
 
                     // Update Transfer Order
@@ -209,10 +203,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         {
                             JObject jDestinationHeader = new JObject();
                             // Mapping
-                            XmlNode xmlOrderNode = lstOrderNode.Where(xmlHeader => xmlHeader[X_NUMBER].InnerText == jSourceHeader[X_NUMBER].ToString()).FirstOrDefault();
+                            XmlNode xmlOrderNode = lstOrderNode.Where(xmlHeader => xmlHeader[FIELD_NUMBER].InnerText == jSourceHeader[FIELD_NUMBER].ToString()).FirstOrDefault();
                             PreparePurchaseHeaderJson(xmlOrderNode, jDestinationHeader, TXN_POST_TRANSFER_ORDER_TO_SHIPMENT);
                             CorrectFieldFor945TO(jSourceHeader as JObject, ref jDestinationHeader);
-                            lstHeaderUpdateReq.Add(new ChildBatchRequest(jDestinationHeader, string.Format(WEBSERVICE_API_TRANSFER_ORDER_HEADER_UPDATE, jSourceHeader[X_NUMBER].ToString()
+                            lstHeaderUpdateReq.Add(new ChildBatchRequest(jDestinationHeader, string.Format(WEBSERVICE_API_TRANSFER_ORDER_HEADER_UPDATE, jSourceHeader[FIELD_NUMBER].ToString()
                                                                                                           ), jSourceHeader[XML_PO_ODATA_ETAG].ToString(), REQUEST_METHOD_PATCH));
                         });
                         BatchRequest(lstHeaderUpdateReq, true);
@@ -232,7 +226,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogMethodStarted(_sCLASS_NAME, sFunctionName);
             try
             {
-                string sLineUpRequestFilter = "whseShipLines?$filter=documentNumber eq '" + sWhseShipNo.ToURLString() + "'&$select=" + X_DOCUMENT_NUMBER + "," + X_LINE_NUMBER + "," + X_NUMBER + "," + X_QUANTITY + ",sourceNo,sourceLineNo";
+                string sLineUpRequestFilter = "whseShipLines?$filter=documentNumber eq '" + sWhseShipNo.ToURLString() + "'&$select=" + XML_DOCUMENT_NUMBER + "," + XML_ITEM_LINENUMBER + "," + FIELD_NUMBER + "," + XML_ITEM_QUANTITY + ",sourceNo,sourceLineNo";
 
                 // Update WHSE Ship Line
                 JArray jArrSourceLine = GetReturnJArrayByAPI(sLineUpRequestFilter);
@@ -246,7 +240,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         // throw.
                         if (!string.IsNullOrEmpty(line[FIELD_QTY_TO_SHIP]?.Value<string>()) && int.Parse(line[FIELD_QTY_TO_SHIP].Value<string>()) >= 0)
                         {
-                            string sLineNo = line[X_LINE_NUMBER].Value<string>();
+                            string sLineNo = line[XML_ITEM_LINENUMBER].Value<string>();
                             // The key segment uses the shipment number plus the line number,
                             // giving for example "(documentNumber='WS1', lineNumber=10000)".
                             string sFilterToUpdate = string.Format("(documentNumber='{0}', lineNumber={1})", sWhseShipNo.ToURLString(), sLineNo);
@@ -373,14 +367,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogMethodStarted(_sCLASS_NAME, sFunctionName);
 
             string sRequestFilter = string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})?$select={2},{3},{4},{5},{6}",
-                                                    shipLine.documentNumber.ToURLString(), shipLine.lineNumber, X_DOCUMENT_NUMBER, X_LINE_NUMBER, X_NUMBER, XML_LINE_TRC_LINE_PROCESSED, FIELD_QTY_TO_SHIP);
-            string sURI = (_bIfUseAPI ? WEBSERVICE_API_SALES_ORDER_LINES : WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES) + sRequestFilter;
+                                                    shipLine.documentNumber.ToURLString(), shipLine.lineNumber, XML_DOCUMENT_NUMBER, XML_ITEM_LINENUMBER, FIELD_NUMBER, XML_LINE_PRIVARA_LINE_PROCESSED, FIELD_QTY_TO_SHIP);
+            string sURI = (_bIfUseAPI ? WEBSERVICE_API_SALES_ORDER_LINES : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES) + sRequestFilter;
 
             JObject jShipLine = shipLine.ConvertToPOSTJObject();
             // The processed flag is dropped from the payload when the incoming line does not carry
             // it, so an absent value does not overwrite the stored one.
-            if (xmlShipLine.SelectSingleNode(XML_LINE_TRC_LINE_PROCESSED) == null)
-                jShipLine.Remove(XML_LINE_TRC_LINE_PROCESSED);
+            if (xmlShipLine.SelectSingleNode(XML_LINE_PRIVARA_LINE_PROCESSED) == null)
+                jShipLine.Remove(XML_LINE_PRIVARA_LINE_PROCESSED);
 
             // With the API enabled, the patch is queued for the caller's batch; otherwise the
             // order line is updated right away.

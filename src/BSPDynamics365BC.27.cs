@@ -12,7 +12,6 @@ using Newtonsoft.Json.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Platform.PropertyMgr;
 using Obdalia.Int.Pub.Log;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {

@@ -7,7 +7,6 @@ using Obdalia.Int.Platform.BSPPlugin.Common;
 using Obdalia.Int.Pub.Log;
 using System.Net.Http;
 using Obdalia.Int.Platform.PropertyMgr;
-using Obdalia.Pub.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http.Formatting;
@@ -104,7 +103,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
     /// in any letter case. An unknown type name returns null. Parsing uses the current culture and
     /// throws on text it cannot read, except where noted.
     /// </summary>
-    private object GetValueByType(string sType, string name)
+    private dynamic GetValueByType(string sType, string name)
     {
       object obj = null;
       switch (sType.ToUpper())

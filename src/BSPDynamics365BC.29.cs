@@ -12,7 +12,6 @@ using System.Xml.XPath;
 
 #region Base Framework Namespaces
 using Obdalia.Int.Pub.Log;
-using Obdalia.Pub;
 #endregion | Base Framework Namespaces
 
 #region Platform Namespaces
@@ -23,8 +22,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Obdalia.Pub.Utils;
-using Obdalia.Int.Platform.BSPPlugin.Terminal.Response;
 using System.Web;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
@@ -48,7 +45,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         /// <param name="Content"></param>
         /// <param name="xmlWriter"></param>
         /// <param name="sAddressType"></param>
-        private void GetXElement(string headerNode, string Content, XmlTextWriter xmlWriter, string sAddressType)
+        private void GetXElement(string headerNode, string Content, XmlTextWriter xmlWriter, string sAddressType = null)
         {
             string sMethodName = "GetXElement";
             LogMethodStarted(_sCLASS_NAME, sMethodName);

@@ -10,8 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
-using Obdalia.Utils;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Platform.PropertyMgr;
-using Obdalia.Pub.Utils;
 using System.Transactions;
 using Obdalia.Int.Pub.Log;
 using System.Runtime.ExceptionServices;
@@ -78,7 +77,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             else if (objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER || objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER
                 || (objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING && objImportTxnInfo.ObjectType == IMPORT_OBJECT_TYPE_WAREHOUSE_RECEIPT))
             {
-                fieldName = FIELD_TRC_SHIPMENT_DATE;
+                fieldName = FIELD_PRIVARA_SHIPMENT_DATE;
             }
             else
             {
@@ -132,17 +131,17 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
         private void GetRevisionNoFilter(string sTxnType, List<string> lstFilter, string sObjectType)
         {
-            if (this._vTRCExtVersion.Validate(">=", "8.5.2.51"))
+            if (this._vPRIVARAExtVersion.Validate(">=", "8.5.2.51"))
             {
-                if ((sTxnType == "Purchase Order Change" && this._vTRCExtVersion.Validate(">=", "8.5.2.51")) ||
-                    (sTxnType == "Purchase Order Acknowledgement" && this._vTRCExtVersion.Validate(">=", "8.6.0.14")) ||
-                    (sTxnType == TRANSACTION_PURCHASE_ORDER_ACKNOWLEDGEMENT_QUOTE && this._vTRCExtVersion.Validate(">=", "8.6.0.69")) ||
+                if ((sTxnType == "Purchase Order Change" && this._vPRIVARAExtVersion.Validate(">=", "8.5.2.51")) ||
+                    (sTxnType == "Purchase Order Acknowledgement" && this._vPRIVARAExtVersion.Validate(">=", "8.6.0.14")) ||
+                    (sTxnType == TRANSACTION_PURCHASE_ORDER_ACKNOWLEDGEMENT_QUOTE && this._vPRIVARAExtVersion.Validate(">=", "8.6.0.69")) ||
                     ((sTxnType == TRANSACTION_WAREHOUSE_SHIPPING_ORDER || sTxnType == TRANSACTION_SALES_RETURN_ORDER 
-                    || (sTxnType == TRANSACTION_TRANSPORT_BOOKING && sObjectType == XML_SALESORDER)) && this._vTRCExtVersion.Validate(">=", "8.8.0.69")) ||
+                    || (sTxnType == TRANSACTION_TRANSPORT_BOOKING && sObjectType == XML_SALESORDER)) && this._vPRIVARAExtVersion.Validate(">=", "8.8.0.69")) ||
                     ((sTxnType == "Warehouse Order - Shipment" || sTxnType == "Transfer Order - Warehouse Shipment"
                     || (sTxnType == TRANSACTION_TRANSPORT_BOOKING && sObjectType == "Warehouse Order - Shipment") 
                     || (sTxnType == TRANSACTION_TRANSPORT_BOOKING && sObjectType == IMPORT_OBJECT_TYPE_WAREHOUSE_RECEIPT) 
-                    || sTxnType == TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER || sTxnType == TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER ) && this._vTRCExtVersion.Validate(">=", "8.9.0.14")))
+                    || sTxnType == TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER || sTxnType == TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER ) && this._vPRIVARAExtVersion.Validate(">=", "8.9.0.14")))
                 {
                     string sTRCRevision = string.Empty;
                     // "ALL" means no revision filter. Any other value, including empty, is matched
@@ -301,7 +300,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 case TRANSACTION_TRANSFER_ORDER_SHIPMENT:
                     // Transfer orders and transfer shipments get no custom-field filter on
                     // extension versions up to and including 8.10.0.134.
-                    if (this._vTRCExtVersion.Validate("<=", "8.10.0.134"))
+                    if (this._vPRIVARAExtVersion.Validate("<=", "8.10.0.134"))
                     {
                         return;
                     }
@@ -311,7 +310,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 case TRANSACTION_TRANSPORT_BOOKING:
                 case TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER:
                 case TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER:
-                    if (this._vTRCExtVersion.Validate("<", "8.9.0.14"))
+                    if (this._vPRIVARAExtVersion.Validate("<", "8.9.0.14"))
                     {
                         return;
                     }
@@ -349,7 +348,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         sProcessedUDFName = "TRCStoreCode";
                         break;
                     case "3PL":
-                        sProcessedUDFName = FIELD_TRC_3PL;
+                        sProcessedUDFName = FIELD_PRIVARA_3PL;
                         break;
                     case "SHIPTOTYPE":
                         sProcessedUDFName = "ShipToType";
@@ -393,7 +392,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 }
 
                 //If Shipment/Receipt need the prefix added in UDF Name for filetering
-                if(this._vTRCExtVersion.Validate(">=", "8.9.0.14"))
+                if(this._vPRIVARAExtVersion.Validate(">=", "8.9.0.14"))
                 {
                     if (sTxnType == TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER || sTxnType == TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER
                     || (sTxnType == TRANSACTION_TRANSPORT_BOOKING && sObjectType == IMPORT_OBJECT_TYPE_WAREHOUSE_RECEIPT))

@@ -65,7 +65,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         else if ((objImportTxnInfo.TransactionType == "Warehouse Order - Shipment" || objImportTxnInfo.TransactionType == "Transfer Order - Warehouse Shipment" ||
                             (objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING && objImportTxnInfo.ObjectType == "Warehouse Order - Shipment") ||
                             (objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING && objImportTxnInfo.ObjectType == XML_SALESORDER)) &&
-                            (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14") && !string.IsNullOrEmpty(xe.Element("TRCRevision")?.Value.ToString().Trim())))
+                            (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14") && !string.IsNullOrEmpty(xe.Element("TRCRevision")?.Value.ToString().Trim())))
                         {
                             // Warehouse shipment keys include the revision only when the TRC
                             // extension version is at least 8.9.0.14. Older versions fall through
@@ -74,7 +74,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         }
                         else if ((objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER || objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER ||
                             (objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING && objImportTxnInfo.ObjectType == IMPORT_OBJECT_TYPE_WAREHOUSE_RECEIPT)) &&
-                            (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14") && !string.IsNullOrEmpty(xe.Element("TRCRevision")?.Value.ToString().Trim())))
+                            (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14") && !string.IsNullOrEmpty(xe.Element("TRCRevision")?.Value.ToString().Trim())))
                         {
                             // Warehouse receipts carry their document number in "No" rather than
                             // "number", so the key is built from that field.
@@ -129,7 +129,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             else if (objImportTxnInfo.ObjectType == "Warehouse Order - Shipment")
                                 xmlWriter.WriteElementString(XML_TRANSACTION_DATE, xe.Element(FIELD_SHIPMENT_DATE).Value.ToString().Trim());
                             else if (objImportTxnInfo.ObjectType == IMPORT_OBJECT_TYPE_WAREHOUSE_RECEIPT)
-                                xmlWriter.WriteElementString(XML_TRANSACTION_DATE, xe.Element(FIELD_TRC_SHIPMENT_DATE).Value.ToString().Trim());
+                                xmlWriter.WriteElementString(XML_TRANSACTION_DATE, xe.Element(FIELD_PRIVARA_SHIPMENT_DATE).Value.ToString().Trim());
                         }
                         else if (objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER || objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER)
                         {
@@ -180,7 +180,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             else if (objImportTxnInfo.ObjectType == IMPORT_OBJECT_TYPE_WAREHOUSE_RECEIPT)
                             {
                                 xmlWriter.WriteElementString(XML_TRANSACTION_AMOUNT, "0");
-                                xmlWriter.WriteElementString(XML_TRANSACTION_CUSTOMER_NAME, xe.Element(FIELD_TRC_SHIPPING_AGENT_CODE).Value.ToString().Trim());
+                                xmlWriter.WriteElementString(XML_TRANSACTION_CUSTOMER_NAME, xe.Element(FIELD_PRIVARA_SHIPPING_AGENT_CODE).Value.ToString().Trim());
                             }
                         }
                         else
@@ -235,7 +235,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 case "Transfer Order - Warehouse Shipment":
                     // Shipment documents are filtered only when the TRC extension version is above
                     // 8.6.0.69. On older versions every shipment is kept.
-                    if (Extension.Validate(_vTRCExtVersion, ">", "8.6.0.69"))
+                    if (Extension.Validate(_vPRIVARAExtVersion, ">", "8.6.0.69"))
                     {
                         // ToList materialises the matches before Clear, so clearing the array does
                         // not empty the filtered set. Each record must carry
@@ -386,7 +386,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     : (jResponse[FIELD_SHIPPING_AGENT_CODE])?.ToString();
 
             if (string.IsNullOrEmpty(svShipmentAgentCode))
-                svShipmentAgentCode = (jResponse[FIELD_TRC_SHIPPING_AGENT_CODE])?.ToString();
+                svShipmentAgentCode = (jResponse[FIELD_PRIVARA_SHIPPING_AGENT_CODE])?.ToString();
 
             // Credit memos, posted credit memos, or an empty configured code bypass the check and
             // always match.

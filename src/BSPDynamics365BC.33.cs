@@ -11,7 +11,6 @@ using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Platform.PropertyMgr;
 using Obdalia.Int.Pub;
-using Obdalia.Pub.Utils;
 using static Obdalia.Int.Platform.BSPPlugin.BSPBasePlugin;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC

@@ -5,7 +5,6 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Media;
 
-using Obdalia.Pub.Utils;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.PropertyMgr;
@@ -242,7 +241,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             }
             if (_lstPostedSalesCreditMemoTxnId.Any())
             {
-                ImportTxnInfo objSalesCrMoPostedTxnInfo = new ImportTxnInfo("Posted Credit Memo", "Posted Credit Memo", WEBSERVICE_ODATA_TRC_POSTED_CREDIT_MEMO, "Posted Credit Memo", WEBSERVICE_API_POSTED_CREDIT_MEMO);
+                ImportTxnInfo objSalesCrMoPostedTxnInfo = new ImportTxnInfo("Posted Credit Memo", "Posted Credit Memo", WEBSERVICE_ODATA_PRIVARA_POSTED_CREDIT_MEMO, "Posted Credit Memo", WEBSERVICE_API_POSTED_CREDIT_MEMO);
                 var xmlDocs = QueryMasterData(objSalesCrMoPostedTxnInfo, _lstPostedSalesCreditMemoTxnId);
                 ProcessZeroAmountTxn(objSalesCrMoPostedTxnInfo, xmlDocs, _lstPostedSalesCreditMemoTxnId, xmlWriter);
             }

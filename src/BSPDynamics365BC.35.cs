@@ -6,7 +6,6 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using Obdalia.Int.Log;
 using Obdalia.Int.Platform.BSPPlugin;
 using Newtonsoft.Json.Linq;
 

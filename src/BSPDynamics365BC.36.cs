@@ -2,21 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Order = Obdalia.Int.Contracts.Order;
-using Invoice = Obdalia.Int.Contracts.Invoice;
-using Obdalia.Int.Contracts.BSP;
 using System.Data;
 using Obdalia.Int.Platform.PropertyMgr;
 using Obdalia.Int.Pub.Log;
-using DaltaRia.Utils;
 using System.Data.SqlClient;
-using Obdalia.Int.Platform.BSPDynamics365BC.Properties;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using System.Web.UI;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {

@@ -318,9 +318,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         }
                     }
 
-                    // The _vTRCExtVersion checks here and below gate each extra query, so when the
+                    // The _vPRIVARAExtVersion checks here and below gate each extra query, so when the
                     // version is older that data is simply not pulled.
-                    if (Extension.Validate(_vTRCExtVersion, ">=", "8.5.0.75"))
+                    if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.5.0.75"))
                     {
                         if (objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_SHIPPING_ORDER || objImportTxnInfo.TransactionType == TRANSACTION_SALES_RETURN_ORDER)
                         {
@@ -357,19 +357,19 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         // other lot queries pass false and null.
                         QueryLotData(xLinesEle, sOrderNo, true, sDocumentNo, objImportTxnInfo.TransactionType, "");
                     }
-                    else if (objImportTxnInfo.TransactionType == "Invoice" && Extension.Validate(_vTRCExtVersion, ">=", "8.5.0.75") &&
+                    else if (objImportTxnInfo.TransactionType == "Invoice" && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.5.0.75") &&
                         Extension.Validate(_vBCVersion, ">=", "17"))
                     {
                         QueryLotData(xLinesEle, sDocumentNo, false, null, objImportTxnInfo.TransactionType, objImportTxnInfo.WhseShipNo);
                     }
-                    else if (objImportTxnInfo.TransactionType == "Posted Invoice" && Extension.Validate(_vTRCExtVersion, ">=", "8.5.2.123") &&
+                    else if (objImportTxnInfo.TransactionType == "Posted Invoice" && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.5.2.123") &&
                         Extension.Validate(_vBCVersion, ">=", "17"))
                     {
                         string sPostedDocNO = objXmlDocument.SelectSingleNode("descendant::number").InnerText;
                         QueryDocLotsForPostedInvoice(xLinesEle, sPostedDocNO);
                     }
 
-                    if (Extension.Validate(_vTRCExtVersion, ">=", "8.6.0.93") && objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING
+                    if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.6.0.93") && objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING
                         && objImportTxnInfo.ObjectType == XML_SALESORDER)
                     {
                         QueryLocationCard(xTransaction, objImportTxnInfo);
@@ -377,7 +377,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                     // VAT amount lines are added only for the Europe region, and only when the
                     // extension version is strictly above 8.9.0.112.
-                    if (Extension.Validate(_vTRCExtVersion, ">", "8.9.0.112") && _sBCRegion == BCRegion.Europe)
+                    if (Extension.Validate(_vPRIVARAExtVersion, ">", "8.9.0.112") && _sBCRegion == BCRegion.Europe)
                     {
                         if (objImportTxnInfo.TransactionType == "Invoice" ||
                             objImportTxnInfo.TransactionType == "Posted Invoice" ||
@@ -397,7 +397,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             }
 
             // These run once over all transactions after the loop, not once per document.
-            if (Extension.Validate(_vTRCExtVersion, ">=", "8.6.0.93"))
+            if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.6.0.93"))
             {
                 // && binds tighter than ||, so the ObjectType test applies only to the transport
                 // booking case.

@@ -8,17 +8,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Pub.Log;
-using Obdalia.Int.Pub.Utils.Hashtable;
-using Obdalia.Int.Pub.Utils.Strings;
-using Obdalia.Int.Pub.Utils.Log;
-using RenlaTra.Common;
-using Obdalia.Int.Pub.Utils;
 using System.Web;
 using System.Net.Http.Headers;
 using System.Net.Http.Formatting;
 using System.Web.UI;
-using Obdalia.Int.Pub.Constant;
-using ZentaLixRenlaTra.Constant;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {
@@ -50,13 +43,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             {
                 jArrWhseComment = QueryApiObjByFilter(WEBSERVICE_API_WHSE_COMMENT_SHEET,
                       lstDocNo,
-                      "No", filter: "Table_Name eq 'Whse. Receipt'");
+                      "No", sAssistFilter: "Table_Name eq 'Whse. Receipt'");
             }
             else
             {
                 jArrWhseComment = QueryObjectByFilter(WEBSERVICE_ODATA_WHSE_COMMENT_SHEET,
                       lstDocNo,
-                      "No", filter: "Table_Name eq 'Whse. Receipt'");
+                      "No", sAssistFilter: "Table_Name eq 'Whse. Receipt'");
             }
 
             List<string> lstLocationCode = jArrWhseReceipt.Select(jWhseDoc =>
@@ -200,14 +193,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     jArrLot = QueryApiObjByFilter(
                        sAPIAssignLotSerial,
                        lstSourceDocNo,
-                       sLotRelatedDocNoField, filter: "positive eq true");
+                       sLotRelatedDocNoField, sAssistFilter: "positive eq true");
                 }
                 else
                 {
                     jArrLot = QueryObjectByFilter(
                        sWsAssignLotSerial,
                        lstSourceDocNo,
-                       sLotRelatedDocNoField, filter: "positive eq true");
+                       sLotRelatedDocNoField, sAssistFilter: "positive eq true");
                 }
 
                 // Only tracking entries that carry a lot number or a serial number are kept.

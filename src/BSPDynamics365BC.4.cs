@@ -9,11 +9,7 @@ using System.Xml;
 
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Pub.Log;
-using Obdalia.Int.Pub.PartnerMgr;
-using Obdalia.Int.Platform.PartnerMgr;
 using Obdalia.Int.Platform.PropertyMgr;
-using Obdalia.Int.Pub.PropertyMgr;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {

@@ -5,13 +5,9 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obdalia.Int.Pub.Log;
-using Obdalia.Int.Pub.PropertyMgr;
-using Obdalia.Int.Pub.BSPToolbox;
-using Obdalia.Int.Pub.BSPPlugin;
 using System.Text.RegularExpressions;
 using System.Globalization;
 using System.Resources;
-using Obdalia.Pub.Utils.XmlUtils;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using Obdalia.Int.Platform.BSPPlugin;
@@ -204,7 +200,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // The item ledger API is queried only when API import is enabled and the extension
             // version is at least 8.10.0.119. Otherwise the OData invoiced lot/serial service is
             // used. Both are filtered on the shipment number as source ID.
-            JArray jarTrackedObjs = (_bIfEnableApiForImport && Extension.Validate(_vTRCExtVersion, ">=", "8.10.0.119")) ? QueryApiObjByFilter(WEBSERVICE_API_ITEM_LEDGER_ENTRIES, lstFilterVal, FIELD_SOURCEID) : QueryObjectByFilter(WEBSERVICE_ODATA_TRC_INVOICED_LOT_SERIAL, lstFilterVal, FIELD_SOURCEID);
+            JArray jarTrackedObjs = (_bIfEnableApiForImport && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.10.0.119")) ? QueryApiObjByFilter(WEBSERVICE_API_ITEM_LEDGER_ENTRIES, lstFilterVal, FIELD_SOURCEID) : QueryObjectByFilter(WEBSERVICE_ODATA_PRIVARA_INVOICED_LOT_SERIAL, lstFilterVal, FIELD_SOURCEID);
             //110147: As Query String not applicable on vendor Invoice. 
             jarTrackedObjs = new JArray(jarTrackedObjs.Where(objTracking => objTracking["totalQuantityInvoiced"].ToString() != "0" == true));
             List<string> lstTrackedSourceRefNum = jarTrackedObjs.Select(e => e["sourceID"].ToString()).Distinct().ToList();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using System.Data;
@@ -11,7 +10,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Transactions;
-using Obdalia.Int.Platform.Services.PropertyMgr;
 using System.Net.Http.Formatting;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC

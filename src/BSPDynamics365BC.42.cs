@@ -95,7 +95,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     }
                     else
                     {
-                        sPartner = xTransactionEle.Descendants(FIELD_TRC_3PL).FirstOrDefault().Value;
+                        sPartner = xTransactionEle.Descendants(FIELD_PRIVARA_3PL).FirstOrDefault().Value;
                     }
                     break;
 
@@ -132,7 +132,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // notice types or on newer extensions, and to 5000 otherwise.
             if (_iPullRecordEachTime <= 0 || _iPullRecordEachTime > 20000)
             {
-                _iPullRecordEachTime = (((header.TxnType.StartsWith("Advance Ship Notice")) && (txnInfo.TransactionType != TRANSACTION_ADVANCE_SHIP_NOTICE_SOI) && _bIfEnableApiForImport) || (_bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134"))) ? 20000 : 5000;
+                _iPullRecordEachTime = (((header.TxnType.StartsWith("Advance Ship Notice")) && (txnInfo.TransactionType != TRANSACTION_ADVANCE_SHIP_NOTICE_SOI) && _bIfEnableApiForImport) || (_bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134"))) ? 20000 : 5000;
             }
             header.IncludeComponents = bIncludeComponents;
             header.ConsolidateBy = sConsolidatedBy;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 
-using Obdalia.Pub.Utils;
 using Obdalia.Int.Platform.BSPPlugin;
 using Newtonsoft.Json.Linq;
 
@@ -28,7 +27,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             string sFilter = string.Format("(documentType='Return Order',documentNumber='{0}',lineNumber={1})?$select=documentNumber,lineNumber,number,returnQtyToReceive"
                             , Str.ToURLString(sOrderNo), xmlSRetLine["lineNumber"].InnerText);
 
-            string sRequestUrl = (_bIfUseAPI ? WEBSERVICE_API_SALES_ORDER_LINES : WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES) + sFilter;
+            string sRequestUrl = (_bIfUseAPI ? WEBSERVICE_API_SALES_ORDER_LINES : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES) + sFilter;
 
             JObject jObjLineCopy = new JObject();
             PrepareLineJson(xmlSRetLine, jObjLineCopy, DOCUMENTTYPE_SALES_RETURN_RECEIPT);
@@ -252,7 +251,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                     // Header fields are only sent when the extension version is at least the one
                     // shown.
-                    if (Extension.Validate(_vTRCExtVersion, ">=", "8.9.0.14"))
+                    if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                     {
                         UpdateWhseReceiptHeader(xmlWhseReceiptHeader, sWarehouseNumber, jArrWhseReceiptResult);
                     }
@@ -323,7 +322,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         JObject jObjParameter = new JObject();
                         jObjParameter["No"] = sWarehouseNumber;
 
-                        JObject jObjOutput = CallODataV4UnboundAction(WEBSERVICE_ODATA_TRC_POSTED_WAREHOUSE_RECEIPT, WEBSERVICE_ODATA_PROCEDURE_POST, jObjParameter);
+                        JObject jObjOutput = CallODataV4UnboundAction(WEBSERVICE_ODATA_PRIVARA_POSTED_WAREHOUSE_RECEIPT, WEBSERVICE_ODATA_PROCEDURE_POST, jObjParameter);
 
                         // Posting counts as failed only when the status field is present but
                         // blank; a missing field passes.

@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
 using Obdalia.Int.Platform.PropertyMgr;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
 {
@@ -115,7 +114,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         JObject jActionPara = new JObject();
                         jActionPara["No"] = sWhseReceiptNo;
                         JObject jResult = CallODataV4UnboundAction(
-                            WEBSERVICE_ODATA_TRC_POSTED_WAREHOUSE_RECEIPT,
+                            WEBSERVICE_ODATA_PRIVARA_POSTED_WAREHOUSE_RECEIPT,
                             WEBSERVICE_ODATA_PROCEDURE_POST,
                             jActionPara, null
                             );
@@ -528,13 +527,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         arrPurchaseOrder.ToList().ForEach((JToken jOrderHeader) =>
                         {
                             JObject jOrderNoNode = new JObject();
-                            jOrderNoNode[KEY_FIELD_NUMBER] = jOrderHeader[KEY_FIELD_NUMBER];
+                            jOrderNoNode[FIELD_NUMBER] = jOrderHeader[FIELD_NUMBER];
                             // The etag is sent as If-Match, so the patch is rejected if the order
                             // changed after it was read here.
                             string sEtag = jOrderHeader["@odata.etag"].ToString();
 
                             JObject jOrderHeaderData = new JObject();
-                            string sOrderHeaderUpdatePath = WEBSERVICE_ODATA_PURCHASE_HEADER + "(" + jOrderNoNode.ToString().Sanitize() + ")";
+                            string sOrderHeaderUpdatePath = XML_PO_HEADER_REQUEST_URL + "(" + jOrderNoNode.ToString().Sanitize() + ")";
 
                             // check whether the related UDF exist or not by checking at least on UDF existing in the jOrderHeader.
                             bool blnIfRelatedUDFExists = false;
@@ -557,7 +556,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                     // deletion request sets TRCStatus to the void value.
                                     if (jOrderHeader[UDFFIeldName] == null || string.IsNullOrEmpty(jOrderHeader[UDFFIeldName].ToString()))
                                     {
-                                        sUDFValue = CHAR_WHITE_SPACE;
+                                        sUDFValue = Str.WhiteSpace;
                                     }
                                     if (sTMORequestTxnType == TMOREQUEST_TYPE_DELETION && UDFFIeldName == DYNAMICS365BC_FIELD_TRC_STATUS) //STMC-42(#43)
                                     {
@@ -576,19 +575,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 // longer means at least one field was set.
                                 if (jOrderHeaderData.ToString().Count() > 2)
                                 {
-                                    ChildBatchRequest currOrderHeaderUpdateBatchRequest = new ChildBatchRequest
-                                    {
-                                        BatchHTTPMethod = HTTPMETHOD_PATCH,
-                                        BatchRequestURL = sOrderHeaderUpdatePath,
-                                        BatchRequestHeader = new Dictionary<string, string>
-                                        {
-                                            { "Content-Type", "application/json" },
-                                            { "Accept", "application/json" },
-                                            { "If-Match", sEtag },
-                                        },
-                                        BatchRequestData = jOrderHeaderData,
-                                        callerType = CALLER_SubmitDataAsync
-                                    };
+                                    ChildBatchRequest currOrderHeaderUpdateBatchRequest = new ChildBatchRequest(jOrderHeaderData, sOrderHeaderUpdatePath, sEtag, REQUEST_METHOD_PATCH);
                                     lstHeaderUpdateBatchRequest.Add(currOrderHeaderUpdateBatchRequest);
                                 }
                             }
@@ -641,11 +628,11 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         arrTransOrderHeaderList.ToList().ForEach((JToken jTranOrderHeader) =>
                         {
                             JObject jOrderNoNode = new JObject();
-                            jOrderNoNode[TransferHeader_FIELD_number] = jTranOrderHeader[TransferHeader_FIELD_number];
+                            jOrderNoNode[FIELD_NUMBER] = jTranOrderHeader[FIELD_NUMBER];
                             string sEtag = jTranOrderHeader["@odata.etag"].ToString();
     
                             JObject jTranOrderHeaderData = new JObject();
-                            string sOrderHeaderUpdatePath = WEBSERVICE_API_TRANSFER_ORDER_HEADER + jTranOrderHeader[TransferHeader_FIELD_id];
+                            string sOrderHeaderUpdatePath = WEBSERVICE_API_TRANSFER_ORDER_HEADER + "(" + jTranOrderHeader[XML_PO_ORDER_ID] + ")";
 
 
                             // check whether the related UDF exist or not by checking at least on UDF existing in the jOrderHeader.
@@ -665,7 +652,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                     string sUDFValue = string.Empty;
                                     if (jTranOrderHeader[UDFFIeldName] == null)
                                     {
-                                        sUDFValue = CHAR_WHITE_SPACE;
+                                        sUDFValue = Str.WhiteSpace;
                                     }
                                     if (jTranOrderHeader[UDFFIeldName] != null && !string.IsNullOrEmpty(jTranOrderHeader[UDFFIeldName].ToString()) && jTranOrderHeader[UDFFIeldName].ToString() != sUDFValue)
                                     {
@@ -675,19 +662,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
     
                                 if(jTranOrderHeaderData.ToString().Length > 2)
                                 {
-                                    ChildBatchRequest childHeaderUpdateReq = new ChildBatchRequest
-                                    {
-                                        BatchHTTPMethod = HTTPMETHOD_PATCH,
-                                        BatchRequestURL = sOrderHeaderUpdatePath,
-                                        BatchRequestHeader = new Dictionary<string, string>
-                                        {
-                                            { "Content-Type", "application/json" },
-                                            { "Accept", "application/json" },
-                                            { "If-Match", sEtag },
-                                        },
-                                        BatchRequestData = jTranOrderHeaderData,
-                                        callerType = CALLER_SubmitDataAsync
-                                    };
+                                    ChildBatchRequest childHeaderUpdateReq = new ChildBatchRequest(jTranOrderHeaderData, sOrderHeaderUpdatePath, sEtag, REQUEST_METHOD_PATCH);
                                     lstHeaderUpdateReq.Add(childHeaderUpdateReq);
                                 }
                             }

@@ -12,36 +12,17 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
     using System.Web;
 
     using Obdalia.Int.Pub.Log;
-    using Obdalia.Pub.Utils;
     using System.Net.Http;
     using Obdalia.Int.Platform.BSPPlugin;
     using Newtonsoft.Json.Serialization;
     using System.Data.OleDb;
 
-    internal class BSPDynamics365BC : BSPBasePlugin
+    internal partial class BSPDynamics365BC : BSPBasePlugin
     {
         #region Class Constant
-        public const string REQUEST_METHOD_PATCH = "PATCH";
-        public const string XML_LOTNO = "lotNo";
-        public const string XML_SERIALNO = "serialNo";
-        public const string FIELD_SOURCEID = "sourceID";
-        public const string FIELD_SOURCE_REF_NO = "sourceRefNo";
-        public const string XML_SOURCE_NO = "sourceNo";
-        public const string XML_SOURCE_LINE_NO = "sourceLineNo";
-        public const string XML_PO_LINE_QTY_TO_RECEIVE = "qtyToReceive";
-        public const string XML_PO_ODATA_ETAG = "@odata.etag";
-        public const string XML_PO_LINE_NUMBER_ITEM_NOT_FOUND = "Error: Order {0}|Item {1} not found, or Line No. {2} not matched.";
-        public const string XML_944_PO_LOT = "POLot";
-        public const string XML_TRANSFER_FIELD_TOLOT = "TOLot";
-        public const string FIELD_QTY_PER_UOM = "qtyPerUnitOfMeasure";
-        public const string MSG_ERROR_ITEM_XXX_CURRENT_LOT_QTY_XXX_SHOULD_BE_XXX = "Qty. to Handle (Base) in the item tracking assigned to the document line for item {0} is currently {1}. It must be {2}.";
-        public const string MESSAGE_ERROR_WAREHOUSE_RECEIPT_QTY_TO_RECEIVE_CANNOT_OVERSHIP = "You cannot receive quantity more than {0} for Item '{1}'!";
         #endregion
 
         #region Private member
-        private bool _bCalculateLotQty = false;
-        private const string WEBSERVICE_API_WHSE_RECEIPT_LINES = "whseReceiptLines";
-        private const string _sCLASS_NAME = "BSPDynamics365BC";
         #endregion
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     }
                     else
                     {
-                        CreatePostedTransferReceipt(xmlRequest, jSourceOrder, sTxnType, sTransferRefNo);
+                        CreatePostedTransferReceipt(xmlRequest, jSourceOrder, sTxnType, sTransferRefNo, false);
                     }
 
                     return;

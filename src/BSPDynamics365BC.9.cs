@@ -8,12 +8,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using Obdalia.Int.Pub.Log;
-using Str = Obdalia.Pub.Utils.Str;
 using BSPPlugin = Obdalia.Int.Platform.BSPPlugin;
 using System.Collections.Generic;
 using System.Linq;
-using BcOdataWsLib;
-using Obdalia.Pub.Utils;
 using System.Net.Http;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
@@ -81,7 +78,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
 
                 //get OData to avaiable part
-                string sLineFilter = _bIfUseAPI ? string.Format(WEBSERVICE_API_TRANSFER_ORDER_LINE_SELECT, Str.ToURLString(sNo), 0) : string.Format(WEBSERVICE_ODATA_TRC_TRANSFER_ORDER_LINE_SELECT, Str.ToURLString(sNo), 0);
+                string sLineFilter = _bIfUseAPI ? string.Format(WEBSERVICE_API_TRANSFER_ORDER_LINE_SELECT, Str.ToURLString(sNo), 0) : string.Format(WEBSERVICE_ODATA_PRIVARA_TRANSFER_ORDER_LINE_SELECT, Str.ToURLString(sNo), 0);
                 JArray jArrOrderTransferLines = _bIfUseAPI ? GetReturnJArrayByAPI(sLineFilter) : GetReturnJArray(string.Empty, sLineFilter);
                 // Splits each 944 line across the order lines with the same item number and stamps
                 // each copy with its order line number. All later checks and updates use this
@@ -112,7 +109,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // Prepare source header Json with explicitly header actions (delete, add and updatekeyactions).              
                 PreparePurchaseHeaderJson(XMLToHeader, JTransferReceiptHead, TXN_POST_TRANSFER_ORDER_TO_RECEIPT);
                 JTransferReceiptHead["number"] = sNo;
-                sUpdateSourceHeaderLink = string.Format(WEBSERVICE_ODATA_TRC_TRANSFER_ORDER_UPDATE, Str.ToURLString(sNo));
+                sUpdateSourceHeaderLink = string.Format(WEBSERVICE_ODATA_PRIVARA_TRANSFER_ORDER_UPDATE, Str.ToURLString(sNo));
                 // The header update uses the etag read with the source header, so the header must
                 // not have been changed since it was read.
                 UpdateOrder(JTransferReceiptHead, sUpdateSourceHeaderLink, jSourceHeader[XML_PO_ODATA_ETAG].ToString());
@@ -129,8 +126,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 }
                 JObject parameters = new JObject();
                 parameters[XML_TRANSFER_DOC_NUMBER] = sNo;
-                string sCreateTransferShipLink = WEBSERVICE_ODATA_TRC_CREATE_TRANSFER_SHIP;
-                string sCreateTransferReceiptLink = WEBSERVICE_ODATA_TRC_CREATE_TRANSFER_RECEIPT;
+                string sCreateTransferShipLink = WEBSERVICE_ODATA_PRIVARA_CREATE_TRANSFER_SHIP;
+                string sCreateTransferReceiptLink = WEBSERVICE_ODATA_PRIVARA_CREATE_TRANSFER_RECEIPT;
                 // A direct transfer, or the create-both setting, posts the shipment first, unless
                 // the receipt is based on an existing shipment.
                 if ((bCreateShipmentAndReceipt || DirectTransfer) && !bBasedOnTransferShip)
@@ -467,7 +464,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogMethodStarted(_sCLASS_NAME, _sCMETHOD);
             // No limit for serial qty is 1, so just qty is enough to filter no match lot.
             string sLotfilter = "?$select=sourceRefNo,sourceID,serialNo,lotNo,quantity&$filter=sourceID eq '{0}' ";
-            JArray jArr = GetReturnJArray(string.Format(sLotfilter, Str.ToURLString(sDocNumber)), WEBSERVICE_ODATA_TRC_INVOICED_LOT_SERIAL);
+            JArray jArr = GetReturnJArray(string.Format(sLotfilter, Str.ToURLString(sDocNumber)), WEBSERVICE_ODATA_PRIVARA_INVOICED_LOT_SERIAL);
 
             // Only shipped entries with a positive quantity and a lot or serial number take part
             // in the match.

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
 using Obdalia.Int.Platform.PropertyMgr;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
@@ -27,7 +26,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
             JArray jLotArr = null;
             bool bLotSnFieldIsEmpty = true;
-            string sLotField = _vTRCExtVersion.Validate(">=", "8.9.0.89") ? "lotSerial" : "LotSerial";
+            string sLotField = _vPRIVARAExtVersion.Validate(">=", "8.9.0.89") ? "lotSerial" : "LotSerial";
 
             // A line is kept if its documentNumber matches the document, or the shipment when
             // bIsShipment, or its source number matches the document when a warehouse shipment
@@ -359,30 +358,30 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 XML_LOTNO, "quantity",
                 XML_LOT_WARRANTY_DATE, XML_LOT_EXPIRATION_DATE
             };
-            if (_vTRCExtVersion.Validate(">=", "8.4.2.66"))
+            if (_vPRIVARAExtVersion.Validate(">=", "8.4.2.66"))
             {
-                if (_vTRCExtVersion.Validate(">=", "8.9.0.89"))
+                if (_vPRIVARAExtVersion.Validate(">=", "8.9.0.89"))
                 {
                     lstFieldsNeedParse.Add(FIELD_PACKAGE_NO);
                 }
-                if (_bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134"))
+                if (_bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134"))
                 {
                     jLotArr = QueryApiObjByFilter(WEBSERVICE_API_ITEM_LEDGER_ENTRIES, oDataFilterKeys, FIELD_SOURCEID, null, lstFieldsNeedParse, sAssistFilter);
                 }
                 else
                 {
-                    jLotArr = QueryObjectByFilter(WEBSERVICE_ODATA_TRC_INVOICED_LOT_SERIAL, oDataFilterKeys, FIELD_SOURCEID, null, lstFieldsNeedParse, sAssistFilter);
+                    jLotArr = QueryObjectByFilter(WEBSERVICE_ODATA_PRIVARA_INVOICED_LOT_SERIAL, oDataFilterKeys, FIELD_SOURCEID, null, lstFieldsNeedParse, sAssistFilter);
                 }
             }
             else
             {
-                if (_bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134"))
+                if (_bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134"))
                 {
                     jLotArr = QueryApiObjByFilter(WEBSERVICE_API_ITEM_LEDGER_ENTRIES, oDataFilterKeys, FIELD_SOURCEID, null, null, sAssistFilter);
                 }
                 else
                 {
-                    jLotArr = QueryObjectByFilter(WEBSERVICE_ODATA_TRC_INVOICED_LOT_SERIAL, oDataFilterKeys, FIELD_SOURCEID, null, null, sAssistFilter);
+                    jLotArr = QueryObjectByFilter(WEBSERVICE_ODATA_PRIVARA_INVOICED_LOT_SERIAL, oDataFilterKeys, FIELD_SOURCEID, null, null, sAssistFilter);
                 }
             }
 
@@ -402,14 +401,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // full selects below are skipped for untracked documents.
             string sDefaultFilter = "?$filter=sourceID eq '{0}'&$top=1";
 
-            JArray jPostedLotArr = _bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_TRACKING_SPECIFICATIONS}{string.Format(sDefaultFilter,sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sDefaultFilter, sDocumentNo.ToURLString()), "TRCPostedLotSerial");
-            JArray jAssginedLotArr = _bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_RESERVATION_ENTRIES}{string.Format(sDefaultFilter, sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sDefaultFilter, sDocumentNo.ToURLString()), WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL);
+            JArray jPostedLotArr = _bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_TRACKING_SPECIFICATIONS}{string.Format(sDefaultFilter,sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sDefaultFilter, sDocumentNo.ToURLString()), "TRCPostedLotSerial");
+            JArray jAssginedLotArr = _bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_RESERVATION_ENTRIES}{string.Format(sDefaultFilter, sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sDefaultFilter, sDocumentNo.ToURLString()), WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL);
 
             if (jPostedLotArr.Count != 0 || jAssginedLotArr.Count != 0)
             {
                 sAssistFilter = "?$select=sourceRefNo,sourceID,serialNo,lotNo,quantity,warrantyDate,expirationDate&$filter=sourceID eq '{0}' ";
-                JArray jPostedAssignLotArr = _bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_TRACKING_SPECIFICATIONS}{string.Format(sAssistFilter, sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sAssistFilter, sDocumentNo.ToURLString()), "TRCPostedLotSerial");
-                JArray jAssginLotArr = _bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_RESERVATION_ENTRIES}{string.Format(sAssistFilter, sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sAssistFilter, sDocumentNo.ToURLString()), WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL);
+                JArray jPostedAssignLotArr = _bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_TRACKING_SPECIFICATIONS}{string.Format(sAssistFilter, sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sAssistFilter, sDocumentNo.ToURLString()), "TRCPostedLotSerial");
+                JArray jAssginLotArr = _bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134") ? GetReturnJArrayByAPI($"{WEBSERVICE_API_RESERVATION_ENTRIES}{string.Format(sAssistFilter, sDocumentNo.ToURLString())}") : GetReturnJArray(string.Format(sAssistFilter, sDocumentNo.ToURLString()), WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL);
                 // The assigned lots come before the posted lots, which sets the order the greedy
                 // allocation consumes them. The result stays empty when neither probe found rows.
                 jAssginLotArr.Concat(jPostedAssignLotArr).ToList().ForEach(jLot => jMergedLotArr.Add(jLot));
@@ -431,8 +430,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 XML_LOT_WARRANTY_DATE, XML_LOT_EXPIRATION_DATE
             };
 
-            JArray jLotArr = _bIfEnableApiForImport && _vTRCExtVersion.Validate(">=", "8.10.0.134") ? QueryApiObjByFilter(WEBSERVICE_API_RESERVATION_ENTRIES, oDataFilterKeys, FIELD_SOURCEID, null, lstFieldsNeedParse)
-                                                                                                   : QueryObjectByFilter(WEBSERVICE_ODATA_TRC_ASSIGN_LOT_SERIAL, oDataFilterKeys, FIELD_SOURCEID, null, lstFieldsNeedParse);
+            JArray jLotArr = _bIfEnableApiForImport && _vPRIVARAExtVersion.Validate(">=", "8.10.0.134") ? QueryApiObjByFilter(WEBSERVICE_API_RESERVATION_ENTRIES, oDataFilterKeys, FIELD_SOURCEID, null, lstFieldsNeedParse)
+                                                                                                   : QueryObjectByFilter(WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL, oDataFilterKeys, FIELD_SOURCEID, null, lstFieldsNeedParse);
             this.LogMethodEnded(_sCLASS_NAME, sMethodName);
             return jLotArr;
         }

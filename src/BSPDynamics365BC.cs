@@ -6,7 +6,6 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Obdalia.Int.Platform.PropertyMgr;
-using Obdalia.Pub.Utils;
 using Obdalia.Int.Pub.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using Obdalia.Int.Platform.BSPPlugin.BusinessEntities;
 using Obdalia.Int.Platform.BSPPlugin.Common;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
@@ -37,7 +36,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 jResult = UpdateOrder(jObj, sFilter, jEntry[XML_PO_ODATA_ETAG].ToString());
                 return jResult;
             }
-            else if (sUrl == WEBSERVICE_ODATA_TRC_SALES_DOCUMENT_LINES)
+            else if (sUrl == WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES)
             {
                 // The new line is read back by document type, document number and line number so
                 // that its item type and entity tag come from the stored record.

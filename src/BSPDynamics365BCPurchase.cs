@@ -24,7 +24,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogMethodStarted(_sCLASS_NAME, METHOD_NAME);
 
             JObject jLineJsonObj = new JObject();
-            Task<HttpResponseMessage> httpResponseVendor = null;
+            Task<string> httpResponseVendor = null;
             string sInvoiceNo;
             string sDocTypeNo = string.Empty;
             // Line numbers start at 10000 and go up by 10000 per line, so three lines get 10000,
@@ -420,7 +420,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     {
 
                         string sUpdateLineURL = string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM, _sBaseUrl, WEBSERVICE_ODATA_PURCHASE_LINES, "documentType='Order',documentNumber='" + sNo + "',lineNumber=" + lineNo);
-                        Task<HttpResponseMessage> httpLineResponse = SendRequest(_HttpClient, null, REQUEST_METHOD_DELETE, sUpdateLineURL, false);
+                        Task<string> httpLineResponse = SendRequest(_HttpClient, null, REQUEST_METHOD_DELETE, sUpdateLineURL, false);
                         // A failed line delete throws from inside the cleanup, and that exception
                         // replaces the original one.
                         CheckResponseAnyException(httpLineResponse.GetAwaiter().GetResult());

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 
-using Obdalia.Pub.Utils;
 using Obdalia.Int.Pub.Log;
 
 using Newtonsoft.Json;

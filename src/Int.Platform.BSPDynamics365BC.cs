@@ -258,7 +258,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     }
 
                     if (string.IsNullOrEmpty(sJsonTransactionAmount) && sDoNotCheckInvoiceTotalMismatch == MATCH_INVOICE_TO_INVOICE_TOTAL &&
-                        this._vTRCExtVersion.Validate(">=", "8.12.0.49"))
+                        this._vPRIVARAExtVersion.Validate(">=", "8.12.0.49"))
                     {
                         throw new Exception(MESSAGE_ERROR_AMOUNT_INCLUDING_VAT_IS_EMPTY);
                     }
@@ -270,10 +270,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     sOrderLineEndpoint = string.Format(_bIfUseAPI ? WEBSERVICE_API_PURCHASE_LINES_FILTER_WITH_BASE_SELECT : WEBSERVICE_ODATA_PURCHASE_ORDER_LINE_FILTER_AND_SELECT_BASE_FIELD, Str.ToURLString(sDocumentNo));
                     // The over-receipt fields are selected only on BC 16 or later. The extension
                     // version chooses between the newer and older field set.
-                    sOrderLineEndpoint += this._vBCVersion.Validate(">=", "16") ? this._vTRCExtVersion.Validate(">=", "8.5.2.51") ? WEBSERVICE_PURCHASE_ORDER_LINE_NEW_OVER_RECEIPT_FIELD : WEBSERVICE_PURCHASE_ORDER_LINE_PREVIOUS_OVER_RECEIPT_FIELD : string.Empty;
-                    sOrderLineEndpoint += this._vBCVersion.Validate(">=", "17") && this._vTRCExtVersion.Validate(">=", "8.6.0.69") ? WEBSERVICE_PURCHASE_ORDER_LINE_SELECT_ITEM_REFERENCE_NO : string.Empty;
+                    sOrderLineEndpoint += this._vBCVersion.Validate(">=", "16") ? this._vPRIVARAExtVersion.Validate(">=", "8.5.2.51") ? WEBSERVICE_PURCHASE_ORDER_LINE_NEW_OVER_RECEIPT_FIELD : WEBSERVICE_PURCHASE_ORDER_LINE_PREVIOUS_OVER_RECEIPT_FIELD : string.Empty;
+                    sOrderLineEndpoint += this._vBCVersion.Validate(">=", "17") && this._vPRIVARAExtVersion.Validate(">=", "8.6.0.69") ? WEBSERVICE_PURCHASE_ORDER_LINE_SELECT_ITEM_REFERENCE_NO : string.Empty;
 
-                    if (this._vTRCExtVersion.Validate("<", "8.8.0.52"))
+                    if (this._vPRIVARAExtVersion.Validate("<", "8.8.0.52"))
                     {
                         sOrderLineEndpoint += $",{XML_CROSS_REFERENCE_NUMBER}";
                     }

@@ -7,12 +7,6 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Interface.Log;
-using Obdalia.Int.Interface.Buffer.EBaseFolder;
-using Obdalia.Int.Interface.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
-using Obdalia.Int.Interface.Buffer.GenericInDoc;
-using Obdalia.Int.Interface.Buffer.GenericOutDoc;
 using Obdalia.Int.Platform.BSPPlugin;
 using System.Text.RegularExpressions;
 
@@ -168,6 +162,15 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 .Replace("+", "%2B");
             }
             return strRet;
+        }
+
+        /// <summary>
+        /// The text as a JSON string value; null gives an empty string. The JObject it is assigned
+        /// to does the escaping.
+        /// </summary>
+        public static string ToJsonString(string s)
+        {
+            return s ?? string.Empty;
         }
 
         /// <summary>

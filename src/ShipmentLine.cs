@@ -457,6 +457,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         }
     }
 
+    public static class Constants
+    {
     public static class ItemLedgerEntryType
     {
         public static string Transfer = "Transfer";
@@ -468,6 +470,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
     {
         public static string Item = "Item";
         public static string Transfer = "Transfer";
+    }
     }
 
     public class TxnItemJournalLine
