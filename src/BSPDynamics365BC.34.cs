@@ -223,13 +223,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // its own web service and its own label for messages.
             if (_lstSalesInvoiceTxnId.Any())
             {
-                ImportTxnInfo objConsoInvoiceTxnInfo = new ImportTxnInfo("Invoice", "Invoice", "TRCSalesDocument", "Invoice", WEBSERVICE_API_SALES_ORDER_HEADERS);
+                ImportTxnInfo objConsoInvoiceTxnInfo = new ImportTxnInfo("Invoice", "Invoice", WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT, "Invoice", WEBSERVICE_API_SALES_ORDER_HEADERS);
                 var xmlDocs = QueryMasterData(objConsoInvoiceTxnInfo, _lstSalesInvoiceTxnId);
                 ProcessZeroAmountTxn(objConsoInvoiceTxnInfo, xmlDocs, _lstSalesInvoiceTxnId, xmlWriter);
             }
             if (_lstSalesCreditMemoTxnId.Any())
             {
-                ImportTxnInfo objSalesCRMoTxnInfo = new ImportTxnInfo("Credit Memo", XML_CREDITMEMO, "TRCSalesDocument", "Credit Memo", WEBSERVICE_API_SALES_ORDER_HEADERS);
+                ImportTxnInfo objSalesCRMoTxnInfo = new ImportTxnInfo("Credit Memo", XML_CREDITMEMO, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT, "Credit Memo", WEBSERVICE_API_SALES_ORDER_HEADERS);
                 var xmlDocs = QueryMasterData(objSalesCRMoTxnInfo, _lstSalesCreditMemoTxnId);
                 ProcessZeroAmountTxn(objSalesCRMoTxnInfo, xmlDocs, _lstSalesCreditMemoTxnId, xmlWriter);
             }

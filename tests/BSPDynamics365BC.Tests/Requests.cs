@@ -46,11 +46,47 @@ namespace BSPDynamics365BC.Tests
                 new XElement("Transaction", new XAttribute("TransactionType", sTransactionType), content)));
         }
 
+        private static XElement AddContent(this XElement xEle, object content)
+        {
+            xEle.Add(content);
+            return xEle;
+        }
+
         public static XmlElement ToXml(XElement xEle)
         {
             var doc = new XmlDocument();
             doc.LoadXml(xEle.ToString());
             return doc.DocumentElement;
+        }
+
+        /// <summary>The search parameters a list request carries, empty unless given.</summary>
+        private static readonly string[] ListParameters = {
+            "Document Number.Criteria", "Document Number.Value", "Document Number.RangeFrom", "Document Number.RangeTo",
+            "Document Date.StartDate", "Document Date.EndDate", "Partner Name Selection.Criteria", "Partner Name Selection.Value",
+            "Partner Name Selection.RangeFrom", "Partner Name Selection.RangeTo", "Partner Name Filter.Criteria", "Partner Name Filter.Value",
+            "Partner Name Filter.RangeFrom", "Partner Name Filter.RangeTo", "Order Status", "Ship Addr.Criteria", "Ship Addr.Value",
+            "Ship Date Selection", "Shipment Date.StartDate", "Shipment Date.EndDate", "SHIPAGMTHD", "Revision Number" };
+
+        /// <summary>A GetTransactionList request for one document type; criteria by parameter name.</summary>
+        public static XmlElement List(string sRootUrl, string sDocumentType, params (string Name, string Value)[] criteria)
+        {
+            return Request(Configuration(sRootUrl), new[] { Param("Document Type", sDocumentType) }
+                .Concat(ListParameters.Select(sName => Param(sName, criteria.FirstOrDefault(c => c.Name == sName).Value ?? string.Empty))).ToArray());
+        }
+
+        /// <summary>An ImportTransactions request for keys of one transaction type.</summary>
+        public static XmlElement Import(XElement xConfiguration, string sTransactionType, params string[] keys)
+        {
+            return Request(xConfiguration, Param("Filter Length Limit", "2000"),
+                Param("TRANSACTIONKEY", null).AddContent(keys.Select(sKey => new XElement("Value", new XAttribute("Type", sTransactionType), sKey))));
+        }
+
+        /// <summary>The text of every listed transaction key, or of every imported transaction's key.</summary>
+        public static string[] Keys(XmlNode xmlResponse)
+        {
+            XElement xResponse = XElement.Parse(xmlResponse.OuterXml);
+            return xResponse.Descendants("TransactionKey").Select(e => e.Value)
+                .Concat(xResponse.Descendants("Transaction").Select(e => (string)e.Attribute("TransactionKey"))).ToArray();
         }
 
         public static XElement[] Statuses(XmlNode xmlResponse, string sSeverity)
