@@ -433,7 +433,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             // because .Result blocks until the response arrives. A batch of N
                             // order keys therefore makes N sequential calls before the loop ends.
                             var prchOrderReq = SendRequest(_HttpClient, null, REQUEST_METHOD_GET, string.Format(REQUEST_URL_COMMON, _sBaseUrl, 
-                                "TRCPurchaseOrderDoc", string.Format("?$select=buyFromVendorNumber&$filter=documentType eq 'Order' and number eq '{0}'", txnId)), false).Result;
+                                XML_PO_HEADER_REQUEST_URL, string.Format("?$select=buyFromVendorNumber&$filter=documentType eq 'Order' and number eq '{0}'", txnId)), false).Result;
                             CheckResponseAnyException(prchOrderReq);
 
                             JArray prchOrderRes = JObject.Parse(prchOrderReq)["value"] as JArray;

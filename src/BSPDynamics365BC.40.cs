@@ -194,9 +194,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             List<string> lstFilterVal = new List<string> { sShipNo };
             string sLotTextFieldName = "lotSerial";
             List<XElement> lstPackageLines = xPackagesEle.Elements().Where(e => e.Element("shipmentLineNumber") != null && e.Element("reversedShipmentLineNumber") == null).ToList();
-            // Only lines with a quantity element are kept, dropping those whose text is exactly
-            // "0". A value such as "0.00" is still kept.
-            List<XElement> lstShipmentLines = xLinesEle.Elements().Where(e => e.Element("quantity") != null && (e.Element("quantity").Value != "0" || e.Element("quantity").Value.IsEmpty())).ToList();
+            // Only this shipment's lines with a quantity element are kept, dropping those whose
+            // text is exactly "0". A value such as "0.00" is still kept.
+            List<XElement> lstShipmentLines = xLinesEle.Elements().Where(e => e.Element("documentNumber")?.Value == sShipNo && e.Element("quantity") != null && (e.Element("quantity").Value != "0" || e.Element("quantity").Value.IsEmpty())).ToList();
             // The item ledger API is queried only when API import is enabled and the extension
             // version is at least 8.10.0.119. Otherwise the OData invoiced lot/serial service is
             // used. Both are filtered on the shipment number as source ID.

@@ -518,9 +518,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             if (xLineEle.Element("documentNumber") != null && sShipNo == xLineEle.Element("documentNumber").Value)
                             {
                                 // For this type, lines are written flat under the Order, with no
-                                // package or pallet nesting. The element opened here is closed at
-                                // the end of the Order.
+                                // package or pallet nesting.
                                 WriteElement(xmlWriter, XML_PO_LINE, xLineEle);
+                                xmlWriter.WriteEndElement();
                             }
                         }
                     }

@@ -56,10 +56,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 string sTxnId = xTransactionEle.Element(FIELD_NUMBER).Value;
                 string sTxnSuffixNew = sTxnSuffix;
 
-                //Job #6420 Revision support
-                if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14") && !string.IsNullOrEmpty(xTransactionEle.Element("PRIVARARevision")?.Value.Trim()))
+                // The key carries the revision where the transaction search put it into the listed key.
+                string sRevision = xTransactionEle.Element("TRCRevision")?.Value.Trim();
+                if (!string.IsNullOrEmpty(sRevision) && (objImportTxnInfo.TransactionType == "Purchase Order Change" || objImportTxnInfo.TransactionType == "Purchase Order Acknowledgement"
+                    || objImportTxnInfo.TransactionType == TRANSACTION_PURCHASE_ORDER_ACKNOWLEDGEMENT_QUOTE
+                    || (objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING && objImportTxnInfo.ObjectType == XML_SALESORDER && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))))
                 {
-                    sTxnSuffixNew = sTxnSuffix + "-" + xTransactionEle.Element("PRIVARARevision").Value.Trim();
+                    sTxnSuffixNew = sTxnSuffix + "-" + sRevision;
                 }
 
                 XElement xTransaction = new XElement(XML_TRANSACTION,

@@ -60,6 +60,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         {
             this.DocNo = Field(xTransactionEle, BSPDynamics365BC.FIELD_NUMBER);
             this.DocNoBeforeConsolidate = this.DocNo;
+            // Every document heads its own consolidation until consolidation links it to another head.
+            this.ConsolidateHeadDocNo = this.DocNo;
             this.SellToCustomerNo = Field(xTransactionEle, BSPDynamics365BC.XML_SO_SELL_TO_CUSTOMER_NUMBER);
             this.BuyFromVendorNo = Field(xTransactionEle, BSPDynamics365BC.XML_PO_BUY_FROM_VENDOR_NUMBER);
             this.TransferFromCode = Field(xTransactionEle, BSPDynamics365BC.XML_TRANSFER_FROM_CODE);

@@ -6,32 +6,11 @@ using Xunit;
 
 namespace BSPDynamics365BC.Tests
 {
-    public class OutboundSalesTests : IClassFixture<ErpFixture>
+    public class OutboundSalesTests : OutboundTestBase
     {
-        private readonly ErpFixture _erp;
-
-        public OutboundSalesTests(ErpFixture erp)
+        public OutboundSalesTests(ErpFixture erp) : base(erp)
         {
-            _erp = erp;
         }
-
-        private string[] List(string sDocumentType, params (string, string)[] criteria)
-        {
-            XmlNode xmlResponse = Host.Run("GetTransactionList", Requests.List(_erp.Server.Root, sDocumentType, criteria));
-            Assert.Equal("Successful", xmlResponse.Attributes["Status"].Value);
-            return Requests.Keys(xmlResponse);
-        }
-
-        /// <summary>Imports one key and gives the transaction written for it.</summary>
-        private XElement Import(string sTransactionType, string sKey, XElement xConfiguration = null)
-        {
-            XmlNode xmlResponse = Host.Run("ImportTransactions", Requests.Import(xConfiguration ?? Requests.Configuration(_erp.Server.Root), sTransactionType, sKey));
-            Assert.Equal("Successful", xmlResponse.Attributes["Status"].Value);
-            Assert.Contains(Requests.Statuses(xmlResponse, "Info"), status => (string)status.Attribute("TransactionKey") == sKey);
-            return XElement.Parse(xmlResponse.OuterXml).Descendants("Transaction").Single(t => (string)t.Attribute("TransactionKey") == sKey);
-        }
-
-        private static string[] Values(XElement xEle, string sName) => xEle.Descendants(sName).Select(e => e.Value).ToArray();
 
         [Fact]
         public void PurchaseOrderAcknowledgementFromASalesOrder()
