@@ -202,7 +202,7 @@ select new
             // empty elements.
             XElement XData = new XElement(XML_ITEM_IMPORT, new XElement("AccountID"), from item in items
                                                              select new XElement("Item", from field in item.item.Children<JProperty>() select new XElement(field.Name, (string.IsNullOrEmpty(field.Value?.ToString()?.Trim()) ? null : field.Value.ToString())),
-                                                                     new XElement("CrossReferences", from reference in item.xref select new XElement("CrossReference", new XElement(XML_CROSS_REFERENCE_NUMBER, reference.Reference_No), new XElement(XML_PO_LINE_VAR_CODE, reference.Variant_Code),new XElement("description",reference.Description), new XElement("description2",reference.Description_2),new XElement("unitOfMeasure",reference.Unit_of_Measure), new XElement(XML_CROSS_REFERENCE_TYPE, reference.Reference_Type), new XElement(XML_CROSS_REFERENCE_TYPE_NUMBER, reference.Reference_Type_No)))));
+                                                                     new XElement("CrossReferences", from reference in item.xref select new XElement("CrossReference", new XElement(XML_CROSS_REFERENCE_NUMBER, reference.Reference_No_), new XElement(XML_PO_LINE_VAR_CODE, reference.Variant_Code),new XElement("description",reference.Description), new XElement("description2",reference.Description_2),new XElement("unitOfMeasure",reference.Unit_of_Measure), new XElement(XML_CROSS_REFERENCE_TYPE, reference.Reference_Type), new XElement(XML_CROSS_REFERENCE_TYPE_NUMBER, reference.Reference_Type_No)))));
 
             // XData is itself an item import element, so the result nests one item import element
             // inside another.
