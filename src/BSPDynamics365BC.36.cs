@@ -557,15 +557,15 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                                            d => d.Variants.DefaultIfEmpty(d.variant),
                                                            (d, Variant) => new
                                                            {
-                                                               ItemNo = d.variant["ItemNo"],
-                                                               Code = d.variant[FIELD_CODE],
-                                                               Description = d.variant["Description"],
-                                                               Description_2 = d.variant["Description_2"],
-                                                               Location_Code = Variant[FIELD_LOCATION_CODE_NATIVE],
-                                                               Qty_on_Purch_Order = Variant["Qty_on_Purch_Order"],
-                                                               Qty_on_Sales_Order = Variant["Qty_on_Sales_Order"],
-                                                               Qty_on_Hand = Variant["Qty_on_Hand"],
-                                                               Qty_in_Transit = Variant["Qty_in_Transit"]
+                                                               ItemNo = (string)d.variant["ItemNo"],
+                                                               Code = (string)d.variant[FIELD_CODE],
+                                                               Description = (string)d.variant["Description"],
+                                                               Description_2 = (string)d.variant["Description_2"],
+                                                               Location_Code = (string)Variant[FIELD_LOCATION_CODE_NATIVE],
+                                                               Qty_on_Purch_Order = (string)Variant["Qty_on_Purch_Order"],
+                                                               Qty_on_Sales_Order = (string)Variant["Qty_on_Sales_Order"],
+                                                               Qty_on_Hand = (string)Variant["Qty_on_Hand"],
+                                                               Qty_in_Transit = (string)Variant["Qty_in_Transit"]
                                                            }),
                                  translations = jArrTranslation.OrderBy(translation => (string)translation["Item_No"])
                                                            .Where(translation => (string)translation["Item_No"] == (string)item["ItemNo"]),
