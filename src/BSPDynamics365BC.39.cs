@@ -407,8 +407,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
             xLinesEle.Elements().ToList().ForEach(xLineEle =>
             {
-                string sDocNo = xLineEle.Element(sDocNoNodeName).Value;
-                string sLineNo = xLineEle.Element(sLineNoNodeName).Value;
+                string sDocNo = xLineEle.Element(XML_SOURCE_NO).Value;
+                string sLineNo = xLineEle.Element(XML_SOURCE_LINE_NO).Value;
 
                 JToken jTokWithUDF = jArrSourceLineWithUDF.Where(jTok =>
                    ((JObject)jTok)[sDocNoNodeName].ToString() == sDocNo

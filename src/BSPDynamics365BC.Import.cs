@@ -103,9 +103,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 string sTxnSuffixNew = GetTxnSuffix(objImportTxnInfo, string.Empty);
                 string sTxnType = new string(objImportTxnInfo.TransactionType.Where(char.IsLetterOrDigit).ToArray());
 
-                //Job #6420 Revision support: the revision is the warehouse shipment's, which every
-                //order carries in its Shipment element.
-                string sRevision = lstOrderEle.First().Element("Shipment")?.Element("PRIVARARevision")?.Value.Trim();
+                // The revision is the warehouse shipment's, which every order carries in its Shipment
+                // element; the transaction search puts it into the listed key the same way.
+                string sRevision = lstOrderEle.First().Element("Shipment")?.Element("TRCRevision")?.Value.Trim();
                 if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14") && !string.IsNullOrEmpty(sRevision))
                 {
                     sTxnSuffixNew = sTxnSuffixNew + "-" + sRevision;

@@ -77,7 +77,7 @@ namespace BSPDynamics365BC.Tests
         /// <summary>An ImportTransactions request for keys of one transaction type.</summary>
         public static XmlElement Import(XElement xConfiguration, string sTransactionType, params string[] keys)
         {
-            return Request(xConfiguration, Param("Filter Length Limit", "2000"),
+            return Request(xConfiguration, Param("Filter Length Limit", "2000"), Param("Pull Record Each Time", string.Empty),
                 Param("TRANSACTIONKEY", null).AddContent(keys.Select(sKey => new XElement("Value", new XAttribute("Type", sTransactionType), sKey))));
         }
 
