@@ -32,13 +32,23 @@ namespace ErpService
         /// <summary>Command pages by set name: run on POST with the posted record; a JObject result is stored instead of the body.</summary>
         public Dictionary<string, Func<Company, JObject, JToken>> Commands { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Hook for other files of this project to register handlers.</summary>
+        /// <summary>Hooks for other files of this project to register handlers, one per area of the ERP.</summary>
         partial void RegisterHandlers();
+        partial void RegisterSalesHandlers();
+        partial void RegisterShipmentHandlers();
+        partial void RegisterPurchaseHandlers();
+        partial void RegisterReceiptHandlers();
+        partial void RegisterJournalHandlers();
 
         public ErpServer(int port, string dataDir, string user, string key, string token)
         {
             this.port = port; this.dataDir = dataDir; this.user = user; this.key = key; this.token = token;
             RegisterHandlers();
+            RegisterSalesHandlers();
+            RegisterShipmentHandlers();
+            RegisterPurchaseHandlers();
+            RegisterReceiptHandlers();
+            RegisterJournalHandlers();
         }
 
         public string Root => "http://127.0.0.1:" + port + "/BC/";
