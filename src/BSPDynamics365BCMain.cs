@@ -243,7 +243,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // Only documents of type Return Order match, so a sales order with the same number is
             // not found here.
             string sFilter = string.Format("?$filter=documentType eq 'Return Order' and number eq '{0}'", sSORetNum.ToURLString());
-            var jEntry = this.GetReturnJTokenByEntry(sFilter, "TRCSalesDocument");
+            var jEntry = this.GetReturnJTokenByEntry(sFilter, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT);
 
             if (jEntry == null)
             {
