@@ -174,10 +174,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         {
                             //Map comment sheet with tableName Item
                             string tableName = itemExists ? "Item" : XML_ITEM_CATALOG_COMMENT_TABLE;
-                            // Comments for a linked item go to the Item table under the vendor
+                            // Comments for a linked item go to the Item table under its own
                             // item number. Otherwise they go to the catalog comment table under
                             // the entry number.
-                            string no = itemExists ? vendoritemno : entryno;
+                            string no = itemExists ? itemno : entryno;
 
                             // Delete all item comments
                             if (isUpdateComment)
@@ -425,6 +425,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     }
                 }
 
+                if (_HttpAPIClient == null) { GetCompanyIDForAPI(); }
                 // The catalog batch runs first because its responses carry the entry numbers
                 // needed for parked comments and for the status reference.
                 if (postchildBatchRequests.Count > 0)
