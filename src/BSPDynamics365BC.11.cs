@@ -336,7 +336,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             const string c_sACTION = "CheckOrderExistFor860()";
             LogMethodStarted(_sCLASS_NAME, c_sACTION);
 
-            string sURL = string.Format(REQUEST_URL_COMMON_2, _sBaseUrl, "TRCSalesDocument");
+            string sURL = string.Format(REQUEST_URL_COMMON_2, _sBaseUrl, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT);
             // The PO number has single quotes doubled before URL encoding so it stays inside the
             // quoted OData literal; the store code is not part of the query and is matched in
             // memory below.
