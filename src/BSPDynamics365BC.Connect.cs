@@ -38,6 +38,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 .FirstOrDefault(node => node.Attributes?["Name"]?.Value.Replace(Str.WhiteSpace, string.Empty).ToUpper() == sName)?.InnerText;
             _sCredentialType = readParam(FRAMEWORK_PARAM_CREDENTIAL_TYPE) ?? _sCredentialType;
             _sWindowsAuthType = readParam(FRAMEWORK_PARAM_AUTHENTICATION_TYPE) ?? _sWindowsAuthType;
+            // Exports do not run ReadRequestParams; their item lookups are chunked by this limit.
+            int.TryParse(readParam(FRAMEWORK_PARAM_FILTER_LENGTH_LIMIT) ?? _iFilterLengthLimit.ToString(), out _iFilterLengthLimit);
             _sUserName = _oConfigSettings.GetValue(FRAMEWORK_PARAM_USERID, string.Empty);
             _sUserPassword = _oConfigSettings.GetValue(FRAMEWORK_PARAM_PASSWORD, string.Empty);
             _sAccessKey = _oConfigSettings.GetValue(FRAMEWORK_PARAM_ACCESSKEY, string.Empty);
