@@ -412,7 +412,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                              .Distinct().Select(number => "number eq '" + Str.ToURLString(number) + "'"));
 
                 string sRequestURL = "?$filter=(documentType eq 'Order') and (" + sOrderList + ")&$select=number,lastReceivingNo";
-                var jArrPurchaseOrderResult = GetReturnJArray(sRequestURL, "TRCPurchaseOrderDoc");
+                var jArrPurchaseOrderResult = GetReturnJArray(sRequestURL, XML_PO_HEADER_REQUEST_URL);
 
                 if (jArrPurchaseOrderResult.Count() > 0)
                 {

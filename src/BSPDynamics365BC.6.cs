@@ -519,7 +519,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                     string strPurchaseOrderQuery = "?$filter=(documentType eq 'Order') and (" + sODataOrderList + ")" +
                         "&$select=number,documentType,id";
-                    JArray arrPurchaseOrder = GetReturnJArray(strPurchaseOrderQuery, "TRCPurchaseOrderDoc");
+                    JArray arrPurchaseOrder = GetReturnJArray(strPurchaseOrderQuery, XML_PO_HEADER_REQUEST_URL);
 
                     if (arrPurchaseOrder.Count() > 0)
                     {

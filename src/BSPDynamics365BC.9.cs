@@ -101,7 +101,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // what that shipment carried.
                 if (bBasedOnTransferShip)
                 {
-                    string sShipmentlinefilters = $"TRCTransferShipmentTo943Line?$filter=documentNumber eq '{Str.ToURLString(sTransferShipNo)}'&$select=lineNo,number,quantity,documentNumber";
+                    string sShipmentlinefilters = $"{WEBSERVICE_TO_TRANSFER_SHIPMENT}?$filter=documentNumber eq '{Str.ToURLString(sTransferShipNo)}'&$select=lineNo,number,quantity,documentNumber";
                     JArray jArrOrderShipmentLines = GetReturnJArray(string.Empty, sShipmentlinefilters);
                     CheckItemMatchShipment(XMLToLines, jArrOrderShipmentLines, sTransferShipNo);
                     CheckLotSerialMatchShipped(XMLToLots, sTransferShipNo);
