@@ -317,7 +317,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 PrepareHeaderJson(xmlSalesOrder, jBCResponse, sDocType, bPartnerLevel, sSourceTemplateDoc);
                 // From here on bc_Serial_Num is set, so any later failure deletes this header in
                 // the catch block.
-                bc_Serial_Num = CreateOrder(jBCResponse, "TRCSalesDocument", null, false)["number"].ToString();
+                bc_Serial_Num = CreateOrder(jBCResponse, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT, null, false)["number"].ToString();
                 
                 djBCLinesCodeUnitNo = SearchTxnLineItemFromBC(xmlOrderDetailsList, false);
                 // All items are looked up and checked before the first line is posted, so a
@@ -454,7 +454,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // through preAssigneNumber. The newest match is used; if none is found, no
                     // posted status is added.
                     string sFilter = string.Format("documentType='Invoice',number='{0}'", bc_Serial_Num);
-                    CallODataV4BoundAction("TRCSalesDocument", sFilter, WEBSVC_ODATA_ACTION_POSTTOINV);
+                    CallODataV4BoundAction(WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT, sFilter, WEBSVC_ODATA_ACTION_POSTTOINV);
 
                     string sFilter1 = "?$filter=preAssigneNumber eq '" + bc_Serial_Num + "'";
                     string sFields = "&$select=number,preAssigneNumber";
@@ -476,7 +476,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 LogException(ex);
                 if (!string.IsNullOrEmpty(bc_Serial_Num))
                 {
-                    var urlSalesQuoteDel = string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM, _sBaseUrl, "TRCSalesDocument", "documentType='" + sSourceTemplateDoc + "', number='" + Str.ToURLString(bc_Serial_Num) + "'");
+                    var urlSalesQuoteDel = string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM, _sBaseUrl, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT, "documentType='" + sSourceTemplateDoc + "', number='" + Str.ToURLString(bc_Serial_Num) + "'");
                     SendRequest(_HttpClient, null, REQUEST_METHOD_DELETE, urlSalesQuoteDel).GetAwaiter().GetResult();
                 }
 

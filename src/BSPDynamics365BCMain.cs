@@ -21,7 +21,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             string sResultContent = SendRequest(_HttpClient, jObj, REQUEST_METHOD_POST, url, false).Result;
             CheckResponseAnyException(sResultContent);
             jResult = JObject.Parse(sResultContent);
-            if (sUrl == "TRCSalesDocument")
+            if (sUrl == WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT)
             {
                 // The POST response is not used for the entity tag here; the header is read back
                 // by filter so the PATCH below carries the tag of the stored record.
@@ -153,7 +153,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             string sStoreType = string.Empty;
             bool isTRCLocationCode = false;
 
-            JArray arrayJson = GetReturnJArray("?$top=1", "TRCSalesDocument");
+            JArray arrayJson = GetReturnJArray("?$top=1", WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT);
             if (arrayJson.Count > 0)
             {
                 // If both keys are present, the one read last wins, because each branch overwrites
@@ -181,7 +181,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     string sFilter = string.Format(ODATA_FILTER_2_EQUAL, "TRCPONumber", sPONum, sStoreType, sLocationCode.ToURLString());
                     // A single existing document with the same PO number and the same location or
                     // store code is enough to reject the order.
-                    if (GetReturnJArray(sFilter, "TRCSalesDocument").Count >= 1)
+                    if (GetReturnJArray(sFilter, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT).Count >= 1)
                     {
                         if (isTRCLocationCode)
                         {

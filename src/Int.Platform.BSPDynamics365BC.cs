@@ -115,7 +115,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             var METHOD_NAME = $"{nameof(CreateSalesComment)}()";
             LogMethodStarted(_sCLASS_NAME, METHOD_NAME);
 
-            string sEndpoint = "TRCCreateSOComments";
+            string sEndpoint = "PRIVARACreateSOComments";
             JObject jsonData;
             TxnSalesComment DocumentComment = new TxnSalesComment();
 
