@@ -34,8 +34,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         #endregion
 
         #region Private member
-        private int _iPullRecordEachTime;
-        private int _iFilterLengthLimit;
+        private int _iPullRecordEachTime = 200;
+        private int _iFilterLengthLimit = 2000;
         private int _iResendRequestTimePeriod = 3;
         private float _fBCVersion;
         private string _sPullItemXRefFor;
