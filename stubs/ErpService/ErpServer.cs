@@ -31,6 +31,8 @@ namespace ErpService
         public Dictionary<string, Func<Company, JObject, JToken>> BoundActions { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Command pages by set name: run on POST with the posted record; a JObject result is stored instead of the body.</summary>
         public Dictionary<string, Func<Company, JObject, JToken>> Commands { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Delete triggers by set name: run with the record before it is removed (a header takes its lines along).</summary>
+        public Dictionary<string, Action<Company, JObject>> Deletes { get; } = new Dictionary<string, Action<Company, JObject>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Hooks for other files of this project to register handlers, one per area of the ERP.</summary>
         partial void RegisterHandlers();
@@ -264,6 +266,7 @@ namespace ErpService
                     return Ok(200, WithContext(ctx + set + "/$entity", Query.Project(c, rec, q)));
                 case "DELETE":
                     CheckEtag(rec, ifMatch, false);
+                    if (Deletes.TryGetValue(set, out var del)) del(c, rec);
                     c.Remove(set, rec);
                     return Ok(204, null);
             }
@@ -406,9 +409,11 @@ namespace ErpService
                             if (!props.TryGetValue(p.Name, out var old) || old == null || (old == "Edm.Int32" && t == "Edm.Decimal"))
                                 props[p.Name] = t ?? old;
                         }
-                schema.Add(new XElement(edm + "EntityType", new XAttribute("Name", set),
+                // API sets (camelCase plurals such as transferOrders) are of the singular entity type (transferOrder).
+                var type = char.IsLower(set[0]) && set.EndsWith("s", StringComparison.Ordinal) ? set.Substring(0, set.Length - 1) : set;
+                schema.Add(new XElement(edm + "EntityType", new XAttribute("Name", type),
                     props.Select(p => new XElement(edm + "Property", new XAttribute("Name", p.Key), new XAttribute("Type", p.Value ?? "Edm.String")))));
-                container.Add(new XElement(edm + "EntitySet", new XAttribute("Name", set), new XAttribute("EntityType", "NAV." + set)));
+                container.Add(new XElement(edm + "EntitySet", new XAttribute("Name", set), new XAttribute("EntityType", "NAV." + type)));
             }
             schema.Add(container);
             var root = new XElement(edmx + "Edmx", new XAttribute("Version", "4.0"), new XAttribute(XNamespace.Xmlns + "edmx", edmx.NamespaceName),
