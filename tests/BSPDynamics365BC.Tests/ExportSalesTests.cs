@@ -148,13 +148,6 @@ namespace BSPDynamics365BC.Tests
         [Fact]
         public void DuplicatePurchaseOrderNumberOfTheSameStoreAnswersAnError()
         {
-            // The sales document page carries the PO number and store code on every record; the check reads their names from the first one.
-            foreach (JObject xHeader in _erp.Server.Records(Requests.Company, "PRIVARASalesDocument").OfType<JObject>())
-            {
-                xHeader["TRCPONumber"] ??= "";
-                xHeader["TRCStoreCode"] ??= "";
-            }
-
             string sMessage = Error(Export("Purchase Order", new[] { ("NextDocNumbr.NEXTDOCNUMEMPTY", "true"), ("DuplicatePO", "true") },
                 Order("C100", "PO-9190", new XElement("TRCStoreCode", "ST-9")), Lines(("1200", 5, 10m))));
 
