@@ -165,7 +165,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                     string sRequestUrl = _bIfUseAPI
                         ? string.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, Str.ToURLString(sOrderNumber), jLine["lineNumber"].Value<string>())
-                        : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES + string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})?$select=documentNumber,lineNumber,number,TRCLineProcessed", Str.ToURLString(sOrderNumber), jLine["lineNumber"].Value<string>());
+                        : WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES + string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})?$select=documentNumber,lineNumber,number," + XML_LINE_PRIVARA_LINE_PROCESSED, Str.ToURLString(sOrderNumber), jLine["lineNumber"].Value<string>());
 
                     if (_bIfUseAPI)
                     {

@@ -208,7 +208,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             string sFilter = string.Format(XML_WAREHOUSE_ORDER_MATCH_FILTER, sSONum.ToURLString());
             try
             {
-                var jEntry = this.GetReturnJTokenByEntry(sFilter, "TRCSalesDocument");
+                var jEntry = this.GetReturnJTokenByEntry(sFilter, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT);
 
                 // During invoice creation a missing order is allowed and null is returned; the
                 // caller must handle that null result.

@@ -107,7 +107,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         public bool isInCompleted { get; set; }
 
         [updateAttribute(allowUpdate = true, requiredField = true)]
-        public bool TRCLineProcessed { get; set; }
+        public bool PRIVARALineProcessed { get; set; }
 
         public string etag { get; set; }
 
@@ -161,13 +161,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             if (matchLine != null)
             {
                 // The node is appended as the last child of the shipment line, so
-                // FillFieldByShipment reads qtyToShip while TRCLineProcessed still holds the
+                // FillFieldByShipment reads qtyToShip while PRIVARALineProcessed still holds the
                 // order's value from FillFieldsBySO.
-                if (matchLine["TRCLineProcessed"] != null)
+                if (matchLine["PRIVARALineProcessed"] != null)
                 {
-                    XmlNode element = shipmentLineNode.OwnerDocument.CreateNode(XmlNodeType.Element, "TRCLineProcessed", null);
+                    XmlNode element = shipmentLineNode.OwnerDocument.CreateNode(XmlNodeType.Element, "PRIVARALineProcessed", null);
                     shipmentLineNode.AppendChild(element);
-                    element.InnerText = matchLine["TRCLineProcessed"].ToString();
+                    element.InnerText = matchLine["PRIVARALineProcessed"].ToString();
                 }
 
                 BoxShipmentLine(matchLine, SOPartialShipped,shipmentLineNode);
@@ -238,12 +238,12 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
             // Only properties marked requiredField are copied from the order line. Every one of
             // them must exist in matchLine and convert to the property type, except
-            // TRCLineProcessed, which may be absent.
+            // PRIVARALineProcessed, which may be absent.
             PropertyInfo[] pInfoArr = shmtLine.GetType().GetProperties();
 
             foreach (PropertyInfo prop in pInfoArr)
             {
-                if(prop.Name == "TRCLineProcessed" && matchLine[prop.Name] == null)
+                if(prop.Name == "PRIVARALineProcessed" && matchLine[prop.Name] == null)
                 {
                     continue;
                 }
@@ -276,7 +276,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // For a line the order already marks as processed, the shipped quantity is
                     // added to the order's qtyToShip instead of replacing it. Example: 3 already
                     // on the order plus 2 in the XML gives 5.
-                    if(shipmentLineNode["TRCLineProcessed"] != null && key == "qtyToShip" && shmtLine.TRCLineProcessed)
+                    if(shipmentLineNode["PRIVARALineProcessed"] != null && key == "qtyToShip" && shmtLine.PRIVARALineProcessed)
                     {
                         value = (shmtLine.qtyToShip + decimal.Parse(xmlNode.InnerText)).ToString();
                     }
@@ -317,9 +317,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
             // A shipment line that reached this point with the marker node is flagged as processed
             // in the payload.
-            if (shipmentLineNode["TRCLineProcessed"] != null && !shmtLine.TRCLineProcessed)
+            if (shipmentLineNode["PRIVARALineProcessed"] != null && !shmtLine.PRIVARALineProcessed)
             {
-                shmtLine.TRCLineProcessed = true;
+                shmtLine.PRIVARALineProcessed = true;
             }
 
             LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);
