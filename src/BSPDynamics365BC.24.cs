@@ -472,8 +472,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         {
             // Lots are matched by shipment number ignoring case and by line number as exact text,
             // so a line number sent as "10" never matches a stored "10.0".
-            var filterlots = jArrLot.Where(line => line["documentNo"].ToString().ToLower() == sShipNo.ToLower()
-                                                    && line["lineNo"].ToString() == sLineNo);
+            var filterlots = jArrLot.Where(line => line[FIELD_SOURCEID].ToString().ToLower() == sShipNo.ToLower()
+                                                    && line[FIELD_SOURCE_REF_NO].ToString() == sLineNo);
             var lotSerials = new List<string>();
 
             // Lots are drawn in array order, so the first matching lots are used up first.
