@@ -77,7 +77,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             lstHeaderUpdateBatchRequest.Add(new ChildBatchRequest
                                 (
                                     jHeader,
-                                    jSourceHeader[FIELD_NUMBER].ToString(),
+                                    string.Format(WEBSERVICE_API_SALES_ORDER_HEADERS_UPDATE, jSourceHeader[FIELD_NUMBER].ToString().ToURLString()),
                                     jSourceHeader[XML_PO_ODATA_ETAG].ToString(),
                                     REQUEST_METHOD_PATCH
                                 ));
@@ -323,7 +323,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         jInput[BSP_FIELD_CREATEINVOICE] = bIfCreateInvoice;
                         // One create-shipment call is queued per sales order, and all of them are
                         // sent together in a single batch.
-                        lstShipCreationBatchRequest.Add(new ChildBatchRequest(jInput, "TRCCreateShipment", null, REQUEST_METHOD_POST));
+                        lstShipCreationBatchRequest.Add(new ChildBatchRequest(jInput, "PRIVARACreateShipment", null, REQUEST_METHOD_POST));
                     });
 
                     // Send out batch request to post sales order, ifCreateInvoice
