@@ -9,6 +9,7 @@ namespace Obdalia.Int.Platform.PropertyMgr
 {
     public class ConfigSettings
     {
+        // One store for the process, which plug-ins running in parallel share: every access holds its lock.
         private static readonly Dictionary<string, string> _stored = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         private readonly Dictionary<string, string> _global = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -36,8 +37,9 @@ namespace Obdalia.Int.Platform.PropertyMgr
                 string sName = param.Attributes["Name"].Value;
                 level[sName] = param.InnerText;
                 string sKey = Key(bPartner ? sAcctId : null, sName);
-                if (!_stored.ContainsKey(sKey))
-                    _stored[sKey] = param.InnerText;
+                lock (_stored)
+                    if (!_stored.ContainsKey(sKey))
+                        _stored[sKey] = param.InnerText;
             }
         }
 
@@ -68,13 +70,13 @@ namespace Obdalia.Int.Platform.PropertyMgr
         public void SetValue(string sName, string sValue, bool bPartnerLevel)
         {
             (bPartnerLevel ? _partner : _global)[sName] = sValue;
-            _stored[Key(bPartnerLevel ? _sPartnerId : null, sName)] = sValue;
+            lock (_stored) _stored[Key(bPartnerLevel ? _sPartnerId : null, sName)] = sValue;
         }
 
         internal static string ReadStored(string sPartnerId, string sName)
         {
             string sValue;
-            return _stored.TryGetValue(Key(sPartnerId, sName), out sValue) ? sValue : string.Empty;
+            lock (_stored) return _stored.TryGetValue(Key(sPartnerId, sName), out sValue) ? sValue : string.Empty;
         }
 
         private static string Key(string sPartnerId, string sName)
