@@ -38,20 +38,18 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 .FirstOrDefault(node => node.Attributes?["Name"]?.Value.Replace(Str.WhiteSpace, string.Empty).ToUpper() == sName)?.InnerText;
             _sCredentialType = readParam(FRAMEWORK_PARAM_CREDENTIAL_TYPE) ?? _sCredentialType;
             _sWindowsAuthType = readParam(FRAMEWORK_PARAM_AUTHENTICATION_TYPE) ?? _sWindowsAuthType;
-            // Exports do not run ReadRequestParams; their item lookups are chunked by this limit.
+            // ReadRequestParams never reads an export request, so the query limits its parameters
+            // carry (filter length, records per page) are taken here.
             int.TryParse(readParam(FRAMEWORK_PARAM_FILTER_LENGTH_LIMIT) ?? _iFilterLengthLimit.ToString(), out _iFilterLengthLimit);
+            if (bExport)
+            {
+                GetPullRecord(readParam(FRAMEWORK_PARAM_PULL_RECORD_EACH_TIME_UPPERCASE));
+            }
             _sUserName = _oConfigSettings.GetValue(FRAMEWORK_PARAM_USERID, string.Empty);
             _sUserPassword = _oConfigSettings.GetValue(FRAMEWORK_PARAM_PASSWORD, string.Empty);
             _sAccessKey = _oConfigSettings.GetValue(FRAMEWORK_PARAM_ACCESSKEY, string.Empty);
             _bIfEnableOAuth2 = _oConfigSettings.GetBoolValue(FRAMEWORK_PARAM_ENABLE_OAUTH2, false);
             _sBCCompanyName = _oConfigSettings.GetValue(FRAMEWORK_PARAM_COMPANYNAME, string.Empty);
-            // ReadRequestParams never reads an export request, so the query limits its parameters
-            // carry (filter length, records per page) are taken here.
-            if (bExport)
-            {
-                Int32.TryParse(readParam(FRAMEWORK_PARAM_FILTER_LENGTH_LIMIT), out _iFilterLengthLimit);
-                GetPullRecord(readParam(FRAMEWORK_PARAM_PULL_RECORD_EACH_TIME_UPPERCASE));
-            }
 
             // The configured URL is the server instance, e.g. http://host:7048/BC/ or
             // http://host:7048/BC/ODataV4/, optionally with a tenant query such as ?tenant=t1.

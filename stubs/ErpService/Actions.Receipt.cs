@@ -15,8 +15,7 @@ namespace ErpService
         {
             Commands["PRIVARACreatePostRpt"] = (c, b) => Number(b, PostPurchaseReceipt(c, (string)b["PurchaseDocNo"], l => Dec(l, "qtyToReceive")));
             Commands["PRIVARACreatePostedPurInv"] = (c, b) => Number(b, PostPurchaseInvoice(c, (string)b["PurchaseDocNo"]));
-            Commands["PRIVARACreateTransferShip"] = (c, b) => Number(b, PostTransfer(c, (string)b["TransferDocNo"], true));
-            Commands["PRIVARACreateTranferRpt"] = (c, b) => Number(b, PostTransfer(c, (string)b["TransferDocNo"], false));
+            Commands["PRIVARACreateTranferRpt"] = (c, b) => Number(b, PostTransferReceipt(c, (string)b["TransferDocNo"]));
             UnboundActions["PRIVARAWarehouseReceipt_Post"] = PostWarehouseReceipt;
         }
 
@@ -111,46 +110,28 @@ namespace ErpService
             return inv;
         }
 
-        /// <summary>Posts a shipment (qtytoShip) or a receipt (qtytoReceive of what is in transit) of a released transfer order.</summary>
-        static string PostTransfer(Company c, string no, bool ship)
+        /// <summary>Posts a receipt (qtytoReceive of what is in transit) of a released transfer order.</summary>
+        static string PostTransferReceipt(Company c, string no)
         {
             var head = Single(c, "PRIVARATransferOrder", "transfer order", no, r => (string)r["number"] == no);
             if ((string)head["status"] != "Released") throw Dialog("Status must be equal to 'Released' in Transfer Header: No.=" + no + ".");
             var post = ToPost(c.Records("PRIVARATransferOrderLine").Where(l => (string)l["documentNumber"] == no && Dec(l, "derivedFromLineNo") == 0),
-                l => Dec(l, ship ? "qtytoShip" : "qtytoReceive"),
-                l => ship ? Dec(l, "quantity") - Dec(l, "quantityShipped") : Dec(l, "quantityShipped") - Dec(l, "quantityReceived"), ship ? "ship" : "receive");
-            string doc = NextNo(c, ship ? "T-SHPT" : "T-RCPT");
-            if (ship)
+                l => Dec(l, "qtytoReceive"), l => Dec(l, "quantityShipped") - Dec(l, "quantityReceived"), "receive");
+            string doc = NextNo(c, "T-RCPT");
+            c.Add("PostedTransferReceipt", new JObject
             {
-                c.Add("PRIVARATransferShipment943", new JObject
-                {
-                    ["number"] = doc, ["transferOrderNo"] = no, ["transferfromCode"] = head["transferfromCode"], ["transferfromName"] = head["transferfromName"],
-                    ["transfertoCode"] = head["transfertoCode"], ["transfertoName"] = head["transfertoName"], ["postingDate"] = head["postingDate"],
-                    ["shipmentDate"] = head["shipmentDate"], ["TRCRevision"] = ""
-                });
-                foreach (var (l, q) in post)
-                    c.Add("PRIVARATransferShipmentTo943Line", new JObject
-                    {
-                        ["documentNumber"] = doc, ["lineNo"] = l["lineNumber"], ["lineNumber"] = l["lineNumber"], ["number"] = l["number"], ["description"] = l["description"],
-                        ["quantity"] = Num(q), ["unitOfMeasureCode"] = l["unitOfMeasureCode"], ["transferfromCode"] = head["transferfromCode"], ["transferOrderNo"] = no
-                    });
-            }
-            else
-                c.Add("PostedTransferReceipt", new JObject
-                {
-                    ["No"] = doc, ["Transfer_Order_No"] = no, ["Transfer_from_Code"] = head["transferfromCode"], ["Transfer_to_Code"] = head["transfertoCode"],
-                    ["Posting_Date"] = head["postingDate"],
-                    ["Lines"] = new JArray(post.Select(x => new JObject { ["Line_No"] = x.Line["lineNumber"], ["Item_No"] = x.Line["number"], ["Quantity"] = Num(x.Qty) }))
-                });
+                ["No"] = doc, ["Transfer_Order_No"] = no, ["Transfer_from_Code"] = head["transferfromCode"], ["Transfer_to_Code"] = head["transfertoCode"],
+                ["Posting_Date"] = head["postingDate"],
+                ["Lines"] = new JArray(post.Select(x => new JObject { ["Line_No"] = x.Line["lineNumber"], ["Item_No"] = x.Line["number"], ["Quantity"] = Num(x.Qty) }))
+            });
             foreach (var (l, q) in post)
             {
-                l[ship ? "quantityShipped" : "quantityReceived"] = Num(Dec(l, ship ? "quantityShipped" : "quantityReceived") + q);
+                l["quantityReceived"] = Num(Dec(l, "quantityReceived") + q);
                 l["qtytoShip"] = Num(Dec(l, "quantity") - Dec(l, "quantityShipped"));
                 l["qtytoReceive"] = Num(Dec(l, "quantityShipped") - Dec(l, "quantityReceived"));
                 Company.Stamp(l);
             }
-            head[ship ? "lastShipmentNo" : "lastReceiptNo"] = doc;
-            if (ship) head["completelyShipped"] = c.Records("PRIVARATransferOrderLine").Where(l => (string)l["documentNumber"] == no).All(l => Dec(l, "qtytoShip") == 0);
+            head["lastReceiptNo"] = doc;
             Company.Stamp(head);
             return doc;
         }
