@@ -107,7 +107,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                 // This fills jaExistSalesOrderHeader with the existing BC order. Every later step
                 // reads status, vendor and ETag from it.
-                this.CheckOrderMatched(sOrderNumber, sTxnType, ref jaExistSalesOrderHeader, "TRCPurchaseOrderDoc");
+                this.CheckOrderMatched(sOrderNumber, sTxnType, ref jaExistSalesOrderHeader, XML_PO_HEADER_REQUEST_URL);
 
                 // The vendor in the acknowledgement must exactly match the order's buy-from
                 // vendor, with no trimming and case-sensitive. Otherwise nothing is changed.

@@ -77,7 +77,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // request standalone invoice info 
                 sRelFilter = string.Format(XML_PURCHASE_DOCUMENT_MATCH_FILTER, "Invoice", Str.ToURLString(sNo));
                 // get Invoicing data
-                decimal.TryParse(this.GetReturnJTokenByEntry(sRelFilter, "TRCPurchaseOrderDoc")[FIELD_AMOUNT_INCLUDING_VAT_UPPERCASE].ToString(), out decPOAmount);
+                decimal.TryParse(this.GetReturnJTokenByEntry(sRelFilter, XML_PO_HEADER_REQUEST_URL)[FIELD_AMOUNT_INCLUDING_VAT_UPPERCASE].ToString(), out decPOAmount);
 
 
                 this.LogTrace(String.Format("Invoicing Total Amount Including VAT : {0}", decPOAmount.ToString()));

@@ -81,7 +81,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             CheckResponseAnyException(sResultContent);
             jResult = JObject.Parse(sResultContent);
 
-            if (RequestUrl == "TRCPurchaseOrderDoc")
+            if (RequestUrl == XML_PO_HEADER_REQUEST_URL)
             {
                 string sFilter = RequestUrl + string.Format("(documentType='{0}',number='{1}')", sDocType, (jResult["number"]).ToString().ToURLString());
                 // Unlike the sales header, the purchase header is patched with the tag from the

@@ -196,7 +196,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 if (string.IsNullOrEmpty(sDocumentNo))
                 {
                     sOrderType = XML_PURCHASE_INVOICE;
-                    sInvoiceNo = "TRCPurchaseOrderDoc";
+                    sInvoiceNo = XML_PO_HEADER_REQUEST_URL;
                     sItemEndpoint = XML_PO_GET_ITEM_DETAIL_URL;
                     // The match ignores case and all whitespace and uses Contains. A value such as
                     // "Purchase Credit Memo" therefore matches whenever the constant, normalised
@@ -220,7 +220,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         }
                         //remove unused line field for invoice
                         RemoveFieldNotForInvoice(xmlInvoiceHeader, lstLineItems);
-                        CreatePurchaseInvoice(xmlInvoiceHeader, lstLineItems, sPartnerNo, WEBSERVICE_ODATA_PURCHASE_LINES, sOrderType, "TRCPurchaseOrderDoc", sJsonVendorInvoiceNo, sInvoiceNo, blnDuplicateInvoiceCheck, blnUsePartnerLevelSettings,
+                        CreatePurchaseInvoice(xmlInvoiceHeader, lstLineItems, sPartnerNo, WEBSERVICE_ODATA_PURCHASE_LINES, sOrderType, XML_PO_HEADER_REQUEST_URL, sJsonVendorInvoiceNo, sInvoiceNo, blnDuplicateInvoiceCheck, blnUsePartnerLevelSettings,
                             sExportStandaloneInvoice, sDoNotCheckInvoiceTotalMismatch, sMaxAllowedTolerance, sToleranceGLAccount);
                     }
                 }
@@ -229,7 +229,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     List<XmlNode> lstLotLineItems = xmlRequest.SelectNodes($"descendant::{XML_PO_LOT}").Cast<XmlNode>().ToList();
                     // This fills jsonAllOrderLineItem with the order header used in the vendor,
                     // total and status checks below.
-                    CheckOrderMatched(sDocumentNo, sTransactionType, ref jsonAllOrderLineItem, "TRCPurchaseOrderDoc");
+                    CheckOrderMatched(sDocumentNo, sTransactionType, ref jsonAllOrderLineItem, XML_PO_HEADER_REQUEST_URL);
 
                     // The vendor on the invoice must equal the buy-from vendor of the referenced
                     // order.
@@ -344,7 +344,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             List<XmlNode> lstLineItems;
             // The first two names are the source services and the last two are the credit memo
             // targets. FindFieldMap is called with them in these pairs.
-            List<string> lstWebServiceName = new List<string>() { "TRCPurchaseOrderDoc", WEBSERVICE_ODATA_PURCHASE_LINES, WEBSERVICE_ODATA_PUR_CRED_MEMO_HEADER_NATIVE, WEBSERVICE_ODATA_PUR_CRED_MEMO_LINE_NATIVE };
+            List<string> lstWebServiceName = new List<string>() { XML_PO_HEADER_REQUEST_URL, WEBSERVICE_ODATA_PURCHASE_LINES, WEBSERVICE_ODATA_PUR_CRED_MEMO_HEADER_NATIVE, WEBSERVICE_ODATA_PUR_CRED_MEMO_LINE_NATIVE };
             //Key: represents TRC field
             //Value: represents BC field
             Dictionary<string, string> dicFieldMap = new Dictionary<string, string>();
@@ -362,7 +362,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 //Bind Field Name to dicWebservice
                 dicWebServcField = GetEndpointField(lstWebServiceName, false);
                 //Find Field Mapping Table
-                FindFieldMap(ref dicFieldMap, dicWebServcField, "TRCPurchaseOrderDoc", WEBSERVICE_ODATA_PUR_CRED_MEMO_HEADER_NATIVE);
+                FindFieldMap(ref dicFieldMap, dicWebServcField, XML_PO_HEADER_REQUEST_URL, WEBSERVICE_ODATA_PUR_CRED_MEMO_HEADER_NATIVE);
                 FindFieldMap(ref dicFieldMap, dicWebServcField, WEBSERVICE_ODATA_PURCHASE_LINES, WEBSERVICE_ODATA_PUR_CRED_MEMO_LINE_NATIVE);
                 //Map TRCField to BCField
                 MapTRCFieldToBCField(xmlInvoiceHeader, dicFieldMap);
