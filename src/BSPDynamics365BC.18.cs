@@ -128,7 +128,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 Dictionary<string, JArray> dicBCItems = SearchTxnLineItemFromBC(xnSegLines, true);
 
                 // Validate whether header and line level fields are entered incorrectly / not existing in web service
-                ValidateLine_860_855_810C_812(xnSegHeader, xnSegLines, dicBCItems, sDocType, bPartnerLevel);
+                ValidateLine_860_855_810C_812(xnSegHeader, xnSegLines, dicBCItems, sDocType, bPartnerLevel, bIfNativeBCField: true);
 
                 PreparePurCredMemoHeaderJson(xnSegHeader, joCreateCMRequestHeader, joJSONReqUpdateHeader, dicEndpointFields[WEBSERVICE_ODATA_PUR_CRED_MEMO_HEADER_NATIVE]);
 
