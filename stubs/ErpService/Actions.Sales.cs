@@ -33,13 +33,13 @@ namespace ErpService
             s.Commands["PRIVARAReleaseSODoc"] = ReleaseSales;
             s.UnboundActions["PRIVARASales_CompleteCreation"] = (c, b) => { Totals(c, Header(c, Str(b["input"], "Document_Type"), Str(b["input"], "No"))); return null; };
             s.BoundActions[SalesDoc + "/PostToInv"] = PostInvoice;
-            s.Deletes[SalesDoc] = DeleteSalesDoc;
-            s.Deletes["PRIVARACustomerDetail"] = (c, r) => c.Records("PRIVARACreateShipToAddress").Where(a => Str(a, "customerNo") == Str(r, "number"))
+            s.Triggers[SalesDoc] = (c, h, f) => { if (f == null) DeleteSalesDoc(c, h); };
+            s.Triggers["PRIVARACustomerDetail"] = (c, r, f) => { if (f == null) c.Records("PRIVARACreateShipToAddress").Where(a => Str(a, "customerNo") == Str(r, "number"))
                 .Concat(c.Records("PRIVARADefaultDimension").Where(d => Num(d, "Table_ID") == 18 && Str(d, "No") == Str(r, "number")))
                 .Concat(c.Records("PRIVARACustomerList").Where(l => Str(l, "number") == Str(r, "number"))).ToList()
-                .ForEach(a => { foreach (var set in new[] { "PRIVARACreateShipToAddress", "PRIVARADefaultDimension", "PRIVARACustomerList" }) c.Remove(set, a); });
+                .ForEach(a => { foreach (var set in new[] { "PRIVARACreateShipToAddress", "PRIVARADefaultDimension", "PRIVARACustomerList" }) c.Remove(set, a); }); };
             s.Commands["transferOrders"] = TransferOrder;
-            s.Deletes["transferOrders"] = (c, t) => c.Records("transferOrderLines").Where(l => Str(l, "documentNumber") == Str(t, "number")).ToList().ForEach(l => c.Remove("transferOrderLines", l));
+            s.Triggers["transferOrders"] = (c, t, f) => { if (f == null) c.Records("transferOrderLines").Where(l => Str(l, "documentNumber") == Str(t, "number")).ToList().ForEach(l => c.Remove("transferOrderLines", l)); };
             s.UnboundActions["PRIVARATransfer_Release"] = ReleaseTransfer;
         }
 

@@ -31,8 +31,8 @@ namespace ErpService
         public Dictionary<string, Func<Company, JObject, JToken>> BoundActions { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Command pages by set name: run on POST with the posted record; a JObject result is stored instead of the body.</summary>
         public Dictionary<string, Func<Company, JObject, JToken>> Commands { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
-        /// <summary>Delete triggers by set name: run with the record before it is removed (a header takes its lines along).</summary>
-        public Dictionary<string, Action<Company, JObject>> Deletes { get; } = new Dictionary<string, Action<Company, JObject>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Table triggers by set name: run after a record is inserted (POST) or changed (PATCH), with the fields sent, and before it is deleted (null).</summary>
+        public Dictionary<string, Action<Company, JObject, JObject>> Triggers { get; } = new Dictionary<string, Action<Company, JObject, JObject>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Hooks for other files of this project to register handlers, one per area of the ERP.</summary>
         partial void RegisterHandlers();
@@ -260,13 +260,15 @@ namespace ErpService
                 case "PUT":
                 case "MERGE":
                     CheckEtag(rec, ifMatch, true);
-                    foreach (var p in Json.ParseObject(body).Properties())
+                    var changes = Json.ParseObject(body);
+                    foreach (var p in changes.Properties())
                         if (!p.Name.StartsWith("@odata.", StringComparison.Ordinal)) rec[p.Name] = p.Value.DeepClone();
+                    if (Triggers.TryGetValue(set, out var trigger)) trigger(c, rec, changes);
                     Company.Stamp(rec);
                     return Ok(200, WithContext(ctx + set + "/$entity", Query.Project(c, rec, q)));
                 case "DELETE":
                     CheckEtag(rec, ifMatch, false);
-                    if (Deletes.TryGetValue(set, out var del)) del(c, rec);
+                    if (Triggers.TryGetValue(set, out var onDelete)) onDelete(c, rec, null);
                     c.Remove(set, rec);
                     return Ok(204, null);
             }
@@ -302,6 +304,7 @@ namespace ErpService
             var nested = obj.Properties().Where(p => p.Value is JArray a && a.All(x => x is JObject)).ToList();
             foreach (var p in nested) p.Remove();
             var rec = c.Add(set, obj);
+            if (Triggers.TryGetValue(set, out var trigger)) trigger(c, rec, rec);
             var given = new Dictionary<string, List<JObject>>();
             foreach (var p in nested)
                 given[p.Name] = p.Value.OfType<JObject>().Select(child =>

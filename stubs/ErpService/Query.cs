@@ -69,7 +69,7 @@ namespace ErpService
         /// <summary>Copy of a record with $select and $expand applied; given supplies expanded children directly.</summary>
         public static JObject Project(Company c, JObject r, Dictionary<string, string> o, Dictionary<string, List<JObject>> given = null)
         {
-            var sel = Opt(o, "$select")?.Split(',').Select(s => s.Trim()).Where(s => s != "")
+            var sel = Opt(o, "$select")?.Split(',').Select(s => s.Trim()).Where(s => s != "").Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(s => s, s => s, StringComparer.OrdinalIgnoreCase);
             var res = new JObject();
             foreach (var p in r.Properties())
