@@ -10,23 +10,29 @@ namespace ErpService
 {
     public partial class ErpServer
     {
+        partial void RegisterPurchaseHandlers() => Purchasing.Register(this);
+    }
+
+    /// <summary>The purchase handlers and their helpers.</summary>
+    static class Purchasing
+    {
         const string PurchHeaders = "PRIVARAPurchaseOrderDoc", PurchLines = "PRIVARAPurchaseOrderDocLines";
 
-        partial void RegisterPurchaseHandlers()
+        public static void Register(ErpServer erp)
         {
-            Commands[PurchHeaders] = NewPurchaseHeader;
-            Commands[PurchLines] = NewPurchaseLine;
-            Triggers[PurchLines] = PurchaseLineChanged;
-            Triggers[PurchHeaders] = (c, h, changes) => { if (changes == null) PurchaseLines(c, h).ForEach(l => c.Remove(PurchLines, l)); };
-            Commands["PurchaseCreditMemo"] = NewCreditMemo;
-            Commands["PurchaseCreditMemoSubform"] = NewCreditMemoLine;
-            Triggers["PurchaseCreditMemo"] = (c, h, changes) => { if (changes == null) CreditMemoLines(c, (string)h["No"]).ForEach(l => c.Remove("PurchaseCreditMemoSubform", l)); };
-            Commands["PRIVARAReleasePurDoc"] = (c, b) => SetPurchaseStatus(c, b, "Released");
-            Commands["PRIVARAReOpenPurchaseDoc"] = (c, b) => SetPurchaseStatus(c, b, "Open");
-            Commands["PRIVARACreatePostRpt"] = PostPurchaseReceipt;
-            Commands["PRIVARACreatePostedPurInv"] = PostPurchaseInvoice;
-            Triggers["whseReceiptLines"] = (c, l, changes) => { var p = WhseReceiptPageLine(c, l); if (p != null && changes != null) p["Qty_to_Receive"] = l["qtyToReceive"]; };
-            UnboundActions["PRIVARAWarehouseReceipt_Post"] = PostWarehouseReceipt;
+            erp.Commands[PurchHeaders] = NewPurchaseHeader;
+            erp.Commands[PurchLines] = NewPurchaseLine;
+            erp.Triggers[PurchLines] = PurchaseLineChanged;
+            erp.Triggers[PurchHeaders] = (c, h, changes) => { if (changes == null) PurchaseLines(c, h).ForEach(l => c.Remove(PurchLines, l)); };
+            erp.Commands["PurchaseCreditMemo"] = NewCreditMemo;
+            erp.Commands["PurchaseCreditMemoSubform"] = NewCreditMemoLine;
+            erp.Triggers["PurchaseCreditMemo"] = (c, h, changes) => { if (changes == null) CreditMemoLines(c, (string)h["No"]).ForEach(l => c.Remove("PurchaseCreditMemoSubform", l)); };
+            erp.Commands["PRIVARAReleasePurDoc"] = (c, b) => SetPurchaseStatus(c, b, "Released");
+            erp.Commands["PRIVARAReOpenPurchaseDoc"] = (c, b) => SetPurchaseStatus(c, b, "Open");
+            erp.Commands["PRIVARACreatePostRpt"] = PostPurchaseReceipt;
+            erp.Commands["PRIVARACreatePostedPurInv"] = PostPurchaseInvoice;
+            erp.Triggers["whseReceiptLines"] = (c, l, changes) => { var p = WhseReceiptPageLine(c, l); if (p != null && changes != null) p["Qty_to_Receive"] = l["qtyToReceive"]; };
+            erp.UnboundActions["PRIVARAWarehouseReceipt_Post"] = PostWarehouseReceipt;
         }
 
         static decimal D(JToken t) => t == null || t.Type == JTokenType.Null || t.ToString() == "" ? 0 : (decimal)t;
@@ -34,13 +40,13 @@ namespace ErpService
         /// <summary>A quantity or amount as stored: integral values as integers.</summary>
         static JValue N(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(decimal.Round(d, 5));
 
-        static ErpException NotFound(string table, string fields) =>
+        static ErpException Missing(string table, string fields) =>
             new ErpException(404, "Internal_RecordNotFound", "The " + table + " does not exist. Identification fields and values: " + fields);
 
         /// <summary>The next number of a series: the last number used with its trailing digits counted up.</summary>
         static string NextNo(Company c, string series)
         {
-            var s = c.Records("NoSeriesLine").FirstOrDefault(r => (string)r["Series_Code"] == series) ?? throw NotFound("No. Series Line", "Series Code='" + series + "'");
+            var s = c.Records("NoSeriesLine").FirstOrDefault(r => (string)r["Series_Code"] == series) ?? throw Missing("No. Series Line", "Series Code='" + series + "'");
             var last = (string)s["Last_No_Used"];
             var m = Regex.Match(last, @"\d+$");
             s["Last_No_Used"] = last.Substring(0, m.Index) + (long.Parse(m.Value) + 1).ToString().PadLeft(m.Length, '0');
@@ -50,7 +56,7 @@ namespace ErpService
 
         static JObject PurchaseHeader(Company c, string no, string type = null) =>
             c.Records(PurchHeaders).FirstOrDefault(h => (string)h["number"] == no && (type == null || (string)h["documentType"] == type))
-            ?? throw NotFound("Purchase Header", "No.='" + no + "'");
+            ?? throw Missing("Purchase Header", "No.='" + no + "'");
 
         static List<JObject> PurchaseLines(Company c, JObject h) =>
             c.Records(PurchLines).Where(l => (string)l["documentNumber"] == (string)h["number"] && (string)l["documentType"] == (string)h["documentType"]).ToList();
@@ -59,7 +65,7 @@ namespace ErpService
         static JToken NewPurchaseHeader(Company c, JObject h)
         {
             var vendor = c.Records("PRIVARAVendorList").FirstOrDefault(v => (string)v["number"] == (string)h["buyFromVendorNumber"])
-                ?? throw NotFound("Vendor", "No.='" + h["buyFromVendorNumber"] + "'");
+                ?? throw Missing("Vendor", "No.='" + h["buyFromVendorNumber"] + "'");
             if (string.IsNullOrEmpty((string)h["number"]))
                 h["number"] = NextNo(c, (string)h["documentType"] == "Credit Memo" ? "P-CR" : (string)h["documentType"] == "Invoice" ? "P-INV" : "P-ORD");
             foreach (var p in new JObject { ["buyFromVendorName"] = vendor["name"], ["status"] = "Open", ["amount"] = 0, ["amountIncludingVAT"] = 0, ["vendorInvoiceNo"] = "",
@@ -73,13 +79,14 @@ namespace ErpService
         {
             var h = PurchaseHeader(c, (string)l["documentNumber"], (string)l["documentType"]);
             if ((string)h["status"] != "Open")
-                throw new ErpException(400, "Application_DialogException", "Status must be equal to 'Open'  in Purchase Header: Document Type=" + h["documentType"] + ", No.=" + h["number"] + ". Current value is '" + h["status"] + "'.");
+                throw new ErpException(400, "Application_DialogException", "Status must be equal to 'Open' in Purchase Header: Document Type=" + h["documentType"] + ", No.=" + h["number"] + ". Current value is '" + h["status"] + "'.");
             var item = (string)l["type"] == "Item" ? c.Records("PRIVARAItemDetail").FirstOrDefault(i => (string)i["number"] == (string)l["number"])
-                ?? throw NotFound("Item", "No.='" + l["number"] + "'") : null;
+                ?? throw Missing("Item", "No.='" + l["number"] + "'") : null;
             decimal q = D(l["quantity"]);
             bool order = (string)h["documentType"] == "Order";
             foreach (var p in new JObject { ["description"] = item?["description"] ?? "", ["quantityReceived"] = 0, ["quantityInvoiced"] = 0, ["qtyToReceive"] = N(order ? q : 0),
-                ["qtyToInvoice"] = N(order ? 0 : q), ["qtyPerUnitOfMeasure"] = 1, ["vatPercent"] = 0, ["completelyReceived"] = false, ["locationCode"] = h["locationCode"],
+                ["qtyToInvoice"] = N(q), ["qtyPerUnitOfMeasure"] = 1, ["completelyReceived"] = false,
+                ["vatPercent"] = PurchaseLines(c, h).FirstOrDefault(x => (string)x["type"] == (string)l["type"])?["vatPercent"] ?? 0, ["locationCode"] = h["locationCode"],
                 ["InventoryType"] = item == null ? "" : "Inventory", ["dropShipment"] = false, ["salesOrderNumber"] = "", ["salesOrderLineNumber"] = 0, ["variantCode"] = "",
                 ["ItemTrackingCode"] = "", ["overReceiptCode"] = "", ["overReceiptQuantity"] = 0, ["PRIVARALineOverReceiptPercent"] = 0, ["PRIVARAItemOverReceiptCode"] = "",
                 ["PRIVARAItemOverReceiptPercent"] = 0, ["PRIVARAVendorOverReceiptCode"] = "", ["PRIVARAVendorOverReceiptPercent"] = 0, ["PRIVARADefaultOverReceiptCode"] = "",
@@ -95,7 +102,7 @@ namespace ErpService
         static JToken NewCreditMemo(Company c, JObject h)
         {
             var vendor = c.Records("PRIVARAVendorList").FirstOrDefault(v => (string)v["number"] == (string)h["Buy_from_Vendor_No"])
-                ?? throw NotFound("Vendor", "No.='" + h["Buy_from_Vendor_No"] + "'");
+                ?? throw Missing("Vendor", "No.='" + h["Buy_from_Vendor_No"] + "'");
             if (string.IsNullOrEmpty((string)h["No"])) h["No"] = NextNo(c, "P-CR");
             foreach (var p in new JObject { ["Buy_from_Vendor_Name"] = vendor["name"], ["Status"] = "Open", ["Vendor_Cr_Memo_No"] = "", ["Location_Code"] = "",
                 ["Order_Address_Code"] = "", ["Amount"] = 0, ["Amount_Including_VAT"] = 0 }.Properties())
@@ -106,9 +113,9 @@ namespace ErpService
         /// <summary>Insert of a credit memo line: its header and item must exist; the line amount is added to the header's totals.</summary>
         static JToken NewCreditMemoLine(Company c, JObject l)
         {
-            var h = c.Records("PurchaseCreditMemo").FirstOrDefault(x => (string)x["No"] == (string)l["Document_No"]) ?? throw NotFound("Purchase Header", "No.='" + l["Document_No"] + "'");
+            var h = c.Records("PurchaseCreditMemo").FirstOrDefault(x => (string)x["No"] == (string)l["Document_No"]) ?? throw Missing("Purchase Header", "No.='" + l["Document_No"] + "'");
             var item = (string)l["Type"] == "Item" ? c.Records("PRIVARAItemDetail").FirstOrDefault(i => (string)i["number"] == (string)l["No"])
-                ?? throw NotFound("Item", "No.='" + l["No"] + "'") : null;
+                ?? throw Missing("Item", "No.='" + l["No"] + "'") : null;
             l["Description"] = l["Description"] ?? item?["description"] ?? "";
             l["Line_Amount"] = N(decimal.Round(D(l["Quantity"]) * D(l["Direct_Unit_Cost"]), 2));
             h["Amount"] = h["Amount_Including_VAT"] = N(D(h["Amount"]) + D(l["Line_Amount"]));
@@ -117,16 +124,19 @@ namespace ErpService
         }
 
         /// <summary>
-        /// After a purchase line is inserted, changed or deleted: a new quantity to receive sets the quantity to
-        /// invoice (received and to receive, less invoiced), a new quantity or cost the line amount and
+        /// After a purchase line is inserted, changed or deleted: a new quantity sets the quantity to
+        /// receive (what is open), a new quantity or quantity to receive the quantity to invoice
+        /// (received and to receive, less invoiced); a new line, quantity or cost the line amount and
         /// the header's totals; an order's statistics are brought up to date.
         /// </summary>
         static void PurchaseLineChanged(Company c, JObject l, JObject changes)
         {
             if (changes == null) c.Remove(PurchLines, l);
             changes = changes ?? l;
-            if (changes["qtyToReceive"] != null && changes["qtyToInvoice"] == null && (string)l["documentType"] == "Order")
-                l["qtyToInvoice"] = D(l["qtyToReceive"]) + D(l["quantityReceived"]) - D(l["quantityInvoiced"]);
+            bool order = (string)l["documentType"] == "Order", quantity = changes["quantity"] != null && l != changes;
+            if (quantity && order && changes["qtyToReceive"] == null) l["qtyToReceive"] = D(l["quantity"]) - D(l["quantityReceived"]);
+            if ((quantity || changes["qtyToReceive"] != null) && changes["qtyToInvoice"] == null)
+                l["qtyToInvoice"] = order ? D(l["qtyToReceive"]) + D(l["quantityReceived"]) - D(l["quantityInvoiced"]) : D(l["quantity"]);
             foreach (var f in new[] { "quantity", "qtyToReceive", "qtyToInvoice" }) l[f] = N(D(l[f]));
             l["qtyToReceiveBase"] = N(D(l["qtyToReceive"]) * D(l["qtyPerUnitOfMeasure"]));
             l["qtyToInvoiceBase"] = N(D(l["qtyToInvoice"]) * D(l["qtyPerUnitOfMeasure"]));
@@ -148,10 +158,7 @@ namespace ErpService
             if ((string)h["documentType"] != "Order") return;
             var s = c.Records("PurchaseOrderStatistics").FirstOrDefault(r => (string)r["No"] == (string)h["number"])
                 ?? c.Add("PurchaseOrderStatistics", new JObject { ["Document_Type"] = "Order", ["No"] = h["number"] });
-            var lines = PurchaseLines(c, h);
-            decimal amount = lines.Sum(l => decimal.Round(D(l["qtyToInvoice"]) * D(l["directUnitCost"]), 2));
-            s["Total_Invoicing"] = N(amount);
-            s["TotalInclVAT_Invoicing"] = N(lines.Sum(l => decimal.Round(decimal.Round(D(l["qtyToInvoice"]) * D(l["directUnitCost"]), 2) * (1 + D(l["vatPercent"]) / 100), 2)));
+            s["TotalInclVAT_Invoicing"] = N(PurchaseLines(c, h).Sum(l => decimal.Round(decimal.Round(D(l["qtyToInvoice"]) * D(l["directUnitCost"]), 2) * (1 + D(l["vatPercent"]) / 100), 2)));
             Company.Stamp(s);
         }
 
@@ -171,7 +178,8 @@ namespace ErpService
         static JToken PostPurchaseReceipt(Company c, JObject body)
         {
             var h = PurchaseHeader(c, (string)body["PurchaseDocNo"], "Order");
-            var lines = PurchaseLines(c, h).Where(l => D(l["qtyToReceive"]) != 0).ToList();
+            var all = PurchaseLines(c, h);
+            var lines = all.Where(l => D(l["qtyToReceive"]) != 0).ToList();
             if (lines.Count == 0) throw new ErpException(400, "Application_DialogException", "There is nothing to post.");
             foreach (var l in lines)
                 if (D(l["qtyToReceive"]) > D(l["quantity"]) - D(l["quantityReceived"]))
@@ -184,13 +192,11 @@ namespace ErpService
                 ["PostedPurchaseReceiptLines"] = new JArray(lines.Select(l => new JObject { ["documentNumber"] = no, ["lineNumber"] = l["lineNumber"], ["type"] = l["type"],
                     ["number"] = l["number"], ["quantity"] = l["qtyToReceive"], ["orderNo"] = h["number"], ["orderLineNo"] = l["lineNumber"] }))
             });
-            foreach (var l in lines)
+            lines.ForEach(l => l["quantityReceived"] = N(D(l["quantityReceived"]) + D(l["qtyToReceive"])));
+            foreach (var l in all)
             {
-                l["quantityReceived"] = N(D(l["quantityReceived"]) + D(l["qtyToReceive"]));
                 l["completelyReceived"] = D(l["quantityReceived"]) == D(l["quantity"]);
-                l["qtyToReceive"] = D(l["quantity"]) - D(l["quantityReceived"]);
-                l["qtyToInvoice"] = D(l["quantityReceived"]) - D(l["quantityInvoiced"]);
-                PurchaseLineChanged(c, l, new JObject());
+                PurchaseLineChanged(c, l, new JObject { ["qtyToReceive"] = l["qtyToReceive"] = D(l["quantity"]) - D(l["quantityReceived"]) });
                 Company.Stamp(l);
             }
             h["lastReceivingNo"] = no;
@@ -200,8 +206,8 @@ namespace ErpService
 
         /// <summary>
         /// Posts the invoice of an order: the vendor invoice number must be given and new for the
-        /// vendor; each line's quantity to invoice (at most what is received and not invoiced) goes
-        /// to a new posted invoice numbered from the series and is added to the quantity invoiced.
+        /// vendor; each line's quantity to invoice, as far as it is received and not yet invoiced,
+        /// goes to a new posted invoice numbered from the series and is added to the quantity invoiced.
         /// </summary>
         static JToken PostPurchaseInvoice(Company c, JObject body)
         {
@@ -210,27 +216,22 @@ namespace ErpService
                 throw new ErpException(400, "Application_DialogException", "Vendor Invoice No. must have a value in Purchase Header: Document Type=Order, No.=" + h["number"] + ".");
             if (c.Records("PRIVARAPostedPurInvDoc").Any(i => (string)i["vendorInvoiceNo"] == (string)h["vendorInvoiceNo"] && (string)i["buyFromVendorNumber"] == (string)h["buyFromVendorNumber"]))
                 throw new ErpException(400, "Application_DialogException", "Purchase Invoice " + h["vendorInvoiceNo"] + " already exists for this vendor.");
-            var lines = PurchaseLines(c, h).Where(l => D(l["qtyToInvoice"]) != 0).ToList();
+            var all = PurchaseLines(c, h);
+            var lines = all.Select(l => new { l, q = System.Math.Min(D(l["qtyToInvoice"]), D(l["quantityReceived"]) - D(l["quantityInvoiced"])) }).Where(x => x.q > 0).ToList();
             if (lines.Count == 0) throw new ErpException(400, "Application_DialogException", "There is nothing to post.");
-            foreach (var l in lines)
-                if (D(l["qtyToInvoice"]) > D(l["quantityReceived"]) - D(l["quantityInvoiced"]))
-                    throw new ErpException(400, "Application_DialogException", "You cannot invoice more than " + N(D(l["quantityReceived"]) - D(l["quantityInvoiced"])) + " units on line " + l["lineNumber"] + ".");
             var no = NextNo(c, "P-INV+");
-            var posted = lines.Select(l => new JObject { ["documentNumber"] = no, ["lineNumber"] = l["lineNumber"], ["type"] = l["type"], ["number"] = l["number"],
-                ["quantity"] = l["qtyToInvoice"], ["directUnitCost"] = l["directUnitCost"], ["lineAmount"] = N(decimal.Round(D(l["qtyToInvoice"]) * D(l["directUnitCost"]), 2)),
-                ["vatPercent"] = l["vatPercent"] }).ToList();
-            decimal amount = posted.Sum(l => D(l["lineAmount"]));
+            var posted = lines.Select(x => new JObject { ["documentNumber"] = no, ["lineNumber"] = x.l["lineNumber"], ["type"] = x.l["type"], ["number"] = x.l["number"],
+                ["quantity"] = N(x.q), ["directUnitCost"] = x.l["directUnitCost"], ["lineAmount"] = N(decimal.Round(x.q * D(x.l["directUnitCost"]), 2)), ["vatPercent"] = x.l["vatPercent"] }).ToList();
             c.Add("PRIVARAPostedPurInvDoc", new JObject
             {
                 ["number"] = no, ["orderNo"] = h["number"], ["buyFromVendorNumber"] = h["buyFromVendorNumber"], ["vendorInvoiceNo"] = h["vendorInvoiceNo"],
-                ["postingDate"] = h["postingDate"], ["documentDate"] = h["documentDate"], ["amount"] = N(amount),
+                ["postingDate"] = h["postingDate"], ["documentDate"] = h["documentDate"], ["amount"] = N(posted.Sum(l => D(l["lineAmount"]))),
                 ["amountIncludingVAT"] = N(posted.Sum(l => decimal.Round(D(l["lineAmount"]) * (1 + D(l["vatPercent"]) / 100), 2))), ["PRIVARAPostedPurInvLines"] = new JArray(posted)
             });
-            foreach (var l in lines)
+            lines.ForEach(x => x.l["quantityInvoiced"] = N(D(x.l["quantityInvoiced"]) + x.q));
+            foreach (var l in all)
             {
-                l["quantityInvoiced"] = N(D(l["quantityInvoiced"]) + D(l["qtyToInvoice"]));
-                l["qtyToInvoice"] = 0;
-                PurchaseLineChanged(c, l, new JObject());
+                PurchaseLineChanged(c, l, new JObject { ["qtyToReceive"] = l["qtyToReceive"] });
                 Company.Stamp(l);
             }
             h["lastPostingNo"] = no;
@@ -252,7 +253,7 @@ namespace ErpService
         static JToken PostWarehouseReceipt(Company c, JObject body)
         {
             var no = (string)body["input"]["No"];
-            var wr = c.Records("WarehouseReceipt").FirstOrDefault(r => (string)r["No"] == no) ?? throw NotFound("Warehouse Receipt Header", "No.='" + no + "'");
+            var wr = c.Records("WarehouseReceipt").FirstOrDefault(r => (string)r["No"] == no) ?? throw Missing("Warehouse Receipt Header", "No.='" + no + "'");
             var lines = c.Records("whseReceiptLines").Where(l => (string)l["documentNumber"] == no).ToList();
             var posting = lines.Where(l => D(l["qtyToReceive"]) != 0).ToList();
             if (posting.Count == 0) throw new ErpException(400, "Application_DialogException", "There is nothing to post.");
