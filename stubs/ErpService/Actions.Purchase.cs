@@ -247,8 +247,9 @@ namespace ErpService
         /// <summary>
         /// Posts a warehouse receipt: the quantities to receive of its lines become the quantities to
         /// receive of their source orders, whose receipts are posted; a posted warehouse receipt
-        /// numbered from the series records them. Fully received lines are removed, and the receipt
-        /// with them when none is left; otherwise it is partially received.
+        /// numbered from the series records them; the lines' quantities received and outstanding follow.
+        /// Fully received lines are removed, and the receipt with them when none is left; otherwise
+        /// it is partially received.
         /// </summary>
         static JToken PostWarehouseReceipt(Company c, JObject body)
         {
@@ -276,10 +277,11 @@ namespace ErpService
             foreach (var l in posting)
             {
                 l["qtyReceived"] = N(D(l["qtyReceived"]) + D(l["qtyToReceive"]));
+                l["qtyOutstanding"] = N(D(l["quantity"]) - D(l["qtyReceived"]));
                 l["qtyToReceive"] = 0;
                 Company.Stamp(l);
                 var page = WhseReceiptPageLine(c, l);
-                if (D(l["qtyReceived"]) == D(l["quantity"])) { c.Remove("whseReceiptLines", l); page?.Remove(); }
+                if (D(l["qtyOutstanding"]) == 0) { c.Remove("whseReceiptLines", l); page?.Remove(); }
                 else if (page != null) page["Qty_to_Receive"] = 0;
             }
             wr["Document_Status"] = lines.All(l => D(l["qtyReceived"]) == D(l["quantity"])) ? "Completely Received" : "Partially Received";

@@ -1,7 +1,6 @@
 // Stand-in for the ERP web service used by the plug-in's tests and example:
-// receiving: the command pages and actions that post purchase receipts and invoices, transfer
-// shipments and receipts and warehouse receipts from the documents' lines and quantities to
-// receive, ship and invoice, with numbers from the company's number series ("NoSeries").
+// receiving: the command page that posts transfer receipts from the transfer lines' quantities to
+// receive, with numbers from the company's number series ("NoSeries").
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,10 +12,7 @@ namespace ErpService
     {
         partial void RegisterReceiptHandlers()
         {
-            Commands["PRIVARACreatePostRpt"] = (c, b) => Number(b, PostPurchaseReceipt(c, (string)b["PurchaseDocNo"], l => Dec(l, "qtyToReceive")));
-            Commands["PRIVARACreatePostedPurInv"] = (c, b) => Number(b, PostPurchaseInvoice(c, (string)b["PurchaseDocNo"]));
             Commands["PRIVARACreateTranferRpt"] = (c, b) => Number(b, PostTransferReceipt(c, (string)b["TransferDocNo"]));
-            UnboundActions["PRIVARAWarehouseReceipt_Post"] = PostWarehouseReceipt;
         }
 
         static JObject Number(JObject body, string no)
@@ -59,57 +55,6 @@ namespace ErpService
             return post;
         }
 
-        static JObject PurchaseOrder(Company c, string no) =>
-            Single(c, "PRIVARAPurchaseOrderDoc", "purchase order", no, r => (string)r["documentType"] == "Order" && (string)r["number"] == no);
-
-        static IEnumerable<JObject> PurchaseLines(Company c, string no) =>
-            c.Records("PRIVARAPurchaseOrderDocLines").Where(l => (string)l["documentType"] == "Order" && (string)l["documentNumber"] == no);
-
-        /// <summary>Posts a receipt of the order's lines by the given quantities; the order's lines count them as received.</summary>
-        static string PostPurchaseReceipt(Company c, string no, Func<JObject, decimal> qty)
-        {
-            var head = PurchaseOrder(c, no);
-            var post = ToPost(PurchaseLines(c, no), qty, l => Dec(l, "quantity") - Dec(l, "quantityReceived"), "receive");
-            string rcpt = NextNo(c, "P-RCPT");
-            c.Add("PostedPurchaseReceipt", new JObject
-            {
-                ["No"] = rcpt, ["Order_No"] = no, ["Buy_from_Vendor_No"] = head["buyFromVendorNumber"], ["Posting_Date"] = head["postingDate"],
-                ["Lines"] = new JArray(post.Select(x => new JObject { ["Line_No"] = x.Line["lineNumber"], ["No"] = x.Line["number"], ["Quantity"] = Num(x.Qty) }))
-            });
-            foreach (var (l, q) in post)
-            {
-                l["quantityReceived"] = Num(Dec(l, "quantityReceived") + q);
-                l["qtyToReceive"] = Num(Dec(l, "quantity") - Dec(l, "quantityReceived"));
-                l["completelyReceived"] = Dec(l, "qtyToReceive") == 0;
-                Company.Stamp(l);
-            }
-            head["lastReceivingNo"] = rcpt;
-            Company.Stamp(head);
-            return rcpt;
-        }
-
-        /// <summary>Posts an invoice of the received quantities to invoice.</summary>
-        static string PostPurchaseInvoice(Company c, string no)
-        {
-            var head = PurchaseOrder(c, no);
-            var post = ToPost(PurchaseLines(c, no), l => Dec(l, "qtyToInvoice"), l => Dec(l, "quantityReceived") - Dec(l, "quantityInvoiced"), "invoice");
-            string inv = NextNo(c, "P-INV");
-            c.Add("PRIVARAPostedPurInvDoc", new JObject
-            {
-                ["number"] = inv, ["orderNo"] = no, ["buyFromVendorNumber"] = head["buyFromVendorNumber"], ["vendorInvoiceNo"] = head["vendorInvoiceNo"],
-                ["postingDate"] = head["postingDate"], ["amount"] = Num(post.Sum(x => x.Qty * Dec(x.Line, "directUnitCost")))
-            });
-            foreach (var (l, q) in post)
-            {
-                l["quantityInvoiced"] = Num(Dec(l, "quantityInvoiced") + q);
-                l["qtyToInvoice"] = 0;
-                Company.Stamp(l);
-            }
-            head["lastPostingNo"] = inv;
-            Company.Stamp(head);
-            return inv;
-        }
-
         /// <summary>Posts a receipt (qtytoReceive of what is in transit) of a released transfer order.</summary>
         static string PostTransferReceipt(Company c, string no)
         {
@@ -134,47 +79,6 @@ namespace ErpService
             head["lastReceiptNo"] = doc;
             Company.Stamp(head);
             return doc;
-        }
-
-        /// <summary>
-        /// Posts a warehouse receipt: the purchase orders of its lines are received by the lines'
-        /// quantities to receive, a posted warehouse receipt is made, fully received lines go and
-        /// the receipt itself goes once nothing is left. Input: No.
-        /// </summary>
-        static JToken PostWarehouseReceipt(Company c, JObject body)
-        {
-            string no = (string)body["input"]["No"];
-            var head = Single(c, "WarehouseReceipt", "warehouse receipt", no, r => (string)r["No"] == no);
-            var post = ToPost(c.Records("whseReceiptLines").Where(l => (string)l["documentNumber"] == no), l => Dec(l, "qtyToReceive"),
-                l => Dec(l, "quantity") - Dec(l, "qtyReceived"), "receive");
-            foreach (var order in post.GroupBy(x => (string)x.Line["sourceNo"]))
-                PostPurchaseReceipt(c, order.Key, l => order.Where(x => Company.Same(x.Line["sourceLineNo"], Json.Text(l["lineNumber"]))).Sum(x => x.Qty));
-            string posted = NextNo(c, "WHSE-RCPT");
-            c.Add("PostedWhseReceipt", new JObject
-            {
-                ["No"] = posted, ["Whse_Receipt_No"] = no, ["Location_Code"] = head["Location_Code"], ["Posting_Date"] = head["Posting_Date"],
-                ["Lines"] = new JArray(post.Select(x => new JObject { ["Line_No"] = x.Line["lineNumber"], ["Item_No"] = x.Line["number"], ["Source_No"] = x.Line["sourceNo"], ["Source_Line_No"] = x.Line["sourceLineNo"], ["Quantity"] = Num(x.Qty) }))
-            });
-            foreach (var (l, q) in post)
-            {
-                l["qtyReceived"] = Num(Dec(l, "qtyReceived") + q);
-                l["qtyToReceive"] = 0;
-                l["qtyOutstanding"] = Num(Dec(l, "quantity") - Dec(l, "qtyReceived"));
-                Company.Stamp(l);
-                if (Dec(l, "qtyOutstanding") == 0)
-                {
-                    c.Remove("whseReceiptLines", l);
-                    (head["WarehouseReceiptWhseReceiptLines"] as JArray)?.OfType<JObject>().Where(n => Company.Same(n["Line_No"], Json.Text(l["lineNumber"]))).ToList().ForEach(n => n.Remove());
-                }
-            }
-            bool done = !c.Records("whseReceiptLines").Any(l => (string)l["documentNumber"] == no);
-            if (done) c.Remove("WarehouseReceipt", head);
-            else
-            {
-                head["Document_Status"] = "Partially Received";
-                Company.Stamp(head);
-            }
-            return new JObject { ["No"] = no, ["PostedWhseReceiptNo"] = posted, ["Document_Status"] = done ? "Completely Received" : "Partially Received" };
         }
     }
 }

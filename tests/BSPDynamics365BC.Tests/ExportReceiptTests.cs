@@ -95,7 +95,7 @@ namespace BSPDynamics365BC.Tests
             string[] keys = Keys(Export(Receipt, POAdvice("PO9401", "V10000", Line("POLine", 10000, "1000", 8), Line("POLine", 20000, "1100", 5)), "CreateReceiptandInvoice", "true"),
                 "Posted Purchase Receipt", "Posted Purchase Invoice");
             Assert.Equal(new[] { "8/8/2", "5/5/0" }, Lines("PRIVARAPurchaseOrderDocLines", "PO9401").Select(l => $"{l["quantityReceived"]}/{l["quantityInvoiced"]}/{l["qtyToReceive"]}"));
-            Assert.Equal("PO9401", (string)Record("PostedPurchaseReceipt", r => (string)r["No"] == keys[0])["Order_No"]);
+            Assert.Equal("PO9401", (string)Record("PostedPurchaseReceipt", r => (string)r["number"] == keys[0])["orderNo"]);
             Assert.Equal("V-PO9401", (string)Record("PRIVARAPostedPurInvDoc", r => (string)r["number"] == keys[1])["vendorInvoiceNo"]);
             Assert.Equal(keys[0], (string)Record("PRIVARAPurchaseOrderDoc", r => (string)r["number"] == "PO9401")["lastReceivingNo"]);
         }
@@ -107,7 +107,7 @@ namespace BSPDynamics365BC.Tests
         {
             AssertError(Export(Receipt, POAdvice(sOrderNo, sVendor, Line("POLine", 10000, Lines("PRIVARAPurchaseOrderDocLines", sOrderNo)[0]["number"].ToString(), iQty))), sMessagePart);
             Assert.Equal(0, (int)Lines("PRIVARAPurchaseOrderDocLines", sOrderNo)[0]["quantityReceived"]);
-            Assert.Empty(Records("PostedPurchaseReceipt", r => (string)r["Order_No"] == sOrderNo));
+            Assert.Empty(Records("PostedPurchaseReceipt", r => (string)r["orderNo"] == sOrderNo));
         }
 
         private static XElement TOAdvice(string sNo, params XElement[] lines) =>
@@ -150,7 +150,7 @@ namespace BSPDynamics365BC.Tests
             Assert.Equal("20000:15:5", Lines("whseReceiptLines", "WR9401").Select(l => $"{l["lineNumber"]}:{l["qtyReceived"]}:{l["qtyOutstanding"]}").Single());
             Assert.Equal(new[] { 5, 15 }, Lines("PRIVARAPurchaseOrderDocLines", "PO9403").Select(l => (int)l["quantityReceived"]));
             Assert.Equal("WR9401", (string)Record("PostedWhseReceipt", r => (string)r["No"] == keys[0])["Whse_Receipt_No"]);
-            Assert.Equal("PO9403", (string)Record("PostedPurchaseReceipt", r => (string)r["No"] == keys[1])["Order_No"]);
+            Assert.Equal("PO9403", (string)Record("PostedPurchaseReceipt", r => (string)r["number"] == keys[1])["orderNo"]);
         }
 
         [Fact]
