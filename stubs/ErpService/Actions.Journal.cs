@@ -25,7 +25,7 @@ namespace ErpService
             {
                 JnlVendor(c, (string)r["Vendor_No"]);
                 r["Item_No"] = (string)r["Item_No"] ?? "";
-                if (string.IsNullOrEmpty((string)r["Entry_No"])) r["Entry_No"] = JnlNextNo(c, "NONSTOCK");
+                if (string.IsNullOrEmpty((string)r["Entry_No"])) r["Entry_No"] = c.NextNo("NONSTOCK");
                 else if (c.Find("CatalogItemCard", "Entry_No='" + ((string)r["Entry_No"]).Replace("'", "''") + "'") != null) throw JnlExists("Nonstock Item", "Entry No.='" + r["Entry_No"] + "'");
                 return r;
             };
@@ -85,7 +85,7 @@ namespace ErpService
             foreach (var l in receive)
                 if (JnlDec(l["returnQtyToReceive"]) > JnlDec(l["quantity"]) - JnlDec(l["returnQtyReceived"]))
                     throw new ErpException(400, "Application_DialogException", "You cannot receive more than " + (JnlDec(l["quantity"]) - JnlDec(l["returnQtyReceived"])) + " units on line " + l["lineNumber"] + " of Return Order " + no + ".");
-            string receipt = JnlNextNo(c, "S-RET-RCPT"), today = DateTime.Today.ToString("yyyy-MM-dd");
+            string receipt = c.NextNo("S-RET-RCPT"), today = DateTime.Today.ToString("yyyy-MM-dd");
             c.Add("PostedReturnReceipt", new JObject
             {
                 ["No"] = receipt, ["Return_Order_No"] = no, ["Sell_to_Customer_No"] = header["sellToCustomerNumber"], ["Sell_to_Customer_Name"] = header["sellToCustomerName"],
@@ -104,7 +104,7 @@ namespace ErpService
             var invoice = lines.Where(l => JnlDec(l["returnQtyReceived"]) > JnlDec(l["quantityInvoiced"])).ToList();
             if (((string)input["Option"] ?? "").Contains("Invoice") && invoice.Count > 0)
             {
-                memo = JnlNextNo(c, "S-RET-CRMEMO");
+                memo = c.NextNo("S-RET-CRMEMO");
                 decimal amount = 0, vat = 0;
                 foreach (var l in invoice)
                 {
@@ -158,7 +158,7 @@ namespace ErpService
                 throw JnlExists("Item Journal Line", "Journal Template Name='" + template + "',Journal Batch Name='" + batchName + "',Line No.='" + line["Line_No"] + "'");
             foreach (var t in JnlLineLots(c, line)) c.Remove(JnlLots, t);
             if (string.IsNullOrEmpty((string)line["Document_No"]))
-                line["Document_No"] = (string)lines.LastOrDefault()?["Document_No"] ?? JnlNextNo(c, (string)batch["No_Series"]);
+                line["Document_No"] = (string)lines.LastOrDefault()?["Document_No"] ?? c.NextNo((string)batch["No_Series"]);
             line["Posting_Date"] = (string)line["Posting_Date"] ?? DateTime.Today.ToString("yyyy-MM-dd");
             line["Description"] = (string)line["Description"] ?? item?["description"];
             return line;
@@ -251,24 +251,6 @@ namespace ErpService
         static void JnlVendor(Company c, string no)
         {
             if (!string.IsNullOrEmpty(no) && !c.Records("PRIVARAVendorList").Any(r => (string)r["number"] == no)) throw JnlNotFound("Vendor", "No.='" + no + "'");
-        }
-
-        /// <summary>The next number of a series (NoSeriesLines: Series_Code, Starting_No, Last_No_Used), which it uses up.</summary>
-        static string JnlNextNo(Company c, string code)
-        {
-            var s = c.Records("NoSeriesLines").FirstOrDefault(r => (string)r["Series_Code"] == code) ?? throw JnlNotFound("No. Series", "Code='" + code + "'");
-            string last = (string)s["Last_No_Used"], next = (string)s["Starting_No"];
-            if (!string.IsNullOrEmpty(last))
-            {
-                int i = last.Length;
-                while (i > 0 && char.IsDigit(last[i - 1])) i--;
-                if (i == last.Length) throw new ErpException(400, "Application_DialogException", "The number " + last + " in No. Series " + code + " cannot be increased.");
-                next = last.Substring(0, i) + (long.Parse(last.Substring(i)) + 1).ToString().PadLeft(last.Length - i, '0');
-            }
-            if (string.IsNullOrEmpty(next)) throw new ErpException(400, "Application_DialogException", "No. Series " + code + " has no number to give.");
-            s["Last_No_Used"] = next;
-            Company.Stamp(s);
-            return next;
         }
 
         static decimal JnlDec(JToken t) => decimal.TryParse(Json.Text(t), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;

@@ -3,7 +3,6 @@
 // receipt and invoice posting of orders, warehouse receipts of purchase orders and their posting.
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace ErpService
@@ -43,17 +42,6 @@ namespace ErpService
         static ErpException Missing(string table, string fields) =>
             new ErpException(404, "Internal_RecordNotFound", "The " + table + " does not exist. Identification fields and values: " + fields);
 
-        /// <summary>The next number of a series: the last number used with its trailing digits counted up.</summary>
-        static string NextNo(Company c, string series)
-        {
-            var s = c.Records("NoSeriesLine").FirstOrDefault(r => (string)r["Series_Code"] == series) ?? throw Missing("No. Series Line", "Series Code='" + series + "'");
-            var last = (string)s["Last_No_Used"];
-            var m = Regex.Match(last, @"\d+$");
-            s["Last_No_Used"] = last.Substring(0, m.Index) + (long.Parse(m.Value) + 1).ToString().PadLeft(m.Length, '0');
-            Company.Stamp(s);
-            return (string)s["Last_No_Used"];
-        }
-
         static JObject PurchaseHeader(Company c, string no, string type = null) =>
             c.Records(PurchHeaders).FirstOrDefault(h => (string)h["number"] == no && (type == null || (string)h["documentType"] == type))
             ?? throw Missing("Purchase Header", "No.='" + no + "'");
@@ -67,7 +55,7 @@ namespace ErpService
             var vendor = c.Records("PRIVARAVendorList").FirstOrDefault(v => (string)v["number"] == (string)h["buyFromVendorNumber"])
                 ?? throw Missing("Vendor", "No.='" + h["buyFromVendorNumber"] + "'");
             if (string.IsNullOrEmpty((string)h["number"]))
-                h["number"] = NextNo(c, (string)h["documentType"] == "Credit Memo" ? "P-CR" : (string)h["documentType"] == "Invoice" ? "P-INV" : "P-ORD");
+                h["number"] = c.NextNo((string)h["documentType"] == "Credit Memo" ? "P-CR" : (string)h["documentType"] == "Invoice" ? "P-INV" : "P-ORD");
             foreach (var p in new JObject { ["buyFromVendorName"] = vendor["name"], ["status"] = "Open", ["amount"] = 0, ["amountIncludingVAT"] = 0, ["vendorInvoiceNo"] = "",
                 ["vendorShipmentNo"] = "", ["lastReceivingNo"] = "", ["lastPostingNo"] = "", ["locationCode"] = "" }.Properties())
                 if (h[p.Name] == null) h[p.Name] = p.Value;
@@ -103,7 +91,7 @@ namespace ErpService
         {
             var vendor = c.Records("PRIVARAVendorList").FirstOrDefault(v => (string)v["number"] == (string)h["Buy_from_Vendor_No"])
                 ?? throw Missing("Vendor", "No.='" + h["Buy_from_Vendor_No"] + "'");
-            if (string.IsNullOrEmpty((string)h["No"])) h["No"] = NextNo(c, "P-CR");
+            if (string.IsNullOrEmpty((string)h["No"])) h["No"] = c.NextNo("P-CR");
             foreach (var p in new JObject { ["Buy_from_Vendor_Name"] = vendor["name"], ["Status"] = "Open", ["Vendor_Cr_Memo_No"] = "", ["Location_Code"] = "",
                 ["Order_Address_Code"] = "", ["Amount"] = 0, ["Amount_Including_VAT"] = 0 }.Properties())
                 if (h[p.Name] == null) h[p.Name] = p.Value;
@@ -184,7 +172,7 @@ namespace ErpService
             foreach (var l in lines)
                 if (D(l["qtyToReceive"]) > D(l["quantity"]) - D(l["quantityReceived"]))
                     throw new ErpException(400, "Application_DialogException", "You cannot receive more than " + N(D(l["quantity"]) - D(l["quantityReceived"])) + " units on line " + l["lineNumber"] + ".");
-            var no = NextNo(c, "P-RCPT");
+            var no = c.NextNo("P-RCPT");
             c.Add("PostedPurchaseReceipt", new JObject
             {
                 ["number"] = no, ["orderNo"] = h["number"], ["buyFromVendorNumber"] = h["buyFromVendorNumber"], ["vendorShipmentNo"] = h["vendorShipmentNo"],
@@ -219,7 +207,7 @@ namespace ErpService
             var all = PurchaseLines(c, h);
             var lines = all.Select(l => new { l, q = System.Math.Min(D(l["qtyToInvoice"]), D(l["quantityReceived"]) - D(l["quantityInvoiced"])) }).Where(x => x.q > 0).ToList();
             if (lines.Count == 0) throw new ErpException(400, "Application_DialogException", "There is nothing to post.");
-            var no = NextNo(c, "P-INV+");
+            var no = c.NextNo("P-INV+");
             var posted = lines.Select(x => new JObject { ["documentNumber"] = no, ["lineNumber"] = x.l["lineNumber"], ["type"] = x.l["type"], ["number"] = x.l["number"],
                 ["quantity"] = N(x.q), ["directUnitCost"] = x.l["directUnitCost"], ["lineAmount"] = N(decimal.Round(x.q * D(x.l["directUnitCost"]), 2)), ["vatPercent"] = x.l["vatPercent"] }).ToList();
             c.Add("PRIVARAPostedPurInvDoc", new JObject
@@ -267,7 +255,7 @@ namespace ErpService
                     PurchaseLineChanged(c, pl, new JObject { ["qtyToReceive"] = pl["qtyToReceive"] = N(order.Where(l => Company.Same(l["sourceLineNo"], Json.Text(pl["lineNumber"]))).Sum(l => D(l["qtyToReceive"]))) });
                 PostPurchaseReceipt(c, new JObject { ["PurchaseDocNo"] = order.Key });
             }
-            var posted = NextNo(c, "WHS-RCPT+");
+            var posted = c.NextNo("WHSE-RCPT+");
             c.Add("PostedWhseReceipt", new JObject
             {
                 ["No"] = posted, ["Whse_Receipt_No"] = no, ["Location_Code"] = wr["Location_Code"], ["Posting_Date"] = wr["Posting_Date"],

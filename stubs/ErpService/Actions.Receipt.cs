@@ -1,6 +1,6 @@
 // Stand-in for the ERP web service used by the plug-in's tests and example:
 // receiving: the command page that posts transfer receipts from the transfer lines' quantities to
-// receive, with numbers from the company's number series ("NoSeries").
+// receive, with a number from the company's number series.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,19 +31,6 @@ namespace ErpService
         static JObject Single(Company c, string set, string what, string no, Func<JObject, bool> match) =>
             c.Records(set).FirstOrDefault(match) ?? throw new ErpException(404, "BadRequest_NotFound", "The " + what + " " + no + " does not exist.");
 
-        /// <summary>The next number of a series: the last number used with its trailing digits counted up.</summary>
-        static string NextNo(Company c, string code)
-        {
-            var s = Single(c, "NoSeries", "No. Series", code, r => (string)r["Code"] == code);
-            string last = (string)s["Last_No_Used"];
-            int i = last.Length;
-            while (i > 0 && char.IsDigit(last[i - 1])) i--;
-            string digits = last.Substring(i), next = (long.Parse(digits == "" ? "0" : digits) + 1).ToString();
-            s["Last_No_Used"] = last.Substring(0, i) + next.PadLeft(digits.Length, '0');
-            Company.Stamp(s);
-            return (string)s["Last_No_Used"];
-        }
-
         /// <summary>Checks then applies: the lines with a quantity to post, each within what is open.</summary>
         static List<(JObject Line, decimal Qty)> ToPost(IEnumerable<JObject> lines, Func<JObject, decimal> qty, Func<JObject, decimal> open, string what)
         {
@@ -62,7 +49,7 @@ namespace ErpService
             if ((string)head["status"] != "Released") throw Dialog("Status must be equal to 'Released' in Transfer Header: No.=" + no + ".");
             var post = ToPost(c.Records("PRIVARATransferOrderLine").Where(l => (string)l["documentNumber"] == no && Dec(l, "derivedFromLineNo") == 0),
                 l => Dec(l, "qtytoReceive"), l => Dec(l, "quantityShipped") - Dec(l, "quantityReceived"), "receive");
-            string doc = NextNo(c, "T-RCPT");
+            string doc = c.NextNo("T-RCPT");
             c.Add("PostedTransferReceipt", new JObject
             {
                 ["No"] = doc, ["Transfer_Order_No"] = no, ["Transfer_from_Code"] = head["transferfromCode"], ["Transfer_to_Code"] = head["transfertoCode"],

@@ -1,6 +1,6 @@
 // Stand-in for the ERP web service used by the plug-in's tests and example:
 // what the ERP does when an 850 becomes a sales order, quote or invoice, a customer or a transfer order:
-// numbers from the number series (set NoSeries: code, lastNoUsed), lines priced from the items, comments,
+// numbers from the number series, lines priced from the items, comments,
 // totals, release, invoice posting, and records deleted together with what belongs to them.
 using System;
 using System.Collections.Generic;
@@ -52,16 +52,6 @@ namespace ErpService
         static decimal Num(JToken o, string field) => Json.Value(o[field]) is decimal d ? d : 0;
         static ErpException Missing(string table, string ids) => new ErpException(400, "Internal_RecordNotFound", "The " + table + " does not exist. Identification fields and values: " + ids);
 
-        /// <summary>The next number of a series: the digits at the end of the last number used, counted up.</summary>
-        static string NextNo(Company c, string code)
-        {
-            var s = c.Records("NoSeries").FirstOrDefault(r => Str(r, "code") == code) ?? throw Missing("No. Series", "Code='" + code + "'");
-            var m = Regex.Match(Str(s, "lastNoUsed"), @"^(.*?)(\d*)$");
-            s["lastNoUsed"] = m.Groups[1].Value + (long.Parse("0" + m.Groups[2].Value) + 1).ToString().PadLeft(m.Groups[2].Length, '0');
-            Company.Stamp(s);
-            return (string)s["lastNoUsed"];
-        }
-
         /// <summary>A new record carries every field of its page: the fields the set's records have are added blank where missing.</summary>
         static JObject Blank(Company c, string set, JObject o)
         {
@@ -75,7 +65,7 @@ namespace ErpService
         /// <summary>Gives a new record the next number of the series when it has none; a number in use is refused.</summary>
         static JObject Numbered(Company c, string set, JObject o, string series, string table, string key, Action<JObject> fill, Func<JObject, bool> same = null)
         {
-            if (Str(o, key) == "") o[key] = NextNo(c, series);
+            if (Str(o, key) == "") o[key] = c.NextNo(series);
             else if (c.Records(set).Any(r => Str(r, key) == Str(o, key) && (same == null || same(r))))
                 throw new ErpException(400, "Internal_EntityWithSameKeyExists", "The " + table + " already exists. Identification fields and values: No.='" + Str(o, key) + "'");
             fill(o);
@@ -181,7 +171,7 @@ namespace ErpService
                 throw new ErpException(400, "Application_DialogException", "There is nothing to post for " + Str(h, "documentType") + " " + Str(h, "number") + ".");
             Totals(c, h);
             var posted = Copy(h, "documentType", "status");
-            posted["number"] = NextNo(c, "S-INV+");
+            posted["number"] = c.NextNo("S-INV+");
             posted["preAssigneNumber"] = h["number"];
             posted["SystemCreatedAt"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             c.Add("PRIVARAPostedInvoice", Blank(c, "PRIVARAPostedInvoice", posted));

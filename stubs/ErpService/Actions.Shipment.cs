@@ -73,20 +73,6 @@ namespace ErpService
             return posting;
         }
 
-        /// <summary>The next number of a number series (set NoSeriesLines: Series_Code, Last_No_Used).</summary>
-        static string ShipNextNo(Company c, string code)
-        {
-            var s = c.Records("NoSeriesLines").FirstOrDefault(r => (string)r["Series_Code"] == code)
-                ?? throw new ErpException(400, "Application_RecordNotFound", "The No. Series '" + code + "' does not exist.");
-            var last = (string)s["Last_No_Used"];
-            int i = last.Length;
-            while (i > 0 && char.IsDigit(last[i - 1])) i--;
-            var next = last.Substring(0, i) + (long.Parse(last.Substring(i)) + 1).ToString().PadLeft(last.Length - i, '0');
-            s["Last_No_Used"] = next;
-            Company.Stamp(s);
-            return next;
-        }
-
         /// <summary>A posted document's header: the source header's plain fields, then the given ones.</summary>
         static JObject ShipPostedHeader(JObject source, JObject fields)
         {
@@ -158,7 +144,7 @@ namespace ErpService
                 ?? throw new ErpException(404, "Application_RecordNotFound", "The Sales Header does not exist. Identification fields and values: Document Type='Order',No.='" + no + "'");
             var lines = ShipRows(c, "PRIVARASalesDocumentLines", r => ShipMatch(r, "documentType", "Order") && ShipMatch(r, "documentNumber", no) && !string.IsNullOrWhiteSpace((string)r["type"]));
             var posting = ShipPosting(lines, given, "qtyToShip");
-            string shipNo = ShipNextNo(c, "S-SHPT"), invNo = invoice ? ShipNextNo(c, "S-INV+") : null, today = DateTime.Today.ToString("yyyy-MM-dd");
+            string shipNo = c.NextNo("S-SHPT"), invNo = invoice ? c.NextNo("S-INV+") : null, today = DateTime.Today.ToString("yyyy-MM-dd");
             decimal amount = 0, vat = 0;
             foreach (var (l, q) in posting)
             {
@@ -222,7 +208,7 @@ namespace ErpService
             var lines = ShipRows(c, "PRIVARAWhseShipmentLine", r => ShipMatch(r, "documentNumber", no));
             var posting = lines.Where(l => l.Dec("qtyToShip") > 0).ToList();
             if (posting.Count == 0) throw new ErpException(400, "Application_DialogException", "There is nothing to post.");
-            string postedNo = ShipNextNo(c, "WHSE-SHPT+");
+            string postedNo = c.NextNo("WHSE-SHPT+");
             var ships = new List<string>();
             var invoices = new List<string>();
             foreach (var g in posting.GroupBy(l => (doc: l.Str("sourceDocument"), src: l.Str("sourceNo"))))
@@ -271,7 +257,7 @@ namespace ErpService
             var lines = ShipRows(c, "PRIVARATransferOrderLine", r => ShipMatch(r, "documentNumber", no) && (Json.Value(r["derivedFromLineNo"]) ?? 0m).Equals(0m));
             var posting = ShipPosting(lines, given, "qtytoShip");
             var h = head.Cur;
-            string shipNo = ShipNextNo(c, "T-SHPT"), today = DateTime.Today.ToString("yyyy-MM-dd");
+            string shipNo = c.NextNo("T-SHPT"), today = DateTime.Today.ToString("yyyy-MM-dd");
             foreach (var (l, q) in posting)
             {
                 var s = l.Cur;

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -81,6 +82,27 @@ namespace ErpService
         public JObject Find(string set, string key) => Records(set).FirstOrDefault(r => KeyMatch(r, key));
 
         public bool Remove(string set, JObject rec) => Set(set).Remove(rec);
+
+        /// <summary>
+        /// The next number of a series (set NoSeriesLines: Series_Code, Last_No_Used, optional Starting_No),
+        /// which it uses up: the last number used with its trailing digits counted up, or the starting number.
+        /// </summary>
+        public string NextNo(string code)
+        {
+            var s = Records("NoSeriesLines").FirstOrDefault(r => (string)r["Series_Code"] == code)
+                ?? throw new ErpException(404, "Internal_RecordNotFound", "The No. Series does not exist. Identification fields and values: Code='" + code + "'");
+            string last = (string)s["Last_No_Used"], next = (string)s["Starting_No"];
+            if (!string.IsNullOrEmpty(last))
+            {
+                var m = Regex.Match(last, @"\d+$");
+                if (!m.Success) throw new ErpException(400, "Application_DialogException", "The number " + last + " in No. Series " + code + " cannot be increased.");
+                next = last.Substring(0, m.Index) + (long.Parse(m.Value) + 1).ToString().PadLeft(m.Length, '0');
+            }
+            if (string.IsNullOrEmpty(next)) throw new ErpException(400, "Application_DialogException", "No. Series " + code + " has no number to give.");
+            s["Last_No_Used"] = next;
+            Stamp(s);
+            return next;
+        }
 
         /// <summary>Key predicate text (inside the parentheses): "k='v',n=1" or "'v'" or a bare GUID.</summary>
         public static bool KeyMatch(JObject r, string key)
