@@ -1,8 +1,6 @@
 // Stand-in for the ERP web service used by the plug-in's tests and example:
 // receiving: the command page that posts transfer receipts from the transfer lines' quantities to
 // receive, with a number from the company's number series.
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -12,13 +10,7 @@ namespace ErpService
     {
         partial void RegisterReceiptHandlers()
         {
-            Commands["PRIVARACreateTranferRpt"] = (c, b) => Number(b, PostTransferReceipt(c, (string)b["TransferDocNo"]));
-        }
-
-        static JObject Number(JObject body, string no)
-        {
-            body["number"] = no;
-            return body;
+            Commands["PRIVARACreateTranferRpt"] = (c, b) => { b["number"] = PostTransferReceipt(c, (string)b["TransferDocNo"]); return b; };
         }
 
         static decimal Dec(JObject r, string field) => (decimal?)r[field] ?? 0;
@@ -28,27 +20,18 @@ namespace ErpService
 
         static ErpException Dialog(string message) => new ErpException(400, "Application_DialogException", message);
 
-        static JObject Single(Company c, string set, string what, string no, Func<JObject, bool> match) =>
-            c.Records(set).FirstOrDefault(match) ?? throw new ErpException(404, "BadRequest_NotFound", "The " + what + " " + no + " does not exist.");
-
-        /// <summary>Checks then applies: the lines with a quantity to post, each within what is open.</summary>
-        static List<(JObject Line, decimal Qty)> ToPost(IEnumerable<JObject> lines, Func<JObject, decimal> qty, Func<JObject, decimal> open, string what)
-        {
-            var post = lines.Select(l => (Line: l, Qty: qty(l))).Where(x => x.Qty != 0).ToList();
-            if (post.Count == 0) throw Dialog("There is nothing to post.");
-            var over = post.FirstOrDefault(x => x.Qty < 0 || x.Qty > open(x.Line));
-            if (over.Line != null)
-                throw Dialog("You cannot " + what + " more than " + open(over.Line) + " units on line " + over.Line["lineNumber"] + " (item " + over.Line["number"] + ").");
-            return post;
-        }
-
-        /// <summary>Posts a receipt (qtytoReceive of what is in transit) of a released transfer order.</summary>
+        /// <summary>Posts a receipt of a released transfer order: the lines' quantities to receive, each within what is in transit.</summary>
         static string PostTransferReceipt(Company c, string no)
         {
-            var head = Single(c, "PRIVARATransferOrder", "transfer order", no, r => (string)r["number"] == no);
+            var head = c.Records("PRIVARATransferOrder").FirstOrDefault(r => (string)r["number"] == no)
+                ?? throw new ErpException(404, "BadRequest_NotFound", "The transfer order " + no + " does not exist.");
             if ((string)head["status"] != "Released") throw Dialog("Status must be equal to 'Released' in Transfer Header: No.=" + no + ".");
-            var post = ToPost(c.Records("PRIVARATransferOrderLine").Where(l => (string)l["documentNumber"] == no && Dec(l, "derivedFromLineNo") == 0),
-                l => Dec(l, "qtytoReceive"), l => Dec(l, "quantityShipped") - Dec(l, "quantityReceived"), "receive");
+            decimal Open(JObject l) => Dec(l, "quantityShipped") - Dec(l, "quantityReceived");
+            var post = c.Records("PRIVARATransferOrderLine").Where(l => (string)l["documentNumber"] == no && Dec(l, "derivedFromLineNo") == 0)
+                .Select(l => (Line: l, Qty: Dec(l, "qtytoReceive"))).Where(x => x.Qty != 0).ToList();
+            if (post.Count == 0) throw Dialog("There is nothing to post.");
+            var over = post.FirstOrDefault(x => x.Qty < 0 || x.Qty > Open(x.Line)).Line;
+            if (over != null) throw Dialog("You cannot receive more than " + Open(over) + " units on line " + over["lineNumber"] + " (item " + over["number"] + ").");
             string doc = c.NextNo("T-RCPT");
             c.Add("PostedTransferReceipt", new JObject
             {
