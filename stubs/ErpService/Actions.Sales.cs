@@ -18,6 +18,7 @@ namespace ErpService
     static class SalesHandlers
     {
         const string SalesDoc = "PRIVARASalesDocument", SalesLines = "PRIVARASalesDocumentLines", SalesComments = "PRIVARACreateSOComments";
+        const string Transfers = "PRIVARATransferOrder", TransferLines = "PRIVARATransferOrderLine";
 
         public static void Register(ErpServer s)
         {
@@ -38,8 +39,8 @@ namespace ErpService
                 .Concat(c.Records("PRIVARADefaultDimension").Where(d => Num(d, "Table_ID") == 18 && Str(d, "No") == Str(r, "number")))
                 .Concat(c.Records("PRIVARACustomerList").Where(l => Str(l, "number") == Str(r, "number"))).ToList()
                 .ForEach(a => { foreach (var set in new[] { "PRIVARACreateShipToAddress", "PRIVARADefaultDimension", "PRIVARACustomerList" }) c.Remove(set, a); }); };
-            s.Commands["transferOrders"] = TransferOrder;
-            s.Triggers["transferOrders"] = (c, t, f) => { if (f == null) c.Records("transferOrderLines").Where(l => Str(l, "documentNumber") == Str(t, "number")).ToList().ForEach(l => c.Remove("transferOrderLines", l)); };
+            s.Commands[Transfers] = TransferOrder;
+            s.Triggers[Transfers] = (c, t, f) => { if (f == null) c.Records(TransferLines).Where(l => Str(l, "documentNumber") == Str(t, "number")).ToList().ForEach(l => c.Remove(TransferLines, l)); };
             s.UnboundActions["PRIVARATransfer_Release"] = ReleaseTransfer;
         }
 
@@ -193,10 +194,10 @@ namespace ErpService
             return o;
         }
 
-        /// <summary>API transfer order POST with its lines: the number from series T-ORD, lines numbered and taking the item's description and the header's locations.</summary>
+        /// <summary>Transfer order POST (the API's) with its lines: the number from series T-ORD, lines numbered and taking the item's description and the header's locations.</summary>
         static JToken TransferOrder(Company c, JObject t)
         {
-            Numbered(c, "transferOrders", t, "T-ORD", "Transfer Header", "number", x => x["status"] = "Open");
+            Numbered(c, Transfers, t, "T-ORD", "Transfer Header", "number", x => x["status"] = "Open");
             int n = 0;
             foreach (var l in (t["transferOrderLines"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
             {
@@ -206,8 +207,8 @@ namespace ErpService
                 if (l["description"] == null) l["description"] = item["description"];
                 l["transferfromCode"] = t["transferfromCode"];
                 l["transfertoCode"] = t["transfertoCode"];
-                l["qtyToShip"] = l["quantity"] ?? 0;
-                Blank(c, "transferOrderLines", l);
+                l["qtytoShip"] = l["quantity"] ?? 0;
+                Blank(c, TransferLines, l);
             }
             return t;
         }
@@ -216,12 +217,10 @@ namespace ErpService
         static JToken ReleaseTransfer(Company c, JObject b)
         {
             var no = Str(b["input"], "No");
-            var sets = new[] { ("transferOrders", "transferOrderLines"), ("PRIVARATransferOrder", "PRIVARATransferOrderLine") };
-            var (set, lineSet) = sets.FirstOrDefault(s => c.Records(s.Item1).Any(r => Str(r, "number") == no));
-            var t = set == null ? throw Missing("Transfer Header", "No.='" + no + "'") : c.Records(set).First(r => Str(r, "number") == no);
+            var t = c.Records(Transfers).FirstOrDefault(r => Str(r, "number") == no) ?? throw Missing("Transfer Header", "No.='" + no + "'");
             if (Str(t, "transferfromCode") == "" || Str(t, "transfertoCode") == "")
                 throw new ErpException(400, "Application_FieldValidationException", "Transfer-from Code and Transfer-to Code must have a value in Transfer Header: No.=" + no + ".");
-            if (!c.Records(lineSet).Any(l => Str(l, "documentNumber") == no && Num(l, "quantity") != 0))
+            if (!c.Records(TransferLines).Any(l => Str(l, "documentNumber") == no && Num(l, "quantity") != 0))
                 throw new ErpException(400, "Application_DialogException", "There is nothing to release for transfer order " + no + ".");
             t["status"] = "Released";
             Company.Stamp(t);

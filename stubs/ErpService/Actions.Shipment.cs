@@ -26,15 +26,10 @@ namespace ErpService
             Commands["PRIVARAPostWhseShip"] = PostWhseShipment;
         }
 
-        // ---- one record as its OData page and its API page show it ----
+        // ---- one record as its card page and its list page show it ----
 
-        /// <summary>Pages that show the same table: the OData page and the custom API page.</summary>
-        static readonly Dictionary<string, string> ShipTwins = new Dictionary<string, string>
-        {
-            ["PRIVARASalesDocument"] = "salesOrders", ["PRIVARASalesDocumentLines"] = "salesOrderLines",
-            ["PRIVARATransferOrder"] = "transferOrders", ["PRIVARATransferOrderLine"] = "transferOrderLines",
-            ["PRIVARAWhseShipment"] = "PRIVARAWhseShipmentList", ["PRIVARAWhseShipmentLine"] = "whseShipLines"
-        };
+        /// <summary>Pages that show the same table: the card page and the list page.</summary>
+        static readonly Dictionary<string, string> ShipTwins = new Dictionary<string, string> { ["PRIVARAWhseShipment"] = "PRIVARAWhseShipmentList" };
 
         /// <summary>A record with its copies on the twin page: read from the first page that holds it, written to all.</summary>
         class ShipRow

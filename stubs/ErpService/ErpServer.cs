@@ -231,7 +231,7 @@ namespace ErpService
         Reply Entity(Company c, string ctx, List<string> segs, string method, Dictionary<string, string> q, string ifMatch, string body)
         {
             if (segs.Count == 0) throw NotFound("No entity set given.");
-            var set = Json.Segment(segs[0], out var key);
+            var set = Company.Table(Json.Segment(segs[0], out var key));
             if (key == null && segs.Count == 1)
             {
                 if (method == "GET") return Ok(200, new JObject { ["@odata.context"] = ctx + set, ["value"] = Query.Apply(c, c.Records(set), q) });
@@ -384,7 +384,8 @@ namespace ErpService
 
         // ---- service document, $metadata, companies ----
 
-        IEnumerable<string> SetNames() => Companies.SelectMany(c => c.Sets.Keys).Distinct(StringComparer.OrdinalIgnoreCase);
+        IEnumerable<string> SetNames() => Companies.SelectMany(c => c.Sets.Keys.Concat(Company.Views.Where(v => c.Sets.ContainsKey(v.Value)).Select(v => v.Key)))
+            .Distinct(StringComparer.OrdinalIgnoreCase);
 
         Reply ServiceDocument() =>
             Ok(200, new JObject

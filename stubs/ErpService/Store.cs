@@ -45,9 +45,31 @@ namespace ErpService
             using (var md5 = MD5.Create()) return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).ToString();
         }
 
+        /// <summary>
+        /// The custom API's entity sets that are views of an OData page's table: both names give the same records.
+        /// </summary>
+        public static readonly Dictionary<string, string> Views = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["salesOrders"] = "PRIVARASalesDocument", ["salesOrderLines"] = "PRIVARASalesDocumentLines", ["salesCommentLines"] = "PRIVARACreateSOComments",
+            ["salesOrderLineUDFs"] = "PRIVARASalesDocumentLinesUDF", ["purchaseOrders"] = "PRIVARAPurchaseOrderDoc", ["purchaseOrderLines"] = "PRIVARAPurchaseOrderDocLines",
+            ["postedInvoices"] = "PRIVARAPostedInvoice", ["postedInvoiceLines"] = "PRIVARAPostedInvoiceLine", ["postedCreditMemos"] = "PRIVARAPostedCreditMemo",
+            ["postedCreditMemoLines"] = "PRIVARAPostedCreditMemoLine", ["salesShipments"] = "PRIVARAShipment", ["salesShipmentLines"] = "PRIVARAShipmentLine",
+            ["transferOrders"] = "PRIVARATransferOrder", ["transferOrderLines"] = "PRIVARATransferOrderLine", ["transferShipments"] = "PRIVARATransferShipment943",
+            ["transferShipmentLines"] = "PRIVARATransferShipmentTo943Line", ["purchaseOrdersFor943"] = "TRCPOTransferOrder", ["purchaseLinesFor943"] = "TRCPOTransferOrderLine",
+            ["items"] = "PRIVARAItemDetail", ["inventoryItems"] = "PRIVARAInventoryItem", ["inventoryItemBases"] = "PRIVARAInventoryItemBase",
+            ["itemVariantDetails"] = "PRIVARAItemVariantDetails", ["itemPriceLists"] = "PRIVARAInventoryItemPriceList", ["itemReferences"] = "ItemReferenceEntries",
+            ["itemLedgerEntries"] = "PRIVARAInvoicedLotSerial", ["reservationEntries"] = "PRIVARAAssginLotSerial", ["assignLotSerials"] = "PRIVARAAssginLotSerial",
+            ["trackingSpecifications"] = "TRCPostedLotSerial", ["packHeaders"] = "PRIVARAPackageListWS", ["packLines"] = "PRIVARAPackageLineWS",
+            ["whseShipLines"] = "PRIVARAWhseShipmentLine", ["whseCommentLines"] = "WarehouseCommentSheet"
+        };
+
+        /// <summary>The set that holds a name's records: the page of an API view, else the name itself.</summary>
+        public static string Table(string name) => Views.TryGetValue(name, out var t) ? t : name;
+
         /// <summary>The live set; created empty when missing unless create is false.</summary>
         public JArray Set(string name, bool create = true)
         {
+            name = Table(name);
             if (!Sets.TryGetValue(name, out var a))
             {
                 if (!create) return null;

@@ -126,7 +126,7 @@ namespace BSPDynamics365BC.Tests
             JObject xHeader = Assert.Single(Records("transferOrders", "number", sNumber));
             Assert.Equal(new[] { "MAIN", "CONS-C100", "CPO-9104", "2026-12-03", "SALES", "Released" },
                 new[] { "transferfromCode", "transfertoCode", "externalDocumentNumber", "shipmentDate", "shortcutDimension1Code", "status" }.Select(f => (string)xHeader[f]));
-            Assert.Equal("1100:8:8", Assert.Single(Records("transferOrderLines", "documentNumber", sNumber).Select(l => $"{l["number"]}:{l["quantity"]}:{l["qtyToShip"]}")));
+            Assert.Equal("1100:8:8", Assert.Single(Records("transferOrderLines", "documentNumber", sNumber).Select(l => $"{l["number"]}:{l["quantity"]}:{l["qtytoShip"]}")));
         }
 
         [Fact]
