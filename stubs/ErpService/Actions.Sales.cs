@@ -126,6 +126,7 @@ namespace ErpService
         /// <summary>Comment POST: numbered after the comments of the same document line (0 for the document).</summary>
         static JToken SalesComment(Company c, JObject m)
         {
+            if (m["number"] == null) { m["number"] = m["documentNumber"]; m.Remove("documentNumber"); } // deep-inserted with its header
             Header(c, Str(m, "documentType"), Str(m, "number"));
             if (m["documentLineNo"] == null) m["documentLineNo"] = 0;
             if (m["lineNumber"] == null)

@@ -34,6 +34,9 @@ namespace ErpService
         /// <summary>Table triggers by set name: run after a record is inserted (POST) or changed (PATCH), with the fields sent, and before it is deleted (null).</summary>
         public Dictionary<string, Action<Company, JObject, JObject>> Triggers { get; } = new Dictionary<string, Action<Company, JObject, JObject>>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Requests per entity set as the client named it (the API's names differ from the pages').</summary>
+        public Dictionary<string, int> Calls { get; } = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>Hooks for other files of this project to register handlers, one per area of the ERP.</summary>
         partial void RegisterHandlers();
         partial void RegisterSalesHandlers();
@@ -231,7 +234,9 @@ namespace ErpService
         Reply Entity(Company c, string ctx, List<string> segs, string method, Dictionary<string, string> q, string ifMatch, string body)
         {
             if (segs.Count == 0) throw NotFound("No entity set given.");
-            var set = Company.Table(Json.Segment(segs[0], out var key));
+            var name = Json.Segment(segs[0], out var key);
+            Calls[name] = Calls.TryGetValue(name, out var n) ? n + 1 : 1;
+            var set = Company.Table(name);
             if (key == null && segs.Count == 1)
             {
                 if (method == "GET") return Ok(200, new JObject { ["@odata.context"] = ctx + set, ["value"] = Query.Apply(c, c.Records(set), q) });
@@ -313,7 +318,10 @@ namespace ErpService
                     Link(rec, child, "No", "Document_No");
                     Link(rec, child, "documentType", "documentType");
                     Link(rec, child, "Document_Type", "Document_Type");
-                    return c.Add(p.Name, child);
+                    if (Lookup(Commands, Company.Table(p.Name))?.Invoke(c, child) is JObject alt2) child = alt2;
+                    var added = c.Add(p.Name, child);
+                    if (Triggers.TryGetValue(Company.Table(p.Name), out var t2)) t2(c, added, added);
+                    return added;
                 }).ToList();
             return Ok(201, WithContext(ctx + set + "/$entity", Query.Project(c, rec, q, given)));
         }
