@@ -20,7 +20,8 @@ namespace ErpService
         public static void Register(ErpServer erp)
         {
             erp.Commands[PurchHeaders] = NewPurchaseHeader;
-            erp.Commands[PurchLines] = NewPurchaseLine;
+            erp.Commands[PurchLines] = (c, l) => (string)l["documentType"] == "Credit Memo" && c.Records("PurchaseCreditMemo").Any(h => (string)h["No"] == (string)l["documentNumber"])
+                ? CreditMemoLineOnPurchaseLines(c, l) : NewPurchaseLine(c, l);
             erp.Triggers[PurchLines] = PurchaseLineChanged;
             erp.Triggers[PurchHeaders] = (c, h, changes) => { if (changes == null) PurchaseLines(c, h).ForEach(l => c.Remove(PurchLines, l)); };
             erp.Commands["PurchaseCreditMemo"] = NewCreditMemo;
@@ -109,6 +110,18 @@ namespace ErpService
             h["Amount"] = h["Amount_Including_VAT"] = N(D(h["Amount"]) + D(l["Line_Amount"]));
             Company.Stamp(h);
             return l;
+        }
+
+        /// <summary>
+        /// A line of a credit memo of the native page, posted on the purchase line page (the API's purchaseOrderLines):
+        /// one table, so it is stored once, on the native subform under that page's field names.
+        /// </summary>
+        static JToken CreditMemoLineOnPurchaseLines(Company c, JObject l)
+        {
+            var names = new Dictionary<string, string> { ["type"] = "Type", ["documentType"] = "Document_Type", ["documentNumber"] = "Document_No", ["lineNumber"] = "Line_No",
+                ["number"] = "No", ["description"] = "Description", ["quantity"] = "Quantity", ["directUnitCost"] = "Direct_Unit_Cost", ["unitCostLcy"] = "Unit_Cost_LCY" };
+            var native = new JObject(l.Properties().Where(p => names.ContainsKey(p.Name)).Select(p => new JProperty(names[p.Name], p.Value)));
+            return c.Add("PurchaseCreditMemoSubform", (JObject)NewCreditMemoLine(c, native));
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace ErpService
         public Dictionary<string, Func<Company, JObject, JToken>> UnboundActions { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Bound actions by "Set/Action": get the company and the target record; a non-null result is returned with 200, else 204.</summary>
         public Dictionary<string, Func<Company, JObject, JToken>> BoundActions { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
-        /// <summary>Command pages by set name: run on POST with the posted record; a JObject result is stored instead of the body.</summary>
+        /// <summary>Command pages by set name: run on POST with the posted record; a JObject result is stored instead of the body (unless already stored).</summary>
         public Dictionary<string, Func<Company, JObject, JToken>> Commands { get; } = new Dictionary<string, Func<Company, JObject, JToken>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Table triggers by set name: run after a record is inserted (POST) or changed (PATCH), with the fields sent, and before it is deleted (null).</summary>
         public Dictionary<string, Action<Company, JObject, JObject>> Triggers { get; } = new Dictionary<string, Action<Company, JObject, JObject>>(StringComparer.OrdinalIgnoreCase);
@@ -308,8 +308,9 @@ namespace ErpService
             if (cmd != null && cmd(c, obj) is JObject alt) obj = alt;
             var nested = obj.Properties().Where(p => p.Value is JArray a && a.All(x => x is JObject)).ToList();
             foreach (var p in nested) p.Remove();
-            var rec = c.Add(set, obj);
-            if (Triggers.TryGetValue(set, out var trigger)) trigger(c, rec, rec);
+            bool stored = obj.Parent != null; // a command may have stored the record on the page of another name that shows its table
+            var rec = stored ? obj : c.Add(set, obj);
+            if (!stored && Triggers.TryGetValue(set, out var trigger)) trigger(c, rec, rec);
             var given = new Dictionary<string, List<JObject>>();
             foreach (var p in nested)
                 given[p.Name] = p.Value.OfType<JObject>().Select(child =>
