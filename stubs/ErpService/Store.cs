@@ -46,11 +46,12 @@ namespace ErpService
         }
 
         /// <summary>
-        /// The custom API's entity sets that are views of an OData page's table: both names give the same records.
+        /// The API's entity sets (the custom API's and the standard API's sales documents) that are views of an
+        /// OData page's table: both names give the same records.
         /// </summary>
         public static readonly Dictionary<string, string> Views = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["salesOrders"] = "PRIVARASalesDocument", ["salesOrderLines"] = "PRIVARASalesDocumentLines", ["salesCommentLines"] = "PRIVARACreateSOComments",
+            ["salesOrders"] = "PRIVARASalesDocument", ["salesQuotes"] = "PRIVARASalesDocument", ["salesInvoices"] = "PRIVARASalesDocument", ["salesOrderLines"] = "PRIVARASalesDocumentLines", ["salesCommentLines"] = "PRIVARACreateSOComments",
             ["salesOrderLineUDFs"] = "PRIVARASalesDocumentLinesUDF", ["purchaseOrders"] = "PRIVARAPurchaseOrderDoc", ["purchaseOrderLines"] = "PRIVARAPurchaseOrderDocLines",
             ["postedInvoices"] = "PRIVARAPostedInvoice", ["postedInvoiceLines"] = "PRIVARAPostedInvoiceLine", ["postedCreditMemos"] = "PRIVARAPostedCreditMemo",
             ["postedCreditMemoLines"] = "PRIVARAPostedCreditMemoLine", ["salesShipments"] = "PRIVARAShipment", ["salesShipmentLines"] = "PRIVARAShipmentLine",
