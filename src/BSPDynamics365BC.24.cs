@@ -54,7 +54,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             else
             {
                 //clear line/other line
-                query = string.Format("?$filter=sourceID eq '{0}' and sourceRefNo eq {1}&$select=entryNo,positive,sourceRefNo", Str.ToURLString(salesOrderNum), Int32.Parse(sLineNumber));
+                query = string.Format("?$filter=sourceID eq '{0}' and sourceRefNo eq {1}&$select=entryNo,positive,sourceRefNo,serialNo,lotNo", Str.ToURLString(salesOrderNum), Int32.Parse(sLineNumber));
             }
             //get serial line seriese line etc
             JArray lotSerial = _bIfUseAPI ? GetReturnJArrayByAPI(WEBSERVICE_API_ASSIGN_LOT_SERIAL + query) : GetReturnJArray(query, WEBSERVICE_ODATA_PRIVARA_ASSIGN_LOT_SERIAL);
