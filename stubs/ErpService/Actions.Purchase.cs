@@ -175,6 +175,7 @@ namespace ErpService
         /// Posts the receipt of an order: each line's quantity to receive (at most what is still open)
         /// becomes a line of a new posted receipt numbered from the series and is added to the
         /// quantity received; the quantities to receive and invoice are set again from what is left.
+        /// Drop shipment lines ship their sales order lines (posted sales shipments, listed in salesSipmentNo).
         /// </summary>
         static JToken PostPurchaseReceipt(Company c, JObject body)
         {
@@ -186,6 +187,8 @@ namespace ErpService
                 if (D(l["qtyToReceive"]) > D(l["quantity"]) - D(l["quantityReceived"]))
                     throw new ErpException(400, "Application_DialogException", "You cannot receive more than " + N(D(l["quantity"]) - D(l["quantityReceived"])) + " units on line " + l["lineNumber"] + ".");
             var no = c.NextNo("P-RCPT");
+            var dropShip = lines.Where(l => (bool?)l["dropShipment"] == true).GroupBy(l => (string)l["salesOrderNumber"]).Select(g => ErpServer.PostSalesShipment(c, g.Key, false,
+                g.ToDictionary(l => Json.Text(l["salesOrderLineNumber"]), l => D(l["qtyToReceive"]))).Item1).ToList();
             c.Add("PostedPurchaseReceipt", new JObject
             {
                 ["number"] = no, ["orderNo"] = h["number"], ["buyFromVendorNumber"] = h["buyFromVendorNumber"], ["vendorShipmentNo"] = h["vendorShipmentNo"],
@@ -202,7 +205,7 @@ namespace ErpService
             }
             h["lastReceivingNo"] = no;
             Company.Stamp(h);
-            return new JObject { ["PurchaseDocNo"] = h["number"], ["number"] = no, ["salesSipmentNo"] = "" };
+            return new JObject { ["PurchaseDocNo"] = h["number"], ["number"] = no, ["salesSipmentNo"] = string.Join(";", dropShip) };
         }
 
         /// <summary>

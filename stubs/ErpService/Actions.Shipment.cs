@@ -133,7 +133,7 @@ namespace ErpService
         /// item ledger entries; the lines' shipped (invoiced) quantities and the order's shipped flags
         /// follow. Gives the posted shipment and invoice numbers.
         /// </summary>
-        static (string, string) PostSalesShipment(Company c, string no, bool invoice, Dictionary<string, decimal> given)
+        internal static (string, string) PostSalesShipment(Company c, string no, bool invoice, Dictionary<string, decimal> given)
         {
             var head = ShipRows(c, "PRIVARASalesDocument", r => ShipMatch(r, "documentType", "Order") && ShipMatch(r, "number", no)).FirstOrDefault()
                 ?? throw new ErpException(404, "Application_RecordNotFound", "The Sales Header does not exist. Identification fields and values: Document Type='Order',No.='" + no + "'");
