@@ -33,18 +33,18 @@ namespace ErpService
             {
                 string table = (string)r["Table_Name"], no = (string)r["No"];
                 if (table == "Item" ? !JnlItemExists(c, no) : table == "Nonstock Item" && c.Find("CatalogItemCard", "Entry_No='" + no.Replace("'", "''") + "'") == null)
-                    throw JnlNotFound(table, "No.='" + no + "'");
+                    throw ErpException.RecordNotFound(table, "No.='" + no + "'");
                 if (r["Line_No"] == null) r["Line_No"] = 10000 + c.Records("CommentSheet").Where(x => (string)x["Table_Name"] == table && (string)x["No"] == no).Select(x => (int)x["Line_No"]).DefaultIfEmpty().Max();
                 return r;
             };
             foreach (var set in new[] { "PurchasePrices", "PurchaseLineDiscounts" })
                 Commands[set] = (c, r) =>
                 {
-                    if (!JnlItemExists(c, (string)r["Item_No"])) throw JnlNotFound("Item", "No.='" + r["Item_No"] + "'");
+                    if (!JnlItemExists(c, (string)r["Item_No"])) throw ErpException.RecordNotFound("Item", "No.='" + r["Item_No"] + "'");
                     JnlVendor(c, (string)r["Vendor_No"]);
                     foreach (var f in new[] { "Starting_Date", "Ending_Date" }) r[f] = (string)r[f] ?? "0001-01-01";
                     foreach (var f in new[] { "Currency_Code", "Variant_Code", "Unit_of_Measure_Code" }) r[f] = (string)r[f] ?? "";
-                    r["Minimum_Quantity"] = JnlNum(JnlDec(r["Minimum_Quantity"]));
+                    r["Minimum_Quantity"] = Json.Number(JnlDec(r["Minimum_Quantity"]));
                     var key = new[] { "Item_No", "Vendor_No", "Starting_Date", "Currency_Code", "Variant_Code", "Unit_of_Measure_Code", "Minimum_Quantity" };
                     if (c.Records(set).Any(x => key.All(k => Company.Same(x[k], Json.Text(r[k])))))
                         throw JnlExists(set, string.Join(",", key.Select(k => k + "='" + r[k] + "'")));
@@ -65,7 +65,7 @@ namespace ErpService
                     Company.Stamp(h);
                     found = found ?? h;
                 }
-            return found ?? throw JnlNotFound("Sales Header", "Document Type='" + type + "',No.='" + no + "'");
+            return found ?? throw ErpException.RecordNotFound("Sales Header", "Document Type='" + type + "',No.='" + no + "'");
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace ErpService
                 decimal q = JnlDec(l["returnQtyToReceive"]);
                 var lots = c.Records(JnlLots).Where(t => Company.Same(t["sourceType"], "37") && (string)t["sourceID"] == no && Company.Same(t["sourceRefNo"], Json.Text(l["lineNumber"]))).ToList();
                 JnlLedger(c, receipt, l["lineNumber"], (string)l["number"], (string)l["locationCode"], q * (JnlDec(l["qtyPerUnitOfMeasure"]) is decimal u && u > 0 ? u : 1), lots, false, "Sale");
-                l["returnQtyReceived"] = JnlNum(JnlDec(l["returnQtyReceived"]) + q);
+                l["returnQtyReceived"] = Json.Number(JnlDec(l["returnQtyReceived"]) + q);
                 l["returnQtyToReceive"] = 0;
                 Company.Stamp(l);
             }
@@ -114,8 +114,8 @@ namespace ErpService
                     c.Add("PRIVARAPostedCreditMemoLine", new JObject
                     {
                         ["documentNumber"] = memo, ["lineNumber"] = l["lineNumber"], ["type"] = l["type"], ["number"] = l["number"], ["description"] = l["description"],
-                        ["quantity"] = JnlNum(q), ["unitOfMeasureCode"] = l["unitOfMeasureCode"], ["unitPrice"] = l["unitPrice"], ["lineAmount"] = JnlNum(lineAmount),
-                        ["vatIdentifier"] = l["vatIdentifier"], ["vatPercent"] = l["vatPercent"], ["amount"] = JnlNum(lineAmount)
+                        ["quantity"] = Json.Number(q), ["unitOfMeasureCode"] = l["unitOfMeasureCode"], ["unitPrice"] = l["unitPrice"], ["lineAmount"] = Json.Number(lineAmount),
+                        ["vatIdentifier"] = l["vatIdentifier"], ["vatPercent"] = l["vatPercent"], ["amount"] = Json.Number(lineAmount)
                     });
                     l["quantityInvoiced"] = l["returnQtyReceived"];
                     Company.Stamp(l);
@@ -124,7 +124,7 @@ namespace ErpService
                     c.Add(set, new JObject
                     {
                         ["number"] = memo, ["returnOrderNumber"] = no, ["sellToCustomerNumber"] = header["sellToCustomerNumber"], ["sellToCustomerName"] = header["sellToCustomerName"],
-                        ["documentDate"] = today, ["amount"] = JnlNum(amount), ["amountIncludingVAT"] = JnlNum(amount + vat), ["paid"] = false, ["externalDocumentNumber"] = header["externalDocumentNumber"]
+                        ["documentDate"] = today, ["amount"] = Json.Number(amount), ["amountIncludingVAT"] = Json.Number(amount + vat), ["paid"] = false, ["externalDocumentNumber"] = header["externalDocumentNumber"]
                     });
             }
             bool complete = lines.All(l => JnlDec(l["returnQtyReceived"]) >= JnlDec(l["quantity"]));
@@ -150,9 +150,9 @@ namespace ErpService
         {
             string template = (string)line["Journal_Template_Name"], batchName = (string)line["Journal_Batch_Name"];
             var batch = c.Records("PRIVARAItemJournalBatch").FirstOrDefault(r => (string)r["Journal_Template_Name"] == template && (string)r["Name"] == batchName)
-                ?? throw JnlNotFound("Item Journal Batch", "Journal Template Name='" + template + "',Name='" + batchName + "'");
+                ?? throw ErpException.RecordNotFound("Item Journal Batch", "Journal Template Name='" + template + "',Name='" + batchName + "'");
             var item = c.Records("PRIVARAItemDetail").FirstOrDefault(r => (string)r["number"] == (string)line["Item_No"]);
-            if (!JnlItemExists(c, (string)line["Item_No"])) throw JnlNotFound("Item", "No.='" + line["Item_No"] + "'");
+            if (!JnlItemExists(c, (string)line["Item_No"])) throw ErpException.RecordNotFound("Item", "No.='" + line["Item_No"] + "'");
             var lines = JnlBatchLines(c, template, batchName);
             if (lines.Any(l => Company.Same(l["Line_No"], Json.Text(line["Line_No"]))))
                 throw JnlExists("Item Journal Line", "Journal Template Name='" + template + "',Journal Batch Name='" + batchName + "',Line No.='" + line["Line_No"] + "'");
@@ -184,7 +184,7 @@ namespace ErpService
                 bool positive = (string)line["Entry_Type"] == "Positive Adjmt.";
                 added.Add(Tuple.Create(line, new JObject
                 {
-                    ["entryNo"] = ++entryNo, ["positive"] = positive, ["itemNo"] = lot["itemNo"], ["quantity"] = JnlNum(positive ? q : -q), ["quantityBase"] = JnlNum(positive ? q : -q),
+                    ["entryNo"] = ++entryNo, ["positive"] = positive, ["itemNo"] = lot["itemNo"], ["quantity"] = Json.Number(positive ? q : -q), ["quantityBase"] = Json.Number(positive ? q : -q),
                     ["lotNo"] = (string)lot["lotNo"] ?? "", ["serialNo"] = (string)lot["serialNo"] ?? "", ["newLotNo"] = (string)lot["newLotNo"] ?? "", ["newSerialNo"] = (string)lot["newSerialNo"] ?? "",
                     ["expirationDate"] = (string)lot["expirationDate"] ?? "0001-01-01", ["warrantyDate"] = (string)lot["warrantyDate"] ?? "0001-01-01",
                     ["locationCode"] = line["Location_Code"], ["sourceType"] = 83, ["sourceID"] = line["Journal_Template_Name"], ["sourceBatchName"] = line["Journal_Batch_Name"],
@@ -231,7 +231,7 @@ namespace ErpService
             {
                 ["sourceID"] = doc, ["sourceRefNo"] = lineNo, ["itemNumber"] = item, ["entryType"] = entryType,
                 ["lotNo"] = (string)lot?[newLot ? "newLotNo" : "lotNo"] ?? "", ["serialNo"] = (string)lot?[newLot ? "newSerialNo" : "serialNo"] ?? "", ["deliveryChallan"] = "",
-                ["quantity"] = JnlNum(sign * q), ["totalQuantityInvoiced"] = 0, ["warrantyDate"] = (string)lot?["warrantyDate"] ?? "0001-01-01",
+                ["quantity"] = Json.Number(sign * q), ["totalQuantityInvoiced"] = 0, ["warrantyDate"] = (string)lot?["warrantyDate"] ?? "0001-01-01",
                 ["expirationDate"] = (string)lot?["expirationDate"] ?? "0001-01-01", ["packageNo"] = "", ["locationCode"] = location ?? "", ["positive"] = sign > 0
             });
             foreach (var lot in lots)
@@ -250,15 +250,10 @@ namespace ErpService
 
         static void JnlVendor(Company c, string no)
         {
-            if (!string.IsNullOrEmpty(no) && !c.Records("PRIVARAVendorList").Any(r => (string)r["number"] == no)) throw JnlNotFound("Vendor", "No.='" + no + "'");
+            if (!string.IsNullOrEmpty(no) && !c.Records("PRIVARAVendorList").Any(r => (string)r["number"] == no)) throw ErpException.RecordNotFound("Vendor", "No.='" + no + "'");
         }
 
         static decimal JnlDec(JToken t) => decimal.TryParse(Json.Text(t), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
-
-        static JToken JnlNum(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(d);
-
-        static ErpException JnlNotFound(string table, string key) =>
-            new ErpException(404, "Internal_RecordNotFound", "The " + table + " does not exist. Identification fields and values: " + key);
 
         static ErpException JnlExists(string table, string key) =>
             new ErpException(400, "Internal_EntityWithSameKeyExists", "The record in table " + table + " already exists. Identification fields and values: " + key);

@@ -38,14 +38,11 @@ namespace ErpService
         static decimal D(JToken t) => t == null || t.Type == JTokenType.Null || t.ToString() == "" ? 0 : (decimal)t;
 
         /// <summary>A quantity or amount as stored: integral values as integers.</summary>
-        static JValue N(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(decimal.Round(d, 5));
-
-        static ErpException Missing(string table, string fields) =>
-            new ErpException(404, "Internal_RecordNotFound", "The " + table + " does not exist. Identification fields and values: " + fields);
+        static JValue N(decimal d) => Json.Number(decimal.Round(d, 5));
 
         static JObject PurchaseHeader(Company c, string no, string type = null) =>
             c.Records(PurchHeaders).FirstOrDefault(h => (string)h["number"] == no && (type == null || (string)h["documentType"] == type))
-            ?? throw Missing("Purchase Header", "No.='" + no + "'");
+            ?? throw ErpException.RecordNotFound("Purchase Header", "No.='" + no + "'");
 
         static List<JObject> PurchaseLines(Company c, JObject h) =>
             c.Records(PurchLines).Where(l => (string)l["documentNumber"] == (string)h["number"] && (string)l["documentType"] == (string)h["documentType"]).ToList();
@@ -54,7 +51,7 @@ namespace ErpService
         static JToken NewPurchaseHeader(Company c, JObject h)
         {
             var vendor = c.Records("PRIVARAVendorList").FirstOrDefault(v => (string)v["number"] == (string)h["buyFromVendorNumber"])
-                ?? throw Missing("Vendor", "No.='" + h["buyFromVendorNumber"] + "'");
+                ?? throw ErpException.RecordNotFound("Vendor", "No.='" + h["buyFromVendorNumber"] + "'");
             if (string.IsNullOrEmpty((string)h["number"]))
                 h["number"] = c.NextNo((string)h["documentType"] == "Credit Memo" ? "P-CR" : (string)h["documentType"] == "Invoice" ? "P-INV" : "P-ORD");
             foreach (var p in new JObject { ["buyFromVendorName"] = vendor["name"], ["status"] = "Open", ["amount"] = 0, ["amountIncludingVAT"] = 0, ["vendorInvoiceNo"] = "",
@@ -70,7 +67,7 @@ namespace ErpService
             if ((string)h["status"] != "Open")
                 throw new ErpException(400, "Application_DialogException", "Status must be equal to 'Open' in Purchase Header: Document Type=" + h["documentType"] + ", No.=" + h["number"] + ". Current value is '" + h["status"] + "'.");
             var item = (string)l["type"] == "Item" ? c.Records("PRIVARAItemDetail").FirstOrDefault(i => (string)i["number"] == (string)l["number"])
-                ?? throw Missing("Item", "No.='" + l["number"] + "'") : null;
+                ?? throw ErpException.RecordNotFound("Item", "No.='" + l["number"] + "'") : null;
             decimal q = D(l["quantity"]);
             bool order = (string)h["documentType"] == "Order";
             foreach (var p in new JObject { ["description"] = item?["description"] ?? "", ["quantityReceived"] = 0, ["quantityInvoiced"] = 0, ["qtyToReceive"] = N(order ? q : 0),
@@ -91,7 +88,7 @@ namespace ErpService
         static JToken NewCreditMemo(Company c, JObject h)
         {
             var vendor = c.Records("PRIVARAVendorList").FirstOrDefault(v => (string)v["number"] == (string)h["Buy_from_Vendor_No"])
-                ?? throw Missing("Vendor", "No.='" + h["Buy_from_Vendor_No"] + "'");
+                ?? throw ErpException.RecordNotFound("Vendor", "No.='" + h["Buy_from_Vendor_No"] + "'");
             if (string.IsNullOrEmpty((string)h["No"])) h["No"] = c.NextNo("P-CR");
             foreach (var p in new JObject { ["Buy_from_Vendor_Name"] = vendor["name"], ["Status"] = "Open", ["Vendor_Cr_Memo_No"] = "", ["Location_Code"] = "",
                 ["Order_Address_Code"] = "", ["Amount"] = 0, ["Amount_Including_VAT"] = 0 }.Properties())
@@ -102,9 +99,9 @@ namespace ErpService
         /// <summary>Insert of a credit memo line: its header and item must exist; the line amount is added to the header's totals.</summary>
         static JToken NewCreditMemoLine(Company c, JObject l)
         {
-            var h = c.Records("PurchaseCreditMemo").FirstOrDefault(x => (string)x["No"] == (string)l["Document_No"]) ?? throw Missing("Purchase Header", "No.='" + l["Document_No"] + "'");
+            var h = c.Records("PurchaseCreditMemo").FirstOrDefault(x => (string)x["No"] == (string)l["Document_No"]) ?? throw ErpException.RecordNotFound("Purchase Header", "No.='" + l["Document_No"] + "'");
             var item = (string)l["Type"] == "Item" ? c.Records("PRIVARAItemDetail").FirstOrDefault(i => (string)i["number"] == (string)l["No"])
-                ?? throw Missing("Item", "No.='" + l["No"] + "'") : null;
+                ?? throw ErpException.RecordNotFound("Item", "No.='" + l["No"] + "'") : null;
             l["Description"] = l["Description"] ?? item?["description"] ?? "";
             l["Line_Amount"] = N(decimal.Round(D(l["Quantity"]) * D(l["Direct_Unit_Cost"]), 2));
             h["Amount"] = h["Amount_Including_VAT"] = N(D(h["Amount"]) + D(l["Line_Amount"]));
@@ -258,7 +255,7 @@ namespace ErpService
         static JToken PostWarehouseReceipt(Company c, JObject body)
         {
             var no = (string)body["input"]["No"];
-            var wr = c.Records("WarehouseReceipt").FirstOrDefault(r => (string)r["No"] == no) ?? throw Missing("Warehouse Receipt Header", "No.='" + no + "'");
+            var wr = c.Records("WarehouseReceipt").FirstOrDefault(r => (string)r["No"] == no) ?? throw ErpException.RecordNotFound("Warehouse Receipt Header", "No.='" + no + "'");
             var lines = c.Records("whseReceiptLines").Where(l => (string)l["documentNumber"] == no).ToList();
             var posting = lines.Where(l => D(l["qtyToReceive"]) != 0).ToList();
             if (posting.Count == 0) throw new ErpException(400, "Application_DialogException", "There is nothing to post.");

@@ -15,9 +15,6 @@ namespace ErpService
 
         static decimal Dec(JObject r, string field) => (decimal?)r[field] ?? 0;
 
-        /// <summary>A quantity as stored: integral values as integers.</summary>
-        static JToken Num(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(d);
-
         static ErpException Dialog(string message) => new ErpException(400, "Application_DialogException", message);
 
         /// <summary>Posts a receipt of a released transfer order: the lines' quantities to receive, each within what is in transit.</summary>
@@ -37,13 +34,13 @@ namespace ErpService
             {
                 ["No"] = doc, ["Transfer_Order_No"] = no, ["Transfer_from_Code"] = head["transferfromCode"], ["Transfer_to_Code"] = head["transfertoCode"],
                 ["Posting_Date"] = head["postingDate"],
-                ["Lines"] = new JArray(post.Select(x => new JObject { ["Line_No"] = x.Line["lineNumber"], ["Item_No"] = x.Line["number"], ["Quantity"] = Num(x.Qty) }))
+                ["Lines"] = new JArray(post.Select(x => new JObject { ["Line_No"] = x.Line["lineNumber"], ["Item_No"] = x.Line["number"], ["Quantity"] = Json.Number(x.Qty) }))
             });
             foreach (var (l, q) in post)
             {
-                l["quantityReceived"] = Num(Dec(l, "quantityReceived") + q);
-                l["qtytoShip"] = Num(Dec(l, "quantity") - Dec(l, "quantityShipped"));
-                l["qtytoReceive"] = Num(Dec(l, "quantityShipped") - Dec(l, "quantityReceived"));
+                l["quantityReceived"] = Json.Number(Dec(l, "quantityReceived") + q);
+                l["qtytoShip"] = Json.Number(Dec(l, "quantity") - Dec(l, "quantityShipped"));
+                l["qtytoReceive"] = Json.Number(Dec(l, "quantityShipped") - Dec(l, "quantityReceived"));
                 Company.Stamp(l);
             }
             head["lastReceiptNo"] = doc;

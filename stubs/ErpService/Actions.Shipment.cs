@@ -51,9 +51,6 @@ namespace ErpService
 
         static bool ShipMatch(JObject r, string field, object value) => Company.Same(r[field], Convert.ToString(value, CultureInfo.InvariantCulture));
 
-        /// <summary>Integral quantities as JSON integers, others as decimals.</summary>
-        static JToken ShipQty(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(d);
-
         /// <summary>
         /// The lines to post with their quantities: the given ones per line number, else each line's
         /// quantity to ship (field qtyField). Nothing to post, or more than a line has open, is an error.
@@ -95,7 +92,7 @@ namespace ErpService
                 ["entryNo"] = entries.Select(e => (long?)e["entryNo"] ?? 0).DefaultIfEmpty(0).Max() + 1, ["positive"] = false,
                 ["itemNo"] = b["itemNo"], ["sourceType"] = sourceType, ["sourceSubType"] = sourceType == 37 ? "1" : "0",
                 ["sourceID"] = b["sourceID"], ["sourceRefNo"] = b["sourceRefNo"], ["lotNo"] = (string)b["lotNo"] ?? "",
-                ["serialNo"] = (string)b["serialNo"] ?? "", ["quantity"] = ShipQty(-q), ["quantityBase"] = ShipQty(-q),
+                ["serialNo"] = (string)b["serialNo"] ?? "", ["quantity"] = Json.Number(-q), ["quantityBase"] = Json.Number(-q),
                 ["warrantyDate"] = (string)b["warrantyDate"] ?? "0001-01-01", ["expirationDate"] = (string)b["expirationDate"] ?? "0001-01-01",
                 ["reservationStatus"] = "Surplus"
             });
@@ -115,12 +112,12 @@ namespace ErpService
                 c.Add("PRIVARAInvoicedLotSerial", new JObject
                 {
                     ["sourceID"] = postedNo, ["sourceRefNo"] = e["sourceRefNo"], ["itemNumber"] = e["itemNo"], ["lotNo"] = e["lotNo"],
-                    ["serialNo"] = e["serialNo"], ["deliveryChallan"] = "", ["quantity"] = ShipQty(-take), ["totalQuantityInvoiced"] = invoiced ? ShipQty(-take) : 0,
+                    ["serialNo"] = e["serialNo"], ["deliveryChallan"] = "", ["quantity"] = Json.Number(-take), ["totalQuantityInvoiced"] = invoiced ? Json.Number(-take) : 0,
                     ["warrantyDate"] = e["warrantyDate"], ["expirationDate"] = e["expirationDate"], ["packageNo"] = "", ["positive"] = false,
                     ["locationCode"] = location, ["orderNumber"] = sourceNo, ["orderLineNumber"] = e["sourceRefNo"]
                 });
                 if (take == have) c.Remove("PRIVARAAssginLotSerial", e);
-                else { e["quantity"] = e["quantityBase"] = ShipQty(take - have); Company.Stamp(e); }
+                else { e["quantity"] = e["quantityBase"] = Json.Number(take - have); Company.Stamp(e); }
             }
             return entries.Count > 0;
         }
@@ -148,7 +145,7 @@ namespace ErpService
                 c.Add("PRIVARAShipmentLine", new JObject
                 {
                     ["documentNumber"] = shipNo, ["lineNo"] = s["lineNumber"], ["type"] = s["type"], ["number"] = s["number"], ["description"] = s["description"],
-                    ["quantity"] = ShipQty(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["qtyPerUnitOfMeasure"] = s["qtyPerUnitOfMeasure"],
+                    ["quantity"] = Json.Number(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["qtyPerUnitOfMeasure"] = s["qtyPerUnitOfMeasure"],
                     ["locationCode"] = s["locationCode"], ["orderNo"] = no, ["orderLineNo"] = s["lineNumber"], ["itemTracking"] = tracked ? "Lot" : ""
                 });
                 decimal lineAmount = decimal.Round(q * l.Dec("unitPrice") * (1 - l.Dec("lineDiscountPercent") / 100), 2);
@@ -158,14 +155,14 @@ namespace ErpService
                     c.Add("PRIVARAPostedInvoiceLine", new JObject
                     {
                         ["documentNumber"] = invNo, ["lineNumber"] = s["lineNumber"], ["type"] = s["type"], ["number"] = s["number"], ["description"] = s["description"],
-                        ["quantity"] = ShipQty(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["unitPrice"] = s["unitPrice"], ["lineAmount"] = lineAmount,
+                        ["quantity"] = Json.Number(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["unitPrice"] = s["unitPrice"], ["lineAmount"] = lineAmount,
                         ["vatIdentifier"] = s["vatIdentifier"], ["vatPercent"] = s["vatPercent"], ["shipmentNo"] = shipNo
                     });
                 decimal shipped = l.Dec("quantityShipped") + q, invoiced = l.Dec("quantityInvoiced") + (invoice ? q : 0);
-                l.Set("quantityShipped", ShipQty(shipped));
-                l.Set("qtyToShip", ShipQty(given == null ? l.Dec("quantity") - shipped : 0));
-                l.Set("quantityInvoiced", ShipQty(invoiced));
-                l.Set("qtyToInvoice", ShipQty(l.Dec("quantity") - invoiced));
+                l.Set("quantityShipped", Json.Number(shipped));
+                l.Set("qtyToShip", Json.Number(given == null ? l.Dec("quantity") - shipped : 0));
+                l.Set("quantityInvoiced", Json.Number(invoiced));
+                l.Set("qtyToInvoice", Json.Number(l.Dec("quantity") - invoiced));
                 l.Set("completelyShipped", shipped >= l.Dec("quantity"));
             }
             var h = head.Cur;
@@ -219,14 +216,14 @@ namespace ErpService
                     {
                         ["No"] = postedNo, ["lineNumber"] = l.Cur["lineNumber"], ["whseShipmentNo"] = no, ["sourceDocument"] = l.Cur["sourceDocument"],
                         ["sourceNo"] = l.Cur["sourceNo"], ["sourceLineNo"] = l.Cur["sourceLineNo"], ["number"] = l.Cur["number"], ["description"] = l.Cur["description"],
-                        ["quantity"] = ShipQty(l.Dec("qtyToShip")), ["unitOfMeasureCode"] = l.Cur["unitOfMeasureCode"], ["postedSourceNo"] = ship, ["invoiceNo"] = inv ?? ""
+                        ["quantity"] = Json.Number(l.Dec("qtyToShip")), ["unitOfMeasureCode"] = l.Cur["unitOfMeasureCode"], ["postedSourceNo"] = ship, ["invoiceNo"] = inv ?? ""
                     });
             }
             foreach (var l in posting)
             {
                 decimal shipped = l.Dec("qtyShipped") + l.Dec("qtyToShip");
                 if (shipped >= l.Dec("quantity")) l.Recs.ForEach(r => r.Remove());
-                else { l.Set("qtyShipped", ShipQty(shipped)); l.Set("qtyOutstanding", ShipQty(l.Dec("quantity") - shipped)); l.Set("qtyToShip", 0); }
+                else { l.Set("qtyShipped", Json.Number(shipped)); l.Set("qtyOutstanding", Json.Number(l.Dec("quantity") - shipped)); l.Set("qtyToShip", 0); }
             }
             if (lines.All(l => l.Recs.All(r => r.Parent == null))) head.Recs.ForEach(r => r.Remove());
             else head.Set("documentStatus", "Partially Shipped");
@@ -260,12 +257,12 @@ namespace ErpService
                 c.Add("PRIVARATransferShipmentTo943Line", new JObject
                 {
                     ["documentNumber"] = shipNo, ["lineNo"] = s["lineNumber"], ["lineNumber"] = s["lineNumber"], ["number"] = s["number"], ["description"] = s["description"],
-                    ["quantity"] = ShipQty(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["transferfromCode"] = h["transferfromCode"], ["transferOrderNo"] = no
+                    ["quantity"] = Json.Number(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["transferfromCode"] = h["transferfromCode"], ["transferOrderNo"] = no
                 });
                 decimal shipped = l.Dec("quantityShipped") + q;
-                l.Set("quantityShipped", ShipQty(shipped));
-                l.Set("qtytoShip", ShipQty(given == null ? l.Dec("quantity") - shipped : 0));
-                l.Set("qtytoReceive", ShipQty(shipped - l.Dec("quantityReceived")));
+                l.Set("quantityShipped", Json.Number(shipped));
+                l.Set("qtytoShip", Json.Number(given == null ? l.Dec("quantity") - shipped : 0));
+                l.Set("qtytoReceive", Json.Number(shipped - l.Dec("quantityReceived")));
                 l.Set("completelyShipped", shipped >= l.Dec("quantity"));
             }
             foreach (var set in new[] { "PRIVARATransferShipment943", "PRIVARATransferShipmentList" })

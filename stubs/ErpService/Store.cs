@@ -20,6 +20,9 @@ namespace ErpService
         public int Status { get; }
         public string Code { get; }
         public ErpException(int status, string code, string message) : base(message) { Status = status; Code = code; }
+
+        public static ErpException RecordNotFound(string table, string ids) =>
+            new ErpException(404, "Internal_RecordNotFound", "The " + table + " does not exist. Identification fields and values: " + ids);
     }
 
     /// <summary>One company: named entity sets, each a JArray of JObject records.</summary>
@@ -113,7 +116,7 @@ namespace ErpService
         public string NextNo(string code)
         {
             var s = Records("NoSeriesLines").FirstOrDefault(r => (string)r["Series_Code"] == code)
-                ?? throw new ErpException(404, "Internal_RecordNotFound", "The No. Series does not exist. Identification fields and values: Code='" + code + "'");
+                ?? throw ErpException.RecordNotFound("No. Series", "Code='" + code + "'");
             string last = (string)s["Last_No_Used"], next = (string)s["Starting_No"];
             if (!string.IsNullOrEmpty(last))
             {
@@ -167,6 +170,9 @@ namespace ErpService
 
     public static class Json
     {
+        /// <summary>A quantity or amount as stored: integral values as JSON integers, others as decimals.</summary>
+        public static JValue Number(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(d);
+
         /// <summary>Parses JSON keeping date-like strings as strings and non-integral numbers as decimals.</summary>
         public static JToken Parse(string text)
         {
