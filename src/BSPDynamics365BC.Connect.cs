@@ -25,8 +25,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogTrace(string.Format(INTEGRATION_VERSION, GetType().Assembly.GetName().Version));
 
             // Export requests nest their configuration one level deeper than the other requests.
-            bool bExport = xmlRequest.SelectSingleNode("//Parameters//Parameters") != null;
-            XmlNode oParamNode = xmlRequest.SelectSingleNode(bExport ? "//Parameters//Parameters" : "//Parameters");
+            XmlNode oExportParamNode = xmlRequest.SelectSingleNode("//Parameters//Parameters");
+            bool bExport = oExportParamNode != null;
+            XmlNode oParamNode = oExportParamNode ?? xmlRequest.SelectSingleNode("//Parameters");
             LogTrace(string.Format(REQUEST_STRING, sMETHOD_NAME, ReqParamToString(xmlRequest, bExport ? "Export" : "")));
 
             _oConfigSettings = new ConfigSettings();
