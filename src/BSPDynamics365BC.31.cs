@@ -462,7 +462,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             {
                                 // With ';' in the value, CONTAINS becomes exact matches on each
                                 // non-blank, trimmed partner number instead of a substring search.
-                                filterByPartner = FormUpRequestFilter(_sPartnerNameSelectionValue.Split(new char[] { ';' }).Where(partner => !string.IsNullOrEmpty(partner.Trim())).Select(partner => partner.Trim().ToURLString()).ToList(), null, "eq", fieldName);
+                                filterByPartner = FormUpRequestFilter(_sPartnerNameSelectionValue.Split(new char[] { ';' }).Where(partner => !string.IsNullOrEmpty(partner.Trim())).Select(partner => partner.Trim()).ToList(), null, "eq", fieldName, false);
                                 lstFilter.Add(filterByPartner);
                             }
                             else

@@ -91,6 +91,8 @@ namespace BSPDynamics365BC.Tests
                 ("Document Date.StartDate", "2026-11-01"), ("Document Date.EndDate", "2026-11-10")));
             Assert.Equal(new[] { "SO1001-POA" }, List("Purchase Order Acknowledgement",
                 ("Partner Name Selection.Criteria", "STARTSWITH"), ("Partner Name Selection.Value", "C10")));
+            Assert.Equal(new[] { "SO1002-POA" }, List("Purchase Order Acknowledgement",
+                ("Partner Name Selection.Criteria", "CONTAINS"), ("Partner Name Selection.Value", "C20000; C99999")));
             Assert.Equal(new[] { "SI1001-INV", "SI1002-INV" }, List("Invoice",
                 ("Document Number.Criteria", "STARTSWITH"), ("Document Number.Value", "si")));
         }
