@@ -68,10 +68,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         break;
                     case FRAMEWORK_PARAM_TRANSACTIONKEY:
                         // This stores the whole parameter element, not its text, because the
-                        // parser below needs the nested Value nodes along with their attributes.
+                        // key parser needs the nested Value nodes along with their attributes.
+                        // The import parses the keys once the extension version is known.
                         _sTransactionKeys = xmlNodeParameter.OuterXml;
-                        if (_sTransactionKeys != string.Empty)
-                            ParseTxnKeyToTxnIdAndTxnType(_sTransactionKeys);
                         break;
                     case DOCUMENTTYPE_TYPE:
                         _sDocumentType = m_sValue.Replace(Str.WhiteSpace, string.Empty).ToUpper();

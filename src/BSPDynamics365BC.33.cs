@@ -23,6 +23,12 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             string sSrcMethodName = "WriteImportTransactionResponseData()";
             LogMethodStarted(_sCLASS_NAME, sSrcMethodName);
 
+            // From extension version 8.9.0.14 on, keys carry a revision: the version is read
+            // before the keys are parsed into the document lists.
+            GetExtensionVersion();
+            if (!string.IsNullOrEmpty(_sTransactionKeys))
+                ParseTxnKeyToTxnIdAndTxnType(_sTransactionKeys);
+
             // Zero-amount transactions are checked before any document type is written.
             CheckZeroAmountTxn(xmlWriter);
 
@@ -344,13 +350,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 //Added by Job #6420 for Revision support
                 if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                 {
-                    // A blank or absent PRIVARARevision keeps the plain suffix. Otherwise the
+                    // A blank or absent TRCRevision keeps the plain suffix. Otherwise the
                     // revision is appended after a hyphen, e.g. suffix "-943" with revision "2"
                     // gives key "No-943-2".
-                    if (string.IsNullOrEmpty(xTransactionEle.Element(XML_HEADER).Element("PRIVARARevision")?.Value.Trim()))
+                    if (string.IsNullOrEmpty(xTransactionEle.Element(XML_HEADER).Element("TRCRevision")?.Value.Trim()))
                         txnSuffixNew = txnSuffix;
                     else
-                        txnSuffixNew = txnSuffix + "-" + xTransactionEle.Element(XML_HEADER).Element("PRIVARARevision")?.Value.Trim();
+                        txnSuffixNew = txnSuffix + "-" + xTransactionEle.Element(XML_HEADER).Element("TRCRevision")?.Value.Trim();
                 }
                 //End of Job #6420
 
@@ -417,10 +423,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 //Added by Job #6420 for Revision support
                 if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                 {
-                    if (string.IsNullOrEmpty(xTransactionEle.Element(XML_HEADER).Element("PRIVARARevision")?.Value.Trim()))
+                    if (string.IsNullOrEmpty(xTransactionEle.Element(XML_HEADER).Element("TRCRevision")?.Value.Trim()))
                         txnSuffixNew = txnSuffix;
                     else
-                        txnSuffixNew = txnSuffix + "-" + xTransactionEle.Element(XML_HEADER).Element("PRIVARARevision")?.Value.Trim();
+                        txnSuffixNew = txnSuffix + "-" + xTransactionEle.Element(XML_HEADER).Element("TRCRevision")?.Value.Trim();
                 }
                 //End of Job #6420
 

@@ -47,9 +47,9 @@ namespace BSPDynamics365BC.Tests
         [Fact]
         public void WarehouseShipmentOfASalesOrder()
         {
-            Assert.Equal(new[] { "WS7001-WS-WSO" }, List("Warehouse Order - Shipment"));
+            Assert.Equal(new[] { "WS7001-WS-WSO-2" }, List("Warehouse Order - Shipment", ("Revision Number", "2")));
 
-            XElement xTransaction = Import("Warehouse Order - Shipment", "WS7001-WS-WSO");
+            XElement xTransaction = Import("Warehouse Order - Shipment", "WS7001-WS-WSO-2");
 
             Assert.Equal("Main Warehouse", (string)xTransaction.Descendants("ShipFromAddress").Single().Element("Name"));
             Assert.Equal("Call before delivery", (string)xTransaction.Descendants("WhseShipComment").Single().Element("Comment").Element("Comment"));
@@ -61,9 +61,9 @@ namespace BSPDynamics365BC.Tests
         [Fact]
         public void WarehouseShipmentOfATransferOrder()
         {
-            Assert.Equal(new[] { "WS7002-WS-WSO" }, List("Transfer Order - Warehouse Shipment"));
+            Assert.Equal(new[] { "WS7002-WS-WSO-1" }, List("Transfer Order - Warehouse Shipment", ("Revision Number", "1")));
 
-            XElement xTransaction = Import("Transfer Order - Warehouse Shipment", "WS7002-WS-WSO");
+            XElement xTransaction = Import("Transfer Order - Warehouse Shipment", "WS7002-WS-WSO-1");
 
             XElement xOrder = xTransaction.Descendants("Order").Single();
             Assert.Equal("TO4001", (string)xOrder.Element("Header").Element("number"));
@@ -83,23 +83,23 @@ namespace BSPDynamics365BC.Tests
         [Fact]
         public void TransportBookingsOfASalesOrderAWarehouseShipmentAndAWarehouseReceipt()
         {
-            Assert.Equal(new[] { "WS7001-WS-TB", "SO1001-SO-TB", "WR8001-WR-TB" }, List("Transport Booking"));
+            Assert.Equal(new[] { "WS7001-WS-TB-2", "SO1001-SO-TB", "WR8001-WR-TB-3" }, List("Transport Booking", ("Revision Number", "ALL")));
 
-            XElement xResponse = ImportAll("Transport Booking", null, "SO1001-SO-TB", "WS7001-WS-TB", "WR8001-WR-TB");
+            XElement xResponse = ImportAll("Transport Booking", null, "SO1001-SO-TB", "WS7001-WS-TB-2", "WR8001-WR-TB-3");
 
             XElement Transaction(string sKey) => xResponse.Descendants("Transaction").Single(t => (string)t.Attribute("TransactionKey") == sKey);
             Assert.Equal("FEDEX", (string)Transaction("SO1001-SO-TB").Descendants("shippingAgentCode").First());
-            Assert.Equal("UPS", (string)Transaction("WS7001-WS-TB").Descendants("Header").Single().Element("shippingAgentCode"));
-            Assert.Equal("0.8", (string)Transaction("WS7001-WS-TB").Descendants("Line").Single().Element("grossWeight"));
-            Assert.Equal("WR8001", (string)Transaction("WR8001-WR-TB").Descendants("WhseReceiptNumber").Single());
+            Assert.Equal("UPS", (string)Transaction("WS7001-WS-TB-2").Descendants("Header").Single().Element("shippingAgentCode"));
+            Assert.Equal("0.8", (string)Transaction("WS7001-WS-TB-2").Descendants("Line").Single().Element("grossWeight"));
+            Assert.Equal("WR8001", (string)Transaction("WR8001-WR-TB-3").Descendants("WhseReceiptNumber").Single());
         }
 
         [Fact]
         public void WarehouseReceiptOfAPurchaseOrder()
         {
-            Assert.Equal(new[] { "WR8001-PO-WR" }, List("Warehouse Receipt - Purchase Order"));
+            Assert.Equal(new[] { "WR8001-PO-WR-3" }, List("Warehouse Receipt - Purchase Order", ("Revision Number", "3")));
 
-            XElement xTransaction = Import("Warehouse Receipt - Purchase Order", "WR8001-PO-WR");
+            XElement xTransaction = Import("Warehouse Receipt - Purchase Order", "WR8001-PO-WR-3");
 
             Assert.Equal("Check seals", (string)xTransaction.Descendants("Comment").First().Element("Comment"));
             Assert.Equal(new[] { "1000", "1100" }, xTransaction.Descendants("Line").Select(l => (string)l.Element("number")));
@@ -109,9 +109,9 @@ namespace BSPDynamics365BC.Tests
         [Fact]
         public void WarehouseReceiptOfATransferOrder()
         {
-            Assert.Equal(new[] { "WR8002-TO-WR" }, List("Warehouse Receipt - Transfer Order"));
+            Assert.Equal(new[] { "WR8002-TO-WR-1" }, List("Warehouse Receipt - Transfer Order", ("Revision Number", "1")));
 
-            XElement xTransaction = Import("Warehouse Receipt - Transfer Order", "WR8002-TO-WR");
+            XElement xTransaction = Import("Warehouse Receipt - Transfer Order", "WR8002-TO-WR-1");
 
             Assert.Equal(new[] { "BAG-9" }, Values(xTransaction, "lotNo"));
         }
