@@ -73,7 +73,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 SplitFilterParam(_sLocationCode, ';', "Location_Filter", listRes, Jverify);
                 // When sFilter is present, it is expected to already start the $filter clause,
                 // because the location condition is appended with " and ".
-                if (sFilter != null)
+                if (!string.IsNullOrEmpty(sFilter))
                     sPath = string.Format("{0} and ({1})", sFilter, listRes[0].Substring(1, listRes[0].Length - 2)) + string.Format("&$top={0}", _iPullRecordEachTime);
                 else
                     sPath = string.Format("?$filter={0}", listRes[0].Substring(1, listRes[0].Length - 2)+ string.Format("&$top={0}", _iPullRecordEachTime));

@@ -71,9 +71,11 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 int iRecord = _iPullRecordEachTime;
                 int iRecordSkip = _iPullRecordEachTime;
 
+                // Without an item filter, the paging options start the query string themselves.
+                string sItemQuery = string.IsNullOrEmpty(sFilter) ? "?" : sFilter + "&";
                 JArrTempItem = _bIfEnableApiForImport && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.10.0.134")
-                    ? GetReturnJArrayByAPI(sAPIEntitySetName + sFilter + string.Format("&$top={0}", iRecord))
-                    : GetReturnJArray(sFilter + string.Format("&$top={0}", iRecord), sWebRequestURL);
+                    ? GetReturnJArrayByAPI(sAPIEntitySetName + sItemQuery + string.Format("$top={0}", iRecord))
+                    : GetReturnJArray(sItemQuery + string.Format("$top={0}", iRecord), sWebRequestURL);
 
                 JArray JArrItems = JArrTempItem;
                 // Paging stops at the first page shorter than the page size. When the total is an
@@ -82,7 +84,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 while (JArrItems.Count() == _iPullRecordEachTime)
                 {
                     JArrItems = new JArray();
-                    string strFilter = sFilter + string.Format("&$top={0}&$skip={1}", iRecord, iRecordSkip);
+                    string strFilter = sItemQuery + string.Format("$top={0}&$skip={1}", iRecord, iRecordSkip);
                     JArrItems = _bIfEnableApiForImport && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.10.0.134")
                         ? GetReturnJArrayByAPI(sAPIEntitySetName + strFilter)
                         : GetReturnJArray(strFilter, sWebRequestURL);

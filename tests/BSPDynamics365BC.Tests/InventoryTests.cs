@@ -69,6 +69,8 @@ namespace BSPDynamics365BC.Tests
             XElement xTransaction = Pull("Inventory Report", ("Sum Across Location", "True"), ("Pull All Fields", "True"), ("Item Types", "Inventory"));
 
             Assert.Equal(new[] { "I-1@NORTH;SOUTH;Unspecified", "I-2@NORTH;SOUTH;Unspecified" }, ItemsAt(xTransaction));
+            // a location with no item filter
+            Assert.Equal(new[] { "I-1@NORTH", "I-2@NORTH" }, ItemsAt(Pull("Inventory Report", ("Sum Across Location", "True"), ("Location Code", "north"))));
         }
 
         [Fact]
@@ -90,8 +92,9 @@ namespace BSPDynamics365BC.Tests
         [Fact]
         public void ItemCatalogOptionsOffLeaveOutVariantStockTranslationsCrossReferencesAndPrices()
         {
-            XElement xTransaction = Pull("Catalog", ("Item Types", "Inventory"), ("Pull All Fields", "True"));
+            XElement xTransaction = Pull("Catalog", ("Pull All Fields", "True"));
 
+            Assert.Equal(new[] { "I-1", "I-2", "S-1" }, Values(xTransaction, "ItemNo"));
             Assert.Equal(new[] { "RED", "" }, new[] { "Code", "Location_Code" }.Select(s => (string)xTransaction.Descendants("Variant").Single().Element(s)));
             Assert.Empty(xTransaction.Descendants("Translation").Concat(xTransaction.Descendants("CrossReference")).Concat(xTransaction.Descendants("Price_List_Code")));
         }
