@@ -442,7 +442,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
       sPartnerType = GetPartnerType(_sShipTypeName);
 
       xmlWriter.WriteStartElement(XML_PARTNER);
-      if (String.IsNullOrEmpty(_sShipToNameValue))
+      if (String.IsNullOrEmpty(_sShipToNameValue) && String.IsNullOrEmpty(_sShipToNameRangeFrom) && String.IsNullOrEmpty(_sShipToNameRangeTo))
       {
         sFilter = SetAddressSearchFilter();
         string sUrl = string.Format(REQUEST_URL_COMMON, _sBaseUrl, sPartnerType, sFilter);

@@ -81,10 +81,14 @@ namespace BSPDynamics365BC.Tests
             var xmlShipTo = Host.Run("GetAddressList", Requests.Request(Requests.Configuration(_erp.Server.Root),
                 Requests.Param("Ship Type", "CUSTOMER"), Requests.Param("Ship To Name.Criteria", "STARTSWITH"),
                 Requests.Param("Ship To Name.Value", "DC")));
+            var xmlShipToRange = Host.Run("GetAddressList", Requests.Request(Requests.Configuration(_erp.Server.Root),
+                Requests.Param("Ship Type", "CUSTOMER"), Requests.Param("Match Name.Criteria", "STARTSWITH"), Requests.Param("Match Name.Value", "C100"),
+                Requests.Param("Ship To Name.Criteria", "RANGE"), Requests.Param("Ship To Name.RangeFrom", "DC"), Requests.Param("Ship To Name.RangeTo", "E")));
 
             Assert.Equal(new[] { "Default", "DC1", "STORE9" }, Values(xmlResponse, "CUSTOMERNAME"));
             Assert.Equal(new[] { "1 First St", "10 Dock Rd", "11 Main St" }, Values(xmlResponse, "ADDRESSLINE1"));
             Assert.Equal(new[] { "C100", "C200" }, Values(xmlShipTo, "CUSTOMERID"));
+            Assert.Equal(new[] { "DC1" }, Values(xmlShipToRange, "CUSTOMERNAME"));
         }
 
         [Fact]
