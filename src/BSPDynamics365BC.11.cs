@@ -337,10 +337,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogMethodStarted(_sCLASS_NAME, c_sACTION);
 
             string sURL = string.Format(REQUEST_URL_COMMON_2, _sBaseUrl, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT);
-            // The PO number has single quotes doubled before URL encoding so it stays inside the
-            // quoted OData literal; the store code is not part of the query and is matched in
-            // memory below.
-            string sODataQuery = "?$filter=(documentType eq 'Order' or documentType eq 'Quote') and TRCPONumber eq '" + Str.ToURLString((sTRCPONumber ?? string.Empty).Replace("'", "''")) + "'" +
+            // Str.ToURLString doubles the PO number's single quotes so it stays inside the quoted
+            // OData literal; the store code is not part of the query and is matched in memory below.
+            string sODataQuery = "?$filter=(documentType eq 'Order' or documentType eq 'Quote') and TRCPONumber eq '" + Str.ToURLString(sTRCPONumber) + "'" +
                                  "&$select=" + 
                                  "number," +
                                  "documentType," +

@@ -78,6 +78,13 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void PurchaseOrderChangeFindsTheSalesOrderOfAPONumberWithAnApostrophe()
+        {
+            Assert.Equal(new[] { "SO9717" }, Keys(Export(Change, OrderChange("C10000", "PO-9717'B", Line("Line", 10000, "1000", 6, X("unitPrice", 40)))), Change));
+            Assert.Equal(6, (int)Assert.Single(Lines("PRIVARASalesDocumentLines", "SO9717"))["quantity"]);
+        }
+
+        [Fact]
         public void ReplaceAllWithAnUnknownItemFailsAfterTheHeaderIsRevisedAndKeepsTheLines()
         {
             AssertError(Export(Change, OrderChange("C10000", "PO-9403", X("Line", X("number", "NOPE"), X("quantity", 1), X("unitPrice", 1))),
