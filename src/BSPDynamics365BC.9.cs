@@ -83,7 +83,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // Splits each 944 line across the order lines with the same item number and stamps
                 // each copy with its order line number. All later checks and updates use this
                 // split request, not the raw one.
-                XmlNode XmlTransferRequest = FormatXmlRequest(xmlRequest, jArrOrderTransferLines, sNo, bCreateShipmentAndReceipt || DirectTransfer, TXN_POST_TRANSFER_ORDER_TO_RECEIPT);
+                XmlNode XmlTransferRequest = FormatXmlRequest(xmlRequest, jArrOrderTransferLines, sNo, (bCreateShipmentAndReceipt || DirectTransfer) && !bBasedOnTransferShip, TXN_POST_TRANSFER_ORDER_TO_RECEIPT);
                 List<XmlNode> XMLToLines = XmlTransferRequest.SelectNodes($"descendant::{XML_TRANSFER_FIELD_TOLINE}").Cast<XmlNode>().ToList();
                 List<XmlNode> XMLToLots = XmlTransferRequest.SelectNodes($"descendant::{XML_TRANSFER_FIELD_TOLOT}").Cast<XmlNode>().ToList();
                 // Quantities are checked against what is left to ship only when this run also

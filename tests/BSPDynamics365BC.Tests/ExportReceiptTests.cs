@@ -135,6 +135,14 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void ReceiptAdviceForATransferShipmentWithCreateShipmentAndReceiptReceivesWhatItCarried()
+        {
+            string sReceipt = Keys(Export(Receipt, TOAdvice("TS9715", Line("TOLine", 10000, "1000", 3)), "CreateShipmentandReceipt", "true"), "Posted Transfer Receipt")[0];
+            Assert.Equal("3/3", Lines("PRIVARATransferOrderLine", "TO9715").Select(l => $"{l["quantityShipped"]}/{l["quantityReceived"]}").Single());
+            Assert.Equal("TO9715", (string)Record("PostedTransferReceipt", r => (string)r["No"] == sReceipt)["Transfer_Order_No"]);
+        }
+
+        [Fact]
         public void ReceiptAdviceForATransferOrderThatIsNotReleasedChangesNothing()
         {
             AssertError(Export(Receipt, TOAdvice("TO9403", Line("TOLine", 10000, "1000", 2)), "CreateShipmentandReceipt", "true"), "Transfer Order TO9403 status is not 'Released'");
