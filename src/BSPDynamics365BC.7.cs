@@ -160,7 +160,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         // UpdateWarehouseReceiptLotUOM can read it later.
                         CreateChildNode(line, FIELD_QTY_PER_UOM, jLineNum[FIELD_QTY_PER_UOM].Value<string>());
                         JObject jObj = new JObject();
-                        if (!string.IsNullOrEmpty(jLineNum["quantity"]?.Value<string>()))
+                        if (decimal.Parse(jLineNum["quantity"]?.Value<string>()) - decimal.Parse(jLineNum["qtyReceived"]?.Value<string>()) >= decimal.Parse(GetNodeValue(line, "quantity")))
                             jObj[XML_PO_LINE_QTY_TO_RECEIVE] = decimal.Parse(GetNodeValue(line, "quantity"));
                         else
                             throw new Exception(string.Format(MESSAGE_ERROR_WAREHOUSE_RECEIPT_QTY_TO_RECEIVE_CANNOT_OVERSHIP, (decimal.Parse(jLineNum["quantity"]?.Value<string>()) - decimal.Parse(jLineNum["qtyReceived"]?.Value<string>())).ToString(), line.SelectSingleNode("number")?.InnerText));

@@ -247,5 +247,15 @@ namespace BSPDynamics365BC.Tests
             Assert.Empty(Records("PostedWhseReceipt", "Whse_Receipt_No", "WR9312"));
             Assert.Equal(new[] { 0m }, Values(OrderLines("PO9318"), "quantityReceived"));
         }
+
+        [Fact]
+        public void ShipNoticeOverWhatIsOpenOnAWarehouseReceiptLineIsAnErrorAndClearsItsQuantitiesToReceive()
+        {
+            XElement xResponse = Export("Advance Ship Notice SOI", WarehouseShipNotice("WR9713", "PO9713", Line("Item", "9303", 12, null, 10000)),
+                ("CreatePostedReceipt", "true"));
+
+            Assert.Contains("You cannot receive quantity more than 9 for Item '9303'!", Error(xResponse));
+            Assert.Equal(new[] { 0m }, Values(Records("whseReceiptLines", "documentNumber", "WR9713"), "qtyToReceive"));
+        }
     }
 }

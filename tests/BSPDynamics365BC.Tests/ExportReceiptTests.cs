@@ -175,5 +175,12 @@ namespace BSPDynamics365BC.Tests
             Assert.Equal(0, (int)Assert.Single(Lines("whseReceiptLines", "WR9402"))["qtyToReceive"]);
             Assert.Empty(Records("PostedWhseReceipt", r => (string)r["Whse_Receipt_No"] == "WR9402"));
         }
+
+        [Fact]
+        public void ReceiptAdviceOverWhatIsOpenOnAWarehouseReceiptLineIsAnErrorAndClearsItsQuantitiesToReceive()
+        {
+            AssertError(Export(Receipt, WhseAdvice("WR9712", "PO9712", Line("POLine", 10000, "1000", 9, X("documentNumber", "PO9712")))), "You cannot receive quantity more than 6 for Item '1000'!");
+            Assert.Equal(0, (int)Assert.Single(Lines("whseReceiptLines", "WR9712"))["qtyToReceive"]);
+        }
     }
 }
