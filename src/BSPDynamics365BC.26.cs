@@ -226,7 +226,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogMethodStarted(_sCLASS_NAME, sFunctionName);
             try
             {
-                string sLineUpRequestFilter = "whseShipLines?$filter=documentNumber eq '" + sWhseShipNo.ToURLString() + "'&$select=" + XML_DOCUMENT_NUMBER + "," + XML_ITEM_LINENUMBER + "," + FIELD_NUMBER + "," + XML_ITEM_QUANTITY + ",sourceNo,sourceLineNo";
+                string sLineUpRequestFilter = "whseShipLines?$filter=documentNumber eq '" + sWhseShipNo.ToURLString() + "'&$select=" + XML_DOCUMENT_NUMBER + "," + XML_ITEM_LINENUMBER + "," + FIELD_NUMBER + "," + XML_ITEM_QUANTITY + "," + FIELD_QTY_TO_SHIP + ",sourceNo,sourceLineNo";
 
                 // Update WHSE Ship Line
                 JArray jArrSourceLine = GetReturnJArrayByAPI(sLineUpRequestFilter);

@@ -128,6 +128,16 @@ namespace BSPDynamics365BC.Tests
             Assert.Empty(Where("PRIVARAPostedWhseShipLine", "whseShipmentNo", "WS9202"));
         }
 
+        [Fact]
+        public void AWarehouseShipmentQuantityOverWhatIsOpenSetsTheLinesQuantitiesToShipBackToZero()
+        {
+            XmlNode xmlResponse = Export("Warehouse Shipping Advice", new XElement("Shipment", new XElement("WhseShipmentNumber", "WS7303"),
+                new XElement("Order", new XElement("number", "SO7303"), Item("SO7303", 10000, "1100", 4))));
+
+            Assert.Equal("You cannot ship quantity more than 3 for Item '1100'!", Error(xmlResponse));
+            Assert.Equal(new[] { "0/0" }, Where("whseShipLines", "documentNumber", "WS7303").Select(l => l["qtyToShip"] + "/" + l["qtyShipped"]));
+        }
+
         /// <summary>Exports one 945 with lots assigned from the document; extra configuration by name.</summary>
         private XmlNode Export(string sTransactionType, XElement xContent, params (string Name, string Value)[] configuration)
         {
