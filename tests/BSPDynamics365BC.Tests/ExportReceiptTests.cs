@@ -78,6 +78,13 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void PurchaseOrderChangeFindsTheSalesOrderOfAPONumberWithAnApostrophe()
+        {
+            Assert.Equal(new[] { "SO9717" }, Keys(Export(Change, OrderChange("C10000", "PO-9717'B", Line("Line", 10000, "1000", 6, X("unitPrice", 40)))), Change));
+            Assert.Equal(6, (int)Assert.Single(Lines("PRIVARASalesDocumentLines", "SO9717"))["quantity"]);
+        }
+
+        [Fact]
         public void ReplaceAllWithAnUnknownItemFailsAfterTheHeaderIsRevisedAndKeepsTheLines()
         {
             AssertError(Export(Change, OrderChange("C10000", "PO-9403", X("Line", X("number", "NOPE"), X("quantity", 1), X("unitPrice", 1))),
@@ -128,6 +135,14 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void ReceiptAdviceForATransferShipmentWithCreateShipmentAndReceiptReceivesWhatItCarried()
+        {
+            string sReceipt = Keys(Export(Receipt, TOAdvice("TS9715", Line("TOLine", 10000, "1000", 3)), "CreateShipmentandReceipt", "true"), "Posted Transfer Receipt")[0];
+            Assert.Equal("3/3", Lines("PRIVARATransferOrderLine", "TO9715").Select(l => $"{l["quantityShipped"]}/{l["quantityReceived"]}").Single());
+            Assert.Equal("TO9715", (string)Record("PostedTransferReceipt", r => (string)r["No"] == sReceipt)["Transfer_Order_No"]);
+        }
+
+        [Fact]
         public void ReceiptAdviceForATransferOrderThatIsNotReleasedChangesNothing()
         {
             AssertError(Export(Receipt, TOAdvice("TO9403", Line("TOLine", 10000, "1000", 2)), "CreateShipmentandReceipt", "true"), "Transfer Order TO9403 status is not 'Released'");
@@ -159,6 +174,13 @@ namespace BSPDynamics365BC.Tests
             AssertError(Export(Receipt, WhseAdvice("WR9402", "PO9405", Line("POLine", 20000, "1000", 2, X("documentNumber", "PO9405"))), "CreatePostedReceipt", "true"), "Order PO9405|Item 1000 not found, or Line No. 20000 not matched");
             Assert.Equal(0, (int)Assert.Single(Lines("whseReceiptLines", "WR9402"))["qtyToReceive"]);
             Assert.Empty(Records("PostedWhseReceipt", r => (string)r["Whse_Receipt_No"] == "WR9402"));
+        }
+
+        [Fact]
+        public void ReceiptAdviceOverWhatIsOpenOnAWarehouseReceiptLineIsAnErrorAndClearsItsQuantitiesToReceive()
+        {
+            AssertError(Export(Receipt, WhseAdvice("WR9712", "PO9712", Line("POLine", 10000, "1000", 9, X("documentNumber", "PO9712")))), "You cannot receive quantity more than 6 for Item '1000'!");
+            Assert.Equal(0, (int)Assert.Single(Lines("whseReceiptLines", "WR9712"))["qtyToReceive"]);
         }
     }
 }
