@@ -118,24 +118,15 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
-        public void AWarehouseShipmentQuantityOverWhatIsOpenAnswersAnErrorAndPostsNothing()
+        public void AWarehouseShipmentQuantityOverWhatIsOpenAnswersAnErrorPostsNothingAndResetsTheLines()
         {
             XmlNode xmlResponse = Export("Warehouse Shipping Advice", new XElement("Shipment", new XElement("WhseShipmentNumber", "WS9202"),
                 new XElement("Order", new XElement("number", "SO9205"), Item("SO9205", 10000, "1100", 4))));
 
             Assert.Equal("You cannot ship quantity more than 3 for Item '1100'!", Error(xmlResponse));
+            // the line's quantity to ship, 3 from an earlier 945, is set back to 0
             Assert.Equal(new[] { "0/0" }, Where("whseShipLines", "documentNumber", "WS9202").Select(l => l["qtyToShip"] + "/" + l["qtyShipped"]));
             Assert.Empty(Where("PRIVARAPostedWhseShipLine", "whseShipmentNo", "WS9202"));
-        }
-
-        [Fact]
-        public void AWarehouseShipmentQuantityOverWhatIsOpenSetsTheLinesQuantitiesToShipBackToZero()
-        {
-            XmlNode xmlResponse = Export("Warehouse Shipping Advice", new XElement("Shipment", new XElement("WhseShipmentNumber", "WS7303"),
-                new XElement("Order", new XElement("number", "SO7303"), Item("SO7303", 10000, "1100", 4))));
-
-            Assert.Equal("You cannot ship quantity more than 3 for Item '1100'!", Error(xmlResponse));
-            Assert.Equal(new[] { "0/0" }, Where("whseShipLines", "documentNumber", "WS7303").Select(l => l["qtyToShip"] + "/" + l["qtyShipped"]));
         }
 
         /// <summary>Exports one 945 with lots assigned from the document; extra configuration by name.</summary>
