@@ -237,6 +237,7 @@ namespace ErpService
             var name = Json.Segment(segs[0], out var key);
             Calls[name] = Calls.TryGetValue(name, out var n) ? n + 1 : 1;
             var set = Company.Table(name);
+            if (!c.Sets.ContainsKey(set) && !Commands.ContainsKey(set)) throw NotFound("Resource not found for the segment '" + name + "'.");
             if (key == null && segs.Count == 1)
             {
                 if (method == "GET") return Ok(200, new JObject { ["@odata.context"] = ctx + set, ["value"] = Query.Apply(c, c.Records(set), q) });
@@ -250,7 +251,7 @@ namespace ErpService
             {
                 var action = segs[1].Substring(4);
                 var h = Lookup(BoundActions, set + "/" + action)
-                    ?? throw new ErpException(400, "BadRequest_MethodNotFound", "The action '" + action + "' is not bound to '" + set + "'.");
+                    ?? throw NotFound("The action '" + action + "' is not bound to '" + set + "'.");
                 var r = h(c, rec);
                 return r == null ? Ok(204, null) : Ok(200, r);
             }
@@ -337,7 +338,7 @@ namespace ErpService
         Reply Unbound(string name, Company c, string body)
         {
             var h = Lookup(UnboundActions, name)
-                ?? throw new ErpException(400, "BadRequest_MethodNotFound", "No HTTP resource was found that matches the action '" + name + "'.");
+                ?? throw NotFound("No HTTP resource was found that matches the action '" + name + "'.");
             var args = Json.ParseObject(body);
             if (args["input"] is JValue v && v.Type == JTokenType.String)
             {
