@@ -1,7 +1,7 @@
 // Stand-in for the ERP web service used by the plug-in's tests and example:
 // what the ERP does when an 850 becomes a sales order, quote or invoice, a customer or a transfer order:
 // numbers from the number series, lines priced from the items, comments,
-// totals, release, invoice posting, and records deleted together with what belongs to them.
+// totals, release and reopen, invoice posting, and records deleted together with what belongs to them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,6 +32,7 @@ namespace ErpService
             s.Commands[SalesLines] = SalesLine;
             s.Commands[SalesComments] = SalesComment;
             s.Commands["PRIVARAReleaseSODoc"] = ReleaseSales;
+            s.Commands["PRIVARAReOpenSODoc"] = (c, o) => { SetStatus(SalesDocument(c, o), "Open"); return null; };
             s.UnboundActions["PRIVARASales_CompleteCreation"] = (c, b) => { Totals(c, Header(c, Str(b["input"], "Document_Type"), Str(b["input"], "No"))); return null; };
             s.BoundActions[SalesDoc + "/PostToInv"] = PostInvoice;
             s.Triggers[SalesDoc] = (c, h, f) => { if (f == null) DeleteSalesDoc(c, h); };
@@ -42,6 +43,7 @@ namespace ErpService
             s.Commands[Transfers] = TransferOrder;
             s.Triggers[Transfers] = (c, t, f) => { if (f == null) c.Records(TransferLines).Where(l => Str(l, "documentNumber") == Str(t, "number")).ToList().ForEach(l => c.Remove(TransferLines, l)); };
             s.UnboundActions["PRIVARATransfer_Release"] = ReleaseTransfer;
+            s.UnboundActions["PRIVARATransfer_Reopen"] = (c, b) => { SetStatus(Transfer(c, Str(b["input"], "No")), "Open"); return null; };
         }
 
         /// <summary>A sales header takes its lines and comments along.</summary>
@@ -151,17 +153,28 @@ namespace ErpService
             Company.Stamp(h);
         }
 
+        /// <summary>The sales document of a release or reopen command: {SODocNo[, DocType]}.</summary>
+        static JObject SalesDocument(Company c, JObject o)
+        {
+            string no = Str(o, "SODocNo"), type = Str(o, "DocType");
+            return c.Records(SalesDoc).FirstOrDefault(x => Str(x, "number") == no && (type == "" || Str(x, "documentType") == type))
+                ?? throw Missing("Sales Header", "No.='" + no + "'");
+        }
+
+        static void SetStatus(JObject h, string status)
+        {
+            h["status"] = status;
+            Company.Stamp(h);
+        }
+
         /// <summary>PRIVARAReleaseSODoc {SODocNo[, DocType]}: a document with lines to release gets status Released.</summary>
         static JToken ReleaseSales(Company c, JObject o)
         {
-            string no = Str(o, "SODocNo"), type = Str(o, "DocType");
-            var h = c.Records(SalesDoc).FirstOrDefault(x => Str(x, "number") == no && (type == "" || Str(x, "documentType") == type))
-                ?? throw Missing("Sales Header", "No.='" + no + "'");
+            var h = SalesDocument(c, o);
             if (!DocLines(c, h).Any(l => Num(l, "quantity") != 0))
-                throw new ErpException(400, "Application_DialogException", "There is nothing to release for the document of type " + Str(h, "documentType") + " with the number " + no + ".");
+                throw new ErpException(400, "Application_DialogException", "There is nothing to release for the document of type " + Str(h, "documentType") + " with the number " + Str(h, "number") + ".");
             Totals(c, h);
-            h["status"] = "Released";
-            Company.Stamp(h);
+            SetStatus(h, "Released");
             return null;
         }
 
@@ -214,17 +227,19 @@ namespace ErpService
             return t;
         }
 
+        static JObject Transfer(Company c, string no) =>
+            c.Records(Transfers).FirstOrDefault(r => Str(r, "number") == no) ?? throw Missing("Transfer Header", "No.='" + no + "'");
+
         /// <summary>PRIVARATransfer_Release {No}: a transfer order with both locations and lines to ship gets status Released.</summary>
         static JToken ReleaseTransfer(Company c, JObject b)
         {
             var no = Str(b["input"], "No");
-            var t = c.Records(Transfers).FirstOrDefault(r => Str(r, "number") == no) ?? throw Missing("Transfer Header", "No.='" + no + "'");
+            var t = Transfer(c, no);
             if (Str(t, "transferfromCode") == "" || Str(t, "transfertoCode") == "")
                 throw new ErpException(400, "Application_FieldValidationException", "Transfer-from Code and Transfer-to Code must have a value in Transfer Header: No.=" + no + ".");
             if (!c.Records(TransferLines).Any(l => Str(l, "documentNumber") == no && Num(l, "quantity") != 0))
                 throw new ErpException(400, "Application_DialogException", "There is nothing to release for transfer order " + no + ".");
-            t["status"] = "Released";
-            Company.Stamp(t);
+            SetStatus(t, "Released");
             return null;
         }
     }

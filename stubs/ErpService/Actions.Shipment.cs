@@ -15,6 +15,7 @@ namespace ErpService
         {
             Commands["PRIVARACreateSalesLotSerial"] = (c, b) => { ShipAssignLot(c, b, 37); return null; };
             Commands["PRIVARACreateTransferToLotSerial"] = (c, b) => { ShipAssignLot(c, b, 5741); return null; };
+            Commands["PRIVARACreatePurLotSerial"] = (c, b) => { ShipAssignLot(c, b, 39); return null; };
             BoundActions["PRIVARASalesDocument/PostToShip"] = (c, h) => { PostSalesShipment(c, (string)h["number"], false, null); return null; };
             BoundActions["PRIVARASalesDocument/PostToShipAndInv"] = (c, h) => { PostSalesShipment(c, (string)h["number"], true, null); return null; };
             Commands["PRIVARACreateShipment"] = (c, b) =>
@@ -22,6 +23,7 @@ namespace ErpService
                 var (ship, inv) = PostSalesShipment(c, (string)b["SoNum"], (bool?)b["createInvoice"] == true, null);
                 return new JObject { ["SoNum"] = ship, ["createInvoice"] = b["createInvoice"], ["InvoiceNumber"] = inv ?? "" };
             };
+            Commands["PRIVARACreateSalesInvoice"] = (c, b) => new JObject { ["SalesOrderNum"] = b["SalesOrderNum"], ["PostedSalesInvoiceNumber"] = PostSalesInvoice(c, (string)b["SalesOrderNum"]) };
             Commands["PRIVARACreateTransferShip"] = (c, b) => new JObject { ["TransferDocNo"] = b["TransferDocNo"], ["number"] = PostTransferShipment(c, (string)b["TransferDocNo"], null) };
             Commands["PRIVARAPostWhseShip"] = PostWhseShipment;
         }
@@ -81,18 +83,19 @@ namespace ErpService
 
         /// <summary>
         /// Item tracking for a source line: a reservation entry (PRIVARAAssginLotSerial) of the lot or
-        /// serial with the quantity to handle, negative for outbound documents.
+        /// serial with the quantity to handle, negative for outbound documents, positive for purchase orders (39).
         /// </summary>
         static void ShipAssignLot(Company c, JObject b, int sourceType)
         {
             decimal q = Math.Abs(Json.Value(b["quantity"]) is decimal d ? d : 1);
+            bool inbound = sourceType == 39;
             var entries = c.Records("PRIVARAAssginLotSerial");
             c.Add("PRIVARAAssginLotSerial", new JObject
             {
-                ["entryNo"] = entries.Select(e => (long?)e["entryNo"] ?? 0).DefaultIfEmpty(0).Max() + 1, ["positive"] = false,
-                ["itemNo"] = b["itemNo"], ["sourceType"] = sourceType, ["sourceSubType"] = sourceType == 37 ? "1" : "0",
+                ["entryNo"] = entries.Select(e => (long?)e["entryNo"] ?? 0).DefaultIfEmpty(0).Max() + 1, ["positive"] = inbound,
+                ["itemNo"] = b["itemNo"], ["sourceType"] = sourceType, ["sourceSubType"] = sourceType == 5741 ? "0" : "1",
                 ["sourceID"] = b["sourceID"], ["sourceRefNo"] = b["sourceRefNo"], ["lotNo"] = (string)b["lotNo"] ?? "",
-                ["serialNo"] = (string)b["serialNo"] ?? "", ["quantity"] = Json.Number(-q), ["quantityBase"] = Json.Number(-q),
+                ["serialNo"] = (string)b["serialNo"] ?? "", ["quantity"] = Json.Number(inbound ? q : -q), ["quantityBase"] = Json.Number(inbound ? q : -q),
                 ["warrantyDate"] = (string)b["warrantyDate"] ?? "0001-01-01", ["expirationDate"] = (string)b["expirationDate"] ?? "0001-01-01",
                 ["reservationStatus"] = "Surplus"
             });
@@ -148,16 +151,7 @@ namespace ErpService
                     ["quantity"] = Json.Number(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["qtyPerUnitOfMeasure"] = s["qtyPerUnitOfMeasure"],
                     ["locationCode"] = s["locationCode"], ["orderNo"] = no, ["orderLineNo"] = s["lineNumber"], ["itemTracking"] = tracked ? "Lot" : ""
                 });
-                decimal lineAmount = decimal.Round(q * l.Dec("unitPrice") * (1 - l.Dec("lineDiscountPercent") / 100), 2);
-                amount += lineAmount;
-                vat += decimal.Round(lineAmount * l.Dec("vatPercent") / 100, 2);
-                if (invoice)
-                    c.Add("PRIVARAPostedInvoiceLine", new JObject
-                    {
-                        ["documentNumber"] = invNo, ["lineNumber"] = s["lineNumber"], ["type"] = s["type"], ["number"] = s["number"], ["description"] = s["description"],
-                        ["quantity"] = Json.Number(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["unitPrice"] = s["unitPrice"], ["lineAmount"] = lineAmount,
-                        ["vatIdentifier"] = s["vatIdentifier"], ["vatPercent"] = s["vatPercent"], ["shipmentNo"] = shipNo
-                    });
+                ShipInvoiceLine(c, invNo, l, q, shipNo, ref amount, ref vat);
                 decimal shipped = l.Dec("quantityShipped") + q, invoiced = l.Dec("quantityInvoiced") + (invoice ? q : 0);
                 l.Set("quantityShipped", Json.Number(shipped));
                 l.Set("qtyToShip", Json.Number(given == null ? l.Dec("quantity") - shipped : 0));
@@ -172,16 +166,60 @@ namespace ErpService
                     ["number"] = shipNo, ["documentNumber"] = shipNo, ["orderNo"] = no, ["postingDate"] = today, ["shipmentDate"] = today,
                     ["amount"] = amount, ["amountIncludingVAT"] = amount + vat, ["TRCASNIfSent"] = false, ["TRCRevision"] = ""
                 }));
-            if (invoice)
-                foreach (var set in new[] { "PRIVARAPostedInvoice", "PRIVARAPostedInvoiceList" })
-                    c.Add(set, ShipPostedHeader(h, new JObject
-                    {
-                        ["number"] = invNo, ["orderNumber"] = no, ["postingDate"] = today, ["amount"] = amount, ["amountIncludingVAT"] = amount + vat,
-                        ["closed"] = false, ["TRCPINVIfSent"] = false, ["TRCRevision"] = ""
-                    }));
+            if (invoice) ShipInvoiceHeader(c, h, invNo, amount, vat);
             head.Set("shipped", true);
             head.Set("completelyShipped", lines.All(l => l.Dec("quantityShipped") >= l.Dec("quantity")));
             return (shipNo, invNo);
+        }
+
+        /// <summary>Adds the amount of q of a line to the totals; with an invoice number, posts an invoice line of it.</summary>
+        static void ShipInvoiceLine(Company c, string invNo, ShipRow l, decimal q, string shipNo, ref decimal amount, ref decimal vat)
+        {
+            var s = l.Cur;
+            decimal lineAmount = decimal.Round(q * l.Dec("unitPrice") * (1 - l.Dec("lineDiscountPercent") / 100), 2);
+            amount += lineAmount;
+            vat += decimal.Round(lineAmount * l.Dec("vatPercent") / 100, 2);
+            if (invNo != null)
+                c.Add("PRIVARAPostedInvoiceLine", new JObject
+                {
+                    ["documentNumber"] = invNo, ["lineNumber"] = s["lineNumber"], ["type"] = s["type"], ["number"] = s["number"], ["description"] = s["description"],
+                    ["quantity"] = Json.Number(q), ["unitOfMeasureCode"] = s["unitOfMeasureCode"], ["unitPrice"] = s["unitPrice"], ["lineAmount"] = lineAmount,
+                    ["vatIdentifier"] = s["vatIdentifier"], ["vatPercent"] = s["vatPercent"], ["shipmentNo"] = shipNo
+                });
+        }
+
+        static void ShipInvoiceHeader(Company c, JObject h, string invNo, decimal amount, decimal vat)
+        {
+            foreach (var set in new[] { "PRIVARAPostedInvoice", "PRIVARAPostedInvoiceList" })
+                c.Add(set, ShipPostedHeader(h, new JObject
+                {
+                    ["number"] = invNo, ["orderNumber"] = h["number"], ["postingDate"] = DateTime.Today.ToString("yyyy-MM-dd"), ["amount"] = amount, ["amountIncludingVAT"] = amount + vat,
+                    ["closed"] = false, ["TRCPINVIfSent"] = false, ["TRCRevision"] = ""
+                }));
+        }
+
+        /// <summary>
+        /// Posts the invoice of a sales order's shipped lines (PRIVARACreateSalesInvoice {SalesOrderNum}): each line's
+        /// quantity to invoice, at most what is shipped and not yet invoiced, goes to a posted invoice; the lines'
+        /// invoiced quantities follow. Gives the posted invoice's number.
+        /// </summary>
+        static string PostSalesInvoice(Company c, string no)
+        {
+            var head = ShipRows(c, "PRIVARASalesDocument", r => ShipMatch(r, "documentType", "Order") && ShipMatch(r, "number", no)).FirstOrDefault()
+                ?? throw new ErpException(404, "Application_RecordNotFound", "The Sales Header does not exist. Identification fields and values: Document Type='Order',No.='" + no + "'");
+            var posting = ShipRows(c, "PRIVARASalesDocumentLines", r => ShipMatch(r, "documentType", "Order") && ShipMatch(r, "documentNumber", no) && !string.IsNullOrWhiteSpace((string)r["type"]))
+                .Select(l => (l, q: Math.Min(l.Dec("qtyToInvoice"), l.Dec("quantityShipped") - l.Dec("quantityInvoiced")))).Where(x => x.q > 0).ToList();
+            if (posting.Count == 0) throw new ErpException(400, "Application_DialogException", "There is nothing to post.");
+            string invNo = c.NextNo("S-INV+");
+            decimal amount = 0, vat = 0;
+            foreach (var (l, q) in posting)
+            {
+                ShipInvoiceLine(c, invNo, l, q, "", ref amount, ref vat);
+                l.Set("quantityInvoiced", Json.Number(l.Dec("quantityInvoiced") + q));
+                l.Set("qtyToInvoice", Json.Number(l.Dec("quantity") - l.Dec("quantityInvoiced")));
+            }
+            ShipInvoiceHeader(c, head.Cur, invNo, amount, vat);
+            return invNo;
         }
 
         // ---- warehouse shipments ----

@@ -119,13 +119,14 @@ namespace BSPDynamics365BC.Tests
         public void LotsOfADropShipmentAreClearedThroughTheApiAndPackagesPostedWithTheirLines()
         {
             string[] keys = Keys(Export("Advance Ship Notice SOI", X("AdvanceShipNotice", X("Order", X("number", "PO9601"), X("buyFromVendorNumber", "V100"),
-                X("Item", X("lineNumber", 10000), X("number", "1000"), X("quantity", 3), X("Lot", X("itemNo", "1000"), X("sourceRefNo", 10000), X("lotNo", "BAG-96A"), X("quantity", 3)))))),
-                "Posted Purchase Receipt", "Posted Sales Shipment");
+                X("Item", X("lineNumber", 10000), X("number", "1000"), X("quantity", 3), X("Lot", X("itemNo", "1000"), X("sourceRefNo", 10000), X("lotNo", "BAG-96A"), X("quantity", 3))))),
+                "CreateSalesInvoiceASN", "true"), "Posted Purchase Receipt", "Posted Sales Shipment", "Posted Sales Invoice");
 
-            // the lot assigned to the sales line before is deleted through the API, the new one ships with the drop shipment
+            // the lot assigned to the sales line before is deleted through the API, the new one ships with the drop shipment, which is invoiced
             Assert.Empty(Records("PRIVARAAssginLotSerial", "lotNo", "BAG-OLD"));
             Assert.Equal("BAG-96A/-3", Show(Records("PRIVARAInvoicedLotSerial", "sourceID", keys[1]), "lotNo", "quantity"));
             Assert.Equal(2, Calls("assignLotSerials"));
+            Assert.Equal("1000/3", Show(Records("PRIVARAPostedInvoiceLine", "documentNumber", keys[2]), "number", "quantity"));
 
             string sShip = Keys(Export("Warehouse Shipping Advice SOPI", X("WarehouseShippingAdvice", X("Order", X("number", "SO9205"),
                 X("Pack", X("sscc", "000196010000000024"), X("Item", X("lineNumber", 10000), X("number", "1100"), X("qtyToShip", 3)))))), "Shipment")[0];

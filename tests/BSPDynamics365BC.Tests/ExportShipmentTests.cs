@@ -87,6 +87,20 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void ReleasedOrdersAreReopenedToTakeTheAdviceWhenConfigured()
+        {
+            XmlNode xmlResponse = Export("Warehouse Shipping Advice", new XElement("Order", new XElement("number", "SO7307"),
+                Item(null, 10000, "1000", 2), new XElement("Item", new XElement("type", "G/L Account"), new XElement("number", "6610"), new XElement("qtyToShip", 1))),
+                ("UpdatedReleaseSalesOrder", "true"));
+
+            Assert.Equal(new[] { "1000:2", "6610:1" }, Where("PRIVARAShipmentLine", "documentNumber", Key(xmlResponse, "Shipment")).Select(l => l["number"] + ":" + l["quantity"]));
+            xmlResponse = Export("Warehouse Shipping Advice", new XElement("Order", new XElement("number", "TO7307"), Item(null, 10000, "1200", 3)),
+                ("UpdatedReleaseSalesOrder", "true"), ("PostTransferOrderToShip", "true"));
+
+            Assert.Equal("TO7307", (string)One("PRIVARATransferShipment943", "number", Key(xmlResponse, "Shipment"))["transferOrderNo"]);
+        }
+
+        [Fact]
         public void AnUnknownOrderAnswersAnErrorAndPostsNothing()
         {
             XmlNode xmlResponse = Export("Warehouse Shipping Advice", new XElement("Order", new XElement("number", "SO9299"), Item(null, 10000, "1000", 1)));
