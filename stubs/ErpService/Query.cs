@@ -102,13 +102,13 @@ namespace ErpService
                 && (type == null || (k["documentType"] ?? k["Document_Type"]) == null || Company.Same(k["documentType"] ?? k["Document_Type"], type)));
         }
 
-        /// <summary>Orders null first, numbers numerically, booleans false&lt;true, everything else ordinally as text.</summary>
+        /// <summary>Orders null first, numbers numerically, booleans false&lt;true, everything else as text regardless of case (as the ERP's database).</summary>
         public static int Compare(object a, object b)
         {
             if (a == null || b == null) return a == null ? (b == null ? 0 : -1) : 1;
             if (Num(a, out var x) && Num(b, out var y) && (a is decimal || b is decimal)) return x.CompareTo(y);
             if (a is bool p && b is bool q) return p.CompareTo(q);
-            return string.CompareOrdinal(Str(a), Str(b));
+            return StringComparer.OrdinalIgnoreCase.Compare(Str(a), Str(b));
         }
 
         static bool Num(object o, out decimal d)
@@ -251,10 +251,10 @@ namespace ErpService
                 var a0 = S(0); var a1 = S(1);
                 switch (name)
                 {
-                    case "startswith": return r => a0(r) is string x && a1(r) is string y && x.StartsWith(y, StringComparison.Ordinal);
-                    case "endswith": return r => a0(r) is string x && a1(r) is string y && x.EndsWith(y, StringComparison.Ordinal);
+                    case "startswith": return r => a0(r) is string x && a1(r) is string y && x.StartsWith(y, StringComparison.OrdinalIgnoreCase);
+                    case "endswith": return r => a0(r) is string x && a1(r) is string y && x.EndsWith(y, StringComparison.OrdinalIgnoreCase);
                     case "contains":
-                    case "substringof": return r => a0(r) is string x && a1(r) is string y && (name == "contains" ? x.Contains(y) : y.Contains(x));
+                    case "substringof": return r => a0(r) is string x && a1(r) is string y && (name == "contains" ? x : y).IndexOf(name == "contains" ? y : x, StringComparison.OrdinalIgnoreCase) >= 0;
                     case "toupper": return r => a0(r)?.ToUpperInvariant();
                     case "tolower": return r => a0(r)?.ToLowerInvariant();
                     case "trim": return r => a0(r)?.Trim();

@@ -26,6 +26,12 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void PurchaseOrderAcknowledgementsOfAnOrderStatus()
+        {
+            Assert.Equal(new[] { "SO1001-POA", "SO1002-POA" }, List("Purchase Order Acknowledgement", ("Order Status", "Purchase Order Acknowledgement:Open")));
+        }
+
+        [Fact]
         public void PurchaseOrderAcknowledgementFromASalesQuote()
         {
             Assert.Equal(new[] { "SQ1001-POA" }, List("Purchase Order Acknowledgement (Quote)"));
