@@ -67,6 +67,9 @@ namespace ErpService
             ["whseShipLines"] = "PRIVARAWhseShipmentLine", ["whseCommentLines"] = "WarehouseCommentSheet"
         };
 
+        /// <summary>The read-only query objects published as entity sets: their records carry no etag.</summary>
+        public static readonly HashSet<string> Queries = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "PRIVARAItemAttribute" };
+
         /// <summary>The set that holds a name's records: the page of an API view, else the name itself.</summary>
         public static string Table(string name) => Views.TryGetValue(name, out var t) ? t : name;
 
@@ -80,7 +83,7 @@ namespace ErpService
                 Sets[name] = a = new JArray();
             }
             foreach (var r in a.OfType<JObject>())
-                if (r["@odata.etag"] == null) Stamp(r);
+                if (r["@odata.etag"] == null && !Queries.Contains(name)) Stamp(r);
             return a;
         }
 

@@ -72,17 +72,18 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
-        public void ItemCatalogWithVariantsTranslationsCrossReferencesAndTheCustomersPrices()
+        public void ItemCatalogWithAttributesVariantsTranslationsCrossReferencesAndTheCustomersPrices()
         {
             XElement xTransaction = Pull("Catalog", ("Item Types", "Inventory"), ("Pull All Fields", "True"), ("Pull Item Variant Details", "True"),
                 ("Pull Item Translation", "True"), ("IfPullItemXRef", "true"), ("Pull Item Price List", "True"), ("Customer No", "C100"),
                 ("Currency Code", "USD"), ("Price List Date.StartDate", "2024-06-01"), ("Price List Date.EndDate", "2024-06-30"));
 
             XElement xWidget = xTransaction.Descendants("Item").First();
-            Assert.Equal(new[] { "I-1", "I-2" }, Values(xTransaction, "ItemNo"));
+            Assert.Equal(new[] { "I-1", "I-2" }, xTransaction.Descendants("Item").Select(i => (string)i.Element("ItemNo")));
             Assert.Equal(new[] { "", "5", "7" }, Values(xWidget, "Location_Inventory_Qty"));
             Assert.Equal(new[] { "RED", "NORTH", "2" }, new[] { "Code", "Location_Code", "Qty_on_Hand" }.Select(s => (string)xWidget.Descendants("Variant").Single().Element(s)));
             Assert.Equal(new[] { "Bauteil" }, Values(xWidget.Element("Translations"), "Description"));
+            Assert.Equal(new[] { "Color=Red" }, xWidget.Descendants("Attribute").Select(a => a.Element("Name").Value + "=" + a.Element("Value").Value));
             Assert.Equal(new[] { "Z-WIDGET", "B-GADGET" }, Values(xTransaction, "crossReferenceNumber"));
             Assert.Equal(new[] { "P1", "P2" }, Values(xTransaction, "Price_List_Code"));
         }
