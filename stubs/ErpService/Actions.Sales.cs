@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace ErpService
@@ -59,9 +58,7 @@ namespace ErpService
         static JObject Blank(Company c, string set, JObject o)
         {
             foreach (var p in c.Records(set).SelectMany(r => r.Properties()).Where(p => !p.Name.StartsWith("@") && p.Name != "id" && !(p.Value is JContainer)))
-                if (o[p.Name] == null)
-                    o[p.Name] = p.Value.Type == JTokenType.Boolean ? false : p.Value.Type == JTokenType.Integer || p.Value.Type == JTokenType.Float ? 0
-                        : Regex.IsMatch((string)p.Value ?? "", @"^\d{4}-\d\d-\d\d$") ? "0001-01-01" : (JToken)"";
+                if (o[p.Name] == null) o[p.Name] = Json.Empty(p.Value);
             return o;
         }
 

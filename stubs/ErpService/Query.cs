@@ -66,7 +66,7 @@ namespace ErpService
         static int Int(string s, string name) =>
             int.TryParse(s, out var n) && n >= 0 ? n : throw new ErpException(400, "BadRequest", "Invalid value for " + name + ": " + s);
 
-        /// <summary>Copy of a record with $select and $expand applied; given supplies expanded children directly.</summary>
+        /// <summary>Copy of a record with $select and $expand applied, every field of its set answered (empty where it has none); given supplies expanded children directly.</summary>
         public static JObject Project(Company c, JObject r, Dictionary<string, string> o, Dictionary<string, List<JObject>> given = null)
         {
             var sel = Opt(o, "$select")?.Split(',').Select(s => s.Trim()).Where(s => s != "").Distinct(StringComparer.OrdinalIgnoreCase)
@@ -78,6 +78,10 @@ namespace ErpService
                 if (sel == null || p.Name.StartsWith("@odata.", StringComparison.Ordinal) || sel.ContainsKey(p.Name))
                     res.Add(p.Name, p.Value.DeepClone());
             }
+            if (r.Parent is JArray set)
+                foreach (var f in set.OfType<JObject>().SelectMany(x => x.Properties()))
+                    if (res[f.Name] == null && !f.Name.StartsWith("@") && f.Name != "id" && !(f.Value is JContainer) && f.Value.Type != JTokenType.Null && (sel == null || sel.ContainsKey(f.Name)))
+                        res.Add(f.Name, Json.Empty(f.Value));
             var ex = Opt(o, "$expand");
             if (ex != null && c != null)
                 foreach (var item in Json.SplitTop(ex, ','))

@@ -176,6 +176,11 @@ namespace ErpService
         /// <summary>A quantity or amount as stored: integral values as JSON integers, others as decimals.</summary>
         public static JValue Number(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(d);
 
+        /// <summary>The empty value of a field of the sample's type, as a page answers a field left empty: false, 0, the empty date or "".</summary>
+        public static JToken Empty(JToken sample) =>
+            sample.Type == JTokenType.Boolean ? false : sample.Type == JTokenType.Integer || sample.Type == JTokenType.Float ? 0
+                : Regex.IsMatch((string)sample ?? "", @"^\d{4}-\d\d-\d\d$") ? "0001-01-01" : (JToken)"";
+
         /// <summary>Parses JSON keeping date-like strings as strings and non-integral numbers as decimals.</summary>
         public static JToken Parse(string text)
         {

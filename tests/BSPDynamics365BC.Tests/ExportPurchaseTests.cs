@@ -81,6 +81,15 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void InvoiceOfAnOrderOfItemsWhoseDetailsTheErpAnswersInFull()
+        {
+            XElement xResponse = Export("Invoice", Invoice("PO9401", "V10000", "VINV-9401", 0m, Line("Item", "1000", 10, 22, 10000), Line("Item", "1100", 5, 16, 20000)),
+                ("CreateReceiptandInvoice", "true"));
+
+            Assert.Equal("VINV-9401", (string)Records("PRIVARAPostedPurInvDoc", "number", Key(xResponse, "Posted Purchase Invoice")).Single()["vendorInvoiceNo"]);
+        }
+
+        [Fact]
         public void InvoiceTotalBeyondToleranceIsAnErrorAndTheOrderIsRestored()
         {
             string sBefore = new JArray(OrderLines("PO9312").Select(l => l.DeepClone())).ToString();

@@ -35,7 +35,8 @@ namespace BSPDynamics365BC.Tests
                 new[] { "SH5001-ASN", "SH5002-ASN", "SH5003-ASN", "SH5005-ASN", "SH5006-ASN" }.Select(sKey => Type(sKey).Name.LocalName));
             Assert.Equal(new[] { "BAG-7", "LAN-0042" }, Type("SH5001-ASN").Descendants("Item").Select(i => (string)i.Element("Package").Element("Lot").Element("lotNo")));
             Assert.Equal("BAG-8", (string)Type("SH5002-ASN").Descendants("Package").Single().Element("Item").Element("Lot").Element("lotNo"));
-            Assert.Equal("1200", (string)Type("SH5003-ASN").Descendants("Line").Single().Element("number"));
+            XElement xSoiLine = Type("SH5003-ASN").Descendants("Line").Single();
+            Assert.Equal(new[] { "1200", "BOT-53" }, new[] { (string)xSoiLine.Element("number"), (string)xSoiLine.Element("Lot")?.Element("lotNo") });
             Assert.Equal(new[] { "000123450000000017" }, Values(Type("SH5005-ASN").Element("Shipment").Element("Order").Element("Tare"), "palletUCC").Distinct());
             Assert.Equal(2, Type("SH5005-ASN").Descendants("Tare").Single().Elements("Package").Count());
             Assert.Equal(2, Type("SH5006-ASN").Descendants("Item").Count(i => i.Element("Tare") != null));
