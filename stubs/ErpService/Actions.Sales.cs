@@ -35,6 +35,7 @@ namespace ErpService
             s.UnboundActions["PRIVARASales_CompleteCreation"] = (c, b) => { Totals(c, Header(c, Str(b["input"], "Document_Type"), Str(b["input"], "No"))); return null; };
             s.BoundActions[SalesDoc + "/PostToInv"] = PostInvoice;
             s.Triggers[SalesDoc] = (c, h, f) => { if (f == null) DeleteSalesDoc(c, h); };
+            s.Triggers[SalesLines] = SalesLineChanged;
             s.Triggers["PRIVARACustomerDetail"] = (c, r, f) => { if (f == null) c.Records("PRIVARACreateShipToAddress").Where(a => Str(a, "customerNo") == Str(r, "number"))
                 .Concat(c.Records("PRIVARADefaultDimension").Where(d => Num(d, "Table_ID") == 18 && Str(d, "No") == Str(r, "number")))
                 .Concat(c.Records("PRIVARACustomerList").Where(l => Str(l, "number") == Str(r, "number"))).ToList()
@@ -120,6 +121,23 @@ namespace ErpService
             l["qtyToShip"] = l["qtyToInvoice"] = l["quantity"] ?? 0;
             l["lineAmount"] = l["amount"] = decimal.Round(Num(l, "quantity") * Num(l, "unitPrice"), 2);
             return Blank(c, SalesLines, l);
+        }
+
+        /// <summary>
+        /// After a line is changed: a new quantity sets the quantities to ship (what is open) and to invoice
+        /// (to ship and shipped, less invoiced); a new quantity or unit price the line amount, and the
+        /// header's amounts follow its lines.
+        /// </summary>
+        static void SalesLineChanged(Company c, JObject l, JObject changes)
+        {
+            if (changes == null || changes == l || changes["quantity"] == null && changes["unitPrice"] == null) return;
+            if (changes["quantity"] != null && changes["qtyToShip"] == null) l["qtyToShip"] = Json.Number(Num(l, "quantity") - Num(l, "quantityShipped"));
+            if (changes["quantity"] != null && changes["qtyToInvoice"] == null) l["qtyToInvoice"] = Json.Number(Num(l, "qtyToShip") + Num(l, "quantityShipped") - Num(l, "quantityInvoiced"));
+            l["lineAmount"] = l["amount"] = decimal.Round(Num(l, "quantity") * Num(l, "unitPrice"), 2);
+            var h = Header(c, Str(l, "documentType"), Str(l, "documentNumber"));
+            h["amount"] = DocLines(c, h).Sum(x => Num(x, "lineAmount"));
+            h["amountIncludingVAT"] = DocLines(c, h).Sum(x => Num(x, "lineAmount") + decimal.Round(Num(x, "lineAmount") * Num(x, "vatPercent") / 100, 2));
+            Company.Stamp(h);
         }
 
         /// <summary>Comment POST: numbered after the comments of the same document line (0 for the document).</summary>

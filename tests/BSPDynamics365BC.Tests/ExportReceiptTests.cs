@@ -71,6 +71,15 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void PurchaseOrderChangeOfQuantityAndPriceSetsTheLinesQuantitiesAndAmountsAndTheOrdersAmount()
+        {
+            Keys(Export(Change, OrderChange("C10000", "PO-9711", Line("Line", 20000, "1100", 7, X("unitPrice", 24.5m))), "Filter Length Limit", "2000"), Change);
+
+            Assert.Equal(new[] { "7/7/171.5" }, Lines("PRIVARASalesDocumentLines", "SO9711").Where(l => (int)l["lineNumber"] == 20000).Select(l => $"{l["qtyToShip"]}/{l["qtyToInvoice"]}/{l["lineAmount"]}"));
+            Assert.Equal(251.5m, (decimal)Record("PRIVARASalesDocument", r => (string)r["number"] == "SO9711")["amount"]);
+        }
+
+        [Fact]
         public void PurchaseOrderChangeForAPONumberWithoutSalesOrderChangesNothing()
         {
             AssertError(Export(Change, OrderChange("C10000", "PO-9499", Line("Line", 10000, "1000", 1))), "no corresponding SO for PO Number PO-9499");
