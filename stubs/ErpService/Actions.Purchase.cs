@@ -1,6 +1,6 @@
 // Stand-in for the ERP web service used by the plug-in's tests and example:
 // purchase documents: numbers from a series, line triggers and totals, release and reopen,
-// receipt and invoice posting of orders, warehouse receipts of purchase orders and their posting.
+// receipt and invoice posting of orders, warehouse receipts of purchase orders and inbound transfers and their posting.
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -247,7 +247,7 @@ namespace ErpService
 
         /// <summary>
         /// Posts a warehouse receipt: the quantities to receive of its lines become the quantities to
-        /// receive of their source orders, whose receipts are posted; a posted warehouse receipt
+        /// receive of their source orders (purchase orders, inbound transfers), whose receipts are posted; a posted warehouse receipt
         /// numbered from the series records them; the lines' quantities received and outstanding follow.
         /// Fully received lines are removed, and the receipt with them when none is left; otherwise
         /// it is partially received.
@@ -262,11 +262,18 @@ namespace ErpService
             foreach (var l in posting)
                 if (D(l["qtyToReceive"]) > D(l["quantity"]) - D(l["qtyReceived"]))
                     throw new ErpException(400, "Application_DialogException", "You cannot receive more than " + N(D(l["quantity"]) - D(l["qtyReceived"])) + " units on line " + l["lineNumber"] + ".");
-            foreach (var order in posting.GroupBy(l => (string)l["sourceNo"]))
+            foreach (var order in posting.GroupBy(l => ((string)l["sourceDocument"], (string)l["sourceNo"])))
             {
-                foreach (var pl in PurchaseLines(c, PurchaseHeader(c, order.Key, "Order")))
-                    PurchaseLineChanged(c, pl, new JObject { ["qtyToReceive"] = pl["qtyToReceive"] = N(order.Where(l => Company.Same(l["sourceLineNo"], Json.Text(pl["lineNumber"]))).Sum(l => D(l["qtyToReceive"]))) });
-                PostPurchaseReceipt(c, new JObject { ["PurchaseDocNo"] = order.Key });
+                JValue Qty(JObject sourceLine) => N(order.Where(l => Company.Same(l["sourceLineNo"], Json.Text(sourceLine["lineNumber"]))).Sum(l => D(l["qtyToReceive"])));
+                if (order.Key.Item1 == "Inbound Transfer")
+                {
+                    foreach (var tl in c.Records("PRIVARATransferOrderLine").Where(t => (string)t["documentNumber"] == order.Key.Item2)) { tl["qtytoReceive"] = Qty(tl); Company.Stamp(tl); }
+                    ErpServer.PostTransferReceipt(c, order.Key.Item2);
+                    continue;
+                }
+                foreach (var pl in PurchaseLines(c, PurchaseHeader(c, order.Key.Item2, "Order")))
+                    PurchaseLineChanged(c, pl, new JObject { ["qtyToReceive"] = pl["qtyToReceive"] = Qty(pl) });
+                PostPurchaseReceipt(c, new JObject { ["PurchaseDocNo"] = order.Key.Item2 });
             }
             var posted = c.NextNo("WHSE-RCPT+");
             c.Add("PostedWhseReceipt", new JObject

@@ -18,7 +18,7 @@ namespace ErpService
         static ErpException Dialog(string message) => new ErpException(400, "Application_DialogException", message);
 
         /// <summary>Posts a receipt of a released transfer order: the lines' quantities to receive, each within what is in transit.</summary>
-        static string PostTransferReceipt(Company c, string no)
+        internal static string PostTransferReceipt(Company c, string no)
         {
             var head = c.Records("PRIVARATransferOrder").FirstOrDefault(r => (string)r["number"] == no)
                 ?? throw new ErpException(404, "BadRequest_NotFound", "The transfer order " + no + " does not exist.");

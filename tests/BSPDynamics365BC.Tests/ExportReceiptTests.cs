@@ -163,6 +163,15 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void ReceiptAdviceForAWarehouseReceiptOfATransferOrderPostsItsTransferReceipt()
+        {
+            string[] keys = Keys(Export(Receipt, X("WarehouseStockTransferReceiptAdvice", X("WhseReceiptNumber", "WR9712"), X("TOHeader", X("number", "TO9713"), X("documentNumber", "TO9713"),
+                X("transfertoCode", "EAST"), Line("TOLine", 10000, "1200", 6, X("documentNumber", "TO9713")))), "CreatePostedReceipt", "true"), "Posted Warehouse Receipt", "Posted Transfer Receipt");
+            Assert.Equal("TO9713", (string)Record("PostedTransferReceipt", r => (string)r["No"] == keys[1])["Transfer_Order_No"]);
+            Assert.Equal(6, (int)Assert.Single(Lines("PRIVARATransferOrderLine", "TO9713"))["quantityReceived"]);
+        }
+
+        [Fact]
         public void ReceiptAdviceWithALineNotOnTheWarehouseReceiptClearsItsQuantitiesToReceive()
         {
             AssertError(Export(Receipt, WhseAdvice("WR9402", "PO9405", Line("POLine", 20000, "1000", 2, X("documentNumber", "PO9405"))), "CreatePostedReceipt", "true"), "Order PO9405|Item 1000 not found, or Line No. 20000 not matched");
