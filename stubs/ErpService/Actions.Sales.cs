@@ -1,11 +1,10 @@
 // Stand-in for the ERP web service used by the plug-in's tests and example:
 // what the ERP does when an 850 becomes a sales order, quote or invoice, a customer or a transfer order:
 // numbers from the number series, lines priced from the items, comments,
-// totals, release, invoice posting, and records deleted together with what belongs to them.
+// totals, release and reopen, invoice posting, and records deleted together with what belongs to them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace ErpService
@@ -32,9 +31,11 @@ namespace ErpService
             s.Commands[SalesLines] = SalesLine;
             s.Commands[SalesComments] = SalesComment;
             s.Commands["PRIVARAReleaseSODoc"] = ReleaseSales;
+            s.Commands["PRIVARAReOpenSODoc"] = (c, o) => { SetStatus(SalesDocument(c, o), "Open"); return null; };
             s.UnboundActions["PRIVARASales_CompleteCreation"] = (c, b) => { Totals(c, Header(c, Str(b["input"], "Document_Type"), Str(b["input"], "No"))); return null; };
             s.BoundActions[SalesDoc + "/PostToInv"] = PostInvoice;
             s.Triggers[SalesDoc] = (c, h, f) => { if (f == null) DeleteSalesDoc(c, h); };
+            s.Triggers[SalesLines] = SalesLineChanged;
             s.Triggers["PRIVARACustomerDetail"] = (c, r, f) => { if (f == null) c.Records("PRIVARACreateShipToAddress").Where(a => Str(a, "customerNo") == Str(r, "number"))
                 .Concat(c.Records("PRIVARADefaultDimension").Where(d => Num(d, "Table_ID") == 18 && Str(d, "No") == Str(r, "number")))
                 .Concat(c.Records("PRIVARACustomerList").Where(l => Str(l, "number") == Str(r, "number"))).ToList()
@@ -42,6 +43,7 @@ namespace ErpService
             s.Commands[Transfers] = TransferOrder;
             s.Triggers[Transfers] = (c, t, f) => { if (f == null) c.Records(TransferLines).Where(l => Str(l, "documentNumber") == Str(t, "number")).ToList().ForEach(l => c.Remove(TransferLines, l)); };
             s.UnboundActions["PRIVARATransfer_Release"] = ReleaseTransfer;
+            s.UnboundActions["PRIVARATransfer_Reopen"] = (c, b) => { SetStatus(Transfer(c, Str(b["input"], "No")), "Open"); return null; };
         }
 
         /// <summary>A sales header takes its lines and comments along.</summary>
@@ -57,9 +59,7 @@ namespace ErpService
         static JObject Blank(Company c, string set, JObject o)
         {
             foreach (var p in c.Records(set).SelectMany(r => r.Properties()).Where(p => !p.Name.StartsWith("@") && p.Name != "id" && !(p.Value is JContainer)))
-                if (o[p.Name] == null)
-                    o[p.Name] = p.Value.Type == JTokenType.Boolean ? false : p.Value.Type == JTokenType.Integer || p.Value.Type == JTokenType.Float ? 0
-                        : Regex.IsMatch((string)p.Value ?? "", @"^\d{4}-\d\d-\d\d$") ? "0001-01-01" : (JToken)"";
+                if (o[p.Name] == null) o[p.Name] = Json.Empty(p.Value);
             return o;
         }
 
@@ -123,6 +123,23 @@ namespace ErpService
             return Blank(c, SalesLines, l);
         }
 
+        /// <summary>
+        /// After a line is changed: a new quantity sets the quantities to ship (what is open) and to invoice
+        /// (to ship and shipped, less invoiced); a new quantity or unit price the line amount, and the
+        /// header's amounts follow its lines.
+        /// </summary>
+        static void SalesLineChanged(Company c, JObject l, JObject changes)
+        {
+            if (changes == null || changes == l || changes["quantity"] == null && changes["unitPrice"] == null) return;
+            if (changes["quantity"] != null && changes["qtyToShip"] == null) l["qtyToShip"] = Json.Number(Num(l, "quantity") - Num(l, "quantityShipped"));
+            if (changes["quantity"] != null && changes["qtyToInvoice"] == null) l["qtyToInvoice"] = Json.Number(Num(l, "qtyToShip") + Num(l, "quantityShipped") - Num(l, "quantityInvoiced"));
+            l["lineAmount"] = l["amount"] = decimal.Round(Num(l, "quantity") * Num(l, "unitPrice"), 2);
+            var h = Header(c, Str(l, "documentType"), Str(l, "documentNumber"));
+            h["amount"] = DocLines(c, h).Sum(x => Num(x, "lineAmount"));
+            h["amountIncludingVAT"] = DocLines(c, h).Sum(x => Num(x, "lineAmount") + decimal.Round(Num(x, "lineAmount") * Num(x, "vatPercent") / 100, 2));
+            Company.Stamp(h);
+        }
+
         /// <summary>Comment POST: numbered after the comments of the same document line (0 for the document).</summary>
         static JToken SalesComment(Company c, JObject m)
         {
@@ -151,17 +168,28 @@ namespace ErpService
             Company.Stamp(h);
         }
 
+        /// <summary>The sales document of a release or reopen command: {SODocNo[, DocType]}.</summary>
+        static JObject SalesDocument(Company c, JObject o)
+        {
+            string no = Str(o, "SODocNo"), type = Str(o, "DocType");
+            return c.Records(SalesDoc).FirstOrDefault(x => Str(x, "number") == no && (type == "" || Str(x, "documentType") == type))
+                ?? throw Missing("Sales Header", "No.='" + no + "'");
+        }
+
+        static void SetStatus(JObject h, string status)
+        {
+            h["status"] = status;
+            Company.Stamp(h);
+        }
+
         /// <summary>PRIVARAReleaseSODoc {SODocNo[, DocType]}: a document with lines to release gets status Released.</summary>
         static JToken ReleaseSales(Company c, JObject o)
         {
-            string no = Str(o, "SODocNo"), type = Str(o, "DocType");
-            var h = c.Records(SalesDoc).FirstOrDefault(x => Str(x, "number") == no && (type == "" || Str(x, "documentType") == type))
-                ?? throw Missing("Sales Header", "No.='" + no + "'");
+            var h = SalesDocument(c, o);
             if (!DocLines(c, h).Any(l => Num(l, "quantity") != 0))
-                throw new ErpException(400, "Application_DialogException", "There is nothing to release for the document of type " + Str(h, "documentType") + " with the number " + no + ".");
+                throw new ErpException(400, "Application_DialogException", "There is nothing to release for the document of type " + Str(h, "documentType") + " with the number " + Str(h, "number") + ".");
             Totals(c, h);
-            h["status"] = "Released";
-            Company.Stamp(h);
+            SetStatus(h, "Released");
             return null;
         }
 
@@ -214,17 +242,19 @@ namespace ErpService
             return t;
         }
 
+        static JObject Transfer(Company c, string no) =>
+            c.Records(Transfers).FirstOrDefault(r => Str(r, "number") == no) ?? throw Missing("Transfer Header", "No.='" + no + "'");
+
         /// <summary>PRIVARATransfer_Release {No}: a transfer order with both locations and lines to ship gets status Released.</summary>
         static JToken ReleaseTransfer(Company c, JObject b)
         {
             var no = Str(b["input"], "No");
-            var t = c.Records(Transfers).FirstOrDefault(r => Str(r, "number") == no) ?? throw Missing("Transfer Header", "No.='" + no + "'");
+            var t = Transfer(c, no);
             if (Str(t, "transferfromCode") == "" || Str(t, "transfertoCode") == "")
                 throw new ErpException(400, "Application_FieldValidationException", "Transfer-from Code and Transfer-to Code must have a value in Transfer Header: No.=" + no + ".");
             if (!c.Records(TransferLines).Any(l => Str(l, "documentNumber") == no && Num(l, "quantity") != 0))
                 throw new ErpException(400, "Application_DialogException", "There is nothing to release for transfer order " + no + ".");
-            t["status"] = "Released";
-            Company.Stamp(t);
+            SetStatus(t, "Released");
             return null;
         }
     }

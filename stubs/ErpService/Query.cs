@@ -52,7 +52,7 @@ namespace ErpService
                     var w = item.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     if (w.Length == 0) continue;
                     bool desc = w.Length > 1 && w[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
-                    Func<JObject, object> key = r => Json.Value(r[w[0]]);
+                    Func<JObject, object> key = r => Json.Value(Field(r, w[0]));
                     ord = ord == null ? (desc ? q.OrderByDescending(key, cmp) : q.OrderBy(key, cmp))
                                       : (desc ? ord.ThenByDescending(key, cmp) : ord.ThenBy(key, cmp));
                 }
@@ -66,7 +66,15 @@ namespace ErpService
         static int Int(string s, string name) =>
             int.TryParse(s, out var n) && n >= 0 ? n : throw new ErpException(400, "BadRequest", "Invalid value for " + name + ": " + s);
 
-        /// <summary>Copy of a record with $select and $expand applied; given supplies expanded children directly.</summary>
+        /// <summary>A field of a record; one it lacks that other records of its set have is empty, as the page answers it.</summary>
+        static JToken Field(JObject r, string name)
+        {
+            if (r[name] != null || !(r.Parent is JArray set)) return r[name];
+            var sample = set.OfType<JObject>().Select(x => x[name]).FirstOrDefault(v => v != null && !(v is JContainer) && v.Type != JTokenType.Null);
+            return sample == null ? null : Json.Empty(sample);
+        }
+
+        /// <summary>Copy of a record with $select and $expand applied, every field of its set answered (empty where it has none); given supplies expanded children directly.</summary>
         public static JObject Project(Company c, JObject r, Dictionary<string, string> o, Dictionary<string, List<JObject>> given = null)
         {
             var sel = Opt(o, "$select")?.Split(',').Select(s => s.Trim()).Where(s => s != "").Distinct(StringComparer.OrdinalIgnoreCase)
@@ -78,6 +86,10 @@ namespace ErpService
                 if (sel == null || p.Name.StartsWith("@odata.", StringComparison.Ordinal) || sel.ContainsKey(p.Name))
                     res.Add(p.Name, p.Value.DeepClone());
             }
+            if (r.Parent is JArray set)
+                foreach (var f in set.OfType<JObject>().SelectMany(x => x.Properties()))
+                    if (res[f.Name] == null && !f.Name.StartsWith("@") && f.Name != "id" && !(f.Value is JContainer) && f.Value.Type != JTokenType.Null && (sel == null || sel.ContainsKey(f.Name)))
+                        res.Add(f.Name, Json.Empty(f.Value));
             var ex = Opt(o, "$expand");
             if (ex != null && c != null)
                 foreach (var item in Json.SplitTop(ex, ','))
@@ -102,13 +114,13 @@ namespace ErpService
                 && (type == null || (k["documentType"] ?? k["Document_Type"]) == null || Company.Same(k["documentType"] ?? k["Document_Type"], type)));
         }
 
-        /// <summary>Orders null first, numbers numerically, booleans false&lt;true, everything else ordinally as text.</summary>
+        /// <summary>Orders null first, numbers numerically, booleans false&lt;true, everything else as text regardless of case (as the ERP's database).</summary>
         public static int Compare(object a, object b)
         {
             if (a == null || b == null) return a == null ? (b == null ? 0 : -1) : 1;
             if (Num(a, out var x) && Num(b, out var y) && (a is decimal || b is decimal)) return x.CompareTo(y);
             if (a is bool p && b is bool q) return p.CompareTo(q);
-            return string.CompareOrdinal(Str(a), Str(b));
+            return StringComparer.OrdinalIgnoreCase.Compare(Str(a), Str(b));
         }
 
         static bool Num(object o, out decimal d)
@@ -237,7 +249,7 @@ namespace ErpService
                 if (NumberLit.IsMatch(w)) { var d = decimal.Parse(w, NumberStyles.Float, CultureInfo.InvariantCulture); return r => d; }
                 if (DateLit.IsMatch(w) || Guid.TryParse(w, out _)) return r => w;
                 var path = w.Split('/');
-                return r => { JToken v = r; foreach (var n in path) v = (v as JObject)?[n]; return Json.Value(v); };
+                return r => { JToken v = r; foreach (var n in path) v = v is JObject o ? Field(o, n) : null; return Json.Value(v); };
             }
 
             Func<JObject, object> Call(string name)
@@ -251,10 +263,10 @@ namespace ErpService
                 var a0 = S(0); var a1 = S(1);
                 switch (name)
                 {
-                    case "startswith": return r => a0(r) is string x && a1(r) is string y && x.StartsWith(y, StringComparison.Ordinal);
-                    case "endswith": return r => a0(r) is string x && a1(r) is string y && x.EndsWith(y, StringComparison.Ordinal);
+                    case "startswith": return r => a0(r) is string x && a1(r) is string y && x.StartsWith(y, StringComparison.OrdinalIgnoreCase);
+                    case "endswith": return r => a0(r) is string x && a1(r) is string y && x.EndsWith(y, StringComparison.OrdinalIgnoreCase);
                     case "contains":
-                    case "substringof": return r => a0(r) is string x && a1(r) is string y && (name == "contains" ? x.Contains(y) : y.Contains(x));
+                    case "substringof": return r => a0(r) is string x && a1(r) is string y && (name == "contains" ? x : y).IndexOf(name == "contains" ? y : x, StringComparison.OrdinalIgnoreCase) >= 0;
                     case "toupper": return r => a0(r)?.ToUpperInvariant();
                     case "tolower": return r => a0(r)?.ToLowerInvariant();
                     case "trim": return r => a0(r)?.Trim();

@@ -67,6 +67,9 @@ namespace ErpService
             ["whseShipLines"] = "PRIVARAWhseShipmentLine", ["whseCommentLines"] = "WarehouseCommentSheet"
         };
 
+        /// <summary>The read-only query objects published as entity sets: their records carry no etag.</summary>
+        public static readonly HashSet<string> Queries = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "PRIVARAItemAttribute" };
+
         /// <summary>The set that holds a name's records: the page of an API view, else the name itself.</summary>
         public static string Table(string name) => Views.TryGetValue(name, out var t) ? t : name;
 
@@ -80,7 +83,7 @@ namespace ErpService
                 Sets[name] = a = new JArray();
             }
             foreach (var r in a.OfType<JObject>())
-                if (r["@odata.etag"] == null) Stamp(r);
+                if (r["@odata.etag"] == null && !Queries.Contains(name)) Stamp(r);
             return a;
         }
 
@@ -172,6 +175,11 @@ namespace ErpService
     {
         /// <summary>A quantity or amount as stored: integral values as JSON integers, others as decimals.</summary>
         public static JValue Number(decimal d) => d == decimal.Truncate(d) ? new JValue((long)d) : new JValue(d);
+
+        /// <summary>The empty value of a field of the sample's type, as a page answers a field left empty: false, 0, the empty date or "".</summary>
+        public static JToken Empty(JToken sample) =>
+            sample.Type == JTokenType.Boolean ? false : sample.Type == JTokenType.Integer || sample.Type == JTokenType.Float ? 0
+                : Regex.IsMatch((string)sample ?? "", @"^\d{4}-\d\d-\d\d$") ? "0001-01-01" : (JToken)"";
 
         /// <summary>Parses JSON keeping date-like strings as strings and non-integral numbers as decimals.</summary>
         public static JToken Parse(string text)

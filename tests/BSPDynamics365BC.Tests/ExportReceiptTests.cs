@@ -71,6 +71,15 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void PurchaseOrderChangeOfQuantityAndPriceSetsTheLinesQuantitiesAndAmountsAndTheOrdersAmount()
+        {
+            Keys(Export(Change, OrderChange("C10000", "PO-9711", Line("Line", 20000, "1100", 7, X("unitPrice", 24.5m))), "Filter Length Limit", "2000"), Change);
+
+            Assert.Equal(new[] { "7/7/171.5" }, Lines("PRIVARASalesDocumentLines", "SO9711").Where(l => (int)l["lineNumber"] == 20000).Select(l => $"{l["qtyToShip"]}/{l["qtyToInvoice"]}/{l["lineAmount"]}"));
+            Assert.Equal(251.5m, (decimal)Record("PRIVARASalesDocument", r => (string)r["number"] == "SO9711")["amount"]);
+        }
+
+        [Fact]
         public void PurchaseOrderChangeForAPONumberWithoutSalesOrderChangesNothing()
         {
             AssertError(Export(Change, OrderChange("C10000", "PO-9499", Line("Line", 10000, "1000", 1))), "no corresponding SO for PO Number PO-9499");
@@ -169,6 +178,15 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void ReceiptAdviceForAWarehouseReceiptOfATransferOrderPostsItsTransferReceipt()
+        {
+            string[] keys = Keys(Export(Receipt, X("WarehouseStockTransferReceiptAdvice", X("WhseReceiptNumber", "WR9712"), X("TOHeader", X("number", "TO9713"), X("documentNumber", "TO9713"),
+                X("transfertoCode", "EAST"), Line("TOLine", 10000, "1200", 6, X("documentNumber", "TO9713")))), "CreatePostedReceipt", "true"), "Posted Warehouse Receipt", "Posted Transfer Receipt");
+            Assert.Equal("TO9713", (string)Record("PostedTransferReceipt", r => (string)r["No"] == keys[1])["Transfer_Order_No"]);
+            Assert.Equal(6, (int)Assert.Single(Lines("PRIVARATransferOrderLine", "TO9713"))["quantityReceived"]);
+        }
+
+        [Fact]
         public void ReceiptAdviceWithALineNotOnTheWarehouseReceiptClearsItsQuantitiesToReceive()
         {
             AssertError(Export(Receipt, WhseAdvice("WR9402", "PO9405", Line("POLine", 20000, "1000", 2, X("documentNumber", "PO9405"))), "CreatePostedReceipt", "true"), "Order PO9405|Item 1000 not found, or Line No. 20000 not matched");
@@ -179,8 +197,8 @@ namespace BSPDynamics365BC.Tests
         [Fact]
         public void ReceiptAdviceOverWhatIsOpenOnAWarehouseReceiptLineIsAnErrorAndClearsItsQuantitiesToReceive()
         {
-            AssertError(Export(Receipt, WhseAdvice("WR9712", "PO9712", Line("POLine", 10000, "1000", 9, X("documentNumber", "PO9712")))), "You cannot receive quantity more than 6 for Item '1000'!");
-            Assert.Equal(0, (int)Assert.Single(Lines("whseReceiptLines", "WR9712"))["qtyToReceive"]);
+            AssertError(Export(Receipt, WhseAdvice("WR9714", "PO9712", Line("POLine", 10000, "1000", 9, X("documentNumber", "PO9712")))), "You cannot receive quantity more than 6 for Item '1000'!");
+            Assert.Equal(0, (int)Assert.Single(Lines("whseReceiptLines", "WR9714"))["qtyToReceive"]);
         }
     }
 }
