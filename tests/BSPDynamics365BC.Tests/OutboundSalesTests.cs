@@ -26,12 +26,6 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
-        public void PurchaseOrderAcknowledgementsOfAnOrderStatus()
-        {
-            Assert.Equal(new[] { "SO1001-POA", "SO1002-POA" }, List("Purchase Order Acknowledgement", ("Order Status", "Purchase Order Acknowledgement:Open")));
-        }
-
-        [Fact]
         public void PurchaseOrderAcknowledgementFromASalesQuote()
         {
             Assert.Equal(new[] { "SQ1001-POA" }, List("Purchase Order Acknowledgement (Quote)"));
@@ -99,6 +93,7 @@ namespace BSPDynamics365BC.Tests
                 ("Partner Name Selection.Criteria", "STARTSWITH"), ("Partner Name Selection.Value", "C10")));
             Assert.Equal(new[] { "SO1002-POA" }, List("Purchase Order Acknowledgement",
                 ("Partner Name Selection.Criteria", "CONTAINS"), ("Partner Name Selection.Value", "C20000; C99999")));
+            Assert.Equal(new[] { "SO1001-POA", "SO1002-POA" }, List("Purchase Order Acknowledgement", ("Order Status", "Purchase Order Acknowledgement:Open")));
             Assert.Equal(new[] { "SI1001-INV", "SI1002-INV" }, List("Invoice",
                 ("Document Number.Criteria", "STARTSWITH"), ("Document Number.Value", "si")));
         }
