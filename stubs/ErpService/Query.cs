@@ -87,9 +87,9 @@ namespace ErpService
                     res.Add(p.Name, p.Value.DeepClone());
             }
             if (r.Parent is JArray set)
-                foreach (var f in set.OfType<JObject>().SelectMany(x => x.Properties()))
-                    if (res[f.Name] == null && !f.Name.StartsWith("@") && f.Name != "id" && !(f.Value is JContainer) && f.Value.Type != JTokenType.Null && (sel == null || sel.ContainsKey(f.Name)))
-                        res.Add(f.Name, Json.Empty(f.Value));
+                foreach (var name in set.OfType<JObject>().SelectMany(x => x.Properties()).Select(f => f.Name).Distinct())
+                    if (res[name] == null && !name.StartsWith("@") && name != "id" && (sel == null || sel.ContainsKey(name)) && Field(r, name) is JToken v)
+                        res.Add(name, v);
             var ex = Opt(o, "$expand");
             if (ex != null && c != null)
                 foreach (var item in Json.SplitTop(ex, ','))
