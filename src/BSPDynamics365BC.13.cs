@@ -651,9 +651,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     case "Purchase Order Acknowledgement":
                         var bRemove = this._oConfigSettings.GetBoolValue(FRAMEWORK_PARAM_REMOVE_LINE_ITEM, false);
                         // With line removal on, a zero-quantity line is skipped, because
-                        // RemoveItemForPoAck drops it. Parsing throws when sQty is empty for a
-                        // comment line or when it is not numeric.
-                        if (decimal.Parse(sQty) == 0 && bRemove)
+                        // RemoveItemForPoAck drops it. Comment lines are never skipped here.
+                        // Parsing throws when sQty is not numeric.
+                        if (sLineType != "Comment" && decimal.Parse(sQty) == 0 && bRemove)
                         {
                             continue; // Don't require item validation
                         }
