@@ -105,7 +105,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             {
                 if (sOption == PRICE_OPTION_ASSIGN_EDI_PRICE_WITH_WARN)
                 {
-                    jCreatingLine["unitPrice"] = decimal.Parse(xmlLineNode["unitPrice"].InnerText);
+                    jCreatingLine["unitPrice"] = dEDIPrice;
                     if (bUpdatePriceExceptionFlag && _vPRIVARAExtVersion.Validate(">=", "8.5.2.30"))
                     {
                         // The price exception flag is set only when the option enables it and the
