@@ -292,11 +292,11 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 jArrLine.Merge(GetReturnJArray("?$select=number,type&" + sFilter, WEBSERVICE_ODATA_PRIVARA_ITEM_DETAIL));
             }
 
-            // Dictionary.Add throws if the same item number comes back twice across the merged
-            // queries.
+            // If the same item number comes back twice across the merged queries, the later
+            // entry overwrites the earlier one.
             jArrLine.ToList().ForEach(item => {
-                dicInventoryItem.Add(item["number"].ToString(), 
-                                    item[BSP_FIELD_ITEM_TYPE].ToString());
+                dicInventoryItem[item["number"].ToString()] = 
+                                    item[BSP_FIELD_ITEM_TYPE].ToString();
             });
 
             // A line counts as additional when it is not an Item, or when it is an Item whose
