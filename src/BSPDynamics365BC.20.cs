@@ -372,6 +372,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             {
                                 if (_bIfUseAPI)
                                 {
+                                    qtyObj[XML_PO_LINE_QTY_TO_RECEIVE] = 0;
                                     lstChildBatchRequest.Add(
                                         new ChildBatchRequest(qtyObj, sURLPostfix, jLineNotInExport[XML_PO_ODATA_ETAG].ToString(), REQUEST_METHOD_PATCH));
                                 }
