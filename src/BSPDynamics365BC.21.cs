@@ -473,9 +473,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         }
                         var jSalesReturn = CreateOrder(jPostToShipParam, "PRIVARACreateShipment", null, false);
                         sNewShipmentNumber = jSalesReturn[BSP_FIELD_SONUM].ToString();
-                        // An invoice number that is missing from the response gives null here, and
-                        // the ToString call when the invoice status is written would then throw.
-                        sNewInvocieNumber = bInsertInvoice ? jSalesReturn[BSP_FIELD_INVOICENUMBER]?.ToString() : string.Empty;
+                        // An invoice number that is missing from the response gives an empty
+                        // string here.
+                        sNewInvocieNumber = bInsertInvoice ? (jSalesReturn[BSP_FIELD_INVOICENUMBER]?.ToString() ?? string.Empty) : string.Empty;
                     }
 
                     if (CheckSOPartialShip(sPoNumber))
