@@ -158,8 +158,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             JObject jobjUpdateItem = new JObject();
                             // Sets qtyToShip to the unshipped remainder, quantity minus
                             // quantityShipped; for example quantity 10 with 4 shipped gives 6.
-                            // Both values must parse as whole numbers or int.Parse throws.
-                            jobjUpdateItem[FIELD_QTY_TO_SHIP] = int.Parse(SOItem["quantity"].ToString()) - int.Parse(SOItem["quantityShipped"].ToString());
+                            // Both values are parsed as decimals, so fractional quantities are kept.
+                            jobjUpdateItem[FIELD_QTY_TO_SHIP] = decimal.Parse(SOItem["quantity"].ToString()) - decimal.Parse(SOItem["quantityShipped"].ToString());
 
                             //SOLineUpdateBatchRequest
                             string sLineToShipZeroUpdateURL = _bIfUseAPI ? string.Format(WEBSERVICE_API_SALES_ORDER_LINES_UPDATE, Str.ToURLString(SOItem["documentNumber"].ToString()), SOItem["lineNumber"].ToString())
@@ -301,7 +301,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     JObject jobjUpdateItem = new JObject();
                     // Works from the snapshot quantity, not the live value. For example, snapshot
                     // 12 with an added 2 writes back 10.
-                    jobjUpdateItem["quantity"] = int.Parse(Line["quantity"].ToString()) - iQtyPerUOM;
+                    jobjUpdateItem["quantity"] = decimal.Parse(Line["quantity"].ToString()) - iQtyPerUOM;
                     string lineUpdateURL = WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES +
                                               string.Format("(documentType='Order',documentNumber='{0}',lineNumber={1})",
                                                                 Str.ToURLString(Line["documentNumber"].ToString()), Line["lineNumber"].ToString());
