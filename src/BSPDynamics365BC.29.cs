@@ -232,6 +232,17 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             return jt;
         }
 
+        private StringContent CreateBatchContent(JObject jBody)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(jBody), Encoding.UTF8, REQUEST_HEADER_APPLICATION_JSON);
+            content.Headers.ContentType = new MediaTypeHeaderValue(REQUEST_HEADER_APPLICATION_JSON);
+            content.Headers.ContentType.Parameters.Add(new NameValueHeaderValue(REQUEST_HEADER_IEEE754_COMPATIBLE, "true"));
+            // The snapshot isolation header goes on the content, so every child
+            // request in the post shares it.
+            content.Headers.Add(REQUEST_ODATA_ISOLATION, REQUEST_ODATA_ISOLATION_SNAPSHOT);
+            return content;
+        }
+
         private List<JToken> BatchRequest(List<ChildBatchRequest> lstChildBatchRequest, bool bIfAPIEndpoint = true)
         {
             HttpResponseMessage response;
@@ -306,12 +317,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         // The parent body object is reused across groups; assigning "requests"
                         // replaces the previous group's array instead of appending.
                         jParentRequestBody["requests"] = jArrChildRequestBody;
-                        var content = new StringContent(JsonConvert.SerializeObject(jParentRequestBody), Encoding.UTF8, REQUEST_HEADER_APPLICATION_JSON);
-                        content.Headers.ContentType = new MediaTypeHeaderValue(REQUEST_HEADER_APPLICATION_JSON);
-                        content.Headers.ContentType.Parameters.Add(new NameValueHeaderValue(REQUEST_HEADER_IEEE754_COMPATIBLE, "true"));
-                        // The snapshot isolation header goes on the content, so every child
-                        // request in the post shares it.
-                        content.Headers.Add(REQUEST_ODATA_ISOLATION, REQUEST_ODATA_ISOLATION_SNAPSHOT);
+                        var content = CreateBatchContent(jParentRequestBody);
                         LogTrace(string.Format(LOG_BATCH_REQUEST, sBatchRequestUrl, jParentRequestBody));
                         var dtBeforeReq = DateTime.Now;
                         response = httpClient.PostAsync(sBatchRequestUrl, content).Result;
@@ -325,16 +331,18 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         while (response.StatusCode.ToString() == "429" && (DateTime.Now - dtNow).Seconds <= _iResendRequestTimePeriod)
                         {
                             System.Threading.Thread.Sleep(1000);
+                            content = CreateBatchContent(jParentRequestBody);
                             response = httpClient.PostAsync(sBatchRequestUrl, content).Result;
                             dtAfterReq = DateTime.Now;
                             sResponseContent = response.Content.ReadAsStringAsync().Result;
                         }
                         // A permission error on a page is retried after reconnecting, for about 30
-                        // seconds, reusing the same content object for every post.
+                        // seconds, building a fresh content object for every post.
                         while (response.StatusCode.ToString() == "BadRequest" && (DateTime.Now - dtNow).Seconds <= 30 && sResponseContent.Contains("You do not have the following permissions on Page"))
                         {
                             System.Threading.Thread.Sleep(1000);
                             Connect(_XmlRequest);
+                            content = CreateBatchContent(jParentRequestBody);
                             response = httpClient.PostAsync(sBatchRequestUrl, content).Result;
                             dtAfterReq = DateTime.Now;
                             sResponseContent = response.Content.ReadAsStringAsync().Result;
