@@ -401,7 +401,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     }
                 }
                 //TC-5865 - Get the UDF Value to Filter on Query
-                List<string> lstUDFValues = Str.ToURLString(_sTxnSearchFilterUDFValue).Trim().Split(new char[]{ ';' }).Where(value => !string.IsNullOrEmpty(value.Trim())).Select(value => value.Trim()).Distinct().ToList();
+                List<string> lstUDFValues = _sTxnSearchFilterUDFValue.Trim().Split(new char[]{ ';' }).Where(value => !string.IsNullOrEmpty(value.Trim())).Select(value => value.Trim()).Distinct().ToList();
                 if (string.IsNullOrEmpty(sProcessedUDFName) == false && lstUDFValues != null && lstUDFValues.Count() > 0)
                 {
                     //Frame the XML Filter Query for BC to use for filtering the UDF Name and Values 
