@@ -71,6 +71,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         !string.IsNullOrEmpty(txnHeader.TRCBillofLading)).OrderByDescending(txnHeader => txnHeader.TRCDistributeCenterCode.ToUpper()).ThenByDescending(txnHeader => txnHeader.TRCBillofLading.ToUpper()).ToList();
                     // if any header found with DC Code and Bill of Lading together then prepare consolidation logic
                     ConsolidateTxnHeader(lstSameOptionToConsolidate, CONSOLIDATE_OPTION_DC_CODE_NO_AND_BOL);
+                    if (lstSameOptionToConsolidate.Any())
+                    {
+                        continue;
+                    }
 
                     // Consolidate by Store Code
                     lstSameOptionToConsolidate = lstTxnHeaderNeedConsolidate.Where(txnHeader => txnHeader.ConsolidateBy == CONSOLIDATE_OPTION_STORE_CODE &&
@@ -207,7 +211,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             List<string> lstTrackedItemNum = lstShipmentLines.Where(e => e.Element("itemTracking").Value == "1").Select(e => e.Element("itemNumber").Value).Distinct().ToList();
             // This flag is computed once over all lines. It selects the same branch for every line
             // of the shipment.
-            bool bAllSourceHasNoLot = !lstShipmentLines.Exists(e => e.Element(sLotTextFieldName) != null);
+            bool bAllSourceHasNoLot = !lstShipmentLines.Exists(e => string.IsNullOrEmpty(e.Element(sLotTextFieldName)?.Value));
 
             foreach (XElement xLineEle in lstShipmentLines)
             {
