@@ -143,7 +143,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 var jNewLinesPayload = _bIfUseAPI ? GetReturnJArrayByAPI(sLineFilter) : GetReturnJArray(String.Empty, sLineFilter);
                 // This gate must match the "new over-receipt field" branch above; otherwise the
                 // fields ProcessOverReceiptFields reads would not have been selected.
-                if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.5.2.51"))
+                if (Extension.Validate(_vBCVersion, ">=", "16") && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.5.2.51"))
                     { ProcessOverReceiptFields(ref jNewLinesPayload); }
 
                 // If no incoming line carries a line number, the request is rebuilt against the
@@ -454,9 +454,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 {
                     foreach (XmlNode xLotNode in lstPOLotNode)
                     {
-                        // The value must parse as an integer; a fractional quantity per unit would
-                        // throw here.
-                        if (int.Parse(xNode[FIELD_QTY_PER_UOM].InnerText) > 0)
+                        // The value must parse as a decimal; fractional quantities per unit are
+                        // accepted.
+                        if (decimal.Parse(xNode[FIELD_QTY_PER_UOM].InnerText) > 0)
                             CreateChildNode(xLotNode, FIELD_QTY_PER_UOM, xNode[FIELD_QTY_PER_UOM].InnerText);
                     }
                 }
