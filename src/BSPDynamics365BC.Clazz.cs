@@ -204,7 +204,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             {
                                 // A lot that is only partly used keeps its remaining amount in the
                                 // shared array for the next lines.
-                                jLot["quantity"] = dQty - dDocDetailQty;
+                                jLot["quantity"] = (dQty - dDocDetailQty) * Math.Sign(decimal.Parse(((object)jLot["quantity"]).ToString(), NumberStyles.Float));
                                 dLotQty = dDocDetailQty;
                                 dDocDetailQty = 0;
                             }
@@ -334,7 +334,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             }
             else
             {
-                jLotArr = GetSOLotArray(sDocumentNo.ToURLString());
+                jLotArr = GetSOLotArray(sDocumentNo);
             }
             
             this.LogMethodEnded(_sCLASS_NAME, sMethodName);
