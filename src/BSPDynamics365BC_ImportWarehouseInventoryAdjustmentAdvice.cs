@@ -15,6 +15,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
     /// </summary>
     partial class BSPDynamics365BC
     {
+        // Keys of the journal lines created by the current CreateItemJournalLine run.
+        private List<string> _lstCreatedItemJournalLineKey = new List<string>();
+
         private void ProcessWarehouseInventoryAdjustmentAdvice(XmlNode xmlRequest)
         {
             string sMethodName = "ProcessWarehouseInventoryAdjustmentAdvice()";
@@ -137,6 +140,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         {
             string sMethodName = "CreateItemJournalLine()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
+            _lstCreatedItemJournalLineKey.Clear();
 
             try
             {
@@ -189,6 +193,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     string sResponse = SendRequest(_HttpClient, jItemJournalLine_Line, REQUEST_METHOD_POST, sRequestUrl).Result;
                     CheckResponseAnyException(sResponse);
                     JObject jItemJournalLine_Created = JObject.Parse(sResponse);
+                    _lstCreatedItemJournalLineKey.Add("Journal_Template_Name='" + jItemJournalLine_Created[FIELD_JOURNAL_TEMPLATE_NAME].ToString() + "',Journal_Batch_Name='" + jItemJournalLine_Created[FIELD_JOURNAL_BATCH_NAME].ToString() + "',Line_No=" + jItemJournalLine_Created["Line_No"].ToString());
                     // The document number comes from the service response, not from the request,
                     // so the service may assign it.
                     string sDocNo = jItemJournalLine_Created["Document_No"].ToString();
@@ -222,13 +227,17 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     string sFilter = "?" + FormUpRequestFilter(lstCreatedDocNo, "Document_No", "eq");
                     string sSelect = "&$select=Journal_Template_Name,Journal_Batch_Name,Line_No";
 
-                    // Lines are found by document number, so any line in those documents is
-                    // deleted, including lines that were there before this run.
+                    // Lines are found by document number, and only the lines created in this
+                    // run are deleted.
                     GetReturnJArray(sFilter + sSelect, WEBSERVICE_ODATA_PRIVARA_ITEM_JOURNAL_LINE).ToList().ForEach(jItemJournalLine =>
                     {
                         // The composite key is template, batch and line number, with quoted
                         // strings and an unquoted integer line number.
                         string sKey = "Journal_Template_Name='" + jItemJournalLine[FIELD_JOURNAL_TEMPLATE_NAME].ToString() + "',Journal_Batch_Name='" + jItemJournalLine[FIELD_JOURNAL_BATCH_NAME].ToString() + "',Line_No=" + jItemJournalLine["Line_No"].ToString();
+                        if (!_lstCreatedItemJournalLineKey.Contains(sKey))
+                        {
+                            return;
+                        }
                         string sRequestUrl = string.Format(REQUEST_URL_1_BASE_URL_1_SERVC_1_PARAM, _sBaseUrl, WEBSERVICE_ODATA_PRIVARA_ITEM_JOURNAL_LINE, sKey);
                         // The delete response is not checked, so a failed delete is not reported.
                         string sResponse = SendRequest(_HttpClient, null, REQUEST_METHOD_DELETE, sRequestUrl).Result;
