@@ -203,7 +203,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         }
         /// <summary>
         /// Maps an external field name to a property name on this class. It drops underscores,
-        /// compares case-insensitively, and turns a trailing "No" into "Number". For example,
+        /// compares case-insensitively, and turns a trailing "No" into "Number", falling back to the
+        /// name with "No" kept when the "Number" form matches nothing. For example,
         /// "Buy_from_Vendor_No" becomes "BUYFROMVENDORNUMBER" and matches buyFromVendorNumber. It
         /// returns false and sets customFieldName to null when nothing matches. A null name throws
         /// on Replace.
@@ -214,6 +215,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // The cleaned name is kept in upper case so it can be compared with each property name
             // upper-cased as well.
             string tempFieldName = name.Replace("_", string.Empty).ToUpper();
+            string cleanedFieldName = tempFieldName;
             PropertyInfo[] properties = this.GetType().GetProperties();
             // The suffix test uses the raw name, but the trimming below works on the cleaned copy.
             // Both end in the same two letters, because only underscores are removed. Any name
@@ -226,6 +228,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // STETransactionId and steTransactionId. When more than one property matches, the
             // first one returned by GetProperties wins.
             customFieldName = (from e in properties where e.Name.ToUpper() == tempFieldName select e.Name).FirstOrDefault();
+            if (string.IsNullOrEmpty(customFieldName))
+            {
+                customFieldName = (from e in properties where e.Name.ToUpper() == cleanedFieldName select e.Name).FirstOrDefault();
+            }
             return !string.IsNullOrEmpty(customFieldName);
         }
     }
