@@ -256,7 +256,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     // Dropping the first three characters maps, for example, "TRCUDF1" to "UDF1",
                     // which matches the UDF1 property. The prefix test uses the raw name, so it
                     // applies only when no underscore sits inside "TRCUDF".
-                    sCleanedODataField = sCleanedODataField.Substring(3, sODataField.Length - 3);
+                    sCleanedODataField = sCleanedODataField.Substring(3, sCleanedODataField.Length - 3);
                 }
                 // If the cleaned name matches no property, FirstOrDefault yields null, and the
                 // method returns false.
