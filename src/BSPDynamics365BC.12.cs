@@ -78,7 +78,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 }
 
                 JArray joReceiptLineFilterSelectArr = _bIfUseAPI ? GetReturnJArrayByAPI(sWebServiceURl): GetReturnJArray(string.Empty, sWebServiceURl);
-                if (_vPRIVARAExtVersion.Validate(">=", "8.5.2.51"))
+                if (_vBCVersion.Validate(">=", "16") && _vPRIVARAExtVersion.Validate(">=", "8.5.2.51"))
                 {
                     ProcessOverReceiptFields(ref joReceiptLineFilterSelectArr);
                 }
@@ -136,7 +136,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // document, so the etags and values from the first read no longer match the server
                 // copy.
                 joReceiptLineFilterSelectArr = _bIfUseAPI ? GetReturnJArrayByAPI(sWebServiceURl) : GetReturnJArray(string.Empty, sWebServiceURl);
-                if (_vPRIVARAExtVersion.Validate(">=", "8.5.2.51"))
+                if (_vBCVersion.Validate(">=", "16") && _vPRIVARAExtVersion.Validate(">=", "8.5.2.51"))
                 {
                     ProcessOverReceiptFields(ref joReceiptLineFilterSelectArr);
                 }
