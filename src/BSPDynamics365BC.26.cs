@@ -236,9 +236,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     jArrSourceLine.ToList().ForEach(line =>
                     {
                         // Only lines with a readable, non-negative qtyToShip are reset; a missing
-                        // or empty value skips the line, while a non-integer value makes int.Parse
-                        // throw.
-                        if (!string.IsNullOrEmpty(line[FIELD_QTY_TO_SHIP]?.Value<string>()) && int.Parse(line[FIELD_QTY_TO_SHIP].Value<string>()) >= 0)
+                        // or empty value skips the line, and a fractional value is read as a
+                        // decimal.
+                        if (!string.IsNullOrEmpty(line[FIELD_QTY_TO_SHIP]?.Value<string>()) && decimal.Parse(line[FIELD_QTY_TO_SHIP].Value<string>()) >= 0)
                         {
                             string sLineNo = line[XML_ITEM_LINENUMBER].Value<string>();
                             // The key segment uses the shipment number plus the line number,
