@@ -94,8 +94,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 JObject jLot = new JObject();
 
                 // A missing quantity counts as 1, one unit per serial entry. Negative quantities
-                // are made positive, and a non-integer value throws because int.Parse is used.
-                decimal decQty = xmlLot["quantity"] == null ? 1 : Math.Abs(int.Parse(xmlLot["quantity"].InnerText));
+                // are made positive, and a fractional value is kept.
+                decimal decQty = xmlLot["quantity"] == null ? 1 : Math.Abs(decimal.Parse(xmlLot["quantity"].InnerText));
                 jLot["itemNo"] = GetNodeValue(xmlLot, "itemNo");
                 jLot["quantity"] = decQty;
                 jLot[FIELD_QUANTITY_BASE] = decQty;
