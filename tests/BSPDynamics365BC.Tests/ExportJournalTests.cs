@@ -87,6 +87,17 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void ItemJournalRollbackKeepsTheLinesOfTheSameDocumentThatItDidNotCreate()
+        {
+            XElement xResponse = Export("Item Journal", "<ItemJournal><Journal_Batch_Name>ADJ9505</Journal_Batch_Name>" +
+                "<Item><Item_No>1000</Item_No><Location_Code>MAIN</Location_Code><Quantity>1</Quantity></Item>" +
+                "<Item><Item_No>9599</Item_No><Location_Code>MAIN</Location_Code><Quantity>1</Quantity></Item></ItemJournal>");
+
+            Assert.Contains("No.='9599'", Error(xResponse));
+            Assert.Equal(new[] { "10000 IJ-9505" }, Records("PRIVARAItemJournalLine", r => (string)r["Journal_Batch_Name"] == "ADJ9505").Select(r => r["Line_No"] + " " + r["Document_No"]));
+        }
+
+        [Fact]
         public void ReclassificationIsPostedFromTheOldLocationAndLotToTheNewOnes()
         {
             XElement xResponse = Export("Item Reclassification", "<ItemReclassification><Journal_Batch_Name>ADJ9502</Journal_Batch_Name>" +

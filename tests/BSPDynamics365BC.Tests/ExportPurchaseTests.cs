@@ -194,6 +194,16 @@ namespace BSPDynamics365BC.Tests
             Assert.Equal("Released", (string)Order("PO9314")["status"]);
         }
 
+        [Fact]
+        public void AcknowledgementWhoseFirstLineIsACommentIsAccepted()
+        {
+            XElement xResponse = Export("Purchase Order Acknowledgement", X("PurchaseOrderAcknowledgement",
+                X("Header", X("number", "PO9319"), X("buyFromVendorNumber", "V200")),
+                X("Lines", X("Line", X("type", "Comment"), X("number", "NOTE"), X("description", "Packed in two cartons")), Line("Line", "9301", 3, 45, 10000))));
+
+            Assert.Equal("PO9319", Key(xResponse, "Purchase Order Acknowledgement"));
+        }
+
         private static XElement ShipNotice(string sOrder, string sVendor, params XElement[] items) =>
             X("AdvanceShipNotice", X("Order", X("number", sOrder), X("documentNumber", sOrder), X("buyFromVendorNumber", sVendor), X("vendorShipmentNo", "VSH-" + sOrder), items));
 
