@@ -143,7 +143,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 {
                     if (xmlFieldNode.ChildNodes.Count <= 1)
                     {
-                        //21766: Post Transfer Order to Receipt - AOS sends qtyToShip, but Receipt Quantity is not filled
+                        //Post Transfer Order to Receipt - AOS sends qtyToShip, but Receipt Quantity is not filled
                         if (xmlFieldNode.LocalName == "quantity" || xmlFieldNode.LocalName == FIELD_QTY_TO_SHIP)
                         {
                             continue;

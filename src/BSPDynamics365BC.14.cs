@@ -16,7 +16,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC //Must be similar to BSP configu
 
         #region Check Cost Qty
 
-        //TTP# 53391 - Need customer wise configuration to perform qty validation on Invoice. You should be able to invoice from Open status only.
+        //Need customer wise configuration to perform qty validation on Invoice. You should be able to invoice from Open status only.
         private void    CheckItemQtyForPostInv16(JArray jArrSourceLine, string sItemQty, string sItemNo, string sLineNo, 
             bool bCreateReceiptandInvoice, string sTxnType, string sXRefNo = null, string sOrderNo = null) //v8.9.65.1
         {
@@ -231,7 +231,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC //Must be similar to BSP configu
                             throw new Exception(XML_PO_LINE_INVOICE_DROP_SHIP_ERROR);
                         }
                     }
-                    //condition added for TTP 75667
                     else
                     {
                         if (iCostQty < iQty)
@@ -486,10 +485,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC //Must be similar to BSP configu
 
         #endregion
 
-        #region TTP 52383
+        #region Cost price and customers
 
-        //TTP 52472 - Qty Lock change to override itemcost price logic to avoid cost price re-calculation
-        //TTP # 55080 - Added logic to capture native BC fiscal to country fields in Xml
+        //Qty Lock change to override itemcost price logic to avoid cost price re-calculation
+        //Added logic to capture native BC fiscal to country fields in Xml
         private void CheckItemCostPrice(XmlNode xmlLineNode, JArray jArrLineItem,
            string sDocumentType, bool bUsePartnerSetting, string sItemNo, string sLineNo, string sXRefNo = null, bool bIfNativeBCField=false) //v8.5.0.0 added sXRefNo
         {
@@ -606,7 +605,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC //Must be similar to BSP configu
 
         }
 
-        #region TTP 52383 - v8.9.65.6 Customer Dimension Association
+        #region v8.9.65.6 Customer Dimension Association
 
         /// <summary>
         /// Finds a customer by the configured criterion, or creates one, then writes the resulting
@@ -938,6 +937,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC //Must be similar to BSP configu
 
         #endregion
 
-        #endregion TTP 52383
+        #endregion
     }
 }

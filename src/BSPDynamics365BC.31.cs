@@ -400,7 +400,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         sProcessedUDFName = "TRC" + sProcessedUDFName;
                     }
                 }
-                //TC-5865 - Get the UDF Value to Filter on Query
+                //Get the UDF Value to Filter on Query
                 List<string> lstUDFValues = _sTxnSearchFilterUDFValue.Trim().Split(new char[]{ ';' }).Where(value => !string.IsNullOrEmpty(value.Trim())).Select(value => value.Trim()).Distinct().ToList();
                 if (string.IsNullOrEmpty(sProcessedUDFName) == false && lstUDFValues != null && lstUDFValues.Count() > 0)
                 {
@@ -457,7 +457,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         }
                     case "CONTAINS":
                         {
-                            //Multiple participants separated by ';' are matched exactly - issue #TC-3059
+                            //Multiple participants separated by ';' are matched exactly
                             if (_sPartnerNameSelectionValue.Contains(";"))
                             {
                                 // With ';' in the value, CONTAINS becomes exact matches on each

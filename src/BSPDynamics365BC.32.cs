@@ -82,7 +82,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         }
                         else if (objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_PURCHASE_ORDER || objImportTxnInfo.TransactionType == TRANSACTION_WAREHOUSE_RECEIPT_TRANSFER_ORDER || objImportTxnInfo.TransactionType == TRANSACTION_TRANSPORT_BOOKING && objImportTxnInfo.ObjectType == IMPORT_OBJECT_TYPE_WAREHOUSE_RECEIPT)
                         {
-                            //Writing second key without revision for Spike IO Revision Task 5411
+                            //Writing second key without revision
                             xmlWriter.WriteElementString(XML_TRANSACTION_KEY, xe.Element("No").Value.ToString().Trim() + suffixStarDel);
                         }
                         else

@@ -347,7 +347,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             {
                 string txnId = xTransactionEle.Element(XML_HEADER).Element("No").Value;
 
-                //Added by Job #6420 for Revision support
+                //Revision support
                 if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                 {
                     // A blank or absent TRCRevision keeps the plain suffix. Otherwise the
@@ -358,7 +358,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     else
                         txnSuffixNew = txnSuffix + "-" + xTransactionEle.Element(XML_HEADER).Element("TRCRevision")?.Value.Trim();
                 }
-                //End of Job #6420
 
                 XElement xTransactionEle943 = new XElement(XML_TRANSACTION,
                                     new XAttribute(XML_TRANSACTION_KEY, txnId + txnSuffixNew),
@@ -420,7 +419,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             {
                 string txnId = xTransactionEle.Element(XML_HEADER).Element("No").Value;
 
-                //Added by Job #6420 for Revision support
+                //Revision support
                 if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                 {
                     if (string.IsNullOrEmpty(xTransactionEle.Element(XML_HEADER).Element("TRCRevision")?.Value.Trim()))
@@ -428,7 +427,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     else
                         txnSuffixNew = txnSuffix + "-" + xTransactionEle.Element(XML_HEADER).Element("TRCRevision")?.Value.Trim();
                 }
-                //End of Job #6420
 
                 XElement xTransactionEle943 = new XElement(XML_TRANSACTION,
                                     new XAttribute(XML_TRANSACTION_KEY, txnId + txnSuffixNew),

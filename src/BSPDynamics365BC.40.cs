@@ -205,7 +205,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // version is at least 8.10.0.119. Otherwise the OData invoiced lot/serial service is
             // used. Both are filtered on the shipment number as source ID.
             JArray jarTrackedObjs = (_bIfEnableApiForImport && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.10.0.119")) ? QueryApiObjByFilter(WEBSERVICE_API_ITEM_LEDGER_ENTRIES, lstFilterVal, FIELD_SOURCEID) : QueryObjectByFilter(WEBSERVICE_ODATA_PRIVARA_INVOICED_LOT_SERIAL, lstFilterVal, FIELD_SOURCEID);
-            //110147: As Query String not applicable on vendor Invoice. 
+            //As Query String not applicable on vendor Invoice. 
             jarTrackedObjs = new JArray(jarTrackedObjs.Where(objTracking => objTracking["totalQuantityInvoiced"].ToString() != "0" == true));
             List<string> lstTrackedSourceRefNum = jarTrackedObjs.Select(e => e["sourceID"].ToString()).Distinct().ToList();
             List<string> lstTrackedItemNum = lstShipmentLines.Where(e => e.Element("itemTracking").Value == "1").Select(e => e.Element("itemNumber").Value).Distinct().ToList();
@@ -248,7 +248,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 string sLotQtyforCreatedXml = string.Empty;
                                 if (!string.IsNullOrEmpty(decStrLotQty))
                                 {
-                                    // 176204:BSPDynamics365BC Localization:To get decimal value from string in another culture:Object Model FE Update. -START
+                                    // Localization: to get the decimal value from a string in another culture.
                                     _sBCCultureName = _oConfigSettings.GetValue(FRAMEWORK_PARAM_BC_CULTURE_NAME);
                                     // With no BC culture configured, the quantity text is copied
                                     // as written. Otherwise it is parsed in that culture and
@@ -264,7 +264,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                         decLotQty = Convert.ToDecimal(decStrLotQty, new CultureInfo(_sBCCultureName));
                                         sLotQtyforCreatedXml = decLotQty.ToString();
                                     }
-                                    //-END
                                 }
 
                                 // Dates and package number come from the first tracked entry for
