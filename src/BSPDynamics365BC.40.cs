@@ -206,7 +206,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             // used. Both are filtered on the shipment number as source ID.
             JArray jarTrackedObjs = (_bIfEnableApiForImport && Extension.Validate(_vPRIVARAExtVersion, ">=", "8.10.0.119")) ? QueryApiObjByFilter(WEBSERVICE_API_ITEM_LEDGER_ENTRIES, lstFilterVal, FIELD_SOURCEID) : QueryObjectByFilter(WEBSERVICE_ODATA_PRIVARA_INVOICED_LOT_SERIAL, lstFilterVal, FIELD_SOURCEID);
             //As Query String not applicable on vendor Invoice. 
-            jarTrackedObjs = new JArray(jarTrackedObjs.Where(objTracking => objTracking["totalQuantityInvoiced"].ToString() != "0" == true));
+            jarTrackedObjs = new JArray(jarTrackedObjs.Where(objTracking => objTracking["totalQuantityInvoiced"].ToString() != "0"));
             List<string> lstTrackedSourceRefNum = jarTrackedObjs.Select(e => e["sourceID"].ToString()).Distinct().ToList();
             List<string> lstTrackedItemNum = lstShipmentLines.Where(e => e.Element("itemTracking").Value == "1").Select(e => e.Element("itemNumber").Value).Distinct().ToList();
             // This flag is computed once over all lines. It selects the same branch for every line

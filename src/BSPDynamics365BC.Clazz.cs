@@ -40,8 +40,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                 // Source line numbers of shipment ledger rows that carry a lot or serial number;
                 // these mark which shipment lines are tracked.
-                List<string> lstTrackedSourceRefNo = jLotArrForShipment.Where(jLotSerial => !string.IsNullOrEmpty(((object)jLotSerial[XML_LOTNO]).ToString()) || !string.IsNullOrEmpty(((object)jLotSerial[XML_SERIALNO]).ToString()))
-                                                                       .Select(jLotSerial => ((object)jLotSerial[FIELD_SOURCE_REF_NO]).ToString()).Distinct().ToList();
+                List<string> lstTrackedSourceRefNo = jLotArrForShipment.Where(jLotSerial => !string.IsNullOrEmpty(jLotSerial[XML_LOTNO].ToString()) || !string.IsNullOrEmpty(jLotSerial[XML_SERIALNO].ToString()))
+                                                                       .Select(jLotSerial => jLotSerial[FIELD_SOURCE_REF_NO].ToString()).Distinct().ToList();
                 List<string> lstTrackedItemNo = ldxlineEles.Where(xLineEle => xLineEle.Element("documentNumber").Value == sShipNo && lstTrackedSourceRefNo.Contains(xLineEle.Element(XML_LINENO).Value))
                                                            .Select(xLineEle => xLineEle.Element("number").Value).Distinct().ToList();
                 // If any line of a tracked item has an empty lot field, the inline text is
@@ -141,14 +141,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             // A lot matches the line when its source ID is the shipment, the
                             // source document for warehouse shipment types, or the document
                             // otherwise, and its source ref is the line number.
-                            if ((bIsShipment ? (sShipNo == ((object)jLot[FIELD_SOURCEID]).ToString()) :
+                            if ((bIsShipment ? (sShipNo == jLot[FIELD_SOURCEID].ToString()) :
                                               (sTxnType == "Warehouse Order - Shipment" || sTxnType == "Transfer Order - Warehouse Shipment" ?
                                               (sDocumentNoTemp == (jLot[FIELD_SOURCEID])?.ToString()) :
                                               (sDocumentNo == (jLot[FIELD_SOURCEID])?.ToString())))
-                             && sLineNo == ((object)jLot[FIELD_SOURCE_REF_NO]).ToString())
+                             && sLineNo == jLot[FIELD_SOURCE_REF_NO].ToString())
                             {
                                 // Rows with neither a serial nor a lot number are ignored.
-                                if (!string.IsNullOrEmpty(((object)jLot[XML_SERIALNO]).ToString()) || !string.IsNullOrEmpty(((object)jLot[XML_LOTNO]).ToString()))
+                                if (!string.IsNullOrEmpty(jLot[XML_SERIALNO].ToString()) || !string.IsNullOrEmpty(jLot[XML_LOTNO].ToString()))
                                 {
                                     // When the line has a package SSCC, only lots with the same
                                     // package number match. Lots with no package number match any
@@ -177,7 +177,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         {
                             // Only negative ledger quantities, the outbound side of the transfer,
                             // are allocated; the sign is dropped below.
-                            ldx = ldx.Where(jLot => decimal.Parse(((object)jLot["quantity"]).ToString(), NumberStyles.Float) < 0).Select(e => e);
+                            ldx = ldx.Where(jLot => decimal.Parse(jLot["quantity"].ToString(), NumberStyles.Float) < 0);
                         }
                         // Greedy allocation in the order returned. Example: a need of 10 against
                         // lots of 4 and 8 takes 4 from the first and 6 from the second, and the
@@ -189,7 +189,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                 break;
                             }
 
-                            decimal dQty = Math.Abs(decimal.Parse(((object)jLot["quantity"]).ToString(), NumberStyles.Float));
+                            decimal dQty = Math.Abs(decimal.Parse(jLot["quantity"].ToString(), NumberStyles.Float));
                             decimal dLotQty = 0;
 
                             string itemLedgerEntryPackageNo = jLot?[FIELD_PACKAGE_NO]?.ToString();
@@ -204,14 +204,14 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             {
                                 // A lot that is only partly used keeps its remaining amount in the
                                 // shared array for the next lines.
-                                jLot["quantity"] = (dQty - dDocDetailQty) * Math.Sign(decimal.Parse(((object)jLot["quantity"]).ToString(), NumberStyles.Float));
+                                jLot["quantity"] = (dQty - dDocDetailQty) * Math.Sign(decimal.Parse(jLot["quantity"].ToString(), NumberStyles.Float));
                                 dLotQty = dDocDetailQty;
                                 dDocDetailQty = 0;
                             }
 
                             if (dLotQty > 0)
                             {
-                                var lotNode = CreateLotNode(sLineNo, sDocumentNoTemp, sItemNo, ((object)jLot[XML_LOTNO]).ToString(), ((object)jLot[XML_SERIALNO]).ToString(), dLotQty.ToString(), jLot[XML_LOT_WARRANTY_DATE]?.ToString(), jLot[XML_LOT_EXPIRATION_DATE]?.ToString(), itemLedgerEntryPackageNo);
+                                var lotNode = CreateLotNode(sLineNo, sDocumentNoTemp, sItemNo, jLot[XML_LOTNO].ToString(), jLot[XML_SERIALNO].ToString(), dLotQty.ToString(), jLot[XML_LOT_WARRANTY_DATE]?.ToString(), jLot[XML_LOT_EXPIRATION_DATE]?.ToString(), itemLedgerEntryPackageNo);
                                 xLineEle.Add(lotNode);
                             }
                         }
@@ -259,7 +259,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     {
                         break;
                     }
-                    decimal dQty = Math.Abs(decimal.Parse(((object)jLot["Quantity"]).ToString(), NumberStyles.Float));
+                    decimal dQty = Math.Abs(decimal.Parse(jLot["Quantity"].ToString(), NumberStyles.Float));
                     decimal dLotQty = 0;
                     if (dDocDetailQty >= dQty)
                     {
