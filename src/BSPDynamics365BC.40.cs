@@ -211,7 +211,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             List<string> lstTrackedItemNum = lstShipmentLines.Where(e => e.Element("itemTracking").Value == "1").Select(e => e.Element("itemNumber").Value).Distinct().ToList();
             // This flag is computed once over all lines. It selects the same branch for every line
             // of the shipment.
-            bool bAllSourceHasNoLot = !lstShipmentLines.Exists(e => string.IsNullOrEmpty(e.Element(sLotTextFieldName)?.Value));
+            bool bAllSourceHasLotText = !lstShipmentLines.Exists(e => string.IsNullOrEmpty(e.Element(sLotTextFieldName)?.Value));
 
             foreach (XElement xLineEle in lstShipmentLines)
             {
@@ -224,7 +224,7 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // The line quantity is converted to base units before allocation. Example: 2 of a
                 // unit with 12 per UOM is 24. Without a per-UOM value the factor is 1.
                 decHandlingUQty = decHandlingUQty * decQtyPerUOM;
-                if (bAllSourceHasNoLot)
+                if (bAllSourceHasLotText)
                 {
                     string sLotText = xLineEle.Element(sLotTextFieldName)?.Value;
                     // create lotSerialNodes from lot text
