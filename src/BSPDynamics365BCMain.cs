@@ -123,9 +123,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             JObject jResult = new JObject();
 
             string sUrl = string.Format(REQUEST_URL_COMMON_2, _sBaseUrl, RequestUrl);
-            // The If-Match header is added to the shared client's default headers, so it is sent
-            // with this PATCH and with every later request on the same client; each call adds
-            // another value rather than replacing the earlier one.
+            // The If-Match header is added to the shared client's default headers for this PATCH;
+            // SendRequest removes it again when the request is done.
             _HttpClient.DefaultRequestHeaders.Add("If-Match", etag);
             string sResultContent = SendRequest(_HttpClient, Document, REQUEST_METHOD_PATCH, sUrl, false).Result;
             CheckResponseAnyException(sResultContent);
