@@ -46,18 +46,18 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         /// </summary>
         private JObject PrepareRollBackLineJson(JObject jSourceLine, JArray jArrUpdatedLine)
         {
-            JObject jObject = new JObject();
-            foreach (JObject item in jArrUpdatedLine)
+            JObject jRollBackLine = new JObject();
+            foreach (JObject jUpdatedLine in jArrUpdatedLine)
             {
-                if (item["lineNumber"].ToString() == jSourceLine["lineNumber"].ToString())
+                if (jUpdatedLine["lineNumber"].ToString() == jSourceLine["lineNumber"].ToString())
                 {
-                    foreach (KeyValuePair<string, JToken> item2 in item)
+                    foreach (KeyValuePair<string, JToken> jUpdatedField in jUpdatedLine)
                     {
-                        jObject[item2.Key] = jSourceLine[item2.Key];
+                        jRollBackLine[jUpdatedField.Key] = jSourceLine[jUpdatedField.Key];
                     }
                 }
             }
-            return jObject;
+            return jRollBackLine;
         }
 
         /// <summary>
@@ -87,12 +87,12 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             string queryParams = "?$filter=documentType eq 'Order' and number eq '" + (sNo ?? string.Empty).Replace("'", "''") + "'";
             string selectField = "&$select=completelyShipped";
             JArray returnJArray = GetReturnJArray(queryParams + selectField, "PRIVARASalesDocument");
-            JToken jToken = returnJArray?.FirstOrDefault();
+            JToken jSalesOrder = returnJArray?.FirstOrDefault();
             // A missing order counts as completely shipped, so the method returns false when
             // nothing is found.
-            bool flag = jToken == null || (bool)jToken["completelyShipped"];
+            bool bCompletelyShipped = jSalesOrder == null || (bool)jSalesOrder["completelyShipped"];
             base.LogMethodEnded(_sCLASS_NAME, sMethodName);
-            return !flag;
+            return !bCompletelyShipped;
         }
 
         /// <summary>
@@ -104,24 +104,24 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             String sMethodName = "GetLastPostShipNo()";
             base.LogMethodStarted(_sCLASS_NAME, sMethodName);
             string result = string.Empty;
-            string text = string.Empty;
-            string text2 = string.Empty;
+            string sPostedDocService = string.Empty;
+            string sOrderNoField = string.Empty;
             switch (sDoc)
             {
                 case "Ship":
-                    text = "PRIVARAShipment";
-                    text2 = "orderNo";
+                    sPostedDocService = "PRIVARAShipment";
+                    sOrderNoField = "orderNo";
                     break;
                 case "Invoice":
-                    text = "PRIVARAPostedInvoice";
-                    text2 = "orderNumber";
+                    sPostedDocService = "PRIVARAPostedInvoice";
+                    sOrderNoField = "orderNumber";
                     break;
             }
-            string queryParams = "?$filter=" + text2 + " eq '" + (sNo ?? string.Empty).Replace("'", "''") + "'";
+            string queryParams = "?$filter=" + sOrderNoField + " eq '" + (sNo ?? string.Empty).Replace("'", "''") + "'";
             string selectField = "&$select=number";
             string sortField = "&$orderby=SystemCreatedAt desc";
             string limitResult = "&$top=1";
-            JArray returnJArray = GetReturnJArray(queryParams + selectField + sortField + limitResult, text);
+            JArray returnJArray = GetReturnJArray(queryParams + selectField + sortField + limitResult, sPostedDocService);
             // Throws when no posted document exists for the order, because FirstOrDefault returns
             // null and is then indexed.
             result = returnJArray.FirstOrDefault()["number"].ToString();
@@ -201,8 +201,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 CheckLotDup(lstLotNode);
                 // Return orders are checked against the quantity still to be received rather than
                 // the quantity to ship.
-                string text = (sTxnType ?? string.Empty) == "Return Order" ? "returnQtyToReceive" : "qtyToShip";
-                CheckIfLotQtyExceed(lstLotNode, lstLineNode, text);
+                string sQtyField = (sTxnType ?? string.Empty) == "Return Order" ? "returnQtyToReceive" : "qtyToShip";
+                CheckIfLotQtyExceed(lstLotNode, lstLineNode, sQtyField);
                 // Existing tracking on the document is cleared only after both checks pass, so a
                 // rejected input leaves the current assignments in place.
                 ClearLotSerialSO(sDocNo, null, lstLineNode);
@@ -210,13 +210,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             string requestUri = string.Format("{0}/{1}", _sBaseUrl, "PRIVARACreateSalesLotSerial?$top=1");
             string json = SendRequest(_HttpClient, null, "GET", requestUri, false).Result;
             CheckResponseAnyException(json);
-            JObject jObject = JObject.Parse(json);
-            List<ChildBatchRequest> list = new List<ChildBatchRequest>();
+            JObject jProbeResponse = JObject.Parse(json);
+            List<ChildBatchRequest> lstChildBatchRequest = new List<ChildBatchRequest>();
             // The probe GET on the sales lot web service decides the path: if it answers without
             // an "error" field, lots go to that service as positive quantities; otherwise each lot
             // is posted to the assign web service as a negative, non-positive surplus entry with
             // source type 37.
-            if (jObject["error"] == null)
+            if (jProbeResponse["error"] == null)
             {
                 foreach (XmlNode lotNode in lstLotNode)
                 {
@@ -234,42 +234,42 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     {
                         throw new Exception("Please provide itemNo.");
                     }
-                    JObject jObject2 = new JObject();
+                    JObject jSalesLotSerial = new JObject();
                     // A missing quantity counts as 1 and a sign in the input is dropped; for
                     // example "-3" becomes 3 here and -3 on the negative path below.
-                    decimal num = ((lotNode["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(lotNode["quantity"].InnerText)));
+                    decimal decQty = ((lotNode["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(lotNode["quantity"].InnerText)));
                     // A serial number stands for a single unit, so any absolute quantity above 1
                     // is refused; 0 is still allowed.
-                    if (lotNode["serialNo"] != null && num > 1m)
+                    if (lotNode["serialNo"] != null && decQty > 1m)
                     {
                         throw new Exception("Quantity should be -1,0,1 when serial number provided.");
                     }
-                    jObject2["itemNo"] = lotNode["itemNo"].InnerText;
-                    jObject2["quantity"] = num;
-                    jObject2["quantityBase"] = num;
-                    jObject2["serialNo"] = ((lotNode["serialNo"] != null) ? lotNode["serialNo"].InnerText : null);
-                    jObject2["lotNo"] = ((lotNode["lotNo"] != null) ? lotNode["lotNo"].InnerText : null);
-                    jObject2["sourceID"] = sDocNo;
-                    jObject2["sourceRefNo"] = int.Parse(lotNode["sourceRefNo"].InnerText);
+                    jSalesLotSerial["itemNo"] = lotNode["itemNo"].InnerText;
+                    jSalesLotSerial["quantity"] = decQty;
+                    jSalesLotSerial["quantityBase"] = decQty;
+                    jSalesLotSerial["serialNo"] = ((lotNode["serialNo"] != null) ? lotNode["serialNo"].InnerText : null);
+                    jSalesLotSerial["lotNo"] = ((lotNode["lotNo"] != null) ? lotNode["lotNo"].InnerText : null);
+                    jSalesLotSerial["sourceID"] = sDocNo;
+                    jSalesLotSerial["sourceRefNo"] = int.Parse(lotNode["sourceRefNo"].InnerText);
                     if (lotNode["expirationDate"] != null)
                     {
-                        jObject2["expirationDate"] = GetNodeValue(lotNode, "expirationDate");
+                        jSalesLotSerial["expirationDate"] = GetNodeValue(lotNode, "expirationDate");
                     }
                     if (lotNode["warrantyDate"] != null)
                     {
-                        jObject2["warrantyDate"] = GetNodeValue(lotNode, "warrantyDate");
+                        jSalesLotSerial["warrantyDate"] = GetNodeValue(lotNode, "warrantyDate");
                     }
                     if (!string.IsNullOrEmpty(sTxnType))
                     {
-                        jObject2["Document_Type"] = sTxnType;
+                        jSalesLotSerial["Document_Type"] = sTxnType;
                     }
                     if (_bIfUseAPI)
                     {
-                        list.Add(new ChildBatchRequest(jObject2, "createSalesLotSerials", null, "POST", lotNode));
+                        lstChildBatchRequest.Add(new ChildBatchRequest(jSalesLotSerial, "createSalesLotSerials", null, "POST", lotNode));
                     }
                     else
                     {
-                        CreateOrder(jObject2, "PRIVARACreateSalesLotSerial", null, false);
+                        CreateOrder(jSalesLotSerial, "PRIVARACreateSalesLotSerial", null, false);
                     }
                     // Counts how many tracking entries were created per source line number, keyed
                     // by the raw sourceRefNo text, so a caller can undo them; null turns the
@@ -289,64 +289,64 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             }
             else
             {
-                foreach (XmlNode lotNode2 in lstLotNode)
+                foreach (XmlNode lotNode in lstLotNode)
                 {
-                    if (lotNode2["serialNo"] == null && lotNode2["lotNo"] == null)
+                    if (lotNode["serialNo"] == null && lotNode["lotNo"] == null)
                     {
                         throw new Exception("Please provide Serial Number or Lot Number.");
                     }
-                    if (lotNode2["sourceRefNo"] == null)
+                    if (lotNode["sourceRefNo"] == null)
                     {
                         throw new Exception("Please provide sourceRefNo.");
                     }
-                    JObject jObject3 = new JObject();
-                    decimal num2 = ((lotNode2["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(lotNode2["quantity"].InnerText)));
-                    if (lotNode2["serialNo"] != null && num2 > 1m)
+                    JObject jAssignLotSerial = new JObject();
+                    decimal decQty = ((lotNode["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(lotNode["quantity"].InnerText)));
+                    if (lotNode["serialNo"] != null && decQty > 1m)
                     {
                         throw new Exception("Quantity should be -1,0,1 when serial number provided.");
                     }
-                    jObject3["positive"] = false;
+                    jAssignLotSerial["positive"] = false;
                     // Unlike the path above, itemNo is not checked first, so a lot node without it
                     // fails with a null reference rather than a readable message.
-                    jObject3["itemNo"] = lotNode2["itemNo"].InnerText;
-                    jObject3["quantity"] = -num2;
-                    jObject3["quantityBase"] = -num2;
-                    jObject3["quantityInvoicedBase"] = 0;
-                    jObject3["serialNo"] = ((lotNode2["serialNo"] != null) ? lotNode2["serialNo"].InnerText : null);
-                    jObject3["lotNo"] = ((lotNode2["lotNo"] != null) ? lotNode2["lotNo"].InnerText : null);
-                    jObject3["sourceID"] = sDocNo;
-                    jObject3["sourceRefNo"] = int.Parse(lotNode2["sourceRefNo"].InnerText);
-                    jObject3["sourceType"] = 37;
-                    jObject3["sourceSubType"] = "1";
-                    jObject3["reservationStatus"] = "Surplus";
-                    if (lotNode2.SelectSingleNode("descendant::locationCode") != null)
+                    jAssignLotSerial["itemNo"] = lotNode["itemNo"].InnerText;
+                    jAssignLotSerial["quantity"] = -decQty;
+                    jAssignLotSerial["quantityBase"] = -decQty;
+                    jAssignLotSerial["quantityInvoicedBase"] = 0;
+                    jAssignLotSerial["serialNo"] = ((lotNode["serialNo"] != null) ? lotNode["serialNo"].InnerText : null);
+                    jAssignLotSerial["lotNo"] = ((lotNode["lotNo"] != null) ? lotNode["lotNo"].InnerText : null);
+                    jAssignLotSerial["sourceID"] = sDocNo;
+                    jAssignLotSerial["sourceRefNo"] = int.Parse(lotNode["sourceRefNo"].InnerText);
+                    jAssignLotSerial["sourceType"] = 37;
+                    jAssignLotSerial["sourceSubType"] = "1";
+                    jAssignLotSerial["reservationStatus"] = "Surplus";
+                    if (lotNode.SelectSingleNode("descendant::locationCode") != null)
                     {
-                        jObject3["locationCode"] = lotNode2.SelectSingleNode("descendant::locationCode").InnerText;
+                        jAssignLotSerial["locationCode"] = lotNode.SelectSingleNode("descendant::locationCode").InnerText;
                     }
                     if (_bIfUseAPI)
                     {
-                        list.Add(new ChildBatchRequest(jObject3, "assignLotSerials", null, "POST", lotNode2));
+                        lstChildBatchRequest.Add(new ChildBatchRequest(jAssignLotSerial, "assignLotSerials", null, "POST", lotNode));
                     }
                     else
                     {
-                        CreateOrder(jObject3, "PRIVARAAssginLotSerial", null, false);
+                        CreateOrder(jAssignLotSerial, "PRIVARAAssginLotSerial", null, false);
                     }
                     if (dicRollBackLotSerial != null)
                     {
-                        if (dicRollBackLotSerial.Keys.Contains(lotNode2["sourceRefNo"].InnerText))
+                        if (dicRollBackLotSerial.Keys.Contains(lotNode["sourceRefNo"].InnerText))
                         {
-                            dicRollBackLotSerial[lotNode2["sourceRefNo"].InnerText]++;
+                            dicRollBackLotSerial[lotNode["sourceRefNo"].InnerText]++;
                         }
                         else
                         {
-                            dicRollBackLotSerial.Add(lotNode2["sourceRefNo"].InnerText, 1);
+                            dicRollBackLotSerial.Add(lotNode["sourceRefNo"].InnerText, 1);
                         }
                     }
                 }
             }
             if (_bIfUseAPI)
             {
-                BatchRequest(list, true);
+                BatchRequest(lstChildBatchRequest, true);
             }
             // This restore is skipped when any check or request above throws, leaving the API flag
             // off for later calls on this instance.
@@ -370,64 +370,64 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             {
                 foreach (XmlNode serialLot in serialLotList)
                 {
-                    JObject jObject = new JObject();
-                    decimal num = ((serialLot["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(serialLot["quantity"].InnerText)));
+                    JObject jPurLotSerial = new JObject();
+                    decimal decQty = ((serialLot["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(serialLot["quantity"].InnerText)));
                     if (string.IsNullOrEmpty(GetNodeValue(serialLot, "itemNo")))
                     {
                         throw new Exception("Item number is required for Lot node. It cannot be empty.");
                     }
-                    jObject["itemNo"] = GetNodeValue(serialLot, "itemNo");
-                    jObject["quantity"] = num;
-                    jObject["quantityBase"] = num;
-                    jObject["serialNo"] = GetNodeValue(serialLot, "serialNo");
-                    jObject["lotNo"] = GetNodeValue(serialLot, "lotNo");
-                    jObject["sourceID"] = sPurchaseOrderNum;
+                    jPurLotSerial["itemNo"] = GetNodeValue(serialLot, "itemNo");
+                    jPurLotSerial["quantity"] = decQty;
+                    jPurLotSerial["quantityBase"] = decQty;
+                    jPurLotSerial["serialNo"] = GetNodeValue(serialLot, "serialNo");
+                    jPurLotSerial["lotNo"] = GetNodeValue(serialLot, "lotNo");
+                    jPurLotSerial["sourceID"] = sPurchaseOrderNum;
                     // sourceRefNo must be present and non-empty, and int.Parse throws if it is not
                     // a whole number.
                     if (string.IsNullOrEmpty(serialLot["sourceRefNo"]?.InnerText))
                     {
                         throw new Exception("The field 'sourceRefNo' is required for Lot node. It cannot be empty.");
                     }
-                    jObject["sourceRefNo"] = int.Parse(serialLot["sourceRefNo"].InnerText);
+                    jPurLotSerial["sourceRefNo"] = int.Parse(serialLot["sourceRefNo"].InnerText);
                     if (serialLot["expirationDate"] != null)
                     {
-                        jObject["expirationDate"] = GetNodeValue(serialLot, "expirationDate");
+                        jPurLotSerial["expirationDate"] = GetNodeValue(serialLot, "expirationDate");
                     }
                     if (serialLot["warrantyDate"] != null)
                     {
-                        jObject["warrantyDate"] = GetNodeValue(serialLot, "warrantyDate");
+                        jPurLotSerial["warrantyDate"] = GetNodeValue(serialLot, "warrantyDate");
                     }
-                    CreateOrder(jObject, "PRIVARACreatePurLotSerial", null, false);
+                    CreateOrder(jPurLotSerial, "PRIVARACreatePurLotSerial", null, false);
                 }
             }
             else
             {
-                foreach (XmlNode serialLot2 in serialLotList)
+                foreach (XmlNode serialLot in serialLotList)
                 {
-                    JObject jObject2 = new JObject();
-                    decimal num2 = ((serialLot2["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(serialLot2["quantity"].InnerText)));
-                    jObject2["positive"] = true;
-                    jObject2["itemNo"] = GetNodeValue(serialLot2, "itemNo");
-                    jObject2["quantity"] = num2;
-                    jObject2["quantityBase"] = num2;
-                    jObject2["quantityInvoicedBase"] = 0;
-                    jObject2["serialNo"] = GetNodeValue(serialLot2, "serialNo");
-                    jObject2["lotNo"] = GetNodeValue(serialLot2, "lotNo");
-                    jObject2["sourceID"] = sPurchaseOrderNum;
-                    if (string.IsNullOrEmpty(serialLot2["sourceRefNo"]?.InnerText))
+                    JObject jAssignLotSerial = new JObject();
+                    decimal decQty = ((serialLot["quantity"] == null) ? 1m : Math.Abs(decimal.Parse(serialLot["quantity"].InnerText)));
+                    jAssignLotSerial["positive"] = true;
+                    jAssignLotSerial["itemNo"] = GetNodeValue(serialLot, "itemNo");
+                    jAssignLotSerial["quantity"] = decQty;
+                    jAssignLotSerial["quantityBase"] = decQty;
+                    jAssignLotSerial["quantityInvoicedBase"] = 0;
+                    jAssignLotSerial["serialNo"] = GetNodeValue(serialLot, "serialNo");
+                    jAssignLotSerial["lotNo"] = GetNodeValue(serialLot, "lotNo");
+                    jAssignLotSerial["sourceID"] = sPurchaseOrderNum;
+                    if (string.IsNullOrEmpty(serialLot["sourceRefNo"]?.InnerText))
                     {
                         throw new Exception("The field 'sourceRefNo' is required for Lot node. It cannot be empty.");
                     }
-                    jObject2["sourceRefNo"] = int.Parse(serialLot2["sourceRefNo"].InnerText);
-                    jObject2["sourceType"] = 39;
-                    jObject2["sourceSubType"] = "1";
-                    jObject2["reservationStatus"] = "Surplus";
-                    string nodeValue = GetNodeValue(serialLot2, "locationCode");
-                    if (nodeValue != null)
+                    jAssignLotSerial["sourceRefNo"] = int.Parse(serialLot["sourceRefNo"].InnerText);
+                    jAssignLotSerial["sourceType"] = 39;
+                    jAssignLotSerial["sourceSubType"] = "1";
+                    jAssignLotSerial["reservationStatus"] = "Surplus";
+                    string sLocationCode = GetNodeValue(serialLot, "locationCode");
+                    if (sLocationCode != null)
                     {
-                        jObject2["locationCode"] = nodeValue;
+                        jAssignLotSerial["locationCode"] = sLocationCode;
                     }
-                    CreateOrder(jObject2, "PRIVARAAssginLotSerial", null, false);
+                    CreateOrder(jAssignLotSerial, "PRIVARAAssginLotSerial", null, false);
                 }
             }
             base.LogMethodEnded(_sCLASS_NAME, sMethodName);
@@ -441,13 +441,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         {
             String sMethodName = "CheckLotDup()";
             base.LogMethodStarted(_sCLASS_NAME, sMethodName);
-            IGrouping<string, string> grouping = (from g in (from s in serialLotList
+            IGrouping<string, string> duplicatedSerial = (from g in (from s in serialLotList
                                                              where s["serialNo"] != null
-                                                             select s["serialNo"].InnerText).ToArray().Select((string x) => x)
+                                                             select s["serialNo"].InnerText)
                                                   group g by g).FirstOrDefault((IGrouping<string, string> g) => g.Count() > 1);
-            if (grouping != null)
+            if (duplicatedSerial != null)
             {
-                throw new Exception("Duplicated Serial Number found:" + grouping.Key);
+                throw new Exception("Duplicated Serial Number found:" + duplicatedSerial.Key);
             }
             base.LogMethodEnded(_sCLASS_NAME, sMethodName);
         }
@@ -504,8 +504,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     return false;
                 }).Select((XmlNode xmlLineNode) => decimal.Parse(xmlLineNode[FIELD_QTY_PER_UOM].InnerText)).DefaultIfEmpty(1m)
                     .FirstOrDefault();
-                decimal num = txnLine.Qty * txnLine.QtyPerUom;
-                decimal num2 = lstLotNode.Where(delegate (XmlNode xmlLotNode)
+                decimal decLineQtyBase = txnLine.Qty * txnLine.QtyPerUom;
+                decimal decLotQty = lstLotNode.Where(delegate (XmlNode xmlLotNode)
                 {
                     if (!string.IsNullOrEmpty(xmlLotNode["quantity"]?.InnerText))
                     {
@@ -522,9 +522,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                     .Sum();
                 // In warehouse shipment mode the lot total must match exactly; otherwise only an
                 // excess is rejected and a shortfall passes.
-                if (num2 > num || (_b945AgainstWhseShip && num2 != num))
+                if (decLotQty > decLineQtyBase || (_b945AgainstWhseShip && decLotQty != decLineQtyBase))
                 {
-                    throw new Exception(string.Format("Qty. to Handle (Base) in the item tracking assigned to the document line for item {0} is currently {1}. It must be {2}.", txnLine.ItemNo, num2, num));
+                    throw new Exception(string.Format("Qty. to Handle (Base) in the item tracking assigned to the document line for item {0} is currently {1}. It must be {2}.", txnLine.ItemNo, decLotQty, decLineQtyBase));
                 }
             });
             base.LogMethodEnded(_sCLASS_NAME, sMethodName);
