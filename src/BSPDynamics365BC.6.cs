@@ -83,13 +83,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         // Distinct, trimmed document numbers drive one clear-then-add pass per
                         // source document. Blank numbers are dropped, so lines without a document
                         // number get no lot processing.
-                        List<string> list = lineList.Select(line => line.SelectSingleNode("documentNumber")?.InnerText.Trim()).Where(number => !string.IsNullOrEmpty(number)).Distinct().ToList();
+                        List<string> lstDocumentNo = lineList.Select(line => line.SelectSingleNode("documentNumber")?.InnerText.Trim()).Where(number => !string.IsNullOrEmpty(number)).Distinct().ToList();
 
                         // Runs before the per-document loop so each lot node is adjusted against
                         // the consolidated lines before it is cleared and re-added.
                         UpdateWarehouseReceiptLotUOM(lineList, lotList);
 
-                        list.ForEach(number =>
+                        lstDocumentNo.ForEach(number =>
                         {
                             // A document number gets lot processing only when at least one lot's
                             // source id matches it and at least one consolidated line carries it;

@@ -28,19 +28,19 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             LogMethodStarted(_sCLASS_NAME, METHOD_NAME);
             string sUnitOfMeasure = crossItem["unitOfMeasure"]?.InnerText;
             string sVariantCode = crossItem[XML_PO_LINE_VAR_CODE]?.InnerText;
-            JObject jObject = null;
+            JObject jMatchedCrossRef = null;
 
             if (!string.IsNullOrEmpty(sPartnerType))
             {
                 // With a partner type, the number, type and type number must all match. Unit of
                 // measure and variant code are compared only when the incoming line carries them.
                 // The first matching entry wins.
-                jObject = (from item in crossRefItem
+                jMatchedCrossRef = (from item in crossRefItem
                            where item[XML_CROSS_REFERENCE_NUMBER].ToString() == sCrossRefNo &&
                                      item[XML_CROSS_REFERENCE_TYPE].ToString() == sPartnerType &&
                                      item[XML_CROSS_REFERENCE_TYPE_NUMBER].ToString() == sPartner &&
                                      (crossItem["unitOfMeasure"] == null || crossItem["unitOfMeasure"]?.InnerText == item["unitOfMeasure"].ToString()) &&
-                                     (crossItem[XML_PO_LINE_VAR_CODE] == null || crossItem[XML_PO_LINE_VAR_CODE]?.InnerText == item[XML_PO_LINE_VAR_CODE].ToString()) == true
+                                     (crossItem[XML_PO_LINE_VAR_CODE] == null || crossItem[XML_PO_LINE_VAR_CODE]?.InnerText == item[XML_PO_LINE_VAR_CODE].ToString())
                            select item as JObject).FirstOrDefault();
             }
             else
@@ -48,17 +48,17 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 // Without a partner type, discontinued barcodes are excluded. The type number,
                 // like unit of measure and variant, filters only when the incoming line supplies
                 // it.
-                jObject = (from item in crossRefItem
+                jMatchedCrossRef = (from item in crossRefItem
                            where item[XML_CROSS_REFERENCE_NUMBER].ToString() == sCrossRefNo && !bool.Parse(item[XML_CROSS_REFERENCE_DISCONTINUE_BARCODE].ToString()) &&
                                  (crossItem["unitOfMeasure"] == null || crossItem["unitOfMeasure"]?.InnerText == item["unitOfMeasure"].ToString()) &&
                                  (crossItem[XML_PO_LINE_VAR_CODE] == null || crossItem[XML_PO_LINE_VAR_CODE]?.InnerText == item[XML_PO_LINE_VAR_CODE].ToString()) &&
-                                 (crossItem[XML_CROSS_REFERENCE_TYPE_NUMBER] == null || crossItem[XML_CROSS_REFERENCE_TYPE_NUMBER]?.InnerText == item[XML_CROSS_REFERENCE_TYPE_NUMBER].ToString()) == true
+                                 (crossItem[XML_CROSS_REFERENCE_TYPE_NUMBER] == null || crossItem[XML_CROSS_REFERENCE_TYPE_NUMBER]?.InnerText == item[XML_CROSS_REFERENCE_TYPE_NUMBER].ToString())
                            select item as JObject).FirstOrDefault();
             }
 
             LogMethodEnded(_sCLASS_NAME, METHOD_NAME);
 
-            return jObject;
+            return jMatchedCrossRef;
         }
 
         /// <summary>
