@@ -219,8 +219,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 string sLineNo = xLineEle.Element(XML_LINENO).Value;
                 string sDocBillofLading = xLineEle.Element("documentNumber").Value;
                 // query the quantity column for every source and it may be a negative quantity
-                decimal decHandlingUQty = xLineEle.Element("quantity")?.Value == null ? 0 : decimal.Parse(xLineEle.Element("quantity").Value, NumberStyles.Float);
-                decimal decQtyPerUOM = xLineEle.Element(FIELD_QTY_PER_UOM) == null ? 1.0m : decimal.Parse(xLineEle.Element(FIELD_QTY_PER_UOM).Value);
+                decimal decHandlingUQty = xLineEle.Element("quantity")?.Value == null ? 0 : decimal.Parse(xLineEle.Element("quantity").Value, NumberStyles.Float, CultureInfo.InvariantCulture);
+                decimal decQtyPerUOM = xLineEle.Element(FIELD_QTY_PER_UOM) == null ? 1.0m : decimal.Parse(xLineEle.Element(FIELD_QTY_PER_UOM).Value, CultureInfo.InvariantCulture);
                 // The line quantity is converted to base units before allocation. Example: 2 of a
                 // unit with 12 per UOM is 24. Without a per-UOM value the factor is 1.
                 decHandlingUQty = decHandlingUQty * decQtyPerUOM;

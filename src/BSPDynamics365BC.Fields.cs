@@ -23,10 +23,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
         public const string XML_ITEM_VARIANT_QUANTITY_ON_HAND = "Qty_on_Hand";
         public const string XML_ITEM_VARIANT_QUANTITY_IN_TRANSIT = "Qty_in_Transit";
 
-        //quantity of an item in a pack of the 856
-        public const string XML_PO_DETAIL_QTY = "Quantity";
-        public const string XML_PO_DETAIL_QTY_VALUE = "Value";
-
         //purchase order header UDFs of a deletion request
         public const string TMOREQUEST_TYPE_DELETION = "Deletion";
         public const string DYNAMICS365BC_FIELD_TRC_STATUS = "TRCStatus";

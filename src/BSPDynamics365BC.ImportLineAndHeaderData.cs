@@ -275,9 +275,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 XElement xGetLine = XElement.Load(new XmlNodeReader(xmlLineNode));
                 lstLineEle.Add(new XElement(XML_PO_LINE));
 
-                // The quantity is parsed with Float style so exponent forms are accepted. It
-                // becomes the base quantity for component lines when components are included.
-                decLineAmount = decimal.Parse(xGetLine.Element("quantity").Value, System.Globalization.NumberStyles.Float);
+                // The quantity is parsed with Float style so exponent forms are accepted, and with
+                // the invariant culture, as it is XML text. It becomes the base quantity for
+                // component lines when components are included.
+                decLineAmount = decimal.Parse(xGetLine.Element("quantity").Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
                 sItemNo = xGetLine.Element("number").Value;                
 
                 if (!txnInfo.TransactionType.Contains("Advance Ship Notice") && !txnInfo.TransactionType.Contains("Transfer Order")

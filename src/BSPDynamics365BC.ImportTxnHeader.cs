@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using System.Data;
+using System.Globalization;
 using Obdalia.Int.Platform.BSPPlugin;
 
 namespace Obdalia.Int.Platform.BSPDynamics365BC
@@ -370,9 +371,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             }
                             else
                             {
-                                // decimal.Parse uses the current culture, so a quantity written
-                                // with a different decimal separator throws here.
-                                decimal intQuantity = decimal.Parse(dtLines[lineNo].Element("quantity").Value.ToString()) + decimal.Parse(xLineEle.Element("quantity").Value.ToString());
+                                // The quantities are XML text, so they are read with the
+                                // invariant culture whatever the process's culture is.
+                                decimal intQuantity = decimal.Parse(dtLines[lineNo].Element("quantity").Value.ToString(), CultureInfo.InvariantCulture) + decimal.Parse(xLineEle.Element("quantity").Value.ToString(), CultureInfo.InvariantCulture);
                                 dtLines[lineNo].Element("quantity").SetValue(intQuantity);
                             }
                         }

@@ -435,13 +435,13 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         returnlist = BatchRequest(postchildBatchRequests).Select(e => e as JObject).ToList();
                         foreach (JObject obj in returnlist)
                         {
-                            // Any response without an entry number marks the input invalid. All
-                            // later batches and the OK status are then skipped.
+                            // Any response without an entry number marks the input invalid and
+                            // fails the export, so all later batches and the OK status are skipped.
                             string entryNo = obj[XML_ITEM_CATALOG_ENTRY_NO] != null ? obj[XML_ITEM_CATALOG_ENTRY_NO].ToString() : string.Empty;
                             if (string.IsNullOrEmpty(entryNo))
                             {
                                 validInput = false;
-                                break;
+                                throw new Exception(MESSAGE_ERROR_ITEM_CATALOG_FAIL);
                             }
                             else
                             {

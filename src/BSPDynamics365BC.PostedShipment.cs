@@ -382,6 +382,8 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                 {
                     throw new Exception(MSG_PO_DOCUMENT_TOTAL_SHOULD_BE_ZERO_OR_GREATER_THANS_ZERO);
                 }
+                // Packs are checked with the merged quantities, before the order is touched.
+                ValidatePackQty(transactionType, xmlLines, FIELD_QTY_TO_SHIP);
 
 
                 //Config
@@ -440,7 +442,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
 
                 //ProcessLine
                 ProcessLineForShipment(xmlLines, sPoNumber, bIsShipped, lItemLotsQty, ref jSourceLines, ref jSaleUpdateLines, bNotShipIncomplete, ref bNotShip);
-                ValidatePackQty(transactionType, xmlLines, FIELD_QTY_TO_SHIP);
                 if (bLotTransfer && xmlLotItems.Any())
                 {
                     ProcessLotSerial(xmlLotItems, sPoNumber, xmlLines, dItemPackQtys, false, null);

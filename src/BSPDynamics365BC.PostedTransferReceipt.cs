@@ -418,8 +418,9 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             }
                             // Splits a lot that is larger than what is left. For example, with 5
                             // left and a lot of 8, the original keeps 3 for the next copy, a clone
-                            // of 5 goes on this line, and the line is then full.
-                            if (dQuantityLeft < dQuantityInLot && dQuantityLeft != 0)
+                            // of 5 goes on this line, and the line is then full. A lot already
+                            // given to an earlier copy is not split again.
+                            if (dQuantityLeft < dQuantityInLot && dQuantityLeft != 0 && xLot["Processed"]?.InnerText != "true")
                             {
                                 xLot["quantity"].InnerText = (decimal.Parse(xLot["quantity"].InnerText) - dQuantityLeft).ToString();
                                 XmlNode xNewLot = xLot.Clone();

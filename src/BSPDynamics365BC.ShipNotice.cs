@@ -195,10 +195,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                             foreach (XmlNode xmlItemNode in node.SelectNodes($"descendant::Item"))
                             {
                                 // A package item is matched to a detail line by item number and
-                                // quantity value. If no detail line matches, the next line fails
-                                // on a null.
+                                // line number, the key the detail lines were merged by, so an item
+                                // split over several packages finds its merged line.
                                 var xmlDetailTemp = xmlDetailList.FirstOrDefault(x => x[XML_PO_ITEM_NO].InnerText == xmlItemNode[XML_PO_ITEM_NO].InnerText &&
-                                                                                        x[XML_PO_DETAIL_QTY][XML_PO_DETAIL_QTY_VALUE].InnerText == xmlItemNode[XML_PO_DETAIL_QTY][XML_PO_DETAIL_QTY_VALUE].InnerText);
+                                                                                        GetNodeValue(x, "lineNumber") == GetNodeValue(xmlItemNode, "lineNumber"));
                                 CreateChildNode(xmlItemNode, XML_PO_LINE_SALES_ORDER_NUMBER, xmlDetailTemp[XML_PO_LINE_SALES_ORDER_NUMBER].InnerText);
                                 CreateChildNode(xmlItemNode, XML_PO_LINE_SALES_ORDER_LINE_NUMBER, xmlDetailTemp[XML_PO_LINE_SALES_ORDER_LINE_NUMBER].InnerText);
                             }

@@ -90,10 +90,6 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                // starting from the highest existing line. With a max of 30000, two
                                // added lines get 40000 and 50000.
                                iMaxLineNum += 10000;
-                               // These numbers are handed back to the caller so it can delete the
-                               // lines added here. They reach the caller only if the whole method
-                               // succeeds.
-                               lstTempBackupDeleteLineNum.Add(iMaxLineNum);
                                line.SelectSingleNode("lineNumber").InnerText = iMaxLineNum.ToString();
 
                                SetItemType(jLine, line, sTMORequestTxnType, sOrderNum, false, false);
@@ -117,6 +113,10 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                                {
                                    CreateOrder(jLine, WEBSERVICE_ODATA_PRIVARA_SALES_DOCUMENT_LINES, null, false);
                                }
+
+                               // These numbers are handed back to the caller so it can delete the
+                               // lines added here: a line is counted once it is created or queued.
+                               lstTempBackupDeleteLineNum.Add(iMaxLineNum);
                            });
 
                 if (_bIfUseAPI)
@@ -131,6 +131,12 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
             }
             catch (Exception)
             {
+                // In OData mode each line exists once it is created, so when a later line fails
+                // the lines already created still reach the caller, which deletes them.
+                if (!_bIfUseAPI)
+                {
+                    lstBackupDeleteLineNum = lstTempBackupDeleteLineNum;
+                }
                 throw;
             }
 
@@ -328,6 +334,15 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         throw new Exception(MESSAGE_ERROR_WAREHOUSE_SHIPMENT_CANNOT_SENT_0_ITEM_LINES);
                     }
 
+                    // Lines with the same key are merged before the shipment lines are updated, so
+                    // each line is updated once with the total quantity.
+                    lstLineNode = Sum945OrASNLineByKey(lstLineNode, true, false);
+
+                    // Packs are checked after the lines are merged, so pack sums are compared with
+                    // the merged quantities, and before anything is written, so a mismatch leaves
+                    // the shipment and its orders as they were.
+                    ValidatePackQty(sTxnType, lstLineNode, FIELD_QTY_TO_SHIP);
+
                     if (Extension.Validate(_vPRIVARAExtVersion, ">=", "8.9.0.14"))
                     {
                         UpdateWhseShipmentHeader(xmlShipmentNode, sWhseShipNo);
@@ -342,20 +357,12 @@ namespace Obdalia.Int.Platform.BSPDynamics365BC
                         UpdateTransferHeaderRelatedToWhse945(lstOrderNode);
                     }
 
-                    // Lines with the same key are merged before the shipment lines are updated, so
-                    // each line is updated once with the total quantity.
-                    lstLineNode = Sum945OrASNLineByKey(lstLineNode, true, false);
-
                     UpdateWarehouseShipmentLine(lstLineNode, sWhseShipNo);
 
                     if (!bBasedOnTransferOrder)
                     {
                         UpdateSalesOrderLineRelatedToWhse945(lstLineNode.Select(line => GetNodeValue(line, "documentNumber")).Distinct().ToList(), ref lstSalesOrderNo);
                     }
-
-                    // Packs are checked after the lines are merged, so pack sums are compared with
-                    // the merged quantities.
-                    ValidatePackQty(sTxnType, lstLineNode, FIELD_QTY_TO_SHIP);
 
                     if (bLotOverride && lstLotNode != null && lstLotNode.Any())
                     {

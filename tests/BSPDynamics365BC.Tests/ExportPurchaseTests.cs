@@ -222,6 +222,16 @@ namespace BSPDynamics365BC.Tests
         }
 
         [Fact]
+        public void ShipNoticeOfADropShipmentWithAnItemSplitOverTwoPackagesPostsBothPackagesOnTheSalesShipment()
+        {
+            XElement xResponse = Export("Advance Ship Notice SOPI", X("AdvanceShipNotice", X("Order", X("number", "PO9602"), X("buyFromVendorNumber", "V100"),
+                X("Pack", X("sscc", "000196020000000011"), Line("Item", "1000", 2, null, 10000)), X("Pack", X("sscc", "000196020000000028"), Line("Item", "1000", 1, null, 10000)))));
+
+            string sShipment = Key(xResponse, "Posted Sales Shipment");
+            Assert.Equal(new[] { "10000/2", "10000/1" }, Records("PRIVARAPackageLineWS", "documentNumber", sShipment).Select(l => l["shipmentLine"] + "/" + l["quantity"]));
+        }
+
+        [Fact]
         public void ShipNoticeOverTheOpenQuantityIsAnErrorWhenOverShipmentIsAnError()
         {
             XElement xResponse = Export("Advance Ship Notice SOI", ShipNotice("PO9316", "V100", Line("Item", "9302", 9, null, 10000)),

@@ -116,6 +116,16 @@ namespace BSPDynamics365BC.Tests
             Assert.Equal(keys[0], (string)Record("PRIVARAPurchaseOrderDoc", r => (string)r["number"] == "PO9401")["lastReceivingNo"]);
         }
 
+        [Fact]
+        public void ReceiptAdviceOfAnItemOnTwoOrderLinesGivesEachLineItsOwnLots()
+        {
+            XElement Lot(string sLotNo, int iQty) => X("POLot", X("itemNo", "1000"), X("lotNo", sLotNo), X("quantity", iQty));
+            Keys(Export(Receipt, POAdvice("PO9406", "V10000", X("POLine", X("number", "1000"), X("quantity", 7), Lot("BAG-94A", 5), Lot("BAG-94B", 2)))), "Posted Purchase Receipt");
+
+            Assert.Equal(new[] { 5, 2 }, Lines("PRIVARAPurchaseOrderDocLines", "PO9406").Select(l => (int)l["quantityReceived"]));
+            Assert.Equal(new[] { "10000:BAG-94A:5", "20000:BAG-94B:2" }, Records("PRIVARAAssginLotSerial", r => (string)r["sourceID"] == "PO9406").Select(r => $"{r["sourceRefNo"]}:{r["lotNo"]}:{r["quantity"]}"));
+        }
+
         [Theory]
         [InlineData("PO9402", "V20000", 1, "Purchase Order PO9402 status is not 'Released'")]
         [InlineData("PO9404", "V10000", 6, "Over-Receipt Code must have a value in Purchase Line: Document Type=Order, Document No.=PO9404, Line No.=10000")]

@@ -143,6 +143,36 @@ namespace BSPDynamics365BC.Tests
             Assert.Empty(Where("PRIVARAPostedWhseShipLine", "whseShipmentNo", "WS9202"));
         }
 
+        [Fact]
+        public void PackQuantitiesThatDoNotSumToTheItemQuantityAnswerAnErrorBeforeAnythingIsWritten()
+        {
+            XmlNode xmlResponse = Export("Warehouse Shipping Advice SOIP", new XElement("Shipment", new XElement("WhseShipmentNumber", "WS9203"), new XElement("UDF1", "BOL-9203"),
+                new XElement("Order", new XElement("number", "SO9206"), Item("SO9206", 10000, "1000", 4, Pack("000192030000000011", 3)))));
+
+            Assert.Equal("Package Quantity mismatched with Item Quantity.", Error(xmlResponse));
+            Assert.Equal(new[] { "0/0" }, Where("whseShipLines", "documentNumber", "WS9203").Select(l => l["qtyToShip"] + "/" + l["qtyShipped"]));
+            Assert.Equal("", (string)One("PRIVARAWhseShipmentList", "number", "WS9203")["UDF1"]);
+
+            // the same advice against the sales order itself leaves its header as it was
+            xmlResponse = Export("Warehouse Shipping Advice SOIP", new XElement("Order", new XElement("number", "SO9206"), new XElement("workDescr", "Never written"),
+                Item(null, 10000, "1000", 4, Pack("000192030000000011", 3))));
+
+            Assert.Equal("Package Quantity mismatched with Item Quantity.", Error(xmlResponse));
+            Assert.Equal(new[] { "", "" }, new[] { (string)One("PRIVARASalesDocument", "number", "SO9206")["workDescr"], (string)One("PRIVARASalesDocument", "number", "SO9206")["ASNType"] });
+        }
+
+        [Fact]
+        public void AnAddedLineThatTheErpRefusesAnswersAnErrorAndTheLinesAddedBeforeItAreDeleted()
+        {
+            XmlNode xmlResponse = Export("Warehouse Shipping Advice", new XElement("Order", new XElement("number", "SO9207"), Item(null, 10000, "1000", 2),
+                new XElement("Item", new XElement("type", "G/L Account"), new XElement("number", "6610"), new XElement("qtyToShip", 1)),
+                new XElement("Item", new XElement("type", "Item"), new XElement("number", "9299"), new XElement("qtyToShip", 1))));
+
+            Assert.Equal("Error", xmlResponse.Attributes["Status"].Value);
+            Assert.Equal(new[] { "10000:1000" }, Where("PRIVARASalesDocumentLines", "documentNumber", "SO9207").Select(l => l["lineNumber"] + ":" + l["number"]));
+            Assert.Empty(Where("PRIVARAShipment", "orderNo", "SO9207"));
+        }
+
         /// <summary>Exports one 945 with lots assigned from the document; extra configuration by name.</summary>
         private XmlNode Export(string sTransactionType, XElement xContent, params (string Name, string Value)[] configuration)
         {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
@@ -40,6 +41,23 @@ namespace BSPDynamics365BC.Tests
             Assert.Equal(new[] { "000123450000000017" }, Values(Type("SH5005-ASN").Element("Shipment").Element("Order").Element("Tare"), "palletUCC").Distinct());
             Assert.Equal(2, Type("SH5005-ASN").Descendants("Tare").Single().Elements("Package").Count());
             Assert.Equal(2, Type("SH5006-ASN").Descendants("Item").Count(i => i.Element("Tare") != null));
+        }
+
+        [Fact]
+        public void AdvanceShipNoticeLineSplitOverTwoPackagesIsWrittenWithItsTotalUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                XElement xTransaction = Import("Advance Ship Notice", "SH5007-ASN");
+
+                Assert.Equal(new[] { "2.5" }, xTransaction.Descendants("Item").Select(i => (string)i.Element("quantity")));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
