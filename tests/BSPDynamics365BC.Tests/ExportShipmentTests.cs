@@ -158,7 +158,8 @@ namespace BSPDynamics365BC.Tests
                 Item(null, 10000, "1000", 4, Pack("000192030000000011", 3))));
 
             Assert.Equal("Package Quantity mismatched with Item Quantity.", Error(xmlResponse));
-            Assert.Equal(new[] { "", "" }, new[] { (string)One("PRIVARASalesDocument", "number", "SO9206")["workDescr"], (string)One("PRIVARASalesDocument", "number", "SO9206")["ASNType"] });
+            JObject jOrder = One("PRIVARASalesDocument", "number", "SO9206");
+            Assert.Equal(new[] { "", "" }, new[] { (string)jOrder["workDescr"], (string)jOrder["ASNType"] });
         }
 
         [Fact]
